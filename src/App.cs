@@ -26,16 +26,16 @@ namespace RevitElementHub
                 AddButton(apps, asm, "ParapetHub", "Hub", "RevitElementHub.Commands.HubCommand", "hub",
                     "Parapet Hub — elements, parameters and 60+ category actions",
                     "Browse elements by category → family → type, edit parameters in bulk and run category-specific actions.\n\nPro · 30-day free trial.",
-                    "RevitElementHub.Commands.ElementHubAvailability");
+                    "RevitElementHub.Views.Shell.ElementHubAvailability");
                 AddButton(apps, asm, "ParapetLink", "Link", "RevitElementHub.Commands.LinkCommand", "link",
                     "Parapet Link — Excel, CSV and Google Sheets ↔ Revit",
                     "Link a workbook, CSV file or Google Sheet to the model. Preview the source, map columns to parameters, validate, push — or export and round-trip in bulk.\n\nPro · 30-day free trial.",
-                    "RevitElementHub.Commands.ElementHubAvailability");
+                    "RevitElementHub.Views.Shell.ElementHubAvailability");
                 // All three apps share one availability class. Only Licenses uses AlwaysAvailable.
                 AddButton(apps, asm, "ParapetAudit", "Audit", "RevitElementHub.Commands.AuditCommand", "audit",
                     "Parapet Audit — find, trace and clean imported CAD (free)",
                     "Every imported and linked DWG, where it lives, which views show it, what it weighs — and safe cleanup.\n\nFree.",
-                    "RevitElementHub.Commands.ElementHubAvailability");
+                    "RevitElementHub.Views.Shell.ElementHubAvailability");
 
                 AddButton(application.CreateRibbonPanel(TabName, "Account"), asm, "ParapetLicense", "Licenses",
                     "RevitElementHub.Commands.LicenseCommand", "license",

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Input;
 using Autodesk.Revit.DB;
 using CommunityToolkit.Mvvm.ComponentModel;
-using RevitElementHub.Hub.Revit;
 using RevitElementHub.Views.Shell;
 
 namespace RevitElementHub.Hub;

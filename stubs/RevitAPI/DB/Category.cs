@@ -1,0 +1,66 @@
+// Stand-in for Revit's API: categories.
+namespace Autodesk.Revit.DB
+{
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+
+    public class Category
+    {
+        public Category(BuiltInCategory bic, string name, CategoryType type = CategoryType.Model)
+        {
+            BuiltInCategory = bic;
+            Id = new ElementId(bic);
+            Name = name;
+            CategoryType = type;
+        }
+        public ElementId Id { get; }
+        public string Name { get; set; }
+        public BuiltInCategory BuiltInCategory { get; }
+        public CategoryType CategoryType { get; }
+        public Category Parent { get; set; }
+        public CategoryNameMap SubCategories { get; } = new();
+        public bool AllowsBoundParameters { get; set; } = true;
+        public bool IsTagCategory => Name != null && Name.EndsWith(" Tags");
+        public Color LineColor { get; set; }
+
+        public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
+        public static Category GetCategory(Document doc, ElementId id) =>
+            doc.Settings.Categories.Cast<Category>().FirstOrDefault(c => c.Id == id);
+        public override string ToString() => Name;
+    }
+
+    public class CategoryNameMap : Dictionary<string, Category>, IEnumerable<Category>
+    {
+        public int Size => Count;
+        public new IEnumerator<Category> GetEnumerator() => Values.GetEnumerator();
+    }
+
+    /// <summary>The document's categories: each built-in category, named from its id ("OST_GenericModel" gives "Generic Model").</summary>
+    public class Categories : IEnumerable<Category>
+    {
+        readonly Dictionary<BuiltInCategory, Category> _all = new();
+        public Categories(Document doc)
+        {
+            foreach (BuiltInCategory bic in Enum.GetValues(typeof(BuiltInCategory)))
+                if (bic != BuiltInCategory.INVALID) _all[bic] = new Category(bic, NameOf(bic),
+                    bic.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model);
+        }
+
+        public static string NameOf(BuiltInCategory bic)
+        {
+            var raw = bic.ToString().Replace("OST_", "");
+            return System.Text.RegularExpressions.Regex.Replace(raw, "(?<=[a-z])(?=[A-Z])", " ");
+        }
+
+        public Category get_Item(BuiltInCategory bic) => _all.TryGetValue(bic, out var c) ? c : null;
+        public Category get_Item(string name) => _all.Values.FirstOrDefault(c => c.Name == name);
+        public int Size => _all.Count;
+        public IEnumerator<Category> GetEnumerator() => _all.Values.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class CategorySet : List<Category>
+    {
+        public void Insert(Category c) => Add(c);
+        public bool IsEmpty => Count == 0;
+    }
+}

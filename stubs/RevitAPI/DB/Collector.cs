@@ -1,0 +1,95 @@
+// Stand-in for Revit's API: FilteredElementCollector and filters, filtering the model for real.
+namespace Autodesk.Revit.DB
+{
+    public abstract class ElementFilter
+    {
+        public abstract bool PassesFilter(Element e);
+        public bool PassesFilter(Document doc, ElementId id) => doc.GetElement(id) is Element e && PassesFilter(e);
+    }
+
+    public class ElementCategoryFilter : ElementFilter
+    {
+        readonly ElementId _cat; readonly bool _inverted;
+        public ElementCategoryFilter(BuiltInCategory bic, bool inverted = false) { _cat = new ElementId(bic); _inverted = inverted; }
+        public ElementCategoryFilter(ElementId categoryId, bool inverted = false) { _cat = categoryId; _inverted = inverted; }
+        public override bool PassesFilter(Element e) => (e.Category?.Id == _cat) != _inverted;
+    }
+
+    public class ElementMulticategoryFilter : ElementFilter
+    {
+        readonly HashSet<ElementId> _cats;
+        public ElementMulticategoryFilter(ICollection<BuiltInCategory> cats) { _cats = cats.Select(c => new ElementId(c)).ToHashSet(); }
+        public ElementMulticategoryFilter(ICollection<ElementId> cats) { _cats = cats.ToHashSet(); }
+        public override bool PassesFilter(Element e) => e.Category != null && _cats.Contains(e.Category.Id);
+    }
+
+    public class ElementClassFilter : ElementFilter
+    {
+        readonly Type _type; readonly bool _inverted;
+        public ElementClassFilter(Type type, bool inverted = false) { _type = type; _inverted = inverted; }
+        public override bool PassesFilter(Element e) => _type.IsInstanceOfType(e) != _inverted;
+    }
+
+    public class ElementIsElementTypeFilter : ElementFilter
+    {
+        readonly bool _inverted;
+        public ElementIsElementTypeFilter(bool inverted = false) { _inverted = inverted; }
+        public override bool PassesFilter(Element e) => (e is ElementType) != _inverted;
+    }
+
+    public class LogicalOrFilter : ElementFilter
+    {
+        readonly List<ElementFilter> _f;
+        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _f = new() { a, b }; }
+        public LogicalOrFilter(IList<ElementFilter> filters) { _f = filters.ToList(); }
+        public override bool PassesFilter(Element e) => _f.Any(f => f.PassesFilter(e));
+    }
+
+    public class LogicalAndFilter : ElementFilter
+    {
+        readonly List<ElementFilter> _f;
+        public LogicalAndFilter(ElementFilter a, ElementFilter b) { _f = new() { a, b }; }
+        public LogicalAndFilter(IList<ElementFilter> filters) { _f = filters.ToList(); }
+        public override bool PassesFilter(Element e) => _f.All(f => f.PassesFilter(e));
+    }
+
+    public class FilteredElementCollector : IEnumerable<Element>
+    {
+        IEnumerable<Element> _items;
+
+        public FilteredElementCollector(Document doc) { _items = doc.Elements; }
+
+        /// <summary>What the view shows: its own view-specific elements and the model elements it doesn't hide.</summary>
+        public FilteredElementCollector(Document doc, ElementId viewId)
+        {
+            var view = doc.GetElement(viewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view");
+            _items = doc.Elements.Where(e => view.Shows(e));
+        }
+
+        public FilteredElementCollector(Document doc, ICollection<ElementId> ids)
+        {
+            var set = ids.ToHashSet();
+            _items = doc.Elements.Where(e => set.Contains(e.Id));
+        }
+
+        FilteredElementCollector Where(Func<Element, bool> f) { _items = _items.Where(f).ToList(); return this; }
+
+        public FilteredElementCollector OfClass(Type type) => Where(type.IsInstanceOfType);
+        public FilteredElementCollector OfCategory(BuiltInCategory bic) { var id = new ElementId(bic); return Where(e => e.Category?.Id == id); }
+        public FilteredElementCollector OfCategoryId(ElementId id) => Where(e => e.Category?.Id == id);
+        public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
+        public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
+        public FilteredElementCollector WherePasses(ElementFilter f) => Where(f.PassesFilter);
+        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = ids.ToHashSet(); return Where(e => !set.Contains(e.Id)); }
+        public FilteredElementCollector UnionWith(FilteredElementCollector other) { _items = _items.Union(other._items).OrderBy(e => e.Id.Value).ToList(); return this; }
+        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { _items = _items.Intersect(other._items).ToList(); return this; }
+
+        public IList<Element> ToElements() => _items.ToList();
+        public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
+        public Element FirstElement() => _items.FirstOrDefault();
+        public ElementId FirstElementId() => _items.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
+        public int GetElementCount() => _items.Count();
+        public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}

@@ -1,0 +1,95 @@
+// Stand-in for Revit's API: the document, an in-memory model of elements by id.
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        readonly Dictionary<ElementId, Element> _elements = new();
+        long _nextId = 1000;
+        internal Transaction OpenTransaction;
+
+        public Document(string title = "Model", string pathName = "")
+        {
+            Title = title;
+            PathName = pathName;
+            Settings = new Settings(this);
+        }
+
+        public string Title { get; set; }
+        public string PathName { get; set; }
+        public bool IsWorkshared { get; set; }
+        public bool IsFamilyDocument { get; set; }
+        public bool IsReadOnly { get; set; }
+        public bool IsValidObject { get; private set; } = true;
+        public bool IsModifiable => OpenTransaction != null;
+        public bool IsModified { get; private set; }
+        public View ActiveView { get; set; }
+        public Settings Settings { get; }
+        public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Feet;
+        public Units GetUnits() => _units ??= new Units(LengthUnit);
+        Units _units;
+        public void SetUnits(Units units) => _units = units;
+
+        public PhaseArray Phases => new(Elements.OfType<Phase>().OrderBy(p => p.Id.Value));
+
+        public IEnumerable<Element> Elements => _elements.Values.OrderBy(e => e.Id.Value);
+
+        /// <summary>Adds an element with a new id (what Revit's creation calls do).</summary>
+        public T Add<T>(T e) where T : Element
+        {
+            e.Document = this;
+            e.Id = new ElementId(_nextId++);
+            _elements[e.Id] = e;
+            if (OpenTransaction != null) { IsModified = true; Undo(() => _elements.Remove(e.Id)); }
+            return e;
+        }
+
+        public bool Contains(Element e) => e.Id != null && _elements.TryGetValue(e.Id, out var x) && ReferenceEquals(x, e);
+
+        public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id, out var e) ? e : null;
+        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+        public ICollection<ElementId> Delete(ElementId id) => Delete(new List<ElementId> { id });
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids)
+        {
+            Modify();
+            var gone = new List<ElementId>();
+            foreach (var id in ids)
+            {
+                if (!_elements.TryGetValue(id, out var e)) throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist: " + id);
+                if (e is ElementType && _elements.Values.Any(x => x.GetTypeId() == id))
+                    foreach (var user in _elements.Values.Where(x => x.GetTypeId() == id).ToList()) Remove(user, gone);
+                Remove(e, gone);
+                foreach (var dep in _elements.Values.Where(x => x.OwnerViewId == id).ToList()) Remove(dep, gone);
+            }
+            return gone;
+        }
+
+        void Remove(Element e, List<ElementId> gone)
+        {
+            if (!_elements.Remove(e.Id)) return;
+            gone.Add(e.Id);
+            Undo(() => _elements[e.Id] = e);
+        }
+
+        /// <summary>Refuses a change with no open transaction, as Revit does.</summary>
+        public void Modify()
+        {
+            if (OpenTransaction == null)
+                throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
+            IsModified = true;
+        }
+
+        internal void Undo(Action undo) => OpenTransaction?.UndoLog.Add(undo);
+
+        public void Regenerate() { }
+        public bool Close(bool save = false) { IsValidObject = false; return true; }
+        public override string ToString() => Title;
+    }
+
+    public class Settings
+    {
+        public Settings(Document doc) { Categories = new Categories(doc); }
+        public Categories Categories { get; }
+    }
+}

@@ -1,0 +1,77 @@
+// Stand-in for Revit's API: elements of the in-memory model.
+namespace Autodesk.Revit.DB
+{
+    public partial class Element
+    {
+        readonly List<Parameter> _params = new();
+        readonly Dictionary<BuiltInParameter, Parameter> _builtIn = new();
+        string _name;
+        ElementId _typeId = ElementId.InvalidElementId;
+        bool _pinned;
+
+        public Element(Document doc) { Document = doc; }
+
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public string UniqueId => "stand-in-" + Id.Value.ToString("x8");
+        public bool IsValidObject => Document != null && Document.Contains(this);
+        public Category Category { get; set; }
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+        public virtual Location Location { get; set; }
+        public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
+        public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
+        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
+
+        /// <summary>Bounding box as plain data, set by whoever builds the model.</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+
+        public virtual string Name
+        {
+            get => _name ?? "";
+            set => Change(_name, v => _name = v, value);
+        }
+
+        public bool Pinned
+        {
+            get => _pinned;
+            set => Change(_pinned, v => _pinned = v, value);
+        }
+
+        /// <summary>Changes a value of an element of the model inside the open transaction, recording its undo.</summary>
+        protected internal void Change<T>(T old, Action<T> set, T value)
+        {
+            if (Document != null && Document.Contains(this))
+            {
+                Document.Modify();
+                Document.Undo(() => set(old));
+            }
+            set(value);
+        }
+
+        public ElementId GetTypeId() => _typeId;
+        public void SetTypeIdInternal(ElementId id) => _typeId = id ?? ElementId.InvalidElementId;
+        public virtual void ChangeTypeId(ElementId typeId) => Change(_typeId, v => _typeId = v, typeId);
+
+        public ParameterSet Parameters { get { var s = new ParameterSet(); s.AddRange(_params); return s; } }
+        public IList<Parameter> GetOrderedParameters() => _params.ToList();
+
+        public Parameter AddParameter(Parameter p)
+        {
+            p.Element = this;
+            _params.Add(p);
+            if (p.Definition is InternalDefinition d && d.BuiltInParameter != BuiltInParameter.INVALID) _builtIn[d.BuiltInParameter] = p;
+            return p;
+        }
+
+        public Parameter get_Parameter(BuiltInParameter bip) => _builtIn.TryGetValue(bip, out var p) ? p : null;
+        public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
+        public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
+        public IList<Parameter> GetParameters(string name) => _params.Where(p => p.Definition.Name == name).ToList();
+
+        public override string ToString() => GetType().Name + " " + Id + " " + Name;
+    }
+
+}

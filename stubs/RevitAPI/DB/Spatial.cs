@@ -1,0 +1,42 @@
+// Stand-in for Revit's API: rooms and other spatial elements, tags and images. Area and placement
+// are plain data set by whoever builds the model.
+namespace Autodesk.Revit.DB
+{
+    public partial class SpatialElement : Element
+    {
+        public SpatialElement(Document doc) : base(doc) { }
+        public double Area { get; set; }
+        public string Number { get; set; } = "";
+        public Level Level => Document?.GetElement(LevelId) as Level;
+    }
+
+    public partial class IndependentTag : Element
+    {
+        public IndependentTag(Document doc) : base(doc) { }
+        public List<ElementId> TaggedIds { get; set; } = new();
+        public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedIds.ToList();
+        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+    }
+
+    public partial class ImageType : ElementType
+    {
+        public ImageType(Document doc) : base(doc) { }
+        public string Path { get; set; }
+        public bool IsLinked { get; set; }
+        public int ReloadCount { get; private set; }
+        public void Reload() { Document.Modify(); ReloadCount++; }
+    }
+
+    public partial class ImageInstance : Element
+    {
+        public ImageInstance(Document doc) : base(doc) { }
+    }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public partial class Room : SpatialElement
+    {
+        public Room(Document doc) : base(doc) { }
+    }
+}

@@ -1,0 +1,57 @@
+// Stand-in for Revit's API: views and sheets. A view shows its own view-specific elements and the
+// model elements it doesn't hide.
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, Drafting, Sheet, Schedule, Legend, StructuralPlan, AreaPlan, Detail }
+
+    public partial class View : Element
+    {
+        readonly HashSet<ElementId> _hidden = new();
+        public View(Document doc) : base(doc) { }
+        public ViewType ViewType { get; set; } = ViewType.FloorPlan;
+        public bool IsTemplate { get; set; }
+        public int Scale { get; set; } = 100;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public ElementId GenLevelId => LevelId;
+        public bool CanBePrinted => ViewType != ViewType.Schedule && ViewType != ViewType.Internal && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
+
+        /// <summary>True when the view shows the element: its own annotation, or a model element it doesn't hide.</summary>
+        public virtual bool Shows(Element e)
+        {
+            if (e is ElementType || e is View || e.Id == Id) return false;
+            if (e.OwnerViewId != ElementId.InvalidElementId) return e.OwnerViewId == Id;
+            if (ViewType is ViewType.DrawingSheet or ViewType.Schedule or ViewType.DraftingView or ViewType.Legend) return false;
+            return e.Category != null && !_hidden.Contains(e.Id);
+        }
+
+        public void HideElements(ICollection<ElementId> ids) { Document.Modify(); foreach (var id in ids) if (_hidden.Add(id)) Document.Undo(() => _hidden.Remove(id)); }
+        public void UnhideElements(ICollection<ElementId> ids) { Document.Modify(); foreach (var id in ids) if (_hidden.Remove(id)) Document.Undo(() => _hidden.Add(id)); }
+        public bool IsElementHidden(ElementId id) => _hidden.Contains(id);
+    }
+
+    public partial class ViewPlan : View
+    {
+        public ViewPlan(Document doc) : base(doc) { }
+    }
+
+    public partial class View3D : View
+    {
+        public View3D(Document doc) : base(doc) { ViewType = ViewType.ThreeD; }
+    }
+
+    public partial class ViewSheet : View
+    {
+        public ViewSheet(Document doc) : base(doc) { ViewType = ViewType.DrawingSheet; }
+        public string SheetNumber { get; set; }
+    }
+
+    public partial class ViewSchedule : View
+    {
+        public ViewSchedule(Document doc) : base(doc) { ViewType = ViewType.Schedule; }
+    }
+}
