@@ -42,6 +42,12 @@ public sealed partial class HubAction : ObservableObject
     /// <summary>The action body. Throws HubActionException for a user-facing refusal (shown in the Result line).</summary>
     public System.Func<HubRunContext, string> Run { get; set; }
 
+    /// <summary>What a run would do, without changing the model; null when the action has no preview.</summary>
+    public System.Func<HubRunContext, string> Preview { get; set; }
+
+    /// <summary>Works on model elements only, not on types.</summary>
+    public bool ModelOnly { get; set; }
+
     [ObservableProperty] private bool _isEnabled = true;
     [ObservableProperty] private bool _isApplicable = true;
     [ObservableProperty] private string _hint;

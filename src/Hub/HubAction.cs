@@ -145,6 +145,27 @@ public sealed class HubRunContext
     /// <summary>"3 elements" / "1 element"</summary>
     public static string N(int n, string singular, string plural = null) => n + " " + (n == 1 ? singular : plural ?? singular + "s");
 
+    /// <summary>a length input in the document's units, as internal feet</summary>
+    public double Length(string key) => RevitCompat.LengthToInternal(Doc, Number(key));
+
+    /// <summary>a length in feet as the document shows it</summary>
+    public string Len(double feet) => HubCompat.Len(Doc, feet);
+
+    /// <summary>ticks these rows in the Hub's grid; a no-op unless the Hub sets it</summary>
+    public System.Action<IEnumerable<ElementId>> CheckRows { get; set; } = ids => { };
+
+    /// <summary>every element loaded in the Hub's grid</summary>
+    public List<ElementId> LoadedIds { get; set; } = new();
+
+    /// <summary>every action of the catalog, for recipes that replay them</summary>
+    public IReadOnlyList<HubAction> AllActions { get; set; } = new List<HubAction>();
+
+    /// <summary>the actions run in this Hub session, oldest first</summary>
+    public List<HubRecipeStep> History { get; set; } = new();
+
+    /// <summary>set while a recipe previews its steps</summary>
+    public bool IsPreview { get; set; }
+
     /// <summary>per-element log line: element and detail</summary>
     public System.Action<string, string> Log { get; set; } = (element, detail) => { };
 }

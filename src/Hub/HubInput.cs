@@ -31,13 +31,17 @@ public partial class HubTextInput : HubInput
     /// </summary>
     public bool Required { get; set; } = true;
 
-    public HubTextInput(string key, string label, string initial = null, bool required = true)
+    /// <summary>The form shows a multi-line box (rule tables, one entry per line).</summary>
+    public bool Multiline { get; set; }
+
+    public HubTextInput(string key, string label, string initial = null, bool required = true, bool multiline = false)
         : base(key, label)
     {
         // Setting the field directly skips change notification, which has no listeners yet during
         // construction.
         _text = initial;
         Required = required;
+        Multiline = multiline;
     }
 }
 

@@ -100,7 +100,7 @@ internal static class CategoryActions
             ModelOnly = true,
             Description = "Write the names of the nearest vertical and horizontal grid lines into a parameter (A-3). " +
                           "Works for columns, beams (midpoint), foundations and any point-based element.",
-            Inputs = { new HubParamInput("param", "Parameter", "Mark", mustWrite: true),
+            Inputs = { new HubParamInput("param", "Parameter", "Mark"),
                        new HubTextInput("sep", "Separator", "-", false),
                        new HubChoiceInput("order", "Order", HubChoice.Of("Vertical grid first (A-3)", "Horizontal grid first (3-A)")),
                        new HubNumberInput("max", "Maximum distance to a grid (" + lenUnit + ")",

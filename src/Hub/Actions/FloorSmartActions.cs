@@ -70,7 +70,7 @@ namespace RevitElementHub.Hub.Actions
                 Inputs =
                 {
                     new HubTextInput("table", "Room = floor type (one per line)", "Office* = \nCorridor = \nWC* = ",
-                        multi: true),
+                        multiline: true),
                 },
                 Preview = ctx =>
                 {
@@ -156,7 +156,7 @@ namespace RevitElementHub.Hub.Actions
                 Inputs =
                 {
                     new HubTextInput("table", "Level = offset (" + unit + ")", "* = 0",
-                        multi: true),
+                        multiline: true),
                 },
                 Preview = ctx =>
                 {
@@ -268,7 +268,7 @@ namespace RevitElementHub.Hub.Actions
                 Inputs =
                 {
                     new HubTextInput("table", "Type = yes / no (one per line)", "*Slab* = yes\n*Finish* = no\n*Screed* = no",
-                        multi: true),
+                        multiline: true),
                     new HubTextInput("mat", "Structural material for 'yes' types (blank = keep)", string.Empty),
                 },
                 Preview = ctx =>

@@ -53,8 +53,8 @@ internal static partial class StructureSmartActions {
               + "Two columns at the same intersection and level get {n} = 1, 2 … (or a -2, -3 suffix "
               + "when the pattern has no {n}); marks already used by other elements are skipped over.",
             Inputs = {
-                new HubParamInput("param", "Parameter", def: "Mark"),
-                new HubTextInput("pattern", "Pattern", def: "C-{V}{H}-{Level}"),
+                new HubParamInput("param", "Parameter", initial: "Mark"),
+                new HubTextInput("pattern", "Pattern", initial: "C-{V}{H}-{Level}"),
                 new HubNumberInput("max", $"Maximum distance to a grid ({len})", maxDefault)
             },
             Preview = ctx => MarkText("Writes", GridMarkPlan(ctx, false, out var skip), skip),
@@ -68,8 +68,8 @@ internal static partial class StructureSmartActions {
               + "level. Tokens: {Start} {End} (A3 / B3 - a single grid name when only one grid is near) {Level} {n}. "
               + "Duplicates get {n} = 1, 2 … (or a -2, -3 suffix).",
             Inputs = {
-                new HubParamInput("param", "Parameter", def: "Mark"),
-                new HubTextInput("pattern", "Pattern", def: "B-{Start}/{End}-{Level}"),
+                new HubParamInput("param", "Parameter", initial: "Mark"),
+                new HubTextInput("pattern", "Pattern", initial: "B-{Start}/{End}-{Level}"),
                 new HubNumberInput("max", $"Maximum distance to a grid ({len})", maxDefault)
             },
             Preview = ctx => MarkText("Writes", GridMarkPlan(ctx, true, out var skip), skip),
@@ -86,8 +86,8 @@ internal static partial class StructureSmartActions {
               + "top is between levels, or that pass through more than one level, are checked in the "
               + "grid.",
             Inputs = {
-                new HubParamInput("param", "Parameter (optional)", def: "Comments", required: false),
-                new HubTextInput("pattern", "Note pattern", def: "Splice at {Level}"),
+                new HubParamInput("param", "Parameter (optional)", initial: "Comments", required: false),
+                new HubTextInput("pattern", "Note pattern", initial: "Splice at {Level}"),
                 new HubNumberInput("tol", $"Level tolerance ({len})", Math.Round(RevitCompat.LengthToDisplay(doc, 0.1), 0))
             },
             Preview = ctx => {
@@ -214,8 +214,8 @@ internal static partial class StructureSmartActions {
               + "(or Width / Depth, bf / d, Height) parameters, or from the type name when it contains two "
               + "numbers (300x600). Tokens: {b} {h} plus {Type} {Family} {AnyParam}.",
             Inputs = {
-                new HubParamInput("param", "Parameter", def: "Comments"),
-                new HubTextInput("pattern", "Pattern", def: "{b}x{h}")
+                new HubParamInput("param", "Parameter", initial: "Comments"),
+                new HubTextInput("pattern", "Pattern", initial: "{b}x{h}")
             },
             Preview = ctx => {
                 var plan = SizePlan(ctx, out var same, out var missing, out var noSize);
@@ -246,7 +246,7 @@ internal static partial class StructureSmartActions {
               + "material does not match, or have none, are checked in the grid.",
             Inputs = {
                 new HubTextInput("rules", "Rules (type → material)",
-                    def: "UC* -> *Steel*\nUB* -> *Steel*\n*Concrete* -> *Concrete*", multiline: true)
+                    initial: "UC* -> *Steel*\nUB* -> *Steel*\n*Concrete* -> *Concrete*", multiline: true)
             },
             Run = ctx => {
                 var rules = Rules(ctx.RequireText("rules"));

@@ -27,7 +27,7 @@ internal static class ViewSheetActions
             Inputs =
             {
                 new HubChoiceInput("titleblock", "Title block", HubChoice.Types(doc, BuiltInCategory.OST_TitleBlocks), required: true),
-                new HubTextInput  (key: "pattern", label: "First sheet number", defaultValue: "A101", required: true),
+                new HubTextInput  (key: "pattern", label: "First sheet number", initial: "A101", required: true),
             },
             Run = ctx =>
             {
@@ -87,7 +87,7 @@ internal static class ViewSheetActions
                     new("As dependent",    ViewDuplicateOption.AsDependent),
                 }, required: true),
                 new HubTextInput("prefix", "Prefix"),
-                new HubTextInput("suffix", "Suffix", defaultValue: " Copy"),
+                new HubTextInput("suffix", "Suffix", initial: " Copy"),
             },
             Run = ctx =>
             {
@@ -237,7 +237,7 @@ internal static class ViewSheetActions
                     new("Coarse", ViewDetailLevel.Coarse),
                     new("Medium", ViewDetailLevel.Medium),
                     new("Fine",   ViewDetailLevel.Fine),
-                }, defaultIndex: 1, required: true),
+                }, selectedIndex: 1, required: true),
             },
             Run = ctx =>
             {
@@ -346,7 +346,7 @@ internal static class ViewSheetActions
             Description = "Renumber the target sheets in their current order: prefix + start, start+1 … Fails before changing anything if a new number is used by a sheet outside the targets.",
             Inputs =
             {
-                new HubTextInput  ("prefix", "Prefix", defaultValue: "A"),
+                new HubTextInput  ("prefix", "Prefix", initial: "A"),
                 new HubNumberInput("start", "Start number", 101, 0, 999999),
             },
             Run = ctx =>

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using Autodesk.Revit.DB;
+
+namespace RevitElementHub.Hub;
+
+/// <summary>Every action the Hub offers for a model, collected from the Hub/Actions files.</summary>
+public sealed class HubActionCatalog
+{
+    /// <summary>The groups in display order: the ones for any category first, then by category. Unknown groups sort last.</summary>
+    public static readonly string[] GroupOrder =
+    {
+        "Selection", "Data", "Recipes", "Visualization", "Coordination", "Documentation", "Model",
+        "Walls", "Curtain walls", "Floors", "Ceilings", "Roofs", "Structure", "Doors & windows",
+        "Furniture & equipment", "Fixtures & equipment", "Ducts & pipes", "Stairs, ramps & railings",
+        "Areas & spaces", "Site & mass", "Views & sheets", "Annotation", "Grids & levels", "Families", "Links",
+    };
+
+    public List<HubAction> Actions { get; } = new();
+
+    public void Add(HubAction action) => Actions.Add(action);
+
+    public static HubActionCatalog Build(Document doc)
+    {
+        var c = new HubActionCatalog();
+        return c;
+    }
+}
