@@ -90,6 +90,9 @@ namespace RevitElementHub.ViewModels
 
         public ObservableCollection<HubChange> SessionLog { get; } = new();
 
+        /// <summary>The actions run in this session, oldest first, for Save recipe.</summary>
+        readonly List<HubRecipeStep> _history = new();
+
         [ObservableProperty] string _status = "Ready";
         [ObservableProperty] string _lastAction = "—";
         [ObservableProperty] int _categoryCount;
@@ -143,6 +146,10 @@ namespace RevitElementHub.ViewModels
             ApplyNodeFilter();
             UpdateTargets();
             Status = $"{CategoryCount} categories with elements · check one to load its elements";
+
+            // Elements handed over by HubBridge.OpenHubWith are the grid's scope, as a Revit pick.
+            _revitSelectionPick = HubBridge.TakePendingIds();
+            if (_revitSelectionPick != null) ReloadRows();
         }
 
         partial void OnNodeSearchChanged(string? value) => ApplyNodeFilter();
@@ -337,15 +344,15 @@ namespace RevitElementHub.ViewModels
             var picks = new List<(HubNode, HashSet<long>?)>();
             foreach (var c in Categories)
             {
-                // A checked category loads all of its elements. An unchecked one contributes only
-                // its checked type nodes, each holding exactly one type id. Family nodes count
-                // only through their types.
+                // A checked category loads all of its elements. An unchecked or partly ticked one
+                // contributes only its checked type nodes, each holding exactly one type id. Family
+                // nodes count only through their types.
                 if (c.IsChecked == true)
                 {
                     picks.Add((c, null));
                     continue;
                 }
-                if (c.IsChecked == false)
+                if (c.IsChecked != true)
                 {
                     var only = new HashSet<long>();
                     foreach (var fam in c.Children)
@@ -1199,6 +1206,9 @@ namespace RevitElementHub.ViewModels
             // invalid elements, so Targets can be shorter than ids.
             var ids = elementTargets.Select(r => r.Id).ToList();
             List<string> visible = Columns.Select(c => c.Name).ToList();
+            var loaded = Rows.Select(r => r.Id).ToList();
+            var allActions = Actions.ToList();
+            var step = HubRecipeStep.From(a);
             _runner.Run(a.Title, app =>
             {
                 var ctx = new HubRunContext
@@ -1211,6 +1221,14 @@ namespace RevitElementHub.ViewModels
                     SkippedByCategory = skippedByCat,
                     VisibleParameters = visible,
                     Log = (el, detail) => log.Add(new HubChange { What = a.Title, Element = el, Detail = detail }),
+                    LoadedIds = loaded,
+                    AllActions = allActions,
+                    History = _history,
+                    CheckRows = checkIds =>
+                    {
+                        var set = new HashSet<long>(checkIds.Select(RevitCompat.IdValue));
+                        _ui.Invoke(() => { foreach (var r in Rows) r.IsChecked = set.Contains(r.IdValue); });
+                    },
                 };
                 // Read-only actions run without a transaction, so they add no undo step.
                 if (a.ReadOnly)
@@ -1245,6 +1263,8 @@ namespace RevitElementHub.ViewModels
                     a.ResultIsError = false;
                     LastAction = result!;
                     Status = a.Result;
+                    _history.Add(step);
+                    if (a.Key == RecipeActions.SaveKey || a.Key == RecipeActions.ManageKey) RefreshRecipes();
                     if (!a.ReadOnly) AfterMutation();
                 }
                 else
@@ -1255,6 +1275,20 @@ namespace RevitElementHub.ViewModels
                     LastAction = "✗ " + a.Title;
                 }
             });
+        }
+
+        /// <summary>Swaps the recipe actions for the store's current recipes.</summary>
+        void RefreshRecipes()
+        {
+            var fresh = RecipeActions.Refresh(_catalog, Actions);
+            foreach (var old in Actions.Where(x => x.Key.StartsWith("recipe.") && x.Key != RecipeActions.SaveKey && x.Key != RecipeActions.ManageKey).ToList())
+                Actions.Remove(old);
+            foreach (var act in fresh)
+            {
+                act.RunCommand = new RelayCommand(() => RunAction(act));
+                Actions.Add(act);
+            }
+            UpdateTargets();
         }
 
         /// <summary>Re-read the rows and the per-category counts after a change.</summary>

@@ -79,7 +79,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     new HubChoiceInput("what", "Do", HubChoice.Of("Export to clipboard", "Import from clipboard", "Rename", "Delete"), 0, true),
                     new HubChoiceInput("recipe", "Recipe", RecipeChoices(store), 0, false),
-                    new HubTextInput("name", "New name", null)
+                    new HubTextInput("name", "New name", null, required: false)
                 },
                 Preview = ctx =>
                 {
