@@ -28,7 +28,7 @@ public static class HubRun
     }
 
     /// <summary>The result line, or the refusal's message when the action throws (the Hub shows "✗ " + it).</summary>
-    public static string Run(this HubAction a, Document doc, IEnumerable<Element> targets = null, List<ElementId> checkedRows = null, bool preview = false)
+    public static string RunOn(this HubAction a, Document doc, IEnumerable<Element> targets = null, List<ElementId> checkedRows = null, bool preview = false)
     {
         var all = (targets ?? Enumerable.Empty<Element>()).ToList();
         var applicable = a.NeedsTargets ? all.Where(e => a.AppliesToCategory(e.Category?.Id)).ToList() : new List<Element>();

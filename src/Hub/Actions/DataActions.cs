@@ -484,6 +484,31 @@ namespace RevitElementHub.Hub.Actions
             });
         }
 
+        /// <summary>
+        /// Fills a pattern for one element: {Type} {Family} {Level} {Mark} {Id}, and {AnyParameter}
+        /// read on the instance first, then on its type. A token that names no parameter is left as
+        /// it is, so a caller can fill {n} afterwards.
+        /// </summary>
+        internal static string Expand(Document doc, Element e, string pattern)
+        {
+            var type = doc.GetElement(e.GetTypeId()) as Autodesk.Revit.DB.ElementType;
+            return Regex.Replace(pattern ?? "", @"\{([^{}]+)\}", m =>
+            {
+                string name = m.Groups[1].Value;
+                switch (name.ToLowerInvariant())
+                {
+                    case "type": return type?.Name ?? "";
+                    case "family": return type?.FamilyName ?? "";
+                    case "level": return SlabShared.LevelOf(doc, e)?.Name ?? "";
+                    case "mark": return SelectionActions.ParamText(e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK));
+                    case "id": return e.Id.RcValue().ToString();
+                }
+                var p = e.LookupParameter(name) ?? type?.LookupParameter(name);
+                return p == null ? m.Value : SelectionActions.ParamText(p);
+            });
+        }
+
+
         /// <summary>Set one parameter from editor text, converting to its storage type:
         /// text→String, integer/yes–no→Integer, numbers (display units)→Double, and
         /// level/material/phase/type names→ElementId. Empty text clears a text parameter.

@@ -135,7 +135,7 @@ namespace RevitElementHub.Hub.Actions
                     // Instance geometry is read in model coordinates. A nested instance that
                     // throws is skipped rather than ending the walk.
                     GeometryElement g = null; try { g = gi.GetInstanceGeometry(); } catch { }
-                    if (g != null) foreach (var s in Solids(g)) yield return s;
+                    if (g != null) foreach (var inner in Solids(g)) yield return inner;
                 }
             }
         }

@@ -158,3 +158,11 @@ namespace Autodesk.Revit.DB
         public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document doc, ElementId id) => new() { Owner = Owner(doc, id) };
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Material : Element
+    {
+        public Material(Document doc) : base(doc) { }
+    }
+}

@@ -40,3 +40,14 @@ namespace Autodesk.Revit.DB.Architecture
         public Room(Document doc) : base(doc) { }
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        /// <summary>The room whose bounding box (plain data) holds the point.</summary>
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ p) =>
+            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.BoundingBox != null &&
+                new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(p, 0));
+    }
+}

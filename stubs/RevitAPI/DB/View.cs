@@ -32,6 +32,20 @@ namespace Autodesk.Revit.DB
         public void HideElements(ICollection<ElementId> ids) { Document.Modify(); foreach (var id in ids) if (_hidden.Add(id)) Document.Undo(() => _hidden.Remove(id)); }
         public void UnhideElements(ICollection<ElementId> ids) { Document.Modify(); foreach (var id in ids) if (_hidden.Remove(id)) Document.Undo(() => _hidden.Add(id)); }
         public bool IsElementHidden(ElementId id) => _hidden.Contains(id);
+
+        /// <summary>Ids shown while a temporary isolate is on (null when off); it changes no element.</summary>
+        public HashSet<ElementId> TemporaryIsolated { get; private set; }
+        public void IsolateElementsTemporary(ICollection<ElementId> ids) => TemporaryIsolated = ids.ToHashSet();
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) => TemporaryIsolated = null;
+        public bool IsInTemporaryViewMode(TemporaryViewMode mode) => TemporaryIsolated != null;
+    }
+
+    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
+
+    public partial class Element
+    {
+        public bool CanBeHidden(View view) => Category != null && !(this is ElementType) && !(this is View);
+        public bool IsHidden(View view) => view.IsElementHidden(Id);
     }
 
     public partial class ViewPlan : View
