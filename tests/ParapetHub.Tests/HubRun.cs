@@ -28,7 +28,7 @@ public static class HubRun
     }
 
     /// <summary>The result line, or the refusal's message when the action throws (the Hub shows "✗ " + it).</summary>
-    public static string RunOn(this HubAction a, Document doc, IEnumerable<Element> targets = null, List<ElementId> checkedRows = null, bool preview = false)
+    public static string RunOn(this HubAction a, Document doc, IEnumerable<Element> targets = null, List<ElementId> checkedRows = null, bool preview = false, Action<HubRunContext> fill = null)
     {
         var all = (targets ?? Enumerable.Empty<Element>()).ToList();
         var applicable = a.NeedsTargets ? all.Where(e => a.AppliesToCategory(e.Category?.Id)).ToList() : new List<Element>();
@@ -48,6 +48,8 @@ public static class HubRun
             LoadedIds = all.Select(e => e.Id).ToList(),
             IsPreview = preview,
         };
+        // What else the Hub fills (grid columns, every action, history) when a test needs it.
+        fill?.Invoke(ctx);
         try
         {
             if (preview) return a.Preview(ctx);
