@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public string Path { get; set; }
         public bool IsLinked { get; set; }
         public int ReloadCount { get; private set; }
-        public void Reload() { Document.Modify(); ReloadCount++; }
+        public void Reload() { ExternalFileUtils.CheckOnDisk(Path); ReloadCount++; }
     }
 
     public partial class ImageInstance : Element
