@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: viewports, per-view element overrides, temporary isolation, hide checks
+// Stand-in for Revit's API: viewports, per-view element overrides, hide checks
 // and the workset table.
 namespace Autodesk.Revit.DB
 {
@@ -19,7 +19,6 @@ namespace Autodesk.Revit.DB
     public partial class View
     {
         readonly Dictionary<ElementId, OverrideGraphicSettings> _overrides = new();
-        HashSet<ElementId> _isolated;
 
         public OverrideGraphicSettings GetElementOverrides(ElementId id) =>
             _overrides.TryGetValue(id, out var o) ? o.Copy() : new OverrideGraphicSettings();
@@ -31,27 +30,6 @@ namespace Autodesk.Revit.DB
             _overrides[id] = o.Copy();
             Document.Undo(() => { if (had) _overrides[id] = old; else _overrides.Remove(id); });
         }
-
-        /// <summary>The elements the view's temporary isolation keeps, or null when nothing is isolated.</summary>
-        public ICollection<ElementId> TemporaryIsolated => _isolated?.ToList();
-
-        public void IsolateElementsTemporary(ICollection<ElementId> ids)
-        {
-            Document.Modify();
-            var old = _isolated;
-            _isolated = ids.ToHashSet();
-            Document.Undo(() => _isolated = old);
-        }
-    }
-
-    public partial class Element
-    {
-        /// <summary>A model element, or one drawn in this view, can be hidden there.</summary>
-        public bool CanBeHidden(View view) =>
-            this is not ElementType && this is not View && Category != null
-            && (OwnerViewId == ElementId.InvalidElementId || OwnerViewId == view.Id);
-
-        public bool IsHidden(View view) => view.IsElementHidden(Id);
     }
 
     public class WorksetTable
