@@ -549,7 +549,7 @@ namespace RevitElementHub.ViewModels
             }
             // The scan runs in the runner's Revit context, but Views is bound to the UI, so
             // results are applied on the dispatcher thread.
-            Application.Current.Dispatcher.Invoke(() =>
+            (Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher).Invoke(() =>
             {
                 foreach (var f in targets)
                 {
@@ -601,7 +601,7 @@ namespace RevitElementHub.ViewModels
             // protection
             Add(new AuditAction { Key = "pin", Dock = true, Group = "Protect", Icon = "●", Title = "Pin", Description = "Pin all instances so nobody nudges the survey by accident.", Invoke = a => RunTx(a, "Pin CAD", (doc, ids) => { foreach (var id in ids) doc.GetElement(id).Pinned = true; return $"Pinned {ids.Count}"; }, needsIds:true) });
             Add(new AuditAction { Key = "unpin", Group = "Protect", Icon = "○", Title = "Unpin", Description = "Unpin all instances.", Invoke = a => RunTx(a, "Unpin CAD", (doc, ids) => { foreach (var id in ids) doc.GetElement(id).Pinned = false; return $"Unpinned {ids.Count}"; }, needsIds:true) });
-            var ws = new AuditAction { Key = "workset", Dock = true, Group = "Protect", Icon = "⬡", Title = "Move to workset", Description = _doc.IsWorkshared ? "Put the CAD on its own workset so it can be closed when not needed." : "Model is not workshared.", HasChoice = _doc.IsWorkshared, ChoiceLabel = "Workset" };
+            var ws = new AuditAction { Key = "workset", Dock = true, Group = "Protect", Icon = "⬡", Title = "Move to workset", Description = _doc.IsWorkshared ? "Put the CAD on its own workset so it can be closed when not needed." : "Model is not workshared.", HasChoice = _doc.IsWorkshared, ChoiceLabel = "Workset", Applies = f => _doc.IsWorkshared, AppliesHint = "Model is not workshared" };
             if (_doc.IsWorkshared)
             {
                 // Choice keys are workset ids as integer strings, which is the form int.Parse
@@ -619,7 +619,7 @@ namespace RevitElementHub.ViewModels
             }, needsIds:true);
             Add(ws);
             // fixes (all commit in one RunTx transaction via work(doc, ids))
-            Add(new AuditAction { Key = "align", Group = "Fix", Icon = "⊕", Title = "Move to origin", Description = "Translate the instance(s) so their insertion point sits on the chosen origin. Unpinned instances only.", Applies = f => !f.IsImage, AppliesHint = "Not for images", HasChoice = true, ChoiceLabel = "Target", Choices = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("origin", "Internal origin"), new KeyValuePair<string, string>("pbp", "Project base point"), new KeyValuePair<string, string>("sp", "Survey point") }, Invoke = a => RunTx(a, "Move CAD to origin", (doc, ids) => {
+            Add(new AuditAction { Key = "align", Group = "Fix", Icon = "⊕", Title = "Move to origin", Description = "Translate the instance(s) so their insertion point sits on the chosen origin. Unpinned instances only.", Applies = f => !f.IsImage, AppliesHint = "Not for images", HasChoice = true, ChoiceLabel = "Target", Choices = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("origin", "Internal origin"), new KeyValuePair<string, string>("pbp", "Project base point"), new KeyValuePair<string, string>("sp", "Survey point") }, Choice = new KeyValuePair<string, string>("origin", "Internal origin"), Invoke = a => RunTx(a, "Move CAD to origin", (doc, ids) => {
                 var pt = Autodesk.Revit.DB.XYZ.Zero;
                 if (a.Choice.Key != "origin")
                 {
@@ -726,7 +726,7 @@ namespace RevitElementHub.ViewModels
             Actions.Add(a);
         }
 
-        private List<Autodesk.Revit.DB.ElementId> TargetIds() => Targets().SelectMany(f => f.Instances).Select(i => i.Id).ToList();
+        private List<Autodesk.Revit.DB.ElementId> TargetIds(AuditAction a = null) => Targets().Where(f => a?.Applies == null || a.Applies(f)).SelectMany(f => f.Instances).Select(i => i.Id).ToList();
 
         private string SetDrawOrder(Autodesk.Revit.DB.Document doc, List<Autodesk.Revit.DB.ElementId> ids, bool background)
         {
@@ -752,7 +752,7 @@ namespace RevitElementHub.ViewModels
         {
             // Actions that need instances stop before the confirmation prompt when nothing is
             // targeted. Declining the prompt returns without any message.
-            var ids = needsIds ? TargetIds() : new List<Autodesk.Revit.DB.ElementId>();
+            var ids = needsIds ? TargetIds(a) : new List<Autodesk.Revit.DB.ElementId>();
             if (needsIds && ids.Count == 0) { a.Result = "Select a file first"; return; }
             if (confirm != null && MessageBox.Show(confirm, "Parapet Audit", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             a.IsRunning = true; a.Result = null; Status = name + "…";
