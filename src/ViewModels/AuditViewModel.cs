@@ -60,9 +60,9 @@ namespace RevitElementHub.ViewModels
         public AuditViewModel(Autodesk.Revit.UI.UIDocument uidoc, RevitElementHub.Services.RevitTaskRunner runner)
         {
             _uidoc = uidoc; _doc = uidoc.Document; _runner = runner;
-            // BusyChanged is marshalled to the UI thread. If there is no WPF application, the
-            // change is ignored.
-            _runner.BusyChanged += (s, e) => Application.Current?.Dispatcher.Invoke(() => IsBusy = _runner.IsBusy);
+            // BusyChanged is marshalled to the UI thread. Inside Revit there is no WPF application,
+            // so the current dispatcher is used.
+            _runner.BusyChanged += (s, e) => (Application.Current?.Dispatcher ?? System.Windows.Threading.Dispatcher.CurrentDispatcher).Invoke(() => IsBusy = _runner.IsBusy);
             // grouped action list
             ActionsView = CollectionViewSource.GetDefaultView(FilteredActions);
             ActionsView.GroupDescriptions.Add(new PropertyGroupDescription("Group"));
