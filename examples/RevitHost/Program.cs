@@ -12,6 +12,10 @@ string asmPath = Path.Combine(dir, addIn.Element("Assembly").Value);
 string className = addIn.Element("FullClassName").Value;
 Console.WriteLine($"Manifest: {addIn.Attribute("Type").Value} {className} in {Path.GetFileName(asmPath)}");
 
+// The vendor's API is a stand-in on 127.0.0.1: it refuses licence requests and can't sign.
+using var vendor = VendorApi.VendorApiServer.Start();
+Environment.SetEnvironmentVariable("PARAPET_API_BASE", vendor.BaseUrl);
+
 var asm = Assembly.LoadFrom(asmPath);
 var app = (IExternalApplication)Activator.CreateInstance(asm.GetType(className, true));
 
