@@ -42,6 +42,8 @@ namespace RevitElementHub
                     "Trials, license keys and subscriptions for all Parapet apps", null,
                     "RevitElementHub.Commands.AlwaysAvailable");
 
+                // "Update automatically" checks in the background from here on.
+                Updates.UpdateService.StartBackground();
                 return Result.Succeeded;
             }
             catch (Exception ex)

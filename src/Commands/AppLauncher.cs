@@ -23,6 +23,14 @@ namespace RevitElementHub.Commands
                 case "link":   if (!Gate.Check("link"))  return; new LinkWindow(ui).Show();  break;
                 case "audit":  if (!Gate.Check("audit")) return; new AuditWindow(ui).Show(); break;
                 case "license":new LicenseWindow("hub").ShowDialog(); break;
+                // The shell's rail: the apps catalog (the app picked there opens once it closes)
+                // and the update settings.
+                case "parapets":
+                    var catalog = new CatalogWindow();
+                    catalog.ShowDialog();
+                    if (catalog.OpenSlug != null) Open(catalog.OpenSlug, app);
+                    break;
+                case "settings": new UpdateWindow().ShowDialog(); break;
             }
         }
     }
