@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using RevitElementHub.Hub.Actions;
 
 namespace RevitElementHub.Hub;
 
@@ -22,6 +23,7 @@ public sealed class HubActionCatalog
     public static HubActionCatalog Build(Document doc)
     {
         var c = new HubActionCatalog();
+        WallActions.Register(c, doc);
         return c;
     }
 }

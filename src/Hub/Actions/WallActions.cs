@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using RevitElementHub.Hub.Engine;
 
 namespace RevitElementHub.Hub.Actions
