@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using RevitElementHub.ExternalData;
 
 namespace RevitElementHub.Hub.Actions;
 

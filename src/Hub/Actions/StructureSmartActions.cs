@@ -290,11 +290,11 @@ internal static partial class StructureSmartActions {
                 double tol = ctx.Length("tol");
                 bool cols = ctx.Flag("cols");
                 // Columns are collected only when the support check is on.
-                var columns = cols ? Columns(ctx.Doc) : new List<(XYZ, double, double)>();
+                var columns = cols ? Columns(ctx.Doc) : new List<(XYZ pt, double bot, double top)>();
                 var bad = new List<ElementId>(); var rows = new List<string>();
                 int noGeom = 0, same = 0, fine = 0;
                 foreach (Element e in ctx.Targets) {
-                    Level? lvl = LevelOf(ctx.Doc, e);
+                    Level? lvl = SlabShared.LevelOf(ctx.Doc, e);
                     var bb = e.get_BoundingBox(null);
                     if (lvl == null || bb == null) { noGeom++; continue; }
                     var problems = new List<string>();
@@ -404,7 +404,7 @@ internal static partial class StructureSmartActions {
                 mark = pattern.Replace("{V}", v).Replace("{H}", h);
             }
             // An element with no level gets an empty {Level}.
-            mark = mark.Replace("{Level}", LevelOf(ctx.Doc, e)?.Name ?? "");
+            mark = mark.Replace("{Level}", SlabShared.LevelOf(ctx.Doc, e)?.Name ?? "");
             // Ordering uses the curve midpoint, unlike the grid lookup, which uses the start.
             XYZ loc = (e.Location as LocationPoint)?.Point
                 ?? (e.Location as LocationCurve)?.Curve?.Evaluate(0.5, true) ?? XYZ.Zero;

@@ -1,6 +1,6 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Text.RegularExpressions;
 using Autodesk.Revit.DB; using Autodesk.Revit.DB.Architecture;
-using D = RevitElementHub.Hub.DataActions;
+using D = RevitElementHub.Hub.Actions.DataActions;
 namespace RevitElementHub.Hub.Actions
 {
     /// <summary>Smarter wall compositions that go beyond the Walls tool: splitting walls per level,

@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
 
-    public abstract class Curve
+    public abstract partial class Curve
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
         public abstract XYZ Evaluate(double parameter, bool normalized);
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         readonly XYZ _a, _b;
         Line(XYZ a, XYZ b) { _a = a; _b = b; }
@@ -49,7 +49,7 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small.");
             return new Line(a, b);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction);
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction) { _unbound = true };
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;

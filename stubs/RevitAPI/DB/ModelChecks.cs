@@ -1,0 +1,29 @@
+// Stand-in for Revit's API: the model's warnings, Revit links and CAD imports. Warnings are plain
+// data whoever builds the model adds; Revit would post them itself.
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        public List<FailureMessage> Warnings { get; } = new();
+        public IList<FailureMessage> GetWarnings() => Warnings.ToList();
+    }
+
+    public partial class FailureMessage
+    {
+        readonly List<ElementId> _failing;
+        public FailureMessage(string description, params ElementId[] failing) { Description = description; _failing = failing.ToList(); }
+        public string Description { get; }
+        public string GetDescriptionText() => Description;
+        public ICollection<ElementId> GetFailingElements() => _failing.ToList();
+    }
+
+    public partial class RevitLinkInstance : Element
+    {
+        public RevitLinkInstance(Document doc) : base(doc) { }
+    }
+
+    public partial class ImportInstance : Element
+    {
+        public ImportInstance(Document doc) : base(doc) { }
+    }
+}
