@@ -40,7 +40,7 @@ public class WallActionTests
     static readonly XYZ O = XYZ.Zero;
     static XYZ P(double x, double y, double z = 0) => new(x, y, z);
     internal static string Go(Document doc, string key, IEnumerable<Element> targets, params (string, object)[] inputs) =>
-        HubRun.Run(HubRun.Action(doc, key).Set(inputs), doc, targets);
+        HubRun.Action(doc, key).Set(inputs).RunOn(doc, targets);
 
     [Fact]
     public void Type_swaps_walls_and_counts_same_and_invalid()

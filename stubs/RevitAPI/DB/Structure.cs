@@ -1,15 +1,10 @@
-// Stand-in for Revit's API: grids, materials, and the distance from a curve to a point.
+// Stand-in for Revit's API: grids and the distance from a curve to a point.
 namespace Autodesk.Revit.DB
 {
     public partial class Grid : Element
     {
         public Grid(Document doc) : base(doc) { }
         public Curve Curve { get; set; }
-    }
-
-    public partial class Material : Element
-    {
-        public Material(Document doc) : base(doc) { }
     }
 
     public abstract partial class Curve

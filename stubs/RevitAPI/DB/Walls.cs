@@ -101,3 +101,14 @@ namespace Autodesk.Revit.DB
             ?? _params.FirstOrDefault(p => p.Definition.Name == definition?.Name && (p.Definition as InternalDefinition)?.BuiltInParameter == (definition as InternalDefinition)?.BuiltInParameter);
     }
 }
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        /// <summary>The room of the phase (its Phase Created) whose bounding box (plain data) holds the point.</summary>
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ p, Phase phase) =>
+            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.CreatedPhaseId == phase.Id && r.BoundingBox != null &&
+                new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(p, 0));
+    }
+}
