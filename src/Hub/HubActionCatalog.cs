@@ -25,7 +25,13 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
+        ModelActions.Register(c, doc);
         WallActions.Register(c, doc);
+        WallSmartActions.Register(c, doc);
+        FloorSmartActions.Register(c, doc);
+        CeilingActions.Register(c, doc);
+        RoofActions.Register(c, doc);
+        StructureSmartActions.Register(c, doc);
         return c;
     }
 }
