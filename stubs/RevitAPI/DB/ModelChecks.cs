@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: the model's warnings, Revit links and CAD imports. Warnings are plain
+// Stand-in for Revit's API: the model's warnings (Revit links and CAD imports are in Imports.cs). Warnings are plain
 // data whoever builds the model adds; Revit would post them itself.
 namespace Autodesk.Revit.DB
 {
@@ -15,15 +15,5 @@ namespace Autodesk.Revit.DB
         public string Description { get; }
         public string GetDescriptionText() => Description;
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-    }
-
-    public partial class RevitLinkInstance : Element
-    {
-        public RevitLinkInstance(Document doc) : base(doc) { }
-    }
-
-    public partial class ImportInstance : Element
-    {
-        public ImportInstance(Document doc) : base(doc) { }
     }
 }
