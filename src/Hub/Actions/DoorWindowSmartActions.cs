@@ -15,6 +15,7 @@ internal static class DoorWindowSmartActions
     private static string L(Element e) => HubCompat.Label(e);
     private static string Sk(int n, string why) => HubCompat.Skipped(n, why);
     private static string N(int n, string s) => HubRunContext.N(n, s);
+    private static Level? LevelOf(global::Autodesk.Revit.DB.Document doc, Element e) => SlabShared.LevelOf(doc, e);
 
     public static void Register(HubActionCatalog c, global::Autodesk.Revit.DB.Document doc)
     {

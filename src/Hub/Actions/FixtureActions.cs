@@ -690,6 +690,32 @@ internal static partial class FixtureActions
         return plan;
     }
 
+    /// <summary>
+    /// Targets → the elevation from level their table line asks for. The key matches the type,
+    /// family or category name; the value is a height in the document's units.
+    /// </summary>
+    private static List<(Element E, Parameter P, double Old, double New)> ElevationPlan(HubRunContext ctx, out int noRule, out int same, out int ro)
+    {
+        var rules = ParseTable(ctx.RequireText("table"));
+        if (rules.Count == 0) throw new HubActionException("The table has no `key -> height` lines");
+        double tol = ctx.Length("tol");
+        noRule = 0; same = 0; ro = 0;
+        var plan = new List<(Element E, Parameter P, double Old, double New)>();
+        foreach (var e in ctx.Targets)
+        {
+            var type = ctx.Doc.GetElement(e.GetTypeId()) as ElementType;
+            string[] keys = { type?.Name ?? "", type?.FamilyName ?? "", e.Category?.Name ?? "" };
+            var rule = rules.FirstOrDefault(r => keys.Any(k => k.Length > 0 && r.Matches(k)));
+            if (rule == null || !double.TryParse(rule.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)) { noRule++; continue; }
+            var p = e.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM);
+            if (p == null || p.IsReadOnly || p.StorageType != StorageType.Double) { ro++; continue; }
+            double want = RevitCompat.LengthToInternal(ctx.Doc, h);
+            if (Math.Abs(p.AsDouble() - want) <= tol) { same++; continue; }
+            plan.Add((e, p, p.AsDouble(), want));
+        }
+        return plan;
+    }
+
     private static List<(Element E, Wall Wall, XYZ Pt, double Rad)> RotatePlan(HubRunContext ctx, out int hosted, out int far, out int same, out int noLoc)
     {
         double max = ctx.Length("max");

@@ -634,7 +634,7 @@ namespace RevitElementHub.Hub.Actions
                     && !SlabShared.Matches(only, DataActions.Expand(ctx.Doc, e, "{Family}"))) continue;
                 Room r = RoomOf(ctx.Doc, e);
                 if (r == null) { noRoom++; continue; }
-                var v = per.TryGetValue(r.Id.RcValue(), out var x) ? x : (r, 0);
+                var v = per.TryGetValue(r.Id.RcValue(), out var x) ? x : (room: r, count: 0);
                 per[r.Id.RcValue()] = (v.room, v.count + 1);
             }
             if (zero)

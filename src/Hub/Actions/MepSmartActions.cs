@@ -140,6 +140,46 @@ namespace RevitElementHub.Hub.Actions
             return ConnectorsOf(e).Select(ConnSize).DefaultIfEmpty(0).Max();
         }
 
+        /// <summary>The run's size as the table writes it, in the document's units: a diameter
+        /// "200" or width×height "400x250"; empty when it has neither.</summary>
+        private static string SizeText(Element e)
+        {
+            Func<double, string> shown = v => Math.Round(RevitCompat.LengthToDisplay(e.Document, v), 2).ToString("0.##", CultureInfo.InvariantCulture);
+            foreach (var bip in new[] { BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM })
+            { var p = e.get_Parameter(bip); if (p != null && p.HasValue && p.AsDouble() > 0) return shown(p.AsDouble()); }
+            var w = e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
+            var h = e.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
+            return w != null && h != null && w.HasValue && h.HasValue ? shown(w.AsDouble()) + "x" + shown(h.AsDouble()) : "";
+        }
+
+        /// <summary>The parameter writes that give the run a size from the table ("200" or
+        /// "400x250" in the document's units): null when the run can't take it (readOnly when
+        /// its size parameters are read-only), empty when it already has that size.</summary>
+        private static List<(Parameter, double)> SizeSets(HubRunContext ctx, Element e, string size, out string from, out string to, out bool readOnly)
+        {
+            from = SizeText(e); to = ""; readOnly = false;
+            var m = Regex.Match(size ?? "", @"^\s*([\d.]+)\s*(?:[x×X*]\s*([\d.]+))?\s*$");
+            if (!m.Success || !double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var a)) return null;
+            double b = 0;
+            bool round = !m.Groups[2].Success;
+            if (!round && !double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out b)) return null;
+            var bips = round ? new[] { new[] { BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM } }
+                             : new[] { new[] { BuiltInParameter.RBS_CURVE_WIDTH_PARAM }, new[] { BuiltInParameter.RBS_CURVE_HEIGHT_PARAM } };
+            var values = round ? new[] { a } : new[] { a, b };
+            var sets = new List<(Parameter, double)>();
+            for (int i = 0; i < bips.Length; i++)
+            {
+                var p = First(e, bips[i]);
+                // A size parameter that exists but is read-only makes the run read-only; a run
+                // without one (a round run given width×height) can't take this size.
+                if (p == null) { readOnly = bips[i].Any(x => e.get_Parameter(x) != null); return null; }
+                double v = RevitCompat.LengthToInternal(ctx.Doc, values[i]);
+                if (Math.Abs(p.AsDouble() - v) > 1e-6) sets.Add((p, v));
+            }
+            to = string.Join("x", values.Select(v => v.ToString("0.##", CultureInfo.InvariantCulture)));
+            return sets;
+        }
+
         private static double ConnSize(Connector k)
         {
             try

@@ -273,7 +273,7 @@ static partial class SiteActions
                     if (lines.Count < 10) lines.Add(L(e) + " · " + Vol(ctx.Doc, vol) + " · " + RevitCompat.FormatArea(ctx.Doc, fp) + " footprint · " + ctx.Len(h) + " high");
                 }
                 if (did == 0) return "No target mass has geometry" + Sk(skipped, "no geometry");
-                return N(did, "mass") + " · " + Vol(ctx.Doc, total) + " · " + RevitCompat.FormatArea(ctx.Doc, foot) + " of footprint" + Sk(skipped, "no geometry") + "\n" + HubCompat.Lines(lines, 10);
+                return HubRunContext.N(did, "mass", "masses") + " · " + Vol(ctx.Doc, total) + " · " + RevitCompat.FormatArea(ctx.Doc, foot) + " of footprint" + Sk(skipped, "no geometry") + "\n" + HubCompat.Lines(lines, 10);
             }
         });
 
@@ -528,6 +528,28 @@ static partial class SiteActions
             k++;
             if (before == value) { same++; continue; }
             plan.Add((e, p, before, value));
+        }
+        return plan;
+    }
+
+    /// <summary>Target → the elevation from level its table line asks for: the key matches the type, family or category name, the value is a height in the document's units.</summary>
+    static List<(Element Element, Parameter Param, double Before, double After)> ElevationPlan(HubRunContext ctx, out int noMatch, out int same, out int noEdit)
+    {
+        var rules = SlabShared.ParseTable(ctx.RequireText("table"));
+        if (rules.Count == 0) throw new HubActionException("The table has no `key = height` lines");
+        double tol = ctx.Length("tol");
+        noMatch = same = noEdit = 0;
+        var plan = new List<(Element, Parameter, double, double)>();
+        foreach (Element e in ctx.Targets)
+        {
+            var type = ctx.Doc.GetElement(e.GetTypeId()) as ElementType;
+            SlabShared.Rule? rule = SlabShared.Find(rules, type?.Name ?? "", type?.FamilyName ?? "", e.Category?.Name ?? "");
+            if (rule == null || !double.TryParse(rule.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double h)) { noMatch++; continue; }
+            Parameter? p = e.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM);
+            if (p == null || p.IsReadOnly || p.StorageType != StorageType.Double) { noEdit++; continue; }
+            double want = RevitCompat.LengthToInternal(ctx.Doc, h);
+            if (Math.Abs(p.AsDouble() - want) <= tol) { same++; continue; }
+            plan.Add((e, p, p.AsDouble(), want));
         }
         return plan;
     }

@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
 
-    public abstract class Curve
+    public abstract partial class Curve
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
@@ -40,7 +40,7 @@ namespace Autodesk.Revit.DB
         public abstract XYZ Evaluate(double parameter, bool normalized);
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         readonly XYZ _a, _b;
         Line(XYZ a, XYZ b) { _a = a; _b = b; }

@@ -1,0 +1,108 @@
+// Stand-in for Revit's API: what the door, window, furniture and fixture actions ask of family
+// instances (facing, the rooms on either side, the MEP model, the family's placement), whether a
+// type suits an element, and rotating an element. Rooms and facing are plain data set by whoever
+// builds the model.
+using Autodesk.Revit.DB.Architecture;
+
+namespace Autodesk.Revit.DB
+{
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased }
+
+    public partial class Family
+    {
+        public FamilyPlacementType FamilyPlacementType { get; set; } = FamilyPlacementType.OneLevelBased;
+    }
+
+    public partial class FamilyInstance
+    {
+        XYZ _facing = XYZ.BasisY;
+
+        /// <summary>The direction the instance faces; flipping or rotating it turns this too.</summary>
+        public XYZ FacingOrientation { get => _facing; set => _facing = value; }
+        public bool CanFlipFacing { get; set; } = true;
+
+        public void flipFacing()
+        {
+            if (!CanFlipFacing) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The facing of this instance cannot be flipped.");
+            Change((_facing, FacingFlipped), v => { _facing = v.Item1; FacingFlipped = v.Item2; }, (_facing.Negate(), !FacingFlipped));
+        }
+
+        /// <summary>The room the instance stands in and, for doors and windows, the rooms on its two sides.</summary>
+        public Room Room { get; set; }
+        public Room ToRoom { get; set; }
+        public Room FromRoom { get; set; }
+        public Room get_ToRoom(Phase phase) => InPhase(ToRoom, phase);
+        public Room get_FromRoom(Phase phase) => InPhase(FromRoom, phase);
+        static Room InPhase(Room r, Phase phase) =>
+            r != null && (phase == null || r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase.Id) ? r : null;
+
+        public MEPModel MEPModel { get; set; }
+    }
+
+    public partial class Element
+    {
+        /// <summary>A type of the element's own category (a family symbol for a family instance).</summary>
+        public bool IsValidType(ElementId typeId) =>
+            Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id && (this is not FamilyInstance || t is FamilySymbol);
+    }
+
+    public static class ElementTransformUtils
+    {
+        /// <summary>Turns the element about a vertical axis: its location and its facing.</summary>
+        public static void RotateElement(Document doc, ElementId id, Line axis, double angle)
+        {
+            var e = doc.GetElement(id) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist: " + id);
+            var at = axis.GetEndPoint(0);
+            var r = Transform.CreateRotation(axis.Direction, angle);
+            XYZ Turn(XYZ p) => at + r.OfPoint(p - at);
+            var fi = e as FamilyInstance;
+            switch (e.Location)
+            {
+                case LocationPoint lp:
+                    e.Change((lp.Point, lp.Rotation, fi?.FacingOrientation), v => { lp.Point = v.Item1; lp.Rotation = v.Item2; if (fi != null) fi.FacingOrientation = v.Item3; },
+                        (Turn(lp.Point), lp.Rotation + angle, fi == null ? null : r.OfVector(fi.FacingOrientation)));
+                    break;
+                case LocationCurve lc:
+                    e.Change(lc.Curve, v => lc.Curve = v, (Curve)Line.CreateBound(Turn(lc.Curve.GetEndPoint(0)), Turn(lc.Curve.GetEndPoint(1))));
+                    break;
+                default: throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element has no location to rotate.");
+            }
+        }
+    }
+
+    public partial class IntersectionResult
+    {
+        public XYZ XYZPoint { get; set; }
+        public double Distance { get; set; }
+        public double Parameter { get; set; }
+    }
+
+    public abstract partial class Curve
+    {
+        /// <summary>The nearest point of the curve to the point.</summary>
+        public abstract IntersectionResult Project(XYZ point);
+    }
+
+    public partial class Line
+    {
+        public override IntersectionResult Project(XYZ p)
+        {
+            var d = _b - _a;
+            double t = Math.Clamp((p - _a).DotProduct(d) / d.DotProduct(d), 0, 1);
+            var q = _a + d * t;
+            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p), Parameter = t * Length };
+        }
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public partial class Document
+    {
+        /// <summary>The room whose box (plain data on the room) holds the point, in the phase when one is given.</summary>
+        public Room GetRoomAtPoint(XYZ point, Phase phase = null) =>
+            Elements.OfType<Room>().FirstOrDefault(r => r.BoundingBox is BoundingBoxXYZ b && r.Location != null
+                && (phase == null || r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase.Id)
+                && point.X >= b.Min.X && point.Y >= b.Min.Y && point.Z >= b.Min.Z && point.X <= b.Max.X && point.Y <= b.Max.Y && point.Z <= b.Max.Z);
+    }
+}
