@@ -25,6 +25,11 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
+        DoorWindowSmartActions.Register(c, doc);
+        FurnitureActions.Register(c, doc);
+        FixtureActions.Register(c, doc);
+        MepSmartActions.Register(c, doc);
+        SiteActions.Register(c, doc);
         return c;
     }
 }

@@ -70,13 +70,6 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public partial class IntersectionResult
-    {
-        public XYZ XYZPoint { get; set; }
-        public double Distance { get; set; }
-        public double Parameter { get; set; }
-    }
-
     public abstract partial class Curve
     {
         /// <summary>The nearest point of the curve to the point.</summary>
@@ -90,7 +83,7 @@ namespace Autodesk.Revit.DB
             var d = _b - _a;
             double t = Math.Clamp((p - _a).DotProduct(d) / d.DotProduct(d), 0, 1);
             var q = _a + d * t;
-            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p), Parameter = t * Length };
+            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p) };
         }
     }
 }
@@ -99,10 +92,9 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        /// <summary>The room whose box (plain data on the room) holds the point, in the phase when one is given.</summary>
-        public Room GetRoomAtPoint(XYZ point, Phase phase = null) =>
-            Elements.OfType<Room>().FirstOrDefault(r => r.BoundingBox is BoundingBoxXYZ b && r.Location != null
-                && (phase == null || r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase.Id)
-                && point.X >= b.Min.X && point.Y >= b.Min.Y && point.Z >= b.Min.Z && point.X <= b.Max.X && point.Y <= b.Max.Y && point.Z <= b.Max.Z);
+        /// <summary>The room of the phase whose box (plain data on the room) holds the point.</summary>
+        public Room GetRoomAtPoint(XYZ point, Phase phase) =>
+            Elements.OfType<Room>().FirstOrDefault(r => r.BoundingBox != null && (r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase?.Id)
+                && new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(point, 0));
     }
 }
