@@ -24,9 +24,9 @@ public class FurnitureActionTests
     public void Number_by_room_counts_left_to_right_top_to_bottom_in_each_room()
     {
         var (a, b, c) = (Desk(5, 8), Desk(2, 8.04), Desk(2, 2));
-        var r = HubRun.Action(doc, "furn.markbyroom").Set(("pattern", "D-{n:00}")).RunOn(doc, [a, b, c, Desk(50, 50)]);
+        var r = HubRun.Action(doc, "furn.markbyroom").RunOn(doc, [a, b, c, Desk(50, 50)]);
         Assert.Equal("Wrote 3 numbers, 1 skipped (not in a room)", r);
-        Assert.Equal(["D-01", "D-02", "D-03"], new[] { b, a, c }.Select(e => e.Str("Mark")));
+        Assert.Equal(["101-01", "101-02", "101-03"], new[] { b, a, c }.Select(e => e.Str("Mark")));
     }
 
     [Fact]
@@ -43,8 +43,8 @@ public class FurnitureActionTests
     public void Room_into_a_parameter_writes_the_room_department()
     {
         var d = Desk(2, 2);
-        Assert.Equal("Wrote 1 value, 1 skipped (not in a room)", HubRun.Action(doc, "furn.roomtoparam").Set(("pattern", "{Department}")).RunOn(doc, [d, Desk(50, 50)]));
-        Assert.Equal("Admin", d.Str("Comments"));
+        Assert.Equal("Wrote 1 value, 1 skipped (not in a room)", HubRun.Action(doc, "furn.roomtoparam").Set(("pattern", "{Room:Number} {Department}")).RunOn(doc, [d, Desk(50, 50)]));
+        Assert.Equal("101 Admin", d.Str("Comments"));
     }
 
     [Fact]

@@ -53,6 +53,15 @@ public class MepActionTests
     }
 
     [Fact]
+    public void Rename_systems_counts_a_refused_name_as_failed_and_puts_the_old_name_back()
+    {
+        var (s2, s3) = (Sys("Sanitary 2"), Sys("Sanitary 3"));
+        var r = HubRun.Action(doc, "mep.renamebysystem").Set(("pattern", "Main")).RunOn(doc, [P(sys: s2), P(sys: s3)]);
+        Assert.Equal("Renamed 1 system, 1 failed (Sanitary 3: The name Main is already in use)", r);
+        Assert.Equal(("Main", "Sanitary 3"), (s2.Name, s3.Name));
+    }
+
+    [Fact]
     public void Size_by_flow_sets_the_diameter_of_the_range_the_flow_falls_in()
     {
         doc.LengthUnit = UnitTypeId.Millimeters;

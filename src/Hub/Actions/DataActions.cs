@@ -485,7 +485,8 @@ namespace RevitElementHub.Hub.Actions
         }
 
         /// <summary>
-        /// Fills a pattern for one element: {Type} {Family} {Level} {Mark} {Id}, and {AnyParameter}
+        /// Fills a pattern for one element: {Type} {Family} {Level} {Mark} {Id}, {Room:Number}
+        /// {Room:Name} {Room:AnyParameter} of the room it stands in, and {AnyParameter}
         /// read on the instance first, then on its type. A token that names no parameter is left as
         /// it is, so a caller can fill {n} afterwards.
         /// </summary>
@@ -495,6 +496,14 @@ namespace RevitElementHub.Hub.Actions
             return Regex.Replace(pattern ?? "", @"\{([^{}]+)\}", m =>
             {
                 string name = m.Groups[1].Value;
+                // {Room:Number}, {Room:Name} or {Room:AnyParameter} of the room the element stands in.
+                if (name.StartsWith("Room:", StringComparison.OrdinalIgnoreCase))
+                {
+                    var room = (e as FamilyInstance)?.Room ?? ((e.Location as LocationPoint)?.Point is XYZ at ? doc.GetRoomAtPoint(at) : null);
+                    string part = name.Substring(5);
+                    return room == null ? "" : part.Equals("Number", StringComparison.OrdinalIgnoreCase) ? room.Number
+                        : part.Equals("Name", StringComparison.OrdinalIgnoreCase) ? room.Name : SelectionActions.ParamText(room.LookupParameter(part));
+                }
                 switch (name.ToLowerInvariant())
                 {
                     case "type": return type?.Name ?? "";
