@@ -46,7 +46,7 @@ namespace Autodesk.Revit.DB
             Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id && (this is not FamilyInstance || t is FamilySymbol);
     }
 
-    public static class ElementTransformUtils
+    public static partial class ElementTransformUtils
     {
         /// <summary>Turns the element about a vertical axis: its location and its facing.</summary>
         public static void RotateElement(Document doc, ElementId id, Line axis, double angle)

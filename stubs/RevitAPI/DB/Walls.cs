@@ -22,5 +22,4 @@ namespace Autodesk.Revit.DB
     public partial class Floor : Element { public Floor(Document doc) : base(doc) { } }
     public partial class Ceiling : Element { public Ceiling(Document doc) : base(doc) { } }
     public partial class RoofBase : Element { public RoofBase(Document doc) : base(doc) { } }
-    public partial class RevitLinkInstance : Element { public RevitLinkInstance(Document doc) : base(doc) { } }
 }
