@@ -33,6 +33,11 @@ public sealed class HubActionCatalog
         RoofActions.Register(c, doc);
         StructureSmartActions.Register(c, doc);
         RecipeActions.Register(c, doc);
+        DoorWindowSmartActions.Register(c, doc);
+        FurnitureActions.Register(c, doc);
+        FixtureActions.Register(c, doc);
+        MepSmartActions.Register(c, doc);
+        SiteActions.Register(c, doc);
         return c;
     }
 }
