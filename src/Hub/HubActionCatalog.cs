@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using RevitElementHub.Hub.Actions;
 
 namespace RevitElementHub.Hub;
 
@@ -22,6 +23,10 @@ public sealed class HubActionCatalog
     public static HubActionCatalog Build(Document doc)
     {
         var c = new HubActionCatalog();
+        ViewSheetActions.Register(c, doc);
+        AnnotationSmartActions.Register(c, doc);
+        DocumentationActions.Register(c, doc);
+        GridLevelSmartActions.Register(c, doc);
         return c;
     }
 }

@@ -8,11 +8,11 @@ namespace RevitElementHub.Hub.Actions;
 internal static class AnnotationSmartActions
 {
     private const string Annotation = "Annotation";
-    private static readonly BuiltInCategory[] TagCats;
-    private static readonly BuiltInCategory[] DimCats;
-    private static readonly BuiltInCategory[] TextCats;
-    private static readonly BuiltInCategory[] LineCats;
-    private static readonly BuiltInCategory[] DetailCats;
+    private static readonly BuiltInCategory[] TagCats = Enum.GetValues<BuiltInCategory>().Where(b => b.ToString().EndsWith("Tags")).ToArray();
+    private static readonly BuiltInCategory[] DimCats = { BuiltInCategory.OST_Dimensions };
+    private static readonly BuiltInCategory[] TextCats = { BuiltInCategory.OST_TextNotes };
+    private static readonly BuiltInCategory[] LineCats = { BuiltInCategory.OST_Lines };
+    private static readonly BuiltInCategory[] DetailCats = { BuiltInCategory.OST_DetailComponents };
 
     public static void Register(HubActionCatalog c, Document doc)
     {
@@ -20,7 +20,7 @@ internal static class AnnotationSmartActions
         var tagCats = TagCats;
         // ----- tags -----
         var types = HubChoice.Types<DimensionType>(doc);
-        types.Insert(0, new HubChoice("Default"));
+        types.Insert(0, new HubChoice("Default", null));
 
         c.Add(new HubAction
         {

@@ -353,7 +353,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     new HubChoiceInput("flag", "Flag", HubChoice.Of("Building Story", "Structural", "Both"), 0, true),
                     new HubChoiceInput("rule", "Rule", HubChoice.Of("Every target level", "Name contains", "Name starts with", "Name matches regex", "Has a plan view"), 0, true),
-                    new HubTextInput("text", "Text for the rule"),
+                    new HubTextInput("text", "Text for the rule", required: false),
                     new HubCheckInput("clear", "Turn the flag off on levels that do not match", true)
                 },
                 Preview = ctx => { var plan = FlagPlan(ctx, out int same); return "Sets " + HubRunContext.N(plan.Count, "level") + Sk(same, "already right") + "\n" + HubCompat.Lines(plan.Select(x => x.level.Name + " · " + x.summary)); },
@@ -393,7 +393,7 @@ namespace RevitElementHub.Hub.Actions
                 Inputs =
                 {
                     new HubChoiceInput("which", "Views", HubChoice.Of("All views that can receive them", "Views whose name contains"), 0, true),
-                    new HubTextInput("text", "Text")
+                    new HubTextInput("text", "Text", required: false)
                 },
                 Preview = ctx => { var plan = PropagatePlan(ctx, out int bad, out int noViews); return "Propagates " + HubRunContext.N(plan.Count, "datum") + " to " + HubRunContext.N(plan.Sum(x => x.views.Count), "view placement") + Sk(bad, "not in the active view") + Sk(noViews, "no target views") + "\n" + HubCompat.Lines(plan.Select(x => x.datum.Name + " → " + HubRunContext.N(x.views.Count, "view"))); },
                 Run = ctx =>

@@ -86,8 +86,8 @@ internal static class ViewSheetActions
                     new("With detailing",  ViewDuplicateOption.WithDetailing),
                     new("As dependent",    ViewDuplicateOption.AsDependent),
                 }, required: true),
-                new HubTextInput("prefix", "Prefix"),
-                new HubTextInput("suffix", "Suffix", initial: " Copy"),
+                new HubTextInput("prefix", "Prefix", required: false),
+                new HubTextInput("suffix", "Suffix", initial: " Copy", required: false),
             },
             Run = ctx =>
             {
@@ -180,10 +180,10 @@ internal static class ViewSheetActions
             Inputs =
             {
                 new HubChoiceInput("mode", "Mode", HubChoice.Of("Find & replace", "Prefix / suffix"), required: true),
-                new HubTextInput("find", "Find"),
-                new HubTextInput("replace", "Replace with"),
-                new HubTextInput("prefix", "Prefix"),
-                new HubTextInput("suffix", "Suffix"),
+                new HubTextInput("find", "Find", required: false),
+                new HubTextInput("replace", "Replace with", required: false),
+                new HubTextInput("prefix", "Prefix", required: false),
+                new HubTextInput("suffix", "Suffix", required: false),
             },
             Run = ctx => Rename(ctx, Views(ctx).Cast<Element>(), "view", v => v.Name, (v, n) => SetUniqueName((View)v, n)),
         });
@@ -407,10 +407,10 @@ internal static class ViewSheetActions
             Inputs =
             {
                 new HubChoiceInput("mode", "Mode", HubChoice.Of("Find & replace", "Prefix / suffix"), required: true),
-                new HubTextInput("find", "Find"),
-                new HubTextInput("replace", "Replace with"),
-                new HubTextInput("prefix", "Prefix"),
-                new HubTextInput("suffix", "Suffix"),
+                new HubTextInput("find", "Find", required: false),
+                new HubTextInput("replace", "Replace with", required: false),
+                new HubTextInput("prefix", "Prefix", required: false),
+                new HubTextInput("suffix", "Suffix", required: false),
             },
             Run = ctx => Rename(ctx, Sheets(ctx).Cast<Element>(), "sheet", s => s.Name, (e, n) => ((Element)e).Name = n),
         });

@@ -49,7 +49,16 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small.");
             return new Line(a, b);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction);
+        bool _unbound;
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction) { _unbound = true };
+        /// <summary>Distance from a point to the line (to the segment when bound).</summary>
+        public double Distance(XYZ p)
+        {
+            var d = _b - _a;
+            double t = (p - _a).DotProduct(d) / d.DotProduct(d);
+            if (!_unbound) t = Math.Clamp(t, 0, 1);
+            return p.DistanceTo(_a + d * t);
+        }
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;

@@ -15,7 +15,8 @@ namespace Autodesk.Revit.DB
         public IndependentTag(Document doc) : base(doc) { }
         public List<ElementId> TaggedIds { get; set; } = new();
         public ICollection<ElementId> GetTaggedLocalElementIds() => TaggedIds.ToList();
-        public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
+        XYZ _head = XYZ.Zero;
+        public XYZ TagHeadPosition { get => _head; set => Change(_head, v => _head = v, value); }
     }
 
     public partial class ImageType : ElementType

@@ -13,10 +13,20 @@ namespace Autodesk.Revit.DB
         public View(Document doc) : base(doc) { }
         public ViewType ViewType { get; set; } = ViewType.FloorPlan;
         public bool IsTemplate { get; set; }
-        public int Scale { get; set; } = 100;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public ViewDiscipline Discipline { get; set; } = ViewDiscipline.Architectural;
-        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        int _scale = 100;
+        ViewDetailLevel _detail = ViewDetailLevel.Medium;
+        ViewDiscipline _discipline = ViewDiscipline.Architectural;
+        ElementId _template = ElementId.InvalidElementId;
+        /// <summary>Scale, detail level and discipline refuse a change while a template controls them.</summary>
+        public int Scale { get => _scale; set { Controlled(ViewType == ViewType.Schedule); Change(_scale, v => _scale = v, value); } }
+        public ViewDetailLevel DetailLevel { get => _detail; set { Controlled(ViewType == ViewType.Schedule); Change(_detail, v => _detail = v, value); } }
+        public ViewDiscipline Discipline { get => _discipline; set { Controlled(ViewType is ViewType.DraftingView or ViewType.Legend); Change(_discipline, v => _discipline = v, value); } }
+        public ElementId ViewTemplateId { get => _template; set => Change(_template, v => _template = v, value ?? ElementId.InvalidElementId); }
+        void Controlled(bool unsupported)
+        {
+            if (unsupported) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view type does not support this setting.");
+            if (_template != ElementId.InvalidElementId) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The setting is controlled by the view template.");
+        }
         public ElementId GenLevelId => LevelId;
         public bool CanBePrinted => ViewType != ViewType.Schedule && ViewType != ViewType.Internal && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
 
@@ -47,7 +57,18 @@ namespace Autodesk.Revit.DB
     public partial class ViewSheet : View
     {
         public ViewSheet(Document doc) : base(doc) { ViewType = ViewType.DrawingSheet; }
-        public string SheetNumber { get; set; }
+        string _number;
+        /// <summary>Sheet numbers are unique in the model (compared ignoring case).</summary>
+        public string SheetNumber
+        {
+            get => _number;
+            set
+            {
+                if (Document != null && Document.Contains(this) && Document.Elements.OfType<ViewSheet>().Any(s => s != this && string.Equals(s._number, value, StringComparison.OrdinalIgnoreCase)))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("Sheet number is already in use.");
+                Change(_number, v => _number = v, value);
+            }
+        }
     }
 
     public partial class ViewSchedule : View
