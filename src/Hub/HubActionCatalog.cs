@@ -23,6 +23,8 @@ public sealed class HubActionCatalog
     public static HubActionCatalog Build(Document doc)
     {
         var c = new HubActionCatalog();
+        SelectionActions.Register(c, doc);
+        DataActions.Register(c, doc);
         ViewSheetActions.Register(c, doc);
         AnnotationSmartActions.Register(c, doc);
         DocumentationActions.Register(c, doc);

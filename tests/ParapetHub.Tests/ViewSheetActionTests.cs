@@ -6,10 +6,6 @@ namespace ParapetHub.Tests;
 /// <summary>Views, sheets, viewports and revisions the view and documentation tests build on.</summary>
 public static class Sheets
 {
-    /// <summary>HubRun.Run by name (the action's Run delegate hides the extension in method-call form).</summary>
-    public static string Do(this RevitElementHub.Hub.HubAction a, Document doc, IEnumerable<Element> targets = null, List<ElementId> checkedRows = null, bool preview = false) =>
-        HubRun.Run(a, doc, targets, checkedRows, preview);
-
     public static View View(this Document doc, string name, ViewType type = ViewType.FloorPlan, bool template = false)
     {
         View v = type == ViewType.FloorPlan ? new ViewPlan(doc) : new View(doc);
@@ -48,14 +44,14 @@ public class ViewSheetActionTests
         doc.Sheet("A101", "Existing");
         var placed = doc.View("Placed"); doc.Place(doc.Sheet("X1", "Holder"), placed, XYZ.Zero);
         var free = doc.View("Level 1");
-        var r = HubRun.Action(doc, "view.sheets").Set(("titleblock", "TB : A1")).Do(doc, new Element[] { placed, free });
+        var r = HubRun.Action(doc, "view.sheets").Set(("titleblock", "TB : A1")).RunOn(doc, new Element[] { placed, free });
         Assert.Equal("Created 1 sheet (A102), 1 skipped (already on a sheet or not placeable)", r);
         var sheet = doc.Elements.OfType<ViewSheet>().Single(s => s.SheetNumber == "A102");
         Assert.Equal("Level 1", sheet.Name);
         Assert.Equal(free.Id, doc.GetElement(sheet.GetAllViewports().Single()) is Viewport vp ? vp.ViewId : null);
         Assert.Contains(doc.Elements, e => e.OwnerViewId == sheet.Id && e.GetTypeId() == tb.Id);
         Assert.Equal("None of the views can be placed on a sheet (already on a sheet, or not a placeable view type)",
-            HubRun.Action(doc, "view.sheets").Set(("titleblock", "TB : A1")).Do(doc, new Element[] { placed }));
+            HubRun.Action(doc, "view.sheets").Set(("titleblock", "TB : A1")).RunOn(doc, new Element[] { placed }));
         Assert.Equal(3, doc.Elements.OfType<ViewSheet>().Count());   // the refused run rolled back
     }
 
@@ -65,12 +61,12 @@ public class ViewSheetActionTests
         var doc = new Document();
         var v = doc.View("L1"); doc.View("L1Copy");   // ctx.Text trims the suffix " Copy"
         doc.Add(new TextNote(doc) { Category = doc.Cat(BuiltInCategory.OST_TextNotes), OwnerViewId = v.Id, Text = "note" });
-        var r = HubRun.Action(doc, "view.duplicate").Set(("mode", "With detailing")).Do(doc, new[] { v });
+        var r = HubRun.Action(doc, "view.duplicate").Set(("mode", "With detailing")).RunOn(doc, new[] { v });
         Assert.Equal("Duplicated 1 view", r);
         var copy = doc.Elements.OfType<View>().Single(x => x.Name == "L1Copy (2)");
         Assert.Single(doc.Elements.OfType<TextNote>(), t => t.OwnerViewId == copy.Id);
         var legend = doc.View("Legend", ViewType.Legend);
-        Assert.Equal("None of the views can be duplicated this way", HubRun.Action(doc, "view.duplicate").Set(("mode", "As dependent")).Do(doc, new[] { legend }));
+        Assert.Equal("None of the views can be duplicated this way", HubRun.Action(doc, "view.duplicate").Set(("mode", "As dependent")).RunOn(doc, new[] { legend }));
     }
 
     [Fact]
@@ -81,11 +77,11 @@ public class ViewSheetActionTests
         var a = doc.View("A"); var b = doc.View("B"); var s = doc.View("S", ViewType.Section);
         doc.Edit(() => b.ViewTemplateId = t.Id);
         Assert.Equal("Applied Arch plan to 1 view, 1 skipped (already applied), 1 skipped (template not valid for view type)",
-            HubRun.Action(doc, "view.template").Set(("template", "Arch plan")).Do(doc, new[] { a, b, s }));
+            HubRun.Action(doc, "view.template").Set(("template", "Arch plan")).RunOn(doc, new[] { a, b, s }));
         Assert.Equal(t.Id, a.ViewTemplateId);
-        Assert.Equal("Removed the template from 2 views, 1 skipped (no template)", HubRun.Action(doc, "view.untemplate").Do(doc, new[] { a, b, s }));
+        Assert.Equal("Removed the template from 2 views, 1 skipped (no template)", HubRun.Action(doc, "view.untemplate").RunOn(doc, new[] { a, b, s }));
         Assert.Equal(ElementId.InvalidElementId, b.ViewTemplateId);
-        Assert.Equal("None of the views has a template", HubRun.Action(doc, "view.untemplate").Do(doc, new[] { a }));
+        Assert.Equal("None of the views has a template", HubRun.Action(doc, "view.untemplate").RunOn(doc, new[] { a }));
     }
 
     [Fact]
@@ -93,12 +89,12 @@ public class ViewSheetActionTests
     {
         var doc = new Document();
         var a = doc.View("Level 1"); var b = doc.View("Level 2"); var c = doc.View("Roof"); doc.View("L 2");
-        var r = HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace"), ("find", "level"), ("replace", "L")).Do(doc, new[] { a, b, c });
+        var r = HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace"), ("find", "level"), ("replace", "L")).RunOn(doc, new[] { a, b, c });
         Assert.Equal("Renamed 2 views, 1 skipped (no match)", r);
         Assert.Equal(("L 1", "L 2 (2)"), (a.Name, b.Name));
-        Assert.Equal("Find is required", HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace")).Do(doc, new[] { a }));
-        Assert.Equal("Enter a prefix or a suffix", HubRun.Action(doc, "view.rename").Set(("mode", "Prefix / suffix")).Do(doc, new[] { a }));
-        Assert.Equal("\"zzz\" not found in any view name", HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace"), ("find", "zzz")).Do(doc, new[] { a }));
+        Assert.Equal("Find is required", HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace")).RunOn(doc, new[] { a }));
+        Assert.Equal("Enter a prefix or a suffix", HubRun.Action(doc, "view.rename").Set(("mode", "Prefix / suffix")).RunOn(doc, new[] { a }));
+        Assert.Equal("\"zzz\" not found in any view name", HubRun.Action(doc, "view.rename").Set(("mode", "Find & replace"), ("find", "zzz")).RunOn(doc, new[] { a }));
     }
 
     [Fact]
@@ -109,13 +105,13 @@ public class ViewSheetActionTests
         var a = doc.View("A"); var b = doc.View("B"); var ctl = doc.View("C");
         doc.Edit(() => { b.Scale = 50; ctl.ViewTemplateId = t.Id; });
         Assert.Equal("Set 1:50 on 1 view, 1 skipped (already 1:50), 1 skipped (template-controlled or not supported)",
-            HubRun.Action(doc, "view.scale").Set(("scale", 50)).Do(doc, new[] { a, b, ctl }));
+            HubRun.Action(doc, "view.scale").Set(("scale", 50)).RunOn(doc, new[] { a, b, ctl }));
         Assert.Equal(50, a.Scale);
-        Assert.Equal("Scale is controlled by a template or not supported on these views", HubRun.Action(doc, "view.scale").Set(("scale", 20)).Do(doc, new[] { ctl }));
-        Assert.Equal("Set Fine on 2 views, 1 skipped (template-controlled or not supported)", HubRun.Action(doc, "view.detail").Set(("level", "Fine")).Do(doc, new[] { a, b, ctl }));
+        Assert.Equal("Scale is controlled by a template or not supported on these views", HubRun.Action(doc, "view.scale").Set(("scale", 20)).RunOn(doc, new[] { ctl }));
+        Assert.Equal("Set Fine on 2 views, 1 skipped (template-controlled or not supported)", HubRun.Action(doc, "view.detail").Set(("level", "Fine")).RunOn(doc, new[] { a, b, ctl }));
         Assert.Equal(ViewDetailLevel.Fine, b.DetailLevel);
         var d = doc.View("D", ViewType.DraftingView);
-        Assert.Equal("Set Structural on 1 view, 1 skipped (template-controlled or not supported)", HubRun.Action(doc, "view.discipline").Set(("discipline", "Structural")).Do(doc, new[] { a, d }));
+        Assert.Equal("Set Structural on 1 view, 1 skipped (template-controlled or not supported)", HubRun.Action(doc, "view.discipline").Set(("discipline", "Structural")).RunOn(doc, new[] { a, d }));
         Assert.Equal(ViewDiscipline.Structural, a.Discipline);
     }
 
@@ -126,10 +122,10 @@ public class ViewSheetActionTests
         var s1 = doc.Sheet("A1", "One"); var s2 = doc.Sheet("A2", "Two"); var s3 = doc.Sheet("A3", "Three");
         doc.Place(s1, doc.View("V1"), new XYZ(1, 2, 0));
         var vp2 = doc.Place(s2, doc.View("V2"), new XYZ(5, 5, 0));
-        Assert.Equal("Aligned 1 viewport to A1, 1 skipped (no viewport)", HubRun.Action(doc, "sheet.align").Do(doc, new[] { s1, s2, s3 }));
+        Assert.Equal("Aligned 1 viewport to A1, 1 skipped (no viewport)", HubRun.Action(doc, "sheet.align").RunOn(doc, new[] { s1, s2, s3 }));
         Assert.True(vp2.GetBoxCenter().IsAlmostEqualTo(new XYZ(1, 2, 0)));
-        Assert.Equal("Pick at least two sheets", HubRun.Action(doc, "sheet.align").Do(doc, new[] { s1 }));
-        Assert.Equal("A3 has no viewport to align to", HubRun.Action(doc, "sheet.align").Do(doc, new[] { s3, s1 }));
+        Assert.Equal("Pick at least two sheets", HubRun.Action(doc, "sheet.align").RunOn(doc, new[] { s1 }));
+        Assert.Equal("A3 has no viewport to align to", HubRun.Action(doc, "sheet.align").RunOn(doc, new[] { s3, s1 }));
     }
 
     [Fact]
@@ -137,9 +133,9 @@ public class ViewSheetActionTests
     {
         var doc = new Document();
         var a = doc.Sheet("A102", "First"); var b = doc.Sheet("A101", "Second"); doc.Sheet("A200", "Other");
-        Assert.Equal("Renumbered 2 sheets (A102–A103)", HubRun.Action(doc, "sheet.renumber").Set(("prefix", "A"), ("start", 102)).Do(doc, new[] { a, b }));
+        Assert.Equal("Renumbered 2 sheets (A102–A103)", HubRun.Action(doc, "sheet.renumber").Set(("prefix", "A"), ("start", 102)).RunOn(doc, new[] { a, b }));
         Assert.Equal(("A102", "A103"), (b.SheetNumber, a.SheetNumber));
-        Assert.Equal("a200 is already used by a sheet outside the targets", HubRun.Action(doc, "sheet.renumber").Set(("prefix", "a"), ("start", 200)).Do(doc, new[] { b }));
+        Assert.Equal("a200 is already used by a sheet outside the targets", HubRun.Action(doc, "sheet.renumber").Set(("prefix", "a"), ("start", 200)).RunOn(doc, new[] { b }));
         Assert.Equal("A102", b.SheetNumber);
     }
 
@@ -148,7 +144,7 @@ public class ViewSheetActionTests
     {
         var doc = new Document();
         var s = doc.Sheet("A1", "Plan");
-        Assert.Equal("Renamed 1 sheet", HubRun.Action(doc, "sheet.rename").Set(("mode", "Prefix / suffix"), ("prefix", "GA-")).Do(doc, new[] { s }));
+        Assert.Equal("Renamed 1 sheet", HubRun.Action(doc, "sheet.rename").Set(("mode", "Prefix / suffix"), ("prefix", "GA-")).RunOn(doc, new[] { s }));
         Assert.Equal(("GA-Plan", "A1"), (s.Name, s.SheetNumber));
     }
 
@@ -164,14 +160,14 @@ public class ViewSheetActionTests
         doc.Place(doc.Sheet("A2", "Dep"), dep, XYZ.Zero);
         var active = doc.View("Active"); doc.ActiveView = active;
         var loose = doc.View("Loose"); doc.View("Sched", ViewType.Schedule); doc.View("T", template: true);
-        Assert.Equal("Deleted 1 unplaced view, 4 views kept (on sheets, active or protected)", HubRun.Action(doc, "view.cleanup").Do(doc));
+        Assert.Equal("Deleted 1 unplaced view, 4 views kept (on sheets, active or protected)", HubRun.Action(doc, "view.cleanup").RunOn(doc));
         Assert.False(loose.IsValidObject);
         Assert.True(parent.IsValidObject && active.IsValidObject && placed.IsValidObject);
 
         var empty = doc.Sheet("A3", "Empty"); var withSchedule = doc.Sheet("A4", "Schedule");
         doc.Add(new ScheduleSheetInstance(doc) { OwnerViewId = withSchedule.Id });
-        Assert.Equal("Deleted 1 empty sheet, 3 sheets kept", HubRun.Action(doc, "sheet.cleanup").Do(doc));
+        Assert.Equal("Deleted 1 empty sheet, 3 sheets kept", HubRun.Action(doc, "sheet.cleanup").RunOn(doc));
         Assert.False(empty.IsValidObject);
-        Assert.Equal("Nothing to delete: no empty sheets", HubRun.Action(doc, "sheet.cleanup").Do(doc));
+        Assert.Equal("Nothing to delete: no empty sheets", HubRun.Action(doc, "sheet.cleanup").RunOn(doc));
     }
 }

@@ -5,13 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
 
-    public class UV
-    {
-        public UV(double u, double v) { U = u; V = v; }
-        public double U { get; }
-        public double V { get; }
-    }
-
     public class BoundingBoxUV
     {
         public BoundingBoxUV(double minU, double minV, double maxU, double maxV) { Min = new UV(minU, minV); Max = new UV(maxU, maxV); }
