@@ -26,6 +26,7 @@ public sealed class HubActionCatalog
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
         ViewSheetActions.Register(c, doc);
+        SheetSmartActions.Register(c, doc);
         AnnotationSmartActions.Register(c, doc);
         DocumentationActions.Register(c, doc);
         GridLevelSmartActions.Register(c, doc);

@@ -768,8 +768,10 @@ namespace RevitElementHub.Hub.Actions
         // ---------------------------------------------------------------------
         // level.consistency: natural name order
         // ---------------------------------------------------------------------
-        private sealed class NaturalComparer : IComparer<string>
+        internal sealed class NaturalComparer : IComparer<string>
         {
+            internal static readonly NaturalComparer Instance = new NaturalComparer();
+
             public int Compare(string a, string b)
             {
                 var pa = Regex.Split(a ?? "", @"(\d+)"); var pb = Regex.Split(b ?? "", @"(\d+)");

@@ -28,7 +28,7 @@ namespace RevitElementHub.Hub.Actions
         private static string Sk(int n, string why) => HubCompat.Skipped(n, why);
 
         private static System.Collections.Generic.List<ViewSheet> Sheets(HubRunContext ctx)
-            => ctx.Targets.OfType<ViewSheet>().OrderBy(s => s.SheetNumber, ViewSheetActions.NaturalComparer.Instance).ToList();
+            => ctx.Targets.OfType<ViewSheet>().OrderBy(s => s.SheetNumber, GridLevelSmartActions.NaturalComparer.Instance).ToList();
 
         private static System.Collections.Generic.List<View> Views(HubRunContext ctx)
             => ctx.Targets.OfType<View>().Where(v => !(v is ViewSheet) && !v.IsTemplate && IsRealView(v)).ToList();

@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
     {
         ElementId _primary = ElementId.InvalidElementId;
 
+        public Level GenLevel => Document?.GetElement(LevelId) as Level;
+
         /// <summary>View names are unique among views of one view type (sheets and templates aside).</summary>
         public override string Name
         {
@@ -171,8 +173,6 @@ namespace Autodesk.Revit.DB
 
     public partial class ViewPlan
     {
-        public Level GenLevel => Document?.GetElement(LevelId) as Level;
-
         /// <summary>A floor or ceiling plan of the level, named after it (a counter when taken).</summary>
         public static ViewPlan Create(Document doc, ElementId viewFamilyTypeId, ElementId levelId)
         {
