@@ -8,11 +8,6 @@ namespace ParapetHub.Tests;
 public static class Hosts
 {
     /// <summary>A model change made the way a user makes it, inside a transaction.</summary>
-    public static void Edit(this Document doc, Action change)
-    {
-        using var t = new Transaction(doc, "edit"); t.Start(); change(); t.Commit();
-    }
-
     public static WallType WallType(this Document doc, string name, WallFunction fn = WallFunction.Exterior, double width = 0.66, WallKind kind = WallKind.Basic) =>
         doc.Add(new WallType(doc) { Category = doc.Cat(BuiltInCategory.OST_Walls), FamilyName = "Basic Wall", Name = name, Function = fn, Width = width, Kind = kind });
 

@@ -65,8 +65,13 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Curve
     {
-        /// <summary>The nearest point of the curve to the point.</summary>
-        public abstract IntersectionResult Project(XYZ point);
+        /// <summary>The nearest point of the curve to the point, from 256 points along it.</summary>
+        public virtual IntersectionResult Project(XYZ point)
+        {
+            XYZ best = null;
+            for (int i = 0; i <= 256; i++) { var q = Evaluate(i / 256.0, true); if (best == null || q.DistanceTo(point) < best.DistanceTo(point)) best = q; }
+            return new IntersectionResult { XYZPoint = best, Distance = best.DistanceTo(point) };
+        }
     }
 
     public partial class Line
