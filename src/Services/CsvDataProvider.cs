@@ -39,8 +39,8 @@ public class CsvDataProvider : IDataProvider
 
             // Simple CSV parsing - splits by comma but handles quoted fields
             var columns = ParseCsvLine(headerLine);
-            // Blank header names are dropped.
-            return columns.Select(h => h.Trim().Trim('"')).Where(h => !string.IsNullOrEmpty(h)).ToList();
+            // A blank or repeated header gets a unique name, so the list position is the field position.
+            return Headers(columns);
         });
     }
 
@@ -55,10 +55,7 @@ public class CsvDataProvider : IDataProvider
             var headerLine = reader.ReadLine();
             if (string.IsNullOrEmpty(headerLine)) return results;
 
-            var headers = ParseCsvLine(headerLine)
-                .Select(h => h.Trim().Trim('"'))
-                .Where(h => !string.IsNullOrEmpty(h))
-                .ToList();
+            var headers = Headers(ParseCsvLine(headerLine));
 
             int rowCount = 0;
             string? line;
@@ -100,9 +97,7 @@ public class CsvDataProvider : IDataProvider
                 var lines = File.ReadAllLines(_filePath).ToList();
                 if (lines.Count < 2) return false;
 
-                var headers = ParseCsvLine(lines[0])
-                    .Select(h => h.Trim().Trim('"'))
-                    .ToList();
+                var headers = Headers(ParseCsvLine(lines[0]));
 
                 int keyColumnIndex = headers.IndexOf(keyColumn);
                 if (keyColumnIndex < 0) return false;
@@ -202,6 +197,14 @@ public class CsvDataProvider : IDataProvider
         return result;
     }
 
+    private static List<string> Headers(List<string> fields)
+    {
+        var headers = new List<string>();
+        for (int i = 0; i < fields.Count; i++)
+            headers.Add(LinkCompat.UniqueHeader(fields[i].Trim().Trim('"'), i + 1, headers));
+        return headers;
+    }
+
     private static string EscapeCsvField(string field)
     {
         // A field is quoted only when it contains a comma, a quote or a newline, with inner quotes
@@ -224,13 +227,12 @@ public class CsvDataProvider : IDataProvider
                 if (!File.Exists(_filePath)) return false;
                 var lines = File.ReadAllLines(_filePath).ToList();
                 if (lines.Count < 2) return false;
-                var headers = ParseCsvLine(lines[0]).Select(h => h.Trim().Trim('"')).ToList();
+                var headers = Headers(ParseCsvLine(lines[0]));
                 int rowIdx = headers.IndexOf(rowKeyColumn);
                 if (rowIdx < 0) return false;
                 int colIdx = headers.IndexOf(columnName);
-                // A missing target column is added to the end of the header line, which is then
-                // re-escaped.
-                if (colIdx < 0) { headers.Add(columnName); colIdx = headers.Count - 1; lines[0] = string.Join(",", headers.Select(EscapeCsvField)); }
+                // A missing target column is added, escaped, to the end of the header line.
+                if (colIdx < 0) { headers.Add(columnName); colIdx = headers.Count - 1; lines[0] += "," + EscapeCsvField(columnName); }
                 for (int i = 1; i < lines.Count; i++)
                 {
                     var parts = ParseCsvLine(lines[i]).Select(v => v.Trim().Trim('"')).ToList();

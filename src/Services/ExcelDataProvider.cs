@@ -106,10 +106,9 @@ public class ExcelDataProvider : IDataProvider
             int lastColumn = sheet.LastColumnUsed()?.ColumnNumber() ?? 0;
             for (int col = 1; col <= lastColumn; col++)
             {
-                // Header names come from row 1 only and are trimmed. Blank header cells are
-                // skipped, so the list can be shorter than the used column count.
-                var name = sheet.Cell(1, col).GetValue<string>()?.Trim();
-                if (!string.IsNullOrEmpty(name)) cols.Add(name);
+                // Header names come from row 1 only, one per column: a blank or repeated header
+                // gets a unique name, so the list position is the column number.
+                cols.Add(LinkCompat.UniqueHeader(sheet.Cell(1, col).GetValue<string>(), col, cols));
             }
             return cols;
         });
@@ -196,7 +195,8 @@ public class ExcelDataProvider : IDataProvider
                     }
                 }
                 // Any failure, including a failed save, is reported as false rather than thrown.
-                workbook.Save();
+                // Saved to the stored path, also when the workbook was read from a temporary copy.
+                workbook.SaveAs(_filePath);
                 return true;
             }
             catch (Exception)
@@ -225,12 +225,9 @@ public class ExcelDataProvider : IDataProvider
                 // Otherwise nothing is written.
                 if (lastColumn == 0 || lastRow < 2) return false;
 
-                int colIdx = -1;
-                for (int col = 1; col <= lastColumn; col++)
-                {
-                    if (sheet.Cell(1, col).GetValue<string>().Trim() == columnName) { colIdx = col; break; }
-                }
-                if (colIdx < 0)
+                var headers = GetColumnNamesAsync(sheet.Name).Result;
+                int colIdx = headers.IndexOf(columnName) + 1;
+                if (colIdx == 0)
                 {
                     // A missing target column is appended just after the last used column, with
                     // its name written into row 1.
@@ -238,14 +235,10 @@ public class ExcelDataProvider : IDataProvider
                     sheet.Cell(1, colIdx).Value = columnName;
                 }
 
-                int rowIdx = -1;
-                // The key search stops at the old last column, so the column just appended can
+                // The key is searched among the old headers, so the column just appended can
                 // never be taken as the key.
-                for (int col = 1; col <= lastColumn; col++)
-                {
-                    if (sheet.Cell(1, col).GetValue<string>().Trim() == rowKeyColumn) { rowIdx = col; break; }
-                }
-                if (rowIdx < 0) return false;
+                int rowIdx = headers.IndexOf(rowKeyColumn) + 1;
+                if (rowIdx == 0) return false;
 
                 for (int row = 2; row <= lastRow; row++)
                 {
@@ -255,7 +248,7 @@ public class ExcelDataProvider : IDataProvider
                     if (values.ContainsKey(key))
                         sheet.Cell(row, colIdx).Value = values[key];
                 }
-                workbook.Save();
+                workbook.SaveAs(_filePath);
                 return true;
             }
             catch (Exception)

@@ -61,7 +61,7 @@ namespace RevitElementHub.ViewModels
         }
         [ObservableProperty] private string _syncState = "never";
         [ObservableProperty] private string _lastSyncText = "Never synced";
-        [ObservableProperty] private LinkValidation _validation;
+        [ObservableProperty] private LinkTable _validation;
         [ObservableProperty] private int _rowCount;
 
         public List<Dictionary<string, string>>? Rows { get; set; }
@@ -80,7 +80,7 @@ namespace RevitElementHub.ViewModels
         /// </summary>
         public string DirectionText => Instance.SyncDirection switch
         {
-            SyncDirection.FromExcel => "Source → Revit",
+            SyncDirection.ToRevit => "Source → Revit",
             SyncDirection.ToExcel => "Revit → source",
             _ => "Both ways",
         };

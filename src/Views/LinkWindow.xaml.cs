@@ -133,7 +133,7 @@ namespace RevitElementHub.Views
     {
       // A double-click that leaves no selected row, such as one on the header or an empty area,
       // does nothing.
-      var r = (sender as DataGrid)?.SelectedItem as RowResult;
+      var r = (sender as DataGrid)?.SelectedItem as LinkRow;
       if (r != null) _vm.SelectRowCommand.Execute(r);
     }
 
