@@ -175,13 +175,13 @@ public class ExcelDataProvider : IDataProvider
                 foreach (var update in updates)
                 {
                     // Updates without the key column are skipped. For the rest, only the first row
-                    // whose untrimmed key text matches exactly is changed, and keys not in the
+                    // whose key text, trimmed as GetDataAsync reads it, matches exactly is changed, and keys not in the
                     // headers are ignored.
                     if (!update.ContainsKey(keyColumn)) continue;
                     string keyValue = update[keyColumn];
                     for (int row = 2; row <= lastRow; row++)
                     {
-                        if (sheet.Cell(row, keyCol).GetValue<string>() == keyValue)
+                        if (sheet.Cell(row, keyCol).GetValue<string>().Trim() == keyValue)
                         {
                             foreach (var kvp in update)
                             {

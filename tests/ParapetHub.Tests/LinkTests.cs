@@ -261,9 +261,9 @@ public class LinkTests : IDisposable
     }
 
     [Fact]
-    public void A_workbook_opened_through_a_temp_copy_is_still_saved_to_the_users_file()
+    public void A_workbook_opened_through_a_temp_copy_is_saved_to_the_users_file_by_the_key_as_read()
     {
-        string path = Xlsx("f.xlsx", new[] { "Mark", "Note" }, new[] { "W1", "a" }, new[] { "W2", "b" });
+        string path = Xlsx("f.xlsx", new[] { "Mark", "Note" }, new[] { "W1", "a" }, new[] { " W2 ", "b" });
         using (var wb = new XLWorkbook(path)) { wb.Worksheet(1).Range("A1:B3").CreateTable(); wb.Save(); }
         // A sheet autofilter over a table makes ClosedXML refuse the file, so the provider reads
         // a copy with the filter stripped.
