@@ -25,6 +25,7 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
+        RecipeActions.Register(c, doc);
         return c;
     }
 }
