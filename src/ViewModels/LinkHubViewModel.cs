@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.Input;
 using RevitElementHub.Models;
 using RevitElementHub.Services;
 using RevitElementHub.Views.Shell;
-using WpfAlertWindow = RevitElementHub.Views.AlertWindow;
 
 namespace RevitElementHub.ViewModels
 {
@@ -35,7 +34,7 @@ namespace RevitElementHub.ViewModels
     }
 
     /// <summary>One editable row of the Data Link grid.</summary>
-    public class LinkItem : ObservableObject
+    public partial class LinkItem : ObservableObject
     {
         public DataLinkInstance Instance { get; set; } = default!;
         public LinkSource? Source { get; set; }
@@ -114,7 +113,7 @@ namespace RevitElementHub.ViewModels
     }
 
     /// <summary>A command on the Data Link tab.</summary>
-    public class LinkAction : ObservableObject
+    public partial class LinkAction : ObservableObject
     {
         public string Key { get; set; }
         public string Title { get; set; }

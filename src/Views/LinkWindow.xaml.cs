@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Autodesk.Revit.UI;
 using RevitElementHub.Commands;
+using RevitElementHub.Hub;
 using RevitElementHub.Services;
 using RevitElementHub.ViewModels;
 using RevitElementHub.Views.Shell;
@@ -46,6 +47,9 @@ namespace RevitElementHub.Views
       // Only actions present at construction are subscribed. Actions added later raise no toasts.
       foreach (var a in _vm.Actions)
         a.PropertyChanged += Action_Changed;
+
+      // A workbook handed over by the Hub is offered in the link form.
+      _vm.OfferSource(HubBridge.TakeLinkSource());
     }
 
     private void Action_Changed(object sender, System.ComponentModel.PropertyChangedEventArgs e)
