@@ -55,11 +55,12 @@ namespace RevitElementHub.Services
             return DataProviderFactory.GetProvider(type, pathOrId);
         }
 
-        /// <summary>Runs a provider call, wording its failure as the app does for that kind of source.</summary>
+        /// <summary>Runs a provider call, wording its failure as the app does for that kind of source.
+        /// The call starts on the thread pool, so waiting for it on Revit's (UI) thread can't deadlock.</summary>
         private static T Read<T>(DataSourceType type, string pathOrId, Func<IDataProvider, System.Threading.Tasks.Task<T>> call)
         {
             IDataProvider p = Provider(type, pathOrId);
-            try { return call(p).GetAwaiter().GetResult(); }
+            try { return System.Threading.Tasks.Task.Run(() => call(p)).GetAwaiter().GetResult(); }
             catch (Exception ex)
             {
                 LinkCompat.LogError("Link source " + pathOrId, ex);
@@ -450,7 +451,7 @@ namespace RevitElementHub.Services
             table ??= Validate(link);
             var maps = MapsOf(link, table);
             var result = new PullResult { NoRow = table.NoRow, Ambiguous = table.Duplicates };
-            var byKeyColumn = new Dictionary<string, List<Dictionary<string, string>>>();
+            var pending = new List<(LinkRow Row, string KeyColumn, Dictionary<string, string> Update)>();
             foreach (LinkRow r in table.Rows.Where(r => r.State == "matched"))
             {
                 string keyColumn = !table.IdColumnMissing && LinkCompat.CleanCell(r.Source[IdHeader]) == r.Key ? IdHeader : link.ExcelKeyColumn;
@@ -458,21 +459,21 @@ namespace RevitElementHub.Services
                 for (int i = 0; i < maps.Count; i++)
                     if (onlyPullState ? r.Cells[i].State == "pull" : r.Cells[i].CanPull)
                         update[maps[i].ExcelColumn] = r.Cells[i].Revit;
-                if (update.Count == 1) { result.Unchanged++; continue; }
-                if (!byKeyColumn.TryGetValue(keyColumn, out var list)) byKeyColumn[keyColumn] = list = new List<Dictionary<string, string>>();
-                list.Add(update);
+                if (update.Count == 1) result.Unchanged++;
+                else pending.Add((r, keyColumn, update));
             }
             if (def.SourceType == DataSourceType.File && LinkCompat.IsLocked(def.FilePath))
                 throw new InvalidOperationException(LinkCompat.FriendlyFileError(new IOException("sharing violation"), def.FilePath));
-            foreach (var group in byKeyColumn)
+            foreach (var group in pending.GroupBy(x => x.KeyColumn))
             {
-                bool ok = Read(def.SourceType, SourcePath(def), p => p.UpdateDataAsync(def.SheetName, group.Value, group.Key));
+                bool ok = Read(def.SourceType, SourcePath(def), p => p.UpdateDataAsync(def.SheetName, group.Select(x => x.Update).ToList(), group.Key));
                 if (!ok) { result.Errors.Add(def.FileName + " could not be written"); continue; }
-                foreach (var u in group.Value) { result.Rows++; result.Cells += u.Count - 1; }
-                foreach (LinkRow r in table.Rows.Where(r => r.State == "matched"))
+                foreach (var x in group)
+                {
+                    result.Rows++; result.Cells += x.Update.Count - 1;
                     for (int i = 0; i < maps.Count; i++)
-                        if (group.Value.Any(u => u.TryGetValue(group.Key, out var k) && k == r.Source[group.Key] && u.ContainsKey(maps[i].ExcelColumn)))
-                        { r.Cells[i].Source = r.Cells[i].Revit; r.Cells[i].State = "same"; }
+                        if (x.Update.ContainsKey(maps[i].ExcelColumn)) { x.Row.Cells[i].Source = x.Row.Cells[i].Revit; x.Row.Cells[i].State = "same"; }
+                }
             }
             Remember(link, table, maps);
             return result;

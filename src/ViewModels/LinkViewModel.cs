@@ -197,9 +197,16 @@ namespace RevitElementHub.ViewModels
             if (a.Key == "relink") a.Text = SelectedLink?.Source?.Path;
             if (a.Key == "keyschedule")
             {
-                a.Choices = _engine.KeySchedules().Select(n => new KeyValuePair<string, string>(n, n)).ToList();
-                if (a.Choices.Count == 0) { a.Result = "✗ This model has no key schedule"; return; }
-                a.Choice = a.Choices[0];
+                // The model is read on Revit's thread; the form opens once the choices are there.
+                List<string> names = null;
+                Run("Read key schedules", () => { names = _engine.KeySchedules(); return null; }, (ok, text) =>
+                {
+                    if (!ok || names.Count == 0) { a.Result = "✗ " + (ok ? "This model has no key schedule" : text); return; }
+                    a.Choices = names.Select(n => new KeyValuePair<string, string>(n, n)).ToList();
+                    a.Choice = a.Choices[0];
+                    FormAction = a; IsFormOpen = true;
+                });
+                return;
             }
             if (a.HasInputs) { FormAction = a; IsFormOpen = true; return; }
             a.Invoke?.Invoke(a);
