@@ -25,7 +25,19 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
+        ModelActions.Register(c, doc);
+        WallActions.Register(c, doc);
+        WallSmartActions.Register(c, doc);
+        FloorSmartActions.Register(c, doc);
+        CeilingActions.Register(c, doc);
+        RoofActions.Register(c, doc);
+        StructureSmartActions.Register(c, doc);
         RecipeActions.Register(c, doc);
+        DoorWindowSmartActions.Register(c, doc);
+        FurnitureActions.Register(c, doc);
+        FixtureActions.Register(c, doc);
+        MepSmartActions.Register(c, doc);
+        SiteActions.Register(c, doc);
         return c;
     }
 }
