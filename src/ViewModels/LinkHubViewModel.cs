@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.Input;
 using RevitElementHub.Models;
 using RevitElementHub.Services;
 using RevitElementHub.Views.Shell;
-using WpfAlertWindow = RevitElementHub.Views.AlertWindow;
 
 namespace RevitElementHub.ViewModels
 {
@@ -35,7 +34,7 @@ namespace RevitElementHub.ViewModels
     }
 
     /// <summary>One editable row of the Data Link grid.</summary>
-    public class LinkItem : ObservableObject
+    public partial class LinkItem : ObservableObject
     {
         public DataLinkInstance Instance { get; set; } = default!;
         public LinkSource? Source { get; set; }
@@ -61,7 +60,7 @@ namespace RevitElementHub.ViewModels
         }
         [ObservableProperty] private string _syncState = "never";
         [ObservableProperty] private string _lastSyncText = "Never synced";
-        [ObservableProperty] private LinkValidation _validation;
+        [ObservableProperty] private LinkTable _validation;
         [ObservableProperty] private int _rowCount;
 
         public List<Dictionary<string, string>>? Rows { get; set; }
@@ -80,7 +79,7 @@ namespace RevitElementHub.ViewModels
         /// </summary>
         public string DirectionText => Instance.SyncDirection switch
         {
-            SyncDirection.FromExcel => "Source → Revit",
+            SyncDirection.ToRevit => "Source → Revit",
             SyncDirection.ToExcel => "Revit → source",
             _ => "Both ways",
         };
@@ -114,7 +113,7 @@ namespace RevitElementHub.ViewModels
     }
 
     /// <summary>A command on the Data Link tab.</summary>
-    public class LinkAction : ObservableObject
+    public partial class LinkAction : ObservableObject
     {
         public string Key { get; set; }
         public string Title { get; set; }
