@@ -111,7 +111,7 @@ namespace RevitElementHub.ViewModels
         /// </summary>
         List<string> _lastPickKey = new();
 
-        public HubViewModel(UIDocument uidoc, RevitTaskRunner runner)
+        public HubViewModel(UIDocument uidoc, RevitTaskRunner runner, List<ElementId>? pendingIds = null)
         {
             _uidoc = uidoc;
             _doc = uidoc.Document;
@@ -148,7 +148,7 @@ namespace RevitElementHub.ViewModels
             Status = $"{CategoryCount} categories with elements · check one to load its elements";
 
             // Elements handed over by HubBridge.OpenHubWith are the grid's scope, as a Revit pick.
-            _revitSelectionPick = HubBridge.TakePendingIds();
+            _revitSelectionPick = pendingIds;
             if (_revitSelectionPick != null) ReloadRows();
         }
 

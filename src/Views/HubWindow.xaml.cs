@@ -31,7 +31,7 @@ public partial class HubWindow : Window
         InitializeComponent();
 
         _runner = new RevitTaskRunner("Hub");
-        _vm = new HubViewModel(uidoc, _runner);
+        _vm = new HubViewModel(uidoc, _runner, HubBridge.TakePendingIds());
         DataContext = _vm;
 
         _vm.ColumnsChanged += (s, e) => BuildColumns();
