@@ -19,7 +19,8 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
-        public virtual Location Location { get; set; }
+        Location _location;
+        public virtual Location Location { get => _location; set { _location = value; if (value != null) value.Owner = this; } }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;

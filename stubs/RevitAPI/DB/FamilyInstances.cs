@@ -63,7 +63,7 @@ namespace Autodesk.Revit.DB
                         (Turn(lp.Point), lp.Rotation + angle, fi == null ? null : r.OfVector(fi.FacingOrientation)));
                     break;
                 case LocationCurve lc:
-                    e.Change(lc.Curve, v => lc.Curve = v, (Curve)Line.CreateBound(Turn(lc.Curve.GetEndPoint(0)), Turn(lc.Curve.GetEndPoint(1))));
+                    lc.Curve = Line.CreateBound(Turn(lc.Curve.GetEndPoint(0)), Turn(lc.Curve.GetEndPoint(1)));
                     break;
                 default: throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element has no location to rotate.");
             }

@@ -118,6 +118,7 @@ namespace Autodesk.Revit.DB
 
     public abstract class Location
     {
+        internal Element Owner;
         public virtual bool Move(XYZ translation) => false;
     }
 
@@ -131,9 +132,11 @@ namespace Autodesk.Revit.DB
 
     public class LocationCurve : Location
     {
-        public LocationCurve(Curve curve) { Curve = curve; }
-        public Curve Curve { get; set; }
-        public override bool Move(XYZ t) { Curve = Curve.CreateTransformed(Transform.CreateTranslation(t)); return true; }
+        Curve _curve;
+        public LocationCurve(Curve curve) { _curve = curve; }
+        /// <summary>Setting the curve of an element's location is a model change.</summary>
+        public Curve Curve { get => _curve; set { if (Owner != null) Owner.Change(_curve, v => _curve = v, value); else _curve = value; } }
+        public override bool Move(XYZ t) { _curve = _curve.CreateTransformed(Transform.CreateTranslation(t)); return true; }
     }
 
     public class Color
