@@ -25,12 +25,24 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
-        RecipeActions.Register(c, doc);
+        ModelActions.Register(c, doc);
+        WallActions.Register(c, doc);
+        WallSmartActions.Register(c, doc);
+        FloorSmartActions.Register(c, doc);
+        CeilingActions.Register(c, doc);
+        RoofActions.Register(c, doc);
+        StructureSmartActions.Register(c, doc);
         DoorWindowSmartActions.Register(c, doc);
         FurnitureActions.Register(c, doc);
         FixtureActions.Register(c, doc);
         MepSmartActions.Register(c, doc);
         SiteActions.Register(c, doc);
+        ViewSheetActions.Register(c, doc);
+        SheetSmartActions.Register(c, doc);
+        AnnotationSmartActions.Register(c, doc);
+        DocumentationActions.Register(c, doc);
+        GridLevelSmartActions.Register(c, doc);
+        RecipeActions.Register(c, doc);
         return c;
     }
 }

@@ -46,8 +46,8 @@ public static class FfeModel
     public static Wall Wall(this Document doc, string type, WallFunction fn, XYZ a, XYZ b, double width = 0.5)
     {
         var t = doc.Elements.OfType<WallType>().FirstOrDefault(x => x.Name == type)
-                ?? doc.Add(new WallType(doc) { Name = type, Function = fn, Category = doc.Cat(BuiltInCategory.OST_Walls) });
-        var w = new Wall(doc) { Category = doc.Cat(BuiltInCategory.OST_Walls), Name = type, Width = width, Location = new LocationCurve(Line.CreateBound(a, b)) };
+                ?? doc.Add(new WallType(doc) { Name = type, Function = fn, Width = width, Category = doc.Cat(BuiltInCategory.OST_Walls) });
+        var w = new Wall(doc) { Category = doc.Cat(BuiltInCategory.OST_Walls), Name = type, Location = new LocationCurve(Line.CreateBound(a, b)) };
         w.SetTypeIdInternal(t.Id);
         return doc.Add(w);
     }

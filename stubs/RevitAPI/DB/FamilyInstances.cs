@@ -39,13 +39,6 @@ namespace Autodesk.Revit.DB
         public MEPModel MEPModel { get; set; }
     }
 
-    public partial class Element
-    {
-        /// <summary>A type of the element's own category (a family symbol for a family instance).</summary>
-        public bool IsValidType(ElementId typeId) =>
-            Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id && (this is not FamilyInstance || t is FamilySymbol);
-    }
-
     public static partial class ElementTransformUtils
     {
         /// <summary>Turns the element about a vertical axis: its location and its facing.</summary>
@@ -72,8 +65,13 @@ namespace Autodesk.Revit.DB
 
     public abstract partial class Curve
     {
-        /// <summary>The nearest point of the curve to the point.</summary>
-        public abstract IntersectionResult Project(XYZ point);
+        /// <summary>The nearest point of the curve to the point, from 256 points along it.</summary>
+        public virtual IntersectionResult Project(XYZ point)
+        {
+            XYZ best = null;
+            for (int i = 0; i <= 256; i++) { var q = Evaluate(i / 256.0, true); if (best == null || q.DistanceTo(point) < best.DistanceTo(point)) best = q; }
+            return new IntersectionResult { XYZPoint = best, Distance = best.DistanceTo(point) };
+        }
     }
 
     public partial class Line

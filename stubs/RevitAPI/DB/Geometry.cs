@@ -49,7 +49,7 @@ namespace Autodesk.Revit.DB
             if (a.DistanceTo(b) < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small.");
             return new Line(a, b);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction);
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction) { _unbound = true };
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;
