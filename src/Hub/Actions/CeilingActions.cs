@@ -135,7 +135,7 @@ internal static class CeilingActions
             Categories = Ceilings, Description = "For every placed room under a target ceiling, write the ceiling's type name (or a type parameter you name) into the room's Ceiling Finish.",
             Inputs =
             {
-                new HubParamInput("src", "Type parameter to copy (blank = type name)", ""),
+                new HubParamInput("src", "Type parameter to copy (blank = type name)", "", required: false),
                 new HubCheckInput("skipfilled", "Keep rooms that already have a Ceiling Finish", false)
             },
             Preview = ctx => { var rows = FinishPlan(ctx, out int noRooms, out int same, out int kept); return "Writes Ceiling Finish on " + HubRunContext.N(rows.Count, "room") + Sk(same, "already right") + Sk(kept, "already filled") + Sk(noRooms, "ceilings with no room") + "\n" + HubCompat.Lines(rows.Select(x => SlabShared.RoomLabel(x.r) + " · " + (x.old.Length == 0 ? "(empty)" : x.old) + " → " + x.val)); },

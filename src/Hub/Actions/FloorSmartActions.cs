@@ -114,7 +114,7 @@ namespace RevitElementHub.Hub.Actions
                     + "Rooms on several floors get the last one written.",
                 Inputs =
                 {
-                    new HubParamInput("src", "Type parameter to copy (blank = type name)"),
+                    new HubParamInput("src", "Type parameter to copy (blank = type name)", required: false),
                     new HubCheckInput("skipfilled", "Keep rooms that already have a Floor Finish"),
                 },
                 Preview = ctx =>
@@ -269,7 +269,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     new HubTextInput("table", "Type = yes / no (one per line)", "*Slab* = yes\n*Finish* = no\n*Screed* = no",
                         multiline: true),
-                    new HubTextInput("mat", "Structural material for 'yes' types (blank = keep)", string.Empty),
+                    new HubTextInput("mat", "Structural material for 'yes' types (blank = keep)", string.Empty, required: false),
                 },
                 Preview = ctx =>
                 {

@@ -352,7 +352,7 @@ internal static class RoofActions
             Key = "roof.ridgeheight", Group = G, Icon = "⇥", Title = "Ridge elevation into parameter", Categories = Roofs,
             Description = "Write the highest point of each roof (project elevation) into a length or text parameter, " +
                 "plus optionally the lowest (eaves) point into a second one.",
-            Inputs = { new HubParamInput("ridge", "Ridge parameter", "Ridge Elevation", true), new HubParamInput("eaves", "Eaves parameter (optional)"), },
+            Inputs = { new HubParamInput("ridge", "Ridge parameter", "Ridge Elevation", true), new HubParamInput("eaves", "Eaves parameter (optional)", required: false), },
             Preview = ctx =>
             {
                 var plan = RidgePlan(ctx, out int same, out int missing, out int noGeo);
