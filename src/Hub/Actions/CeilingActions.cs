@@ -200,9 +200,9 @@ internal static class CeilingActions
                 foreach (var r in rooms)
                 {
                     string[] keys = SlabShared.RoomKeys(r);
-                    // Only the first of the room keys is tested against the ignore patterns,
-                    // unlike the table lookups, which try all keys.
-                    if (ignore.Any(p => SlabShared.Matches(p, keys[0]))) { ignored++; continue; }
+                    // Only the room name is tested against the ignore patterns, unlike the table
+                    // lookups, which try all keys.
+                    if (ignore.Any(p => SlabShared.Matches(p, keys[2]))) { ignored++; continue; }
                     var pt = (r.Location as LocationPoint)?.Point;
                     // The test uses only the XY position of the room's location point against
                     // ceilings on the room's own level. Rooms without a location point are never
