@@ -32,6 +32,7 @@ public sealed class HubActionCatalog
         CeilingActions.Register(c, doc);
         RoofActions.Register(c, doc);
         StructureSmartActions.Register(c, doc);
+        RecipeActions.Register(c, doc);
         return c;
     }
 }
