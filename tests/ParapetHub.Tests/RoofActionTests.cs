@@ -63,6 +63,7 @@ public class RoofActionTests : SlabModel
         doc.Edit(() => fp.set_Overhang(loop[0], 1.5));
         var other = Roof("R", l1);
         Assert.Equal("3 edges on 1 footprint roof, 1 skipped (not a footprint roof)\n→ " + fp.Id + " FP · 3 edges · overhang 0', 1.5'", Go(doc, "roof.overhang", new Element[] { fp, other }));
+        Assert.StartsWith("Sets overhang 1.5' on 2 edges", HubRun.Action(doc, "roof.overhang").Set(("set", 1.5)).RunOn(doc, new[] { fp }, preview: true));
         Assert.StartsWith("Set overhang 1.5' on 2 edges, 1 skipped (already right)", Go(doc, "roof.overhang", new[] { fp }, ("set", 1.5)));
         Assert.All(loop, e => Assert.Equal(1.5, fp.get_Overhang(e)));
     }

@@ -142,3 +142,29 @@ public class WallSmartActionTests
         Assert.StartsWith("2 walls in 1 group by level", Go(doc, "wall.report", ws, ("by", "Level")));
     }
 }
+
+public class WallRuleTableTests
+{
+    static XYZ P(double x, double y) => new(x, y, 0);
+
+    [Fact]
+    public void Rules_split_at_the_first_arrow_equals_tab_or_last_comma_and_match_names_loosely()
+    {
+        var doc = new Document(); var l1 = doc.Level("L1", 0);
+        Wall W(string type, WallFunction fn, double y) => doc.Wall(doc.WallType(type, fn), l1, P(0, y), P(10, y)).With("Fire Rating", "");
+        var shaft = W("CS", WallFunction.CoreShaft, 0); var inner = W("Part", WallFunction.Interior, 5); var ew = W("EW", WallFunction.Exterior, 9); var fdn = W("F", WallFunction.Foundation, 12);
+        var r = WallActionTests.Go(doc, "wall.firerating", new[] { shaft, inner, ew, fdn }, ("table", "# ratings\ncore shaft = 120\nInterior, 60\nEW\t90\n= 5"), ("mode", "Instance parameter"));
+        Assert.Equal("Wrote 3 values, 1 skipped (no matching rule)", r);
+        Assert.Equal(new[] { "120", "60", "90" }, new[] { shaft, inner, ew }.Select(w => w.LookupParameter("Fire Rating").AsString()));
+    }
+
+    [Fact]
+    public void Thickness_ranges_take_either_order_and_half_a_unit_of_slack()
+    {
+        var doc = new Document { LengthUnit = UnitTypeId.Millimeters }; var l1 = doc.Level("L1", 0); var ew = doc.WallType("EW-01");
+        Wall W(double mm, double y) => doc.Wall(doc.WallType("T" + mm, width: mm / 304.8), l1, P(0, y), P(10, y));
+        var inside = W(199.6, 0); var outside = W(199.4, 5); var exact = W(350, 9);
+        Assert.Equal("Changed type of 2 walls, 1 skipped (no matching rule)", WallActionTests.Go(doc, "wall.typebyrule", new[] { inside, outside, exact }, ("table", "Exterior, 300 to 200 -> EW-01\n*, 350 -> ew-01")));
+        Assert.Equal(new[] { ew.Id, ew.Id }, new[] { inside, exact }.Select(w => w.GetTypeId()));
+    }
+}
