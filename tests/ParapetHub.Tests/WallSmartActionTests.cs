@@ -153,8 +153,9 @@ public class WallRuleTableTests
         var doc = new Document(); var l1 = doc.Level("L1", 0);
         Wall W(string type, WallFunction fn, double y) => doc.Wall(doc.WallType(type, fn), l1, P(0, y), P(10, y)).With("Fire Rating", "");
         var shaft = W("CS", WallFunction.CoreShaft, 0); var inner = W("Part", WallFunction.Interior, 5); var ew = W("EW", WallFunction.Exterior, 9); var fdn = W("F", WallFunction.Foundation, 12);
-        var r = WallActionTests.Go(doc, "wall.firerating", new[] { shaft, inner, ew, fdn }, ("table", "# ratings\ncore shaft = 120\nInterior, 60\nEW\t90\n= 5"), ("mode", "Instance parameter"));
-        Assert.Equal("Wrote 3 values, 1 skipped (no matching rule)", r);
+        var odd = doc.Wall(doc.WallType("ODD"), l1, P(0, 20), P(10, 20)).With("Fire Rating", 0);
+        var r = WallActionTests.Go(doc, "wall.firerating", new[] { shaft, inner, ew, fdn, odd }, ("table", "# ratings\ncore shaft = 120\nInterior, 60\nEW\t90\n= 5\nODD -> two hours"), ("mode", "Instance parameter"));
+        Assert.Equal("Wrote 3 values, 1 skipped (no matching rule), 1 failed (" + odd.Id + " ODD: value refused)", r);
         Assert.Equal(new[] { "120", "60", "90" }, new[] { shaft, inner, ew }.Select(w => w.LookupParameter("Fire Rating").AsString()));
     }
 
