@@ -3,7 +3,7 @@
 namespace Autodesk.Revit.DB
 {
     public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
-    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5 }
+    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
     public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
 
     public partial class WallType : ElementType
@@ -104,11 +104,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public partial class Document
-    {
-        /// <summary>The room of the phase (its Phase Created) whose bounding box (plain data) holds the point.</summary>
-        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ p, Phase phase) =>
-            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.CreatedPhaseId == phase.Id && r.BoundingBox != null &&
-                new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(p, 0));
-    }
+    public partial class Floor : Element { public Floor(Document doc) : base(doc) { } }
+    public partial class Ceiling : Element { public Ceiling(Document doc) : base(doc) { } }
+    public partial class RoofBase : Element { public RoofBase(Document doc) : base(doc) { } }
 }
