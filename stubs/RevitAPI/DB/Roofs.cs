@@ -1,12 +1,6 @@
 // Stand-in for Revit's API: footprint roofs with their sketch edges and the overhang of each edge.
 namespace Autodesk.Revit.DB
 {
-    public partial class ModelCurve : Element
-    {
-        public ModelCurve(Document doc) : base(doc) { }
-        public Curve GeometryCurve { get; set; }
-    }
-
     public class ModelCurveArray : List<ModelCurve>
     {
         public int Size => Count;

@@ -1,12 +1,6 @@
-// Stand-in for Revit's API: grids and the distance from a curve to a point.
+// Stand-in for Revit's API: the distance from a curve to a point.
 namespace Autodesk.Revit.DB
 {
-    public partial class Grid : Element
-    {
-        public Grid(Document doc) : base(doc) { }
-        public Curve Curve { get; set; }
-    }
-
     public abstract partial class Curve
     {
         /// <summary>The shortest distance from the point to the curve, from 256 points along it.</summary>
