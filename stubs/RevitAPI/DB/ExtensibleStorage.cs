@@ -1,5 +1,5 @@
-// Stand-in for Revit's API: extensible storage (schemas, entities kept on elements) and the
-// project information element that carries the model's own entities.
+// Stand-in for Revit's API: extensible storage (schemas, entities kept on elements), the
+// project information element that carries the model's own entities, and DataStorage elements.
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public enum AccessLevel { Public, Vendor, Application }
@@ -95,5 +95,15 @@ namespace Autodesk.Revit.DB
     {
         /// <summary>The model's project information element (whoever builds the model adds it).</summary>
         public ProjectInfo ProjectInformation => Elements.OfType<ProjectInfo>().FirstOrDefault();
+    }
+}
+
+namespace Autodesk.Revit.DB.ExtensibleStorage
+{
+    /// <summary>An element that only carries entities (no category, not shown in any view).</summary>
+    public class DataStorage : Element
+    {
+        public DataStorage(Document doc) : base(doc) { }
+        public static DataStorage Create(Document doc) { doc.Modify(); return doc.Add(new DataStorage(doc)); }
     }
 }
