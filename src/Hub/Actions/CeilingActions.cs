@@ -135,7 +135,7 @@ internal static class CeilingActions
             Categories = Ceilings, Description = "For every placed room under a target ceiling, write the ceiling's type name (or a type parameter you name) into the room's Ceiling Finish.",
             Inputs =
             {
-                new HubParamInput("src", "Type parameter to copy (blank = type name)", ""),
+                new HubParamInput("src", "Type parameter to copy (blank = type name)", "", required: false),
                 new HubCheckInput("skipfilled", "Keep rooms that already have a Ceiling Finish", false)
             },
             Preview = ctx => { var rows = FinishPlan(ctx, out int noRooms, out int same, out int kept); return "Writes Ceiling Finish on " + HubRunContext.N(rows.Count, "room") + Sk(same, "already right") + Sk(kept, "already filled") + Sk(noRooms, "ceilings with no room") + "\n" + HubCompat.Lines(rows.Select(x => SlabShared.RoomLabel(x.r) + " · " + (x.old.Length == 0 ? "(empty)" : x.old) + " → " + x.val)); },
@@ -200,9 +200,9 @@ internal static class CeilingActions
                 foreach (var r in rooms)
                 {
                     string[] keys = SlabShared.RoomKeys(r);
-                    // Only the first of the room keys is tested against the ignore patterns,
-                    // unlike the table lookups, which try all keys.
-                    if (ignore.Any(p => SlabShared.Matches(p, keys[0]))) { ignored++; continue; }
+                    // Only the room name is tested against the ignore patterns, unlike the table
+                    // lookups, which try all keys.
+                    if (ignore.Any(p => SlabShared.Matches(p, keys[2]))) { ignored++; continue; }
                     var pt = (r.Location as LocationPoint)?.Point;
                     // The test uses only the XY position of the room's location point against
                     // ceilings on the room's own level. Rooms without a location point are never
