@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Autodesk.Revit.UI;
 using RevitElementHub.Commands;
+using RevitElementHub.Hub;
 using RevitElementHub.Services;
 using RevitElementHub.ViewModels;
 using RevitElementHub.Views.Shell;
@@ -46,6 +47,9 @@ namespace RevitElementHub.Views
       // Only actions present at construction are subscribed. Actions added later raise no toasts.
       foreach (var a in _vm.Actions)
         a.PropertyChanged += Action_Changed;
+
+      // A workbook handed over by the Hub is offered in the link form.
+      _vm.OfferSource(HubBridge.TakeLinkSource());
     }
 
     private void Action_Changed(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -133,7 +137,7 @@ namespace RevitElementHub.Views
     {
       // A double-click that leaves no selected row, such as one on the header or an empty area,
       // does nothing.
-      var r = (sender as DataGrid)?.SelectedItem as RowResult;
+      var r = (sender as DataGrid)?.SelectedItem as LinkRow;
       if (r != null) _vm.SelectRowCommand.Execute(r);
     }
 
