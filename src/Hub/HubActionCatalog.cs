@@ -27,6 +27,7 @@ public sealed class HubActionCatalog
         DataActions.Register(c, doc);
         ViewSheetActions.Register(c, doc);
         SheetSmartActions.Register(c, doc);
+        VisualizationActions.Register(c, doc);
         AnnotationSmartActions.Register(c, doc);
         DocumentationActions.Register(c, doc);
         GridLevelSmartActions.Register(c, doc);

@@ -26,7 +26,8 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Bounding box as plain data, set by whoever builds the model.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
-        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        /// <summary>In a view, only what the view shows has a box.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => view == null || view.Shows(this) ? BoundingBox : null;
 
         public virtual string Name
         {
