@@ -20,6 +20,7 @@ public class GridLevelActionTests
         public override double Length => 15;
         public override Curve CreateTransformed(Transform t) => this;
         public override XYZ Evaluate(double p, bool n) => new XYZ(7, 3, 0);
+        public override IntersectionResult Project(XYZ p) => new() { XYZPoint = Evaluate(0.5, true) };
     }
 
     [Fact]

@@ -24,11 +24,6 @@ public static class Sheets
         return vp;
     }
 
-    /// <summary>Changes the model in a transaction of its own (building the model).</summary>
-    public static void Edit(this Document doc, Action change)
-    {
-        using var t = new Transaction(doc, "model"); t.Start(); change(); t.Commit();
-    }
 
     public static Revision Revision(this Document doc, int seq, string description) =>
         doc.Add(new Revision(doc) { SequenceNumber = seq, Description = description });

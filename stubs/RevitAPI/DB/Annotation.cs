@@ -46,12 +46,6 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.Creation.Document Create => new(this);
     }
 
-    public partial class Element
-    {
-        /// <summary>A type fits an element of its own category.</summary>
-        public bool IsValidType(ElementId typeId) => Document.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id;
-    }
-
     public partial class IndependentTag
     {
         TagOrientation _orientation;
