@@ -49,8 +49,10 @@ public class GridLevelActionTests
         var l2 = doc.Elements.OfType<Level>().Single(l => l.Name == "L02");
         Assert.Equal(3600 / Mm, l2.Elevation, 9);
         Assert.Single(doc.Elements.OfType<ViewPlan>(), v => v.GenLevel == l2);
-        Assert.Equal("Created 2 levels, 1 skipped (elevation exists)", HubRun.Action(doc, "level.fromlist").Set(("list", "-3000, 3 × 3000"), ("namepat", "B{n} {Elev}")).RunOn(doc));
-        Assert.Equal(new[] { "B1 3000", "B3 3000" }, doc.Elements.OfType<Level>().Where(l => l.Name.StartsWith("B")).Select(l => l.Name));
+        Assert.Equal("Created 2 levels, 1 skipped (elevation exists)", HubRun.Action(doc, "level.fromlist").Set(("list", "-3000, 3 × 3000"), ("namepat", "B{n} {Elev}"), ("story", false)).RunOn(doc));
+        var below = doc.Elements.OfType<Level>().Where(l => l.Name.StartsWith("B")).ToList();
+        Assert.Equal(new[] { "B1 3000", "B3 3000" }, below.Select(l => l.Name));
+        Assert.Equal((1, 0), (l2.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY).AsInteger(), below[0].get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY).AsInteger()));
         Assert.Equal("Enter a name pattern for the × form", HubRun.Action(doc, "level.fromlist").Set(("list", "0, 2 × 3000"), ("namepat", "")).RunOn(doc));
     }
 

@@ -69,7 +69,11 @@ namespace Autodesk.Revit.DB
         public static Level Create(Document doc, double elevation)
         {
             doc.Modify();
-            return doc.Add(new Level(doc) { Elevation = elevation, Category = Category.GetCategory(doc, BuiltInCategory.OST_Levels), Name = "Level " + (doc.Elements.OfType<Level>().Count() + 1) });
+            var level = new Level(doc) { Elevation = elevation, Category = Category.GetCategory(doc, BuiltInCategory.OST_Levels), Name = "Level " + (doc.Elements.OfType<Level>().Count() + 1) };
+            // A new level is a building story and not structural.
+            level.AddParameter(new Parameter("Building Story", StorageType.Integer, false, BuiltInParameter.LEVEL_IS_BUILDING_STORY, SpecTypeId.YesNo)).Init(1);
+            level.AddParameter(new Parameter("Structural", StorageType.Integer, false, BuiltInParameter.LEVEL_IS_STRUCTURAL, SpecTypeId.YesNo)).Init(0);
+            return doc.Add(level);
         }
     }
 
