@@ -32,7 +32,6 @@ public sealed class HubActionCatalog
         CeilingActions.Register(c, doc);
         RoofActions.Register(c, doc);
         StructureSmartActions.Register(c, doc);
-        RecipeActions.Register(c, doc);
         DoorWindowSmartActions.Register(c, doc);
         FurnitureActions.Register(c, doc);
         FixtureActions.Register(c, doc);
@@ -44,6 +43,7 @@ public sealed class HubActionCatalog
         AnnotationSmartActions.Register(c, doc);
         DocumentationActions.Register(c, doc);
         GridLevelSmartActions.Register(c, doc);
+        RecipeActions.Register(c, doc);
         return c;
     }
 }

@@ -24,7 +24,6 @@ public static class Sheets
         return vp;
     }
 
-
     public static Revision Revision(this Document doc, int seq, string description) =>
         doc.Add(new Revision(doc) { SequenceNumber = seq, Description = description });
 }
