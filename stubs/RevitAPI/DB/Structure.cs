@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: the distance from a curve to a point.
+// Stand-in for Revit's API: the distance from a curve to a point (grids are in Datums.cs).
 namespace Autodesk.Revit.DB
 {
     public abstract partial class Curve
