@@ -2,6 +2,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitElementHub.Hub;
 
+// Tests share the user's data folder (recipes, licences) and process settings, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ParapetHub.Tests;
 
 /// <summary>Runs a Hub action as HubViewModel.RunAction does: the catalog of the model, the ticked
