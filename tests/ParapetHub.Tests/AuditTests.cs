@@ -175,3 +175,17 @@ public class AuditScheduleTests
         }
     }
 }
+
+public class AuditFormatTests
+{
+    [Fact]
+    public void Format_is_the_upper_case_extension_or_the_fallback()
+    {
+        Assert.Equal("DWG", AuditViewModel.KindOf(@"C:\plans\site.dwg", "CAD"));
+        Assert.Equal("IFC", AuditViewModel.KindOf("/models/site.ifc", "RVT"));
+        Assert.Equal("RCP", AuditViewModel.KindOf("Scan 1", "RCP"));
+        Assert.Equal("IMG", AuditViewModel.KindOf(null, "IMG"));
+        Assert.Equal("site.dwg", AuditViewModel.FileLabel(new() { new CadFile { Name = "site.dwg" } }));
+        Assert.Equal("2 files", AuditViewModel.FileLabel(new() { new CadFile(), new CadFile() }));
+    }
+}
