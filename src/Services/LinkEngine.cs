@@ -122,6 +122,12 @@ namespace RevitElementHub.Services
             return names.ToList();
         }
 
+        /// <summary>The parameter names a link can map to: its category's, or its key schedule rows'.</summary>
+        public List<string> Parameters(DataLinkInstance link)
+            => link.TargetType == "KeySchedule"
+                ? Targets(link).SelectMany(e => e.Parameters.Cast<Parameter>()).Select(p => p.Definition.Name).Distinct().OrderBy(n => n).ToList()
+                : Parameters(link.TargetCategory);
+
         private List<Element> CategoryElements(string category)
             => new FilteredElementCollector(_doc).WhereElementIsNotElementType().ToElements()
                 .Where(e => e.Category != null && e.Category.Name == category && !e.ViewSpecific).ToList();
@@ -232,9 +238,7 @@ namespace RevitElementHub.Services
         {
             DataLinkDefinition def = Definition(link);
             columns ??= Columns(def.SourceType, SourcePath(def), def.SheetName);
-            List<string> parameters = link.TargetType == "KeySchedule"
-                ? Targets(link).SelectMany(e => e.Parameters.Cast<Parameter>()).Select(p => p.Definition.Name).Distinct().ToList()
-                : Parameters(link.TargetCategory);
+            List<string> parameters = Parameters(link);
             string Loose(string s) => new string(LinkCompat.CleanHeader(s).Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
 
             var list = new List<ColumnMapping>();

@@ -115,7 +115,7 @@ namespace RevitElementHub.ViewModels
                     LastSyncText = inst.LastSync == null ? "Never synced" : "Synced " + inst.LastSync.Value.ToString("g"),
                     IsChecked = checkedIds.Contains(inst.Id),
                 };
-                try { item.ParameterNames = inst.TargetType == "KeySchedule" ? new List<string>() : _engine.Parameters(inst.TargetCategory); } catch { }
+                try { item.ParameterNames = _engine.Parameters(inst); } catch { }
                 if (old.TryGetValue(inst.Id, out var prev)) { item.Columns = prev.Columns; item.Validation = prev.Validation; item.RowCount = prev.RowCount; }
                 foreach (var m in inst.Mappings) item.Mappings.Add(m);
                 Links.Add(item);
