@@ -209,7 +209,7 @@ public class LinkTests : IDisposable
     }
 
     [Fact]
-    public void Google_sheet_links_reads_and_writes_through_the_sheets_api_after_sign_in()
+    public void Google_sheet_link_reads_and_writes_through_the_sheets_api_after_sign_in()
     {
         using var server = new SheetsServer();
         Environment.SetEnvironmentVariable("PARAPET_SHEETS_API", server.ApiBase);
