@@ -2,13 +2,6 @@
 // and the workset table.
 namespace Autodesk.Revit.DB
 {
-    public partial class Viewport : Element
-    {
-        public Viewport(Document doc) : base(doc) { }
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
-        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-    }
-
     public partial class OverrideGraphicSettings
     {
         public bool Halftone { get; private set; }
