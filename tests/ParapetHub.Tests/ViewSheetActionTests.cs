@@ -24,7 +24,6 @@ public static class Sheets
         return vp;
     }
 
-    /// <summary>Changes the model in a transaction of its own (building the model).</summary>
     public static Revision Revision(this Document doc, int seq, string description) =>
         doc.Add(new Revision(doc) { SequenceNumber = seq, Description = description });
 }

@@ -137,8 +137,8 @@ namespace Autodesk.Revit.DB
     {
         XYZ _centre = XYZ.Zero;
         public Viewport(Document doc) : base(doc) { }
-        public ElementId ViewId { get; private set; } = ElementId.InvalidElementId;
-        public ElementId SheetId => OwnerViewId;
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId SheetId { get => OwnerViewId; set => OwnerViewId = value; }
         public XYZ GetBoxCenter() => _centre;
         public void SetBoxCenter(XYZ p) => Change(_centre, v => _centre = v, p);
 
