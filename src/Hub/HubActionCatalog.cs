@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
+using RevitElementHub.Hub.Actions;
 
 namespace RevitElementHub.Hub;
 
@@ -22,6 +23,8 @@ public sealed class HubActionCatalog
     public static HubActionCatalog Build(Document doc)
     {
         var c = new HubActionCatalog();
+        CategoryActions.Register(c, doc);
+        SpatialSmartActions.Register(c, doc);
         return c;
     }
 }

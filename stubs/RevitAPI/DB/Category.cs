@@ -3,7 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
-    public class Category
+    public partial class Category
     {
         public Category(BuiltInCategory bic, string name, CategoryType type = CategoryType.Model)
         {

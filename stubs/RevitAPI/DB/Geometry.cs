@@ -40,16 +40,17 @@ namespace Autodesk.Revit.DB
         public abstract XYZ Evaluate(double parameter, bool normalized);
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         readonly XYZ _a, _b;
+        bool _unbound;
         Line(XYZ a, XYZ b) { _a = a; _b = b; }
         public static Line CreateBound(XYZ a, XYZ b)
         {
             if (a.DistanceTo(b) < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small.");
             return new Line(a, b);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction);
+        public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction) { _unbound = true };
         public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;

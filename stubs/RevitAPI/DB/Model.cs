@@ -60,10 +60,11 @@ namespace Autodesk.Revit.DB
         public bool HandFlipped { get; set; }
     }
 
-    public partial class Level : Element
+    public partial class Level : DatumPlane
     {
+        double _elevation;
         public Level(Document doc) : base(doc) { }
-        public double Elevation { get; set; }
+        public double Elevation { get => _elevation; set => Change(_elevation, v => _elevation = v, value); }
         public double ProjectElevation => Elevation;
         public static Level Create(Document doc, double elevation)
         {

@@ -6,7 +6,8 @@ namespace Autodesk.Revit.DB
     {
         public SpatialElement(Document doc) : base(doc) { }
         public double Area { get; set; }
-        public string Number { get; set; } = "";
+        string _number = "";
+        public string Number { get => _number; set => Change(_number, v => _number = v, value); }
         public Level Level => Document?.GetElement(LevelId) as Level;
     }
 

@@ -1,0 +1,64 @@
+// Stand-in for Revit's API: areas, area schemes, MEP spaces and zones, spatial tags, boundaries and
+// the room found at a point. Boundaries and room extents are plain data set by whoever builds the model.
+namespace Autodesk.Revit.DB
+{
+    public partial class Area : SpatialElement
+    {
+        public Area(Document doc) : base(doc) { }
+        public AreaScheme AreaScheme { get; set; }
+    }
+
+    public partial class AreaScheme : Element
+    {
+        public AreaScheme(Document doc) : base(doc) { }
+    }
+
+    public class SpatialElementBoundaryOptions { }
+
+    public partial class BoundarySegment
+    {
+        public BoundarySegment(Curve curve, ElementId elementId = null) { _curve = curve; ElementId = elementId ?? ElementId.InvalidElementId; }
+        readonly Curve _curve;
+        public Curve GetCurve() => _curve;
+        public ElementId ElementId { get; }
+    }
+
+    public partial class SpatialElement
+    {
+        /// <summary>The boundary loops Revit would compute, set by whoever builds the model.</summary>
+        public List<IList<BoundarySegment>> BoundaryLoops { get; set; } = new();
+        public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options) => BoundaryLoops.ToList();
+    }
+
+    public enum SpatialElementTagOrientation { Horizontal, Vertical }
+
+    public partial class SpatialElementTag : Element
+    {
+        bool _leader; SpatialElementTagOrientation _orientation;
+        public SpatialElementTag(Document doc) : base(doc) { }
+        public bool HasLeader { get => _leader; set => Change(_leader, v => _leader = v, value); }
+        public SpatialElementTagOrientation TagOrientation { get => _orientation; set => Change(_orientation, v => _orientation = v, value); }
+    }
+
+    public partial class Document
+    {
+        /// <summary>The placed room of this model whose extent (its bounding box) holds the point.</summary>
+        public Architecture.Room GetRoomAtPoint(XYZ point) =>
+            Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.Location != null && r.Area > 0 && r.BoundingBox != null
+                && new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(point, 1e-9));
+    }
+}
+
+namespace Autodesk.Revit.DB.Mechanical
+{
+    public partial class Space : SpatialElement
+    {
+        public Space(Document doc) : base(doc) { }
+        public Zone Zone { get; set; }
+    }
+
+    public partial class Zone : Element
+    {
+        public Zone(Document doc) : base(doc) { }
+    }
+}

@@ -1,0 +1,32 @@
+// Stand-in for Revit's API: groups, design options and which types an element may take.
+namespace Autodesk.Revit.DB
+{
+    public partial class Group : Element
+    {
+        public Group(Document doc) : base(doc) { }
+        public List<ElementId> MemberIds { get; set; } = new();
+        public GroupType GroupType => Document?.GetElement(GetTypeId()) as GroupType;
+        public ICollection<ElementId> GetMemberIds() => MemberIds.ToList();
+        /// <summary>Deletes the group instance; its members stay as single elements.</summary>
+        public ICollection<ElementId> UngroupMembers()
+        {
+            var members = MemberIds.ToList();
+            Document.Delete(Id);
+            return members;
+        }
+    }
+
+    public partial class GroupType : ElementType { public GroupType(Document doc) : base(doc) { } }
+
+    public partial class DesignOption : Element { public DesignOption(Document doc) : base(doc) { } }
+
+    public partial class Element
+    {
+        public DesignOption DesignOption { get; set; }
+
+        /// <summary>A type of the element's own category and kind (a family symbol for a family instance).</summary>
+        public bool IsValidType(ElementId typeId) =>
+            Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id
+            && (this is not FamilyInstance || t is FamilySymbol);
+    }
+}
