@@ -88,7 +88,7 @@ namespace RevitElementHub.Hub.Actions
                     new HubCheckInput("number", "Number", true),
                     new HubCheckInput("occ", "Occupancy", true),
                     new HubCheckInput("dept", "Department", true),
-                    new HubTextInput("extra", "More parameters (comma list)"),
+                    new HubTextInput("extra", "More parameters (comma list)", null, false),
                 },
                 Preview = ctx =>
                 {
@@ -280,7 +280,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     new HubCheckInput("name", "Copy name", true),
                     new HubCheckInput("number", "Copy number", true),
-                    new HubTextInput("prefix", "Number prefix"),
+                    new HubTextInput("prefix", "Number prefix", null, false),
                 },
                 Preview = ctx => { var p = AreaNamePlan(ctx, out int noRoom, out int same); return "Updates " + HubRunContext.N(p.Count, "area") + Sk(same, "already right") + Sk(noRoom, "no room at the area") + "\n" + HubCompat.Lines(p.Select(x => L(x.a) + " ← " + string.Join(", ", x.changes))); },
                 Run = ctx =>
