@@ -41,8 +41,8 @@ public static class CategoryModel
 
     /// <summary>Runs the action of the key on the targets with the inputs set.</summary>
     public static string Do(this Document doc, string key, IEnumerable<Element> targets, params (string, object)[] inputs) =>
-        HubRun.Run(HubRun.Action(doc, key).Set(inputs), doc, targets);
+        HubRun.RunOn(HubRun.Action(doc, key).Set(inputs), doc, targets);
 
     public static string Peek(this Document doc, string key, IEnumerable<Element> targets, params (string, object)[] inputs) =>
-        HubRun.Run(HubRun.Action(doc, key).Set(inputs), doc, targets, preview: true);
+        HubRun.RunOn(HubRun.Action(doc, key).Set(inputs), doc, targets, preview: true);
 }

@@ -69,7 +69,7 @@ public class SpatialActionTests
         var doc = new Document(); Office(doc);
         var inRoom = Space(doc, 1, 1); var outside = Space(doc, 30, 1); var unplaced = doc.Put<Space>(OST_MEPSpaces);
         var rows = new List<ElementId>();
-        var r = HubRun.Run(HubRun.Action(doc, "space.noroom"), doc, new[] { inRoom, outside, unplaced }, rows);
+        var r = HubRun.RunOn(HubRun.Action(doc, "space.noroom"), doc, new[] { inRoom, outside, unplaced }, rows);
         Assert.StartsWith("1 space without a room + 1 unplaced space - checked in the grid, 1 skipped (room found)", r);
         Assert.Equal(new[] { outside.Id, unplaced.Id }, rows);
         Assert.Equal("All 1 space have a room", doc.Do("space.noroom", new[] { inRoom }));
@@ -93,7 +93,7 @@ public class SpatialActionTests
         var good = doc.Put<Area>(OST_Areas).At(1, 1); good.Area = 5;
         var bad = doc.Put<Area>(OST_Areas);
         var rows = new List<ElementId>();
-        Assert.Equal("1 area with issues - checked in the grid, 1 skipped (placed with area)\n→ " + bad.Id + " · unplaced", HubRun.Run(HubRun.Action(doc, "area.check"), doc, new[] { good, bad }, rows));
+        Assert.Equal("1 area with issues - checked in the grid, 1 skipped (placed with area)\n→ " + bad.Id + " · unplaced", HubRun.RunOn(HubRun.Action(doc, "area.check"), doc, new[] { good, bad }, rows));
         Assert.Equal(new[] { bad.Id }, rows);
         Assert.True(bad.IsValidObject);
         Assert.Equal("Deleted 1 area, 1 skipped (placed with area)", doc.Do("area.check", new[] { good, bad }, ("delete", true)));

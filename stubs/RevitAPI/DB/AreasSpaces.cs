@@ -1,5 +1,5 @@
-// Stand-in for Revit's API: areas, area schemes, MEP spaces and zones, spatial tags, boundaries and
-// the room found at a point. Boundaries and room extents are plain data set by whoever builds the model.
+// Stand-in for Revit's API: areas, area schemes, MEP spaces and zones, spatial tags and boundaries.
+// Boundaries are plain data set by whoever builds the model.
 namespace Autodesk.Revit.DB
 {
     public partial class Area : SpatialElement
@@ -38,14 +38,6 @@ namespace Autodesk.Revit.DB
         public SpatialElementTag(Document doc) : base(doc) { }
         public bool HasLeader { get => _leader; set => Change(_leader, v => _leader = v, value); }
         public SpatialElementTagOrientation TagOrientation { get => _orientation; set => Change(_orientation, v => _orientation = v, value); }
-    }
-
-    public partial class Document
-    {
-        /// <summary>The placed room of this model whose extent (its bounding box) holds the point.</summary>
-        public Architecture.Room GetRoomAtPoint(XYZ point) =>
-            Elements.OfType<Architecture.Room>().FirstOrDefault(r => r.Location != null && r.Area > 0 && r.BoundingBox != null
-                && new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(point, 1e-9));
     }
 }
 
