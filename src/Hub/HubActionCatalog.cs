@@ -27,6 +27,9 @@ public sealed class HubActionCatalog
         DataActions.Register(c, doc);
         CategoryActions.Register(c, doc);
         SpatialSmartActions.Register(c, doc);
+        CurtainWallSmartActions.Register(c, doc);
+        StairRailingActions.Register(c, doc);
+        CoordinationActions.Register(c, doc);
         return c;
     }
 }

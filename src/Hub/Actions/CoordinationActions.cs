@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using RevitElementHub.Hub.Revit;
 
 namespace RevitElementHub.Hub.Actions;
 

@@ -30,7 +30,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => $"({X:0.###}, {Y:0.###}, {Z:0.###})";
     }
 
-    public abstract class Curve
+    public abstract partial class Curve
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }

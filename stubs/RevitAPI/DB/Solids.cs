@@ -87,6 +87,7 @@ namespace Autodesk.Revit.DB
     {
         public XYZ XYZPoint { get; set; }
         public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
         public double Distance { get; set; }
     }
 

@@ -1,0 +1,53 @@
+// Stand-in for Revit's API: walls and their curtain grids (panels, mullions, grid lines), and the
+// projection of a point onto a curve.
+namespace Autodesk.Revit.DB
+{
+    public partial class Wall : Element
+    {
+        public Wall(Document doc) : base(doc) { }
+        /// <summary>The curtain grid of a curtain wall; null for a basic wall.</summary>
+        public CurtainGrid CurtainGrid { get; set; }
+    }
+
+    public partial class WallType : ElementType { public WallType(Document doc) : base(doc) { } }
+
+    /// <summary>A curtain wall's grid: the ids of its grid lines, panels and mullions, set by whoever builds the model.</summary>
+    public partial class CurtainGrid
+    {
+        public List<ElementId> UGridLineIds { get; } = new();
+        public List<ElementId> VGridLineIds { get; } = new();
+        public List<ElementId> PanelIds { get; } = new();
+        public List<ElementId> MullionIds { get; } = new();
+        public ICollection<ElementId> GetUGridLineIds() => UGridLineIds.ToList();
+        public ICollection<ElementId> GetVGridLineIds() => VGridLineIds.ToList();
+        public ICollection<ElementId> GetPanelIds() => PanelIds.ToList();
+        public ICollection<ElementId> GetMullionIds() => MullionIds.ToList();
+    }
+
+    public partial class CurtainGridLine : Element
+    {
+        public CurtainGridLine(Document doc) : base(doc) { }
+        public Curve FullCurve { get; set; }
+    }
+
+    public partial class Mullion : FamilyInstance
+    {
+        public Mullion(Document doc) : base(doc) { }
+        public Curve LocationCurve => (Location as LocationCurve)?.Curve;
+    }
+
+    public abstract partial class Curve
+    {
+        /// <summary>The nearest point of the curve: its parameter (a length along a line) and distance.</summary>
+        public virtual IntersectionResult Project(XYZ point)
+        {
+            double best = 0, dist = double.MaxValue;
+            for (int i = 0; i <= 1000; i++)
+            {
+                double d = Evaluate(i / 1000.0, true).DistanceTo(point);
+                if (d < dist) { dist = d; best = i / 1000.0; }
+            }
+            return new IntersectionResult { Parameter = best * Length, XYZPoint = Evaluate(best, true), Distance = dist };
+        }
+    }
+}
