@@ -25,6 +25,14 @@ public sealed class HubActionCatalog
         var c = new HubActionCatalog();
         SelectionActions.Register(c, doc);
         DataActions.Register(c, doc);
+        ModelActions.Register(c, doc);
+        WallActions.Register(c, doc);
+        WallSmartActions.Register(c, doc);
+        FloorSmartActions.Register(c, doc);
+        CeilingActions.Register(c, doc);
+        RoofActions.Register(c, doc);
+        StructureSmartActions.Register(c, doc);
+        RecipeActions.Register(c, doc);
         CategoryActions.Register(c, doc);
         SpatialSmartActions.Register(c, doc);
         CurtainWallSmartActions.Register(c, doc);

@@ -34,7 +34,7 @@ public class CategoryActionTests
     public void Type_swap_skips_a_type_the_element_cannot_take()
     {
         var doc = new Document();
-        var a = doc.Type<ElementType>(OST_Stairs, "F", "A");
+        var a = doc.Type<FamilySymbol>(OST_Stairs, "F", "A");
         var odd = doc.Put<FamilyInstance>(OST_Stairs).Typed(a);
         doc.Type<ElementType>(OST_Stairs, "F", "B");
         Assert.Equal("Changed 0 stairs to F : B, 1 skipped (type not valid for element)", doc.Do("stair.type", new[] { odd }, ("type", "F : B")));

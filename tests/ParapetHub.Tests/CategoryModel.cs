@@ -32,13 +32,6 @@ public static class CategoryModel
         return e;
     }
 
-    /// <summary>Changes the model inside a committed transaction, as a model builder would.</summary>
-    public static void Edit(this Document doc, Action change)
-    {
-        using var t = new Transaction(doc, "build");
-        t.Start(); change(); t.Commit();
-    }
-
     /// <summary>Runs the action of the key on the targets with the inputs set.</summary>
     public static string Do(this Document doc, string key, IEnumerable<Element> targets, params (string, object)[] inputs) =>
         HubRun.RunOn(HubRun.Action(doc, key).Set(inputs), doc, targets);

@@ -1,15 +1,12 @@
-// Stand-in for Revit's API: walls and their curtain grids (panels, mullions, grid lines), and the
+// Stand-in for Revit's API: curtain grids of walls (panels, mullions, grid lines), and the
 // projection of a point onto a curve.
 namespace Autodesk.Revit.DB
 {
-    public partial class Wall : Element
+    public partial class Wall
     {
-        public Wall(Document doc) : base(doc) { }
         /// <summary>The curtain grid of a curtain wall; null for a basic wall.</summary>
         public CurtainGrid CurtainGrid { get; set; }
     }
-
-    public partial class WallType : ElementType { public WallType(Document doc) : base(doc) { } }
 
     /// <summary>A curtain wall's grid: the ids of its grid lines, panels and mullions, set by whoever builds the model.</summary>
     public partial class CurtainGrid

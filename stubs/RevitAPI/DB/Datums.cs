@@ -18,23 +18,4 @@ namespace Autodesk.Revit.DB
             Change(!show, v => { if (v) _bubbles.Add((view.Id, end)); else _bubbles.Remove((view.Id, end)); }, show);
         }
     }
-
-    public partial class Grid : DatumPlane
-    {
-        public Grid(Document doc) : base(doc) { }
-        /// <summary>The grid line, plain data set by whoever builds the model.</summary>
-        public Curve Curve { get; set; }
-    }
-
-    public partial class Line
-    {
-        /// <summary>Distance from a point to the line: to the infinite line when unbound, else to the segment.</summary>
-        public double Distance(XYZ p)
-        {
-            var d = _b - _a; double len2 = d.DotProduct(d);
-            double t = (p - _a).DotProduct(d) / len2;
-            if (!_unbound) t = Math.Clamp(t, 0, 1);
-            return p.DistanceTo(_a + d * t);
-        }
-    }
 }

@@ -43,7 +43,6 @@ namespace Autodesk.Revit.DB
     public partial class Line : Curve
     {
         readonly XYZ _a, _b;
-        bool _unbound;
         Line(XYZ a, XYZ b) { _a = a; _b = b; }
         public static Line CreateBound(XYZ a, XYZ b)
         {

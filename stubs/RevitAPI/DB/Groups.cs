@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: groups, design options and which types an element may take.
+// Stand-in for Revit's API: groups and design options.
 namespace Autodesk.Revit.DB
 {
     public partial class Group : Element
@@ -23,10 +23,5 @@ namespace Autodesk.Revit.DB
     public partial class Element
     {
         public DesignOption DesignOption { get; set; }
-
-        /// <summary>A type of the element's own category and kind (a family symbol for a family instance).</summary>
-        public bool IsValidType(ElementId typeId) =>
-            Document?.GetElement(typeId) is ElementType t && t.Category?.Id == Category?.Id
-            && (this is not FamilyInstance || t is FamilySymbol);
     }
 }

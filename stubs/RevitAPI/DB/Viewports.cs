@@ -4,10 +4,9 @@ namespace Autodesk.Revit.DB
 {
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
 
-    public partial class Viewport : Element
+    public partial class Viewport
     {
         ViewportRotation _rotation;
-        public Viewport(Document doc) : base(doc) { }
         public ViewportRotation Rotation { get => _rotation; set => Change(_rotation, v => _rotation = v, value); }
     }
 
