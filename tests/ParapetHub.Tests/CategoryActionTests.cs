@@ -253,7 +253,7 @@ public class CategoryActionTests
     {
         var doc = new Document();
         var one = doc.Put<Dimension>(OST_Dimensions); doc.Edit(() => one.ValueOverride = "EQ");
-        var multi = doc.Put<Dimension>(OST_Dimensions); multi.Segments.Add(new DimensionSegment(multi)); multi.Segments.Add(new DimensionSegment(multi));
+        var multi = doc.Put<Dimension>(OST_Dimensions); multi.AddSegment(1); multi.AddSegment(2);
         Assert.Equal("Clear value overrides on 1 dimension, 1 skipped (nothing to change)", doc.Do("dim.override", new[] { one, multi }));
         Assert.Equal("", one.ValueOverride);
         Assert.Equal("Set prefix / suffix on 2 dimensions", doc.Do("dim.override", new[] { one, multi }, ("what", "Set prefix / suffix"), ("prefix", "±")));
@@ -317,7 +317,7 @@ public class CategoryActionTests
         var doc = new Document();
         var wall = doc.Put<Element>(OST_Walls);
         var door = doc.Put<FamilyInstance>(OST_Doors); door.Host = wall;
-        var face = doc.Put<FamilyInstance>(OST_LightingFixtures); face.HostFace = new Reference(wall.Id);
+        var face = doc.Put<FamilyInstance>(OST_LightingFixtures); face.HostFace = new Reference(wall);
         var free = doc.Put<FamilyInstance>(OST_Furniture);
         Assert.Equal("Walls 1 · Face 1 · None 1 (unhosted selected), 1 skipped (not a family instance)", doc.Do("fam.hosts", new[] { door, face, free, wall }));
         free.DesignOption = doc.Put<DesignOption>(OST_Furniture, "Option 2");

@@ -68,6 +68,12 @@ public static class Model
 {
     public static Category Cat(this Document doc, BuiltInCategory bic) => Category.GetCategory(doc, bic);
 
+    /// <summary>A change to the model made in a transaction of its own.</summary>
+    public static void Edit(this Document doc, Action change)
+    {
+        using var t = new Transaction(doc, "edit"); t.Start(); change(); t.Commit();
+    }
+
     public static Level Level(this Document doc, string name, double elevation) =>
         doc.Add(new Level(doc) { Name = name, Elevation = elevation, Category = doc.Cat(BuiltInCategory.OST_Levels) });
 

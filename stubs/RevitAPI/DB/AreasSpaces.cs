@@ -2,9 +2,8 @@
 // Boundaries are plain data set by whoever builds the model.
 namespace Autodesk.Revit.DB
 {
-    public partial class Area : SpatialElement
+    public partial class Area
     {
-        public Area(Document doc) : base(doc) { }
         public AreaScheme AreaScheme { get; set; }
     }
 
@@ -32,10 +31,9 @@ namespace Autodesk.Revit.DB
 
     public enum SpatialElementTagOrientation { Horizontal, Vertical }
 
-    public partial class SpatialElementTag : Element
+    public partial class SpatialElementTag
     {
         bool _leader; SpatialElementTagOrientation _orientation;
-        public SpatialElementTag(Document doc) : base(doc) { }
         public bool HasLeader { get => _leader; set => Change(_leader, v => _leader = v, value); }
         public SpatialElementTagOrientation TagOrientation { get => _orientation; set => Change(_orientation, v => _orientation = v, value); }
     }
@@ -43,9 +41,8 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public partial class Space : SpatialElement
+    public partial class Space
     {
-        public Space(Document doc) : base(doc) { }
         public Zone Zone { get; set; }
     }
 

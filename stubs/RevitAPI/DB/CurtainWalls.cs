@@ -1,5 +1,4 @@
-// Stand-in for Revit's API: curtain grids of walls (panels, mullions, grid lines), and the
-// projection of a point onto a curve.
+// Stand-in for Revit's API: curtain grids of walls (panels, mullions, grid lines).
 namespace Autodesk.Revit.DB
 {
     public partial class Wall
@@ -31,20 +30,5 @@ namespace Autodesk.Revit.DB
     {
         public Mullion(Document doc) : base(doc) { }
         public Curve LocationCurve => (Location as LocationCurve)?.Curve;
-    }
-
-    public abstract partial class Curve
-    {
-        /// <summary>The nearest point of the curve: its parameter (a length along a line) and distance.</summary>
-        public virtual IntersectionResult Project(XYZ point)
-        {
-            double best = 0, dist = double.MaxValue;
-            for (int i = 0; i <= 1000; i++)
-            {
-                double d = Evaluate(i / 1000.0, true).DistanceTo(point);
-                if (d < dist) { dist = d; best = i / 1000.0; }
-            }
-            return new IntersectionResult { Parameter = best * Length, XYZPoint = Evaluate(best, true), Distance = dist };
-        }
     }
 }

@@ -14,10 +14,4 @@ namespace Autodesk.Revit.DB
         /// <summary>The face the instance is hosted on, set by whoever builds the model.</summary>
         public Reference HostFace { get; set; }
     }
-
-    public partial class Reference
-    {
-        public Reference(ElementId elementId) { ElementId = elementId; }
-        public ElementId ElementId { get; }
-    }
 }
