@@ -48,6 +48,7 @@ public sealed class HubActionCatalog
         CurtainWallSmartActions.Register(c, doc);
         StairRailingActions.Register(c, doc);
         CoordinationActions.Register(c, doc);
+        TypeSmartActions.Register(c, doc);
         return c;
     }
 }

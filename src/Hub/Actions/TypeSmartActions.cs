@@ -242,7 +242,7 @@ internal static partial class TypeSmartActions
             Preview = ctx =>
             {
                 var unused = Unused(ctx, out var fams, out var used);
-                return (ctx.Flag("delete") ? "Deletes " : "Reports ") + HubRunContext.N(unused.Count, "unused type") + " in " + HubRunContext.N(fams, "family") + " (" + used + " in use)\n"
+                return (ctx.Flag("delete") ? "Deletes " : "Reports ") + HubRunContext.N(unused.Count, "unused type") + " in " + HubRunContext.N(fams, "family", "families") + " (" + used + " in use)\n"
                     + HubCompat.Lines(unused.Select(TypeLabel), 12, "→ ");
             },
             Run = ctx =>
@@ -250,7 +250,7 @@ internal static partial class TypeSmartActions
                 var unused = Unused(ctx, out var fams, out var used);
                 // Without the delete tick, Run only reports and changes nothing.
                 if (!ctx.Flag("delete"))
-                    return HubRunContext.N(unused.Count, "unused type") + " in " + HubRunContext.N(fams, "family") + " (" + used + " in use)\n" + HubCompat.Lines(unused.Select(TypeLabel), 12, "→ ");
+                    return HubRunContext.N(unused.Count, "unused type") + " in " + HubRunContext.N(fams, "family", "families") + " (" + used + " in use)\n" + HubCompat.Lines(unused.Select(TypeLabel), 12, "→ ");
                 int done = 0;
                 var failed = new List<string>();
                 foreach (var t in unused)
@@ -285,7 +285,7 @@ internal static partial class TypeSmartActions
                     if (!counts.TryGetValue(t.Id, out var list) || list.Count == 0) return TypeLabel(t) + " · 0 instances";
                     // Instances without a level name show as "no level". Levels are listed busiest
                     // first, five at most.
-                    var byLevel = list.GroupBy(e => LevelName(ctx.Doc, e)).OrderByDescending(g => g.Count())
+                    var byLevel = list.GroupBy(e => SlabShared.LevelOf(ctx.Doc, e)?.Name ?? "").OrderByDescending(g => g.Count())
                         .Select(g => (g.Key.Length == 0 ? "no level" : g.Key) + " ×" + g.Count());
                     return TypeLabel(t) + " · " + HubRunContext.N(list.Count, "instance") + " · " + string.Join(", ", byLevel.Take(5));
                 }).ToList();

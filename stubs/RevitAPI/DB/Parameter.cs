@@ -36,7 +36,7 @@ namespace Autodesk.Revit.DB
             StorageType.String => SpecTypeId.Text,
             StorageType.Integer => SpecTypeId.Integer,
             StorageType.Double => SpecTypeId.Number,
-            StorageType.ElementId => SpecTypeId.Reference,
+            StorageType.ElementId => new ForgeTypeId("spec:reference"),
             _ => new ForgeTypeId("")
         };
 

@@ -21,7 +21,10 @@ namespace Autodesk.Revit.DB
     {
         public static readonly ForgeTypeId Length = new("spec:length"), Area = new("spec:area"), Volume = new("spec:volume"),
             Angle = new("spec:angle"), Number = new("spec:number"), Text = new("spec:text"), Integer = new("spec:int"),
-            YesNo = new("spec:yesno"), Reference = new("spec:reference");
+            YesNo = new("spec:yesno");
+
+        /// <summary>Element-id specs: what kind of element the value points at.</summary>
+        public static class Reference { public static readonly ForgeTypeId Material = new("spec:reference:material"); }
     }
 
     public static class UnitTypeId

@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
     public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
     public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
 
-    public partial class WallType : ElementType
+    public partial class WallType : HostObjAttributes
     {
         public WallType(Document doc) : base(doc) { }
         public WallKind Kind { get; set; } = WallKind.Basic;
