@@ -309,10 +309,10 @@ namespace RevitElementHub.Hub.Actions
                 string name = TypeName(ctx.Doc, i);
                 // The first matching rule wins, so a catch-all '*' line must come last or it hides
                 // the rules after it. No match yields the default tuple, whose workset is null.
-                var rule = rules.FirstOrDefault(r => SheetSmartActions.Wild(r.pattern, name));
-                if (rule.workset == null) { noRule++; continue; }
+                var rule = rules.FirstOrDefault(r => SheetSmartActions.Wild(r.key, name));
+                if (rule.value == null) { noRule++; continue; }
                 // Only user worksets are candidates, and names match regardless of case.
-                var ws = wss.FirstOrDefault(w => string.Equals(w.Name, rule.workset, StringComparison.OrdinalIgnoreCase));
+                var ws = wss.FirstOrDefault(w => string.Equals(w.Name, rule.value, StringComparison.OrdinalIgnoreCase));
                 if (ws == null) { noWs++; continue; }
                 if (i.WorksetId == ws.Id) same++; else plan.Add((i, ws));
                 // Each link type is queued at most once, by the first instance of it that reaches
