@@ -349,4 +349,16 @@ public class CategoryActionTests
         Assert.Equal("Rotated 1 viewport, 1 skipped (already Clockwise)", doc.Do("viewport.rotate", new[] { vp, vp }, ("rot", "90° clockwise")));
         Assert.Equal(ViewportRotation.Clockwise, vp.Rotation);
     }
+
+    [Fact]
+    public void Grid_letters_run_past_z_and_levels_shift_in_document_units()
+    {
+        var doc = new Document { LengthUnit = UnitTypeId.Millimeters };
+        var grids = new[] { 0, 10 }.Select(x => { var g = doc.Put<Grid>(OST_Grids, "g" + x); g.Curve = Line.CreateBound(new XYZ(x, 0, 0), new XYZ(x, 9, 0)); return (Element)g; }).ToList();
+        Assert.Equal("Renamed 2 grids", doc.Do("grid.rename", grids, ("start", 26)));
+        Assert.Equal(new[] { "Z", "AA" }, grids.Select(g => g.Name));
+        var l = doc.Level("L1", 0);
+        Assert.Equal("Shifted 1 level by 3048 mm", doc.Do("level.shift", new[] { l }, ("dz", 3048)));
+        Assert.Equal(10, l.Elevation, 9);
+    }
 }

@@ -138,4 +138,17 @@ public class CurtainWallActionTests
         Assert.Equal("4 panels, 90 SF in 1 group\n→ Glazed · ×4 · 90 SF", d.Do("cw.areabytype", new[] { f.Wall }));
         Assert.Equal("4 panels, 90 SF in 1 group\n→ " + f.Wall.Id + " CW · Glazed · ×4 · 90 SF", d.Do("cw.areabytype", new[] { f.Wall }, ("perwall", true)));
     }
+
+    [Fact]
+    public void Metric_rules_are_read_in_millimetres_and_invalid_targets_fail()
+    {
+        var f = new Facade(); var d = f.Doc;
+        d.LengthUnit = UnitTypeId.Millimeters;
+        d.Type<WallType>(OST_Walls, "Basic Wall", "Generic");
+        Assert.Equal("Changed 2 panels, 2 skipped (no matching rule)", d.Do("cw.panelbyposition", new[] { f.Wall }, ("rules", "row 1 -> Spandrel")));
+        Assert.Equal("Changed 2 panels, 2 skipped (already right)", d.Do("cw.panelbysize", new[] { f.Wall }, ("rules", "1500-1600 x 1200-1220 -> Spandrel")));
+        Assert.Equal("Changed 0 panels, 4 failed (" + f.Panels[0].Id + ": type not valid; " + f.Panels[1].Id + ": type not valid; " + f.Panels[2].Id + ": type not valid +1)",
+            d.Do("cw.panelbysize", new[] { f.Wall }, ("rules", "* x * -> Basic Wall : Generic")));
+        Assert.StartsWith("4 of 4 panels outside the range, checked in the grid\n→ " + f.Panels[0].Id + " · width 1524 mm > 1500 mm", d.Do("cw.panelsizecheck", new[] { f.Wall }, ("wmax", 1500)));
+    }
 }
