@@ -19,14 +19,16 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
-        public virtual Location Location { get; set; }
+        Location _location;
+        public virtual Location Location { get => _location; set { _location = value; if (value != null) value.Owner = this; } }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
         public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>Bounding box as plain data, set by whoever builds the model.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
-        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
+        /// <summary>In a view, only what the view shows has a box.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view) => view == null || view.Shows(this) ? BoundingBox : null;
 
         public virtual string Name
         {
