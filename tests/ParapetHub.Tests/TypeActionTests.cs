@@ -95,7 +95,8 @@ public class TypeActionTests
     public void Unused_sibling_types_are_reported_then_deleted()
     {
         var (doc, a, b, c, desk) = Desks();
-        Assert.Equal("Reports 2 unused types in 1 family (1 in use)\n→ Desk : B\n→ Desk : C", doc.Peek("type.unusedcheck", new[] { desk }));
+        var chair = doc.Put<FamilySymbol>(OST_Furniture, "Task"); chair.Family = doc.Put<Family>(OST_Furniture, "Chair");
+        Assert.Equal("Reports 3 unused types in 2 families (1 in use)\n→ Chair : Task\n→ Desk : B\n→ Desk : C", doc.Peek("type.unusedcheck", new Element[] { desk, chair }));
         Assert.Equal("Deleted 2 unused types (1 in use kept)", doc.Do("type.unusedcheck", new[] { desk }, ("delete", true)));
         Assert.Equal((true, false, false), (a.IsValidObject, b.IsValidObject, c.IsValidObject));
     }
