@@ -1,5 +1,4 @@
-// Stand-in for Revit's API: prefix and suffix of dimensions, spatial tag leaders, line styles and
-// filled regions.
+// Stand-in for Revit's API: prefix and suffix of dimensions, line styles and filled regions.
 namespace Autodesk.Revit.DB
 {
     public partial class Dimension

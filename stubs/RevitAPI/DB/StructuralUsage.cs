@@ -1,4 +1,5 @@
-// Stand-in for Revit's API: structural usage and justification of framing.
+// Stand-in for Revit's API: structural usage and justification of framing, and the face an instance
+// is hosted on.
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralInstanceUsage { Automatic, Girder, Joist, Purlin, HorizontalBracing, KickerBracing, TrussChord, TrussWeb, Other }
