@@ -50,7 +50,8 @@ namespace Autodesk.Revit.DB
     {
         TagOrientation _orientation;
         public TagOrientation TagOrientation { get => _orientation; set => Change(_orientation, v => _orientation = v, value); }
-        public bool HasLeader { get; set; }
+        bool _leader;
+        public bool HasLeader { get => _leader; set => Change(_leader, v => _leader = v, value); }
 
         /// <summary>Elements in linked models this tag marks (plain data).</summary>
         public List<LinkElementId> TaggedLinkIds { get; set; } = new();
