@@ -44,6 +44,12 @@ public sealed class HubActionCatalog
         DocumentationActions.Register(c, doc);
         GridLevelSmartActions.Register(c, doc);
         RecipeActions.Register(c, doc);
+        CategoryActions.Register(c, doc);
+        SpatialSmartActions.Register(c, doc);
+        CurtainWallSmartActions.Register(c, doc);
+        StairRailingActions.Register(c, doc);
+        CoordinationActions.Register(c, doc);
+        TypeSmartActions.Register(c, doc);
         return c;
     }
 }

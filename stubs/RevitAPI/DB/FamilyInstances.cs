@@ -68,9 +68,9 @@ namespace Autodesk.Revit.DB
         /// <summary>The nearest point of the curve to the point, from 256 points along it.</summary>
         public virtual IntersectionResult Project(XYZ point)
         {
-            XYZ best = null;
-            for (int i = 0; i <= 256; i++) { var q = Evaluate(i / 256.0, true); if (best == null || q.DistanceTo(point) < best.DistanceTo(point)) best = q; }
-            return new IntersectionResult { XYZPoint = best, Distance = best.DistanceTo(point) };
+            XYZ best = null; double at = 0;
+            for (int i = 0; i <= 256; i++) { var q = Evaluate(i / 256.0, true); if (best == null || q.DistanceTo(point) < best.DistanceTo(point)) { best = q; at = i / 256.0; } }
+            return new IntersectionResult { XYZPoint = best, Distance = best.DistanceTo(point), Parameter = at * Length };
         }
     }
 
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
             var d = _b - _a;
             double t = Math.Clamp((p - _a).DotProduct(d) / d.DotProduct(d), 0, 1);
             var q = _a + d * t;
-            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p) };
+            return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p), Parameter = t * d.GetLength() };
         }
     }
 }
