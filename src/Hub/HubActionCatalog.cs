@@ -50,6 +50,7 @@ public sealed class HubActionCatalog
         StairRailingActions.Register(c, doc);
         CoordinationActions.Register(c, doc);
         TypeSmartActions.Register(c, doc);
+        LinkActions.Register(c, doc);
         return c;
     }
 }
