@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
     public partial class GraphicsStyle : Element
     {
         public GraphicsStyle(Document doc) : base(doc) { }
-        public Category GraphicsStyleCategory { get; set; }
         public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 

@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
     {
         public BoundarySegment(Curve curve, ElementId elementId = null) { _curve = curve; ElementId = elementId ?? ElementId.InvalidElementId; }
         readonly Curve _curve;
-        public Curve GetCurve() => _curve;
         public ElementId ElementId { get; }
     }
 

@@ -18,9 +18,6 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType { get; }
         public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new();
-        public bool AllowsBoundParameters { get; set; } = true;
-        public bool IsTagCategory => Name != null && Name.EndsWith(" Tags");
-        public Color LineColor { get; set; }
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
         public static Category GetCategory(Document doc, ElementId id) =>

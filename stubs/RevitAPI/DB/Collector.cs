@@ -80,14 +80,9 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
         public FilteredElementCollector WherePasses(ElementFilter f) => Where(f.PassesFilter);
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { var set = ids.ToHashSet(); return Where(e => !set.Contains(e.Id)); }
-        public FilteredElementCollector UnionWith(FilteredElementCollector other) { _items = _items.Union(other._items).OrderBy(e => e.Id.Value).ToList(); return this; }
-        public FilteredElementCollector IntersectWith(FilteredElementCollector other) { _items = _items.Intersect(other._items).ToList(); return this; }
 
         public IList<Element> ToElements() => _items.ToList();
         public ICollection<ElementId> ToElementIds() => _items.Select(e => e.Id).ToList();
-        public Element FirstElement() => _items.FirstOrDefault();
-        public ElementId FirstElementId() => _items.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public int GetElementCount() => _items.Count();
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Feet;
         public Units GetUnits() => _units ??= new Units(LengthUnit);
         Units _units;
-        public void SetUnits(Units units) => _units = units;
 
         public PhaseArray Phases => new(Elements.OfType<Phase>().OrderBy(p => p.Id.Value));
 
@@ -81,8 +80,6 @@ namespace Autodesk.Revit.DB
         }
 
         internal void Undo(Action undo) => OpenTransaction?.UndoLog.Add(undo);
-
-        public void Regenerate() { }
         public bool Close(bool save = false) { IsValidObject = false; return true; }
         public override string ToString() => Title;
     }

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public virtual Location Location { get => _location; set { _location = value; if (value != null) value.Owner = this; } }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;
         public ElementId CreatedPhaseId { get; set; } = ElementId.InvalidElementId;
-        public ElementId DemolishedPhaseId { get; set; } = ElementId.InvalidElementId;
 
         /// <summary>Bounding box as plain data, set by whoever builds the model.</summary>
         public BoundingBoxXYZ BoundingBox { get; set; }
@@ -58,7 +57,6 @@ namespace Autodesk.Revit.DB
         public virtual void ChangeTypeId(ElementId typeId) => Change(_typeId, v => _typeId = v, typeId);
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); s.AddRange(_params); return s; } }
-        public IList<Parameter> GetOrderedParameters() => _params.ToList();
 
         public Parameter AddParameter(Parameter p)
         {
@@ -71,7 +69,6 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter bip) => _builtIn.TryGetValue(bip, out var p) ? p : null;
         public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => _params.Where(p => p.Definition.Name == name).ToList();
 
         public override string ToString() => GetType().Name + " " + Id + " " + Name;
     }

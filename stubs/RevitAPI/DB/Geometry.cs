@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public XYZ Negate() => new(-X, -Y, -Z);
         public bool IsAlmostEqualTo(XYZ o, double tol = 1e-9) => DistanceTo(o) <= tol;
         public bool IsZeroLength() => GetLength() < 1e-9;
-        public double AngleTo(XYZ o) { double d = GetLength() * o.GetLength(); return d == 0 ? 0 : Math.Acos(Math.Clamp(DotProduct(o) / d, -1, 1)); }
         public static XYZ operator +(XYZ a, XYZ b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => a.Negate();
@@ -34,7 +33,6 @@ namespace Autodesk.Revit.DB
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
         public bool IsBound => true;
         public abstract Curve CreateTransformed(Transform t);
         public abstract XYZ Evaluate(double parameter, bool normalized);

@@ -6,8 +6,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementType(Document doc) : base(doc) { }
         public virtual string FamilyName { get; set; } = "";
-        public bool CanBeDeleted => true;
-        public bool CanBeRenamed => true;
         public virtual ElementType Duplicate(string name)
         {
             if (Document.Elements.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Name == name && t.FamilyName == FamilyName))
@@ -34,9 +32,7 @@ namespace Autodesk.Revit.DB
     public partial class Family : Element
     {
         public Family(Document doc) : base(doc) { }
-        public Category FamilyCategory { get => Category; set => Category = value; }
         public bool IsEditable { get; set; } = true;
-        public bool IsInPlace { get; set; }
         public ISet<ElementId> GetFamilySymbolIds() =>
             Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
     }
@@ -55,9 +51,7 @@ namespace Autodesk.Revit.DB
         public FamilyInstance(Document doc) : base(doc) { }
         public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
         public Element Host { get; set; }
-        public Element SuperComponent { get; set; }
         public bool FacingFlipped { get; set; }
-        public bool HandFlipped { get; set; }
     }
 
     public partial class Level : DatumPlane
@@ -65,7 +59,6 @@ namespace Autodesk.Revit.DB
         double _elevation;
         public Level(Document doc) : base(doc) { }
         public double Elevation { get => _elevation; set => Change(_elevation, v => _elevation = v, value); }
-        public double ProjectElevation => Elevation;
         public static Level Create(Document doc, double elevation)
         {
             doc.Modify();
@@ -134,7 +127,6 @@ namespace Autodesk.Revit.DB
         IEnumerable<Workset> _items;
         public FilteredWorksetCollector(Document doc) { _items = doc.Worksets; }
         public FilteredWorksetCollector OfKind(WorksetKind kind) { _items = _items.Where(w => w.Kind == kind).ToList(); return this; }
-        public IList<Workset> ToWorksets() => _items.ToList();
         public IEnumerator<Workset> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -144,8 +136,6 @@ namespace Autodesk.Revit.DB
     public class WorksharingTooltipInfo
     {
         public string Owner { get; set; } = "";
-        public string Creator { get; set; } = "";
-        public string LastChangedBy { get; set; } = "";
     }
 
     /// <summary>Who owns an element in a workshared model: the stand-in keeps owners per element id.</summary>

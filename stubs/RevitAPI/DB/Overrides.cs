@@ -61,7 +61,6 @@ namespace Autodesk.Revit.DB
     public partial class View3D
     {
         BoundingBoxXYZ _section;
-        public bool IsSectionBoxActive => _section != null;
         public BoundingBoxXYZ GetSectionBox() => _section;
         public void SetSectionBox(BoundingBoxXYZ box) => Change(_section, v => _section = v, box);
 
@@ -85,7 +84,6 @@ namespace Autodesk.Revit.DB
         readonly Dictionary<ElementTypeGroup, ElementId> _defaultElementTypes = new();
         public ElementId GetDefaultElementTypeId(ElementTypeGroup group) =>
             _defaultElementTypes.TryGetValue(group, out var id) && GetElement(id) != null ? id : ElementId.InvalidElementId;
-        public void SetDefaultElementTypeId(ElementTypeGroup group, ElementId typeId) { Modify(); _defaultElementTypes[group] = typeId; }
     }
 
     public class FillPattern

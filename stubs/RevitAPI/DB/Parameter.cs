@@ -48,7 +48,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public Element Element { get; internal set; }
         public bool HasValue => _value != null;
-        public bool UserModifiable => !IsReadOnly;
 
         /// <summary>Sets the stored value without a transaction (for building a model).</summary>
         public Parameter Init(object value) { _value = Coerce(value); return this; }

@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
     }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
@@ -30,7 +29,6 @@ namespace Autodesk.Revit.DB
         readonly GeometryElement _symbolGeometry;
         public GeometryInstance(GeometryElement symbolGeometry, Transform transform) { _symbolGeometry = symbolGeometry; Transform = transform; }
         public Transform Transform { get; }
-        public GeometryElement GetSymbolGeometry() => _symbolGeometry;
         public GeometryElement GetInstanceGeometry() => new(_symbolGeometry.Select(o => o is Solid s ? s.Transformed(Transform) : o));
     }
 
@@ -46,7 +44,6 @@ namespace Autodesk.Revit.DB
         public Solid(IEnumerable<Face> faces, double volume) { Faces = new FaceArray(faces); Volume = volume; }
         public FaceArray Faces { get; }
         public double Volume { get; }
-        public double SurfaceArea => Faces.Sum(f => f.Area);
 
         /// <summary>A box between two corners: six planar faces, outward normals.</summary>
         public static Solid Box(XYZ min, XYZ max)
@@ -97,7 +94,6 @@ namespace Autodesk.Revit.DB
         public abstract Mesh Triangulate();
         public abstract IntersectionResult Project(XYZ point);
         public abstract bool IsInside(UV point);
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
     }
 
     /// <summary>A planar polygon face (points in order).</summary>

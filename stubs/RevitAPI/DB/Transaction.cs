@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() => Status;
-        public bool HasStarted() => Status == TransactionStatus.Started;
-        public bool HasEnded() => Status is TransactionStatus.Committed or TransactionStatus.RolledBack;
         public bool IsValidObject => true;
 
         public TransactionStatus Start()

@@ -58,7 +58,6 @@ namespace Autodesk.Revit.DB
         }
         public FormatOptions GetFormatOptions(ForgeTypeId spec) =>
             _options.TryGetValue(spec, out var o) ? o : new FormatOptions(UnitTypeId.Feet);
-        public void SetFormatOptions(ForgeTypeId spec, FormatOptions options) => _options[spec] = options;
     }
 
     public static class UnitUtils

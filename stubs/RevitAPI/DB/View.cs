@@ -27,7 +27,6 @@ namespace Autodesk.Revit.DB
             if (unsupported) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The view type does not support this setting.");
             if (_template != ElementId.InvalidElementId) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The setting is controlled by the view template.");
         }
-        public ElementId GenLevelId => LevelId;
         public bool CanBePrinted => ViewType != ViewType.Schedule && ViewType != ViewType.Internal && ViewType != ViewType.ProjectBrowser && ViewType != ViewType.SystemBrowser;
 
         /// <summary>True when the view shows the element: its own annotation, or a model element it doesn't hide.</summary>

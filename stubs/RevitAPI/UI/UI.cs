@@ -152,7 +152,6 @@ namespace Autodesk.Revit.UI
         public List<ElementId> Shown { get; } = new();
         public void ShowElements(ICollection<ElementId> ids) { Shown.Clear(); Shown.AddRange(ids); }
         public void ShowElements(ElementId id) => ShowElements(new List<ElementId> { id });
-        public void RefreshActiveView() { }
     }
 
     public interface IExternalEventHandler
@@ -191,7 +190,5 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         public string VersionNumber { get; set; } = "2025";
-        public string VersionName => "Autodesk Revit " + VersionNumber;
-        public string Username { get; set; } = Environment.UserName;
     }
 }
