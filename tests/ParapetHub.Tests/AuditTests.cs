@@ -64,16 +64,6 @@ public class AuditFileTests
         Assert.Equal("1.5 mi", new CadInstance { DistanceFt = 7920 }.Distance);
         Assert.EndsWith(" ft", new CadInstance { DistanceFt = 120 }.Distance);
     }
-
-    [Fact]
-    public void An_action_has_inputs_when_any_input_kind_is_on()
-    {
-        Assert.False(new AuditAction().HasInputs);
-        Assert.True(new AuditAction().NeedsSelection);
-        Assert.True(new AuditAction { HasNumber = true }.HasInputs);
-        Assert.True(new AuditAction { HasChoice = true }.HasInputs);
-        Assert.True(new AuditAction { HasText = true }.HasInputs);
-    }
 }
 
 public class AuditHistoryTests

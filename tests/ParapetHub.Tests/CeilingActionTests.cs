@@ -61,10 +61,10 @@ public class CeilingActionTests : SlabModel
         var rows = new List<ElementId>();
         Assert.Equal("1 ceiling without a room, checked in the grid, 1 skipped (have a room)\n→ " + lost.Id + " A · L1 · A", HubRun.Action(doc, "ceil.noroom").RunOn(doc, new[] { c, lost }, rows));
         Assert.Equal(new[] { lost.Id }, rows);
-        var a = HubRun.Action(doc, "ceil.roomsnoceiling"); var app = new UIApplication(doc);
-        var r = a.Run(new HubRunContext { App = app, UiDoc = app.ActiveUIDocument, Doc = doc, Action = a, Targets = new List<Element> { c } });
+        UIDocument ui = null;
+        var r = HubRun.Action(doc, "ceil.roomsnoceiling").RunOn(doc, new[] { c }, fill: x => ui = x.UiDoc);
         Assert.Equal("1 room without a ceiling of 3 on 1 level (selected in Revit), 1 skipped (ignored by name)\n→ Store 2 · L1", r);
-        Assert.Equal(new[] { bareRoom.Id }, app.ActiveUIDocument.Selection.GetElementIds());
+        Assert.Equal(new[] { bareRoom.Id }, ui.Selection.GetElementIds());
     }
 
     [Fact]

@@ -15,7 +15,7 @@ public class LinkActionTests
         public readonly RevitLinkInstance A, B, S;
         public Links()
         {
-            Arch = Doc.Put<RevitLinkType>(OST_RvtLinks, "Arch.rvt").With("ws", 0, P.ELEM_PARTITION_PARAM); Arch.Path = Path.GetTempFileName();
+            Arch = Doc.Put<RevitLinkType>(OST_RvtLinks, "Arch.rvt").With("ws", 0, P.ELEM_PARTITION_PARAM); Arch.Path = typeof(Links).Assembly.Location; // any file that exists
             Str = Doc.Put<RevitLinkType>(OST_RvtLinks, "Str.rvt"); Str.Path = "/nowhere/Str.rvt"; Str.AttachmentType = AttachmentType.Attachment;
             RevitLinkInstance I(RevitLinkType t, string site) => Doc.Put<RevitLinkInstance>(OST_RvtLinks, t.Name + " : " + site).Typed(t).With("ws", 0, P.ELEM_PARTITION_PARAM);
             A = I(Arch, "Site A"); B = I(Arch, "Site B"); S = I(Str, "Site C");

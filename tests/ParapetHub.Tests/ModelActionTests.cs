@@ -11,10 +11,9 @@ public class ModelActionTests
     /// <summary>Runs a read-only action as RunAction does and hands back the Revit selection it left.</summary>
     static (string, ICollection<ElementId>) Select(Document doc, string key, IEnumerable<Element> targets, params (string, object)[] inputs)
     {
-        var a = HubRun.Action(doc, key).Set(inputs);
-        var app = new UIApplication(doc);
-        var ctx = new HubRunContext { App = app, UiDoc = app.ActiveUIDocument, Doc = doc, Action = a, Targets = targets.ToList() };
-        return (a.Run(ctx), app.ActiveUIDocument.Selection.GetElementIds());
+        UIDocument ui = null;
+        var r = HubRun.Action(doc, key).Set(inputs).RunOn(doc, targets, fill: c => ui = c.UiDoc);
+        return (r, ui.Selection.GetElementIds());
     }
 
     [Fact]

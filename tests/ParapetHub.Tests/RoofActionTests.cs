@@ -93,10 +93,10 @@ public class RoofActionTests : SlabModel
         var low = doc.Wall(t, l1, P(2, 5), P(8, 5), 8.5); var through = doc.Wall(t, l1, P(5, 1), P(5, 9), 12);
         var attached = doc.Wall(t, l1, P(1, 1), P(1, 9), 10).With("Attached", 1, BuiltInParameter.WALL_ATTR_ROOF_EXT_ROOF_STATUS);
         var outside = doc.Wall(t, l1, P(30, 0), P(40, 0), 10);
-        var a = HubRun.Action(doc, "roof.wallsbelow").Set(("gap", 3.0)); var app = new UIApplication(doc);
-        var r = a.Run(new HubRunContext { App = app, UiDoc = app.ActiveUIDocument, Doc = doc, Action = a, Targets = new List<Element> { roof } });
+        UIDocument ui = null;
+        var r = HubRun.Action(doc, "roof.wallsbelow").Set(("gap", 3.0)).RunOn(doc, new[] { roof }, fill: x => ui = x.UiDoc);
         Assert.Equal("2 unattached walls under 1 roof (selected in Revit), 1 skipped (already attached)\n→ " + low.Id + " W under " + roof.Id + " R · top 8.5'\n→ " + through.Id + " W under " + roof.Id + " R · top 12' (through the roof)", r);
-        Assert.Equal(new[] { low.Id, through.Id }, app.ActiveUIDocument.Selection.GetElementIds());
+        Assert.Equal(new[] { low.Id, through.Id }, ui.Selection.GetElementIds());
     }
 
     [Fact]

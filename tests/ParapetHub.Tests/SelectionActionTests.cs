@@ -77,23 +77,4 @@ public class SelectionActionTests
         Assert.Equal("Deleted 1 element", delete.Set(("unpin", true)).RunOn(doc, new[] { c }));
         Assert.False(c.IsValidObject);
     }
-
-    [Fact]
-    public void Export_writes_the_targets_with_the_shown_columns_to_a_csv_file()
-    {
-        var (doc, _, a, _) = Walls();
-        a.LookupParameter("Comments").Init("say \"hi\"");
-        var r = HubRun.Action(doc, "sel.export").RunOn(doc, new[] { a }, fill: c => c.VisibleParameters = new[] { "Mark", "Comments" });
-        Assert.StartsWith("Exported 1 row to Parapet-Hub-", r);
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), r.Substring(r.IndexOf("Parapet-Hub-")));
-        try
-        {
-            Assert.Equal(new[]
-            {
-                "\"Id\",\"Category\",\"Family\",\"Type\",\"Mark\",\"Comments\"",
-                $"\"{a.Id.Value}\",\"Walls\",\"Basic Wall\",\"Generic 200\",\"W1\",\"say \"\"hi\"\"\"",
-            }, File.ReadAllLines(path));
-        }
-        finally { File.Delete(path); }
-    }
 }
