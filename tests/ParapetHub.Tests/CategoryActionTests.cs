@@ -275,7 +275,7 @@ public class CategoryActionTests
     public void Cloud_revision_line_style_and_region_type()
     {
         var doc = new Document();
-        var rev = doc.Put<Revision>(OST_RevisionClouds); rev.SequenceNumber = 2; rev.Description = "Issue";
+        var rev = doc.Put<Revision>(OST_RevisionClouds); rev.SequenceNumber = 2; doc.Edit(() => rev.Description = "Issue");
         var cloud = doc.Put<RevisionCloud>(OST_RevisionClouds);
         Assert.Equal("Set 2 · Issue on 1 cloud", doc.Do("cloud.revision", new[] { cloud }));
         Assert.Equal(rev.Id, cloud.RevisionId);

@@ -96,7 +96,7 @@ public class SheetSmartActionTests
     public void Revision_report_per_sheet_and_per_revision()
     {
         var doc = new Document();
-        var r1 = doc.Revision(1, "First"); r1.RevisionDate = "2024-01-01"; var r2 = doc.Revision(2, "");
+        var r1 = doc.Revision(1, "First"); doc.Edit(() => r1.RevisionDate = "2024-01-01"); var r2 = doc.Revision(2, "");
         var a = doc.Sheet("A1", "One"); var b = doc.Sheet("A2", "Two"); var c = doc.Sheet("A3", "Three");
         doc.Edit(() => a.SetAdditionalRevisionIds(new[] { r2.Id, r1.Id }));
         doc.Add(new RevisionCloud(doc) { OwnerViewId = b.Id, RevisionId = r2.Id });

@@ -308,7 +308,7 @@ namespace RevitElementHub.Hub.Actions
             {
                 string name = TypeName(ctx.Doc, i);
                 // The first matching rule wins, so a catch-all '*' line must come last or it hides
-                // the rules after it. No match yields the default tuple, whose workset is null.
+                // the rules after it. No match yields the default tuple, whose value is null.
                 var rule = rules.FirstOrDefault(r => SheetSmartActions.Wild(r.key, name));
                 if (rule.value == null) { noRule++; continue; }
                 // Only user worksets are candidates, and names match regardless of case.

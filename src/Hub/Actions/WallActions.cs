@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using RevitElementHub.Hub.Engine;
 
 namespace RevitElementHub.Hub.Actions

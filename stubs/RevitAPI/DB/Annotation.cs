@@ -30,9 +30,8 @@ namespace Autodesk.Revit.DB
     public class LinkElementId
     {
         public LinkElementId(ElementId hostId) { HostElementId = hostId; }
-        public LinkElementId(ElementId linkInstanceId, ElementId linkedId) { LinkInstanceId = linkInstanceId; LinkedElementId = linkedId; }
+        public LinkElementId(ElementId linkInstanceId, ElementId linkedId) { LinkedElementId = linkedId; }
         public ElementId HostElementId { get; } = ElementId.InvalidElementId;
-        public ElementId LinkInstanceId { get; } = ElementId.InvalidElementId;
         public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 
@@ -41,7 +40,13 @@ namespace Autodesk.Revit.DB
         readonly Dictionary<ElementId, ElementId> _defaultTypes = new();
         public ElementId GetDefaultFamilyTypeId(ElementId categoryId) =>
             _defaultTypes.TryGetValue(categoryId, out var id) && GetElement(id) != null ? id : ElementId.InvalidElementId;
-        public void SetDefaultFamilyTypeId(ElementId categoryId, ElementId typeId) { Modify(); _defaultTypes[categoryId] = typeId; }
+        public void SetDefaultFamilyTypeId(ElementId categoryId, ElementId typeId)
+        {
+            Modify();
+            bool had = _defaultTypes.TryGetValue(categoryId, out var old);
+            Undo(() => { if (had) _defaultTypes[categoryId] = old; else _defaultTypes.Remove(categoryId); });
+            _defaultTypes[categoryId] = typeId;
+        }
 
         public Autodesk.Revit.Creation.Document Create => new(this);
     }

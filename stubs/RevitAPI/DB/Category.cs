@@ -49,7 +49,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Category get_Item(BuiltInCategory bic) => _all.TryGetValue(bic, out var c) ? c : null;
-        public Category get_Item(string name) => _all.Values.FirstOrDefault(c => c.Name == name);
         public int Size => _all.Count;
         public IEnumerator<Category> GetEnumerator() => _all.Values.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB
     public abstract class ElementFilter
     {
         public abstract bool PassesFilter(Element e);
-        public bool PassesFilter(Document doc, ElementId id) => doc.GetElement(id) is Element e && PassesFilter(e);
     }
 
     public class ElementCategoryFilter : ElementFilter

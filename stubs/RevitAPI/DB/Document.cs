@@ -21,12 +21,10 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsValidObject { get; private set; } = true;
         public bool IsModifiable => OpenTransaction != null;
-        public bool IsModified { get; private set; }
         public View ActiveView { get; set; }
         public Settings Settings { get; }
         public ForgeTypeId LengthUnit { get; set; } = UnitTypeId.Feet;
-        public Units GetUnits() => _units ??= new Units(LengthUnit);
-        Units _units;
+        public Units GetUnits() => new(LengthUnit);
 
         public PhaseArray Phases => new(Elements.OfType<Phase>().OrderBy(p => p.Id.Value));
 
@@ -38,7 +36,7 @@ namespace Autodesk.Revit.DB
             e.Document = this;
             e.Id = new ElementId(_nextId++);
             _elements[e.Id] = e;
-            if (OpenTransaction != null) { IsModified = true; Undo(() => _elements.Remove(e.Id)); }
+            if (OpenTransaction != null) Undo(() => _elements.Remove(e.Id));
             return e;
         }
 
@@ -76,11 +74,9 @@ namespace Autodesk.Revit.DB
         {
             if (OpenTransaction == null)
                 throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException("Attempt to modify the model outside of transaction.");
-            IsModified = true;
         }
 
         internal void Undo(Action undo) => OpenTransaction?.UndoLog.Add(undo);
-        public bool Close(bool save = false) { IsValidObject = false; return true; }
         public override string ToString() => Title;
     }
 

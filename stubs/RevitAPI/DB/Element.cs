@@ -67,7 +67,6 @@ namespace Autodesk.Revit.DB
         }
 
         public Parameter get_Parameter(BuiltInParameter bip) => _builtIn.TryGetValue(bip, out var p) ? p : null;
-        public Parameter get_Parameter(Guid guid) => _params.FirstOrDefault(p => p.IsShared && p.GUID == guid);
         public Parameter LookupParameter(string name) => _params.FirstOrDefault(p => p.Definition.Name == name);
 
         public override string ToString() => GetType().Name + " " + Id + " " + Name;

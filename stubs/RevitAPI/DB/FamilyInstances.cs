@@ -52,8 +52,9 @@ namespace Autodesk.Revit.DB
             switch (e.Location)
             {
                 case LocationPoint lp:
-                    e.Change((lp.Point, lp.Rotation, fi?.FacingOrientation), v => { lp.Point = v.Item1; lp.Rotation = v.Item2; if (fi != null) fi.FacingOrientation = v.Item3; },
-                        (Turn(lp.Point), lp.Rotation + angle, fi == null ? null : r.OfVector(fi.FacingOrientation)));
+                    lp.Point = Turn(lp.Point);
+                    lp.Rotation += angle;
+                    if (fi != null) e.Change(fi.FacingOrientation, v => fi.FacingOrientation = v, r.OfVector(fi.FacingOrientation));
                     break;
                 case LocationCurve lc:
                     lc.Curve = Line.CreateBound(Turn(lc.Curve.GetEndPoint(0)), Turn(lc.Curve.GetEndPoint(1)));
@@ -76,10 +77,12 @@ namespace Autodesk.Revit.DB
 
     public partial class Line
     {
+        /// <summary>To the segment, or to the whole line when it is unbound.</summary>
         public override IntersectionResult Project(XYZ p)
         {
             var d = _b - _a;
-            double t = Math.Clamp((p - _a).DotProduct(d) / d.DotProduct(d), 0, 1);
+            double t = (p - _a).DotProduct(d) / d.DotProduct(d);
+            if (!_unbound) t = Math.Clamp(t, 0, 1);
             var q = _a + d * t;
             return new IntersectionResult { XYZPoint = q, Distance = q.DistanceTo(p), Parameter = t * d.GetLength() };
         }
@@ -90,9 +93,9 @@ namespace Autodesk.Revit.DB
 {
     public partial class Document
     {
-        /// <summary>The room of the phase whose box (plain data on the room) holds the point.</summary>
+        /// <summary>The room of the phase (any phase when null) whose box (plain data on the room) holds the point.</summary>
         public Room GetRoomAtPoint(XYZ point, Phase phase) =>
-            Elements.OfType<Room>().FirstOrDefault(r => r.BoundingBox != null && (r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase?.Id)
+            Elements.OfType<Room>().FirstOrDefault(r => r.BoundingBox != null && (phase == null || r.CreatedPhaseId == ElementId.InvalidElementId || r.CreatedPhaseId == phase.Id)
                 && new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(point, 0));
     }
 }

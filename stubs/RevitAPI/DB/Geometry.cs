@@ -33,7 +33,7 @@ namespace Autodesk.Revit.DB
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public bool IsBound => true;
+        public virtual bool IsBound => true;
         public abstract Curve CreateTransformed(Transform t);
         public abstract XYZ Evaluate(double parameter, bool normalized);
     }
@@ -66,10 +66,13 @@ namespace Autodesk.Revit.DB
         public XYZ BasisZ { get; set; }
         public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY);
         public static Transform CreateTranslation(XYZ v) => new(v, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
+        /// <summary>A rotation about an axis through the origin (Rodrigues' formula).</summary>
         public static Transform CreateRotation(XYZ axis, double angle)
         {
+            var k = axis.Normalize();
             double c = Math.Cos(angle), s = Math.Sin(angle);
-            return new(XYZ.Zero, new XYZ(c, s, 0), new XYZ(-s, c, 0), XYZ.BasisZ);
+            XYZ Turn(XYZ v) => v * c + k.CrossProduct(v) * s + k * (k.DotProduct(v) * (1 - c));
+            return new(XYZ.Zero, Turn(XYZ.BasisX), Turn(XYZ.BasisY), Turn(XYZ.BasisZ));
         }
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
@@ -122,9 +125,11 @@ namespace Autodesk.Revit.DB
 
     public class LocationPoint : Location
     {
-        public LocationPoint(XYZ point, double rotation = 0) { Point = point; Rotation = rotation; }
-        public XYZ Point { get; set; }
-        public double Rotation { get; set; }
+        XYZ _point; double _rotation;
+        public LocationPoint(XYZ point, double rotation = 0) { _point = point; _rotation = rotation; }
+        /// <summary>Setting the point or rotation of an element's location is a model change.</summary>
+        public XYZ Point { get => _point; set { if (Owner != null) Owner.Change(_point, v => _point = v, value); else _point = value; } }
+        public double Rotation { get => _rotation; set { if (Owner != null) Owner.Change(_rotation, v => _rotation = v, value); else _rotation = value; } }
         public override bool Move(XYZ t) { Point = Point + t; return true; }
     }
 
@@ -134,7 +139,7 @@ namespace Autodesk.Revit.DB
         public LocationCurve(Curve curve) { _curve = curve; }
         /// <summary>Setting the curve of an element's location is a model change.</summary>
         public Curve Curve { get => _curve; set { if (Owner != null) Owner.Change(_curve, v => _curve = v, value); else _curve = value; } }
-        public override bool Move(XYZ t) { _curve = _curve.CreateTransformed(Transform.CreateTranslation(t)); return true; }
+        public override bool Move(XYZ t) { Curve = _curve.CreateTransformed(Transform.CreateTranslation(t)); return true; }
     }
 
     public class Color

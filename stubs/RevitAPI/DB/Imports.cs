@@ -115,9 +115,8 @@ namespace Autodesk.Revit.DB
                 case RevitLinkInstance l: l.Transform = Moved(l.Transform); break;
                 case PointCloudInstance p: p.Transform = Moved(p.Transform); break;
                 default:
-                    if (e.Location == null || !e.Location.Move(translation)) throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be moved.");
                     doc.Modify();
-                    doc.Undo(() => e.Location.Move(-translation));
+                    if (e.Location == null || !e.Location.Move(translation)) throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be moved.");
                     break;
             }
         }

@@ -32,7 +32,6 @@ namespace Autodesk.Revit.DB
     public partial class Family : Element
     {
         public Family(Document doc) : base(doc) { }
-        public bool IsEditable { get; set; } = true;
         public ISet<ElementId> GetFamilySymbolIds() =>
             Document.Elements.OfType<FamilySymbol>().Where(s => s.Family == this).Select(s => s.Id).ToHashSet();
     }
@@ -85,9 +84,10 @@ namespace Autodesk.Revit.DB
     public partial class Revision : Element
     {
         public Revision(Document doc) : base(doc) { }
+        string _description, _date;
         public int SequenceNumber { get; set; }
-        public string Description { get; set; }
-        public string RevisionDate { get; set; }
+        public string Description { get => _description; set => Change(_description, v => _description = v, value); }
+        public string RevisionDate { get => _date; set => Change(_date, v => _date = v, value); }
         public bool Issued { get; set; }
     }
 
@@ -112,8 +112,6 @@ namespace Autodesk.Revit.DB
         public WorksetId Id { get; }
         public string Name { get; set; }
         public WorksetKind Kind { get; }
-        public bool IsOpen { get; set; } = true;
-        public bool IsEditable { get; set; } = true;
         public string Owner { get; set; } = "";
     }
 

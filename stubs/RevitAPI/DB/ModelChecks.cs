@@ -13,7 +13,6 @@ namespace Autodesk.Revit.DB
         readonly List<ElementId> _failing;
         public FailureMessage(string description, params ElementId[] failing) { Description = description; _failing = failing.ToList(); }
         public string Description { get; }
-        public string GetDescriptionText() => Description;
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
     }
 }

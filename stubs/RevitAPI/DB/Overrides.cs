@@ -81,9 +81,17 @@ namespace Autodesk.Revit.DB
 
     public partial class Document
     {
-        readonly Dictionary<ElementTypeGroup, ElementId> _defaultElementTypes = new();
-        public ElementId GetDefaultElementTypeId(ElementTypeGroup group) =>
-            _defaultElementTypes.TryGetValue(group, out var id) && GetElement(id) != null ? id : ElementId.InvalidElementId;
+        /// <summary>The model's first view type of the group's view family.</summary>
+        public ElementId GetDefaultElementTypeId(ElementTypeGroup group)
+        {
+            var family = group switch
+            {
+                ElementTypeGroup.ViewType3D => ViewFamily.ThreeDimensional, ElementTypeGroup.ViewTypeFloorPlan => ViewFamily.FloorPlan,
+                ElementTypeGroup.ViewTypeCeilingPlan => ViewFamily.CeilingPlan, ElementTypeGroup.ViewTypeSection => ViewFamily.Section,
+                _ => ViewFamily.Elevation,
+            };
+            return Elements.OfType<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == family)?.Id ?? ElementId.InvalidElementId;
+        }
     }
 
     public class FillPattern

@@ -62,6 +62,8 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty or already in use.");
             _doc.Modify();
             var set = _doc.Add(new ViewSheetSet(_doc) { Name = name, Views = CurrentViewSheetSet.Views });
+            var old = CurrentViewSheetSet;
+            _doc.Undo(() => CurrentViewSheetSet = old);
             CurrentViewSheetSet = set;
             return true;
         }

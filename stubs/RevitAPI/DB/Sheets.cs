@@ -66,7 +66,7 @@ namespace Autodesk.Revit.DB
                 {
                     var c = (Element)Activator.CreateInstance(e.GetType(), Document);
                     c.Category = e.Category; c.Name = e.Name; c.SetTypeIdInternal(e.GetTypeId());
-                    c.Location = e.Location; c.BoundingBox = e.BoundingBox; c.OwnerViewId = copy.Id;
+                    c.Location = e.Location switch { LocationCurve lc => new LocationCurve(lc.Curve), LocationPoint lp => new LocationPoint(lp.Point, lp.Rotation), _ => null }; c.BoundingBox = e.BoundingBox; c.OwnerViewId = copy.Id;
                     foreach (var p in e.Parameters) c.AddParameter(p.CopyUnbound());
                     Document.Add(c);
                 }

@@ -25,8 +25,7 @@ namespace Autodesk.Revit.DB
         public ImageType(Document doc) : base(doc) { }
         public string Path { get; set; }
         public bool IsLinked { get; set; }
-        public int ReloadCount { get; private set; }
-        public void Reload() { ExternalFileUtils.CheckOnDisk(Path); ReloadCount++; }
+        public void Reload() { ExternalFileUtils.CheckOnDisk(Path); }
     }
 
     public partial class ImageInstance : Element
@@ -48,8 +47,6 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         /// <summary>The room whose bounding box (plain data) holds the point.</summary>
-        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ p) =>
-            Elements.OfType<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.BoundingBox != null &&
-                new Outline(r.BoundingBox.Min, r.BoundingBox.Max).Contains(p, 0));
+        public Autodesk.Revit.DB.Architecture.Room GetRoomAtPoint(XYZ p) => GetRoomAtPoint(p, null);
     }
 }

@@ -30,8 +30,8 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit()
         {
             if (Status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
+            if (_options.Preprocessor?.PreprocessFailures(new FailuresAccessor(_doc)) == FailureProcessingResult.ProceedWithRollBack) return RollBack();
             _doc.OpenTransaction = null;
-            _options.Preprocessor?.PreprocessFailures(new FailuresAccessor(_doc));
             return Status = TransactionStatus.Committed;
         }
 

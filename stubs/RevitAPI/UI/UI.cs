@@ -38,7 +38,6 @@ namespace Autodesk.Revit.UI
     {
         public List<string> Tabs { get; } = new();
         public List<RibbonPanel> Panels { get; } = new();
-        public string VersionNumber { get; set; } = "2025";
 
         public void CreateRibbonTab(string name)
         {
@@ -140,7 +139,6 @@ namespace Autodesk.Revit.UI
     {
         public UIApplication(Document doc = null) { ActiveUIDocument = doc == null ? null : new UIDocument(doc); }
         public UIDocument ActiveUIDocument { get; set; }
-        public ApplicationServices.Application Application { get; } = new();
     }
 
     public class UIDocument
@@ -182,13 +180,5 @@ namespace Autodesk.Revit.UI.Selection
         List<ElementId> _ids = new();
         public ICollection<ElementId> GetElementIds() => _ids.ToList();
         public void SetElementIds(ICollection<ElementId> ids) => _ids = ids.ToList();
-    }
-}
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public class Application
-    {
-        public string VersionNumber { get; set; } = "2025";
     }
 }
