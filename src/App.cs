@@ -71,7 +71,7 @@ namespace RevitElementHub
                 button.AvailabilityClassName = availability;
         }
 
-        private static BitmapImage LoadIcon(string name)
+        internal static BitmapImage LoadIcon(string name)
         {
             try
             {

@@ -55,3 +55,19 @@ public static class FfeModel
     public static string Str(this Element e, string name) => e.LookupParameter(name)?.AsString();
     public static double Dbl(this Element e, BuiltInParameter bip) => e.get_Parameter(bip).AsDouble();
 }
+
+/// <summary>Two storeys and two rooms on the lower one, the model the furniture and fixture tests share.</summary>
+public abstract class TwoRooms
+{
+    protected readonly Document doc = new();
+    protected readonly Level l1, l2;
+    protected readonly Autodesk.Revit.DB.Architecture.Room office, meeting;
+
+    protected TwoRooms()
+    {
+        l1 = doc.Level("L1", 0);
+        l2 = doc.Level("L2", 10);
+        office = doc.Room("101", "Office", 0, 0, 20, 10, l1, "Admin");
+        meeting = doc.Room("102", "Meeting", 0, 10, 20, 20, l1);
+    }
+}

@@ -5,20 +5,8 @@ using static Autodesk.Revit.DB.BuiltInCategory;
 
 namespace ParapetHub.Tests;
 
-public class FixtureActionTests
+public class FixtureActionTests : TwoRooms
 {
-    readonly Document doc = new();
-    readonly Level l1, l2;
-    readonly Autodesk.Revit.DB.Architecture.Room office, meeting;
-
-    public FixtureActionTests()
-    {
-        l1 = doc.Level("L1", 0);
-        l2 = doc.Level("L2", 10);
-        office = doc.Room("101", "Office", 0, 0, 20, 10, l1, "Admin");
-        meeting = doc.Room("102", "Meeting", 0, 10, 20, 20, l1);
-    }
-
     FamilyInstance Light(double x, double y, string type = "Downlight") => doc.Fi(OST_LightingFixtures, "Light", type, x, y, l1);
 
     FamilyInstance Mep(BuiltInCategory bic, string type, double x = 2, double y = 2)

@@ -4,20 +4,8 @@ using static Autodesk.Revit.DB.BuiltInCategory;
 
 namespace ParapetHub.Tests;
 
-public class FurnitureActionTests
+public class FurnitureActionTests : TwoRooms
 {
-    readonly Document doc = new();
-    readonly Level l1, l2;
-    readonly Autodesk.Revit.DB.Architecture.Room office, meeting;
-
-    public FurnitureActionTests()
-    {
-        l1 = doc.Level("L1", 0);
-        l2 = doc.Level("L2", 10);
-        office = doc.Room("101", "Office", 0, 0, 20, 10, l1, "Admin");
-        meeting = doc.Room("102", "Meeting", 0, 10, 20, 20, l1);
-    }
-
     FamilyInstance Desk(double x, double y, string type = "1600", Level lvl = null) => doc.Fi(OST_Furniture, "Desk", type, x, y, lvl ?? l1);
 
     [Fact]
