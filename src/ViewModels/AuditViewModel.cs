@@ -190,7 +190,7 @@ namespace RevitElementHub.ViewModels
                     var typeEl = _doc.GetElement(ct);
                     var f = Get(ct, () =>
                     {
-                        var nf = new CadFile { IsLinked = imp.IsLinked, Name = typeEl?.Name ?? (e.Name ?? "CAD"), KindKey = imp.IsLinked ? "cad-link" : "cad-import" };
+                        var nf = new CadFile { TypeId = ct, IsLinked = imp.IsLinked, Name = typeEl?.Name ?? (e.Name ?? "CAD"), KindKey = imp.IsLinked ? "cad-link" : "cad-import" };
                         if (imp.IsLinked) ResolvePath(nf);
                         nf.Format = KindOf(nf.Path ?? nf.Name, "CAD");
                         try { nf.LayerCount = e.Category?.SubCategories?.Size ?? 0; } catch { }
@@ -219,7 +219,7 @@ namespace RevitElementHub.ViewModels
                     if (nested) continue;
                     var f = Get(ct, () =>
                     {
-                        var nf = new CadFile { IsLinked = true, Name = lt.Name, KindKey = "rvt" }; ResolvePath(nf);
+                        var nf = new CadFile { TypeId = ct, IsLinked = true, Name = lt.Name, KindKey = "rvt" }; ResolvePath(nf);
                         string fmt = KindOf(nf.Path ?? nf.Name, "RVT");
                         // A file counts as IFC by its extension, a ".ifc" name suffix, or ".ifc"
                         // anywhere in the path. For example, "site.ifc.rvt" becomes IFC.
@@ -240,7 +240,7 @@ namespace RevitElementHub.ViewModels
                 {
                     var pc = (Autodesk.Revit.DB.PointCloudInstance)e; var ct = e.GetTypeId();
                     // When no status can be resolved, a point cloud is reported as "Loaded".
-                    var f = Get(ct, () => { var nf = new CadFile { IsLinked = true, Name = _doc.GetElement(ct)?.Name ?? e.Name, KindKey = "cloud" }; ResolvePath(nf); nf.Format = KindOf(nf.Path ?? nf.Name, "RCP"); if (string.IsNullOrEmpty(nf.LinkStatus)) nf.LinkStatus = "Loaded"; return nf; });
+                    var f = Get(ct, () => { var nf = new CadFile { TypeId = ct, IsLinked = true, Name = _doc.GetElement(ct)?.Name ?? e.Name, KindKey = "cloud" }; ResolvePath(nf); nf.Format = KindOf(nf.Path ?? nf.Name, "RCP"); if (string.IsNullOrEmpty(nf.LinkStatus)) nf.LinkStatus = "Loaded"; return nf; });
                     Autodesk.Revit.DB.XYZ origin = null; try { origin = pc.GetTransform().Origin; } catch { }
                     f.Instances.Add(MakeInst(pc, origin));
                 }
@@ -257,7 +257,7 @@ namespace RevitElementHub.ViewModels
                         string p = null; try { p = it?.Path; } catch { }
                         bool linked = RevitCompat.ImageIsLinked(it);
                         string fmt = KindOf(p ?? it?.Name, "IMG");
-                        var nf = new CadFile { IsLinked = linked, Name = it?.Name ?? im.Name, KindKey = fmt == "PDF" ? "pdf" : "image", Path = p, Format = fmt };
+                        var nf = new CadFile { TypeId = ct, IsLinked = linked, Name = it?.Name ?? im.Name, KindKey = fmt == "PDF" ? "pdf" : "image", Path = p, Format = fmt };
                         // If Revit gives no status, a linked image is "Not found" only when it has
                         // a path that does not exist on disk. An empty path counts as "Loaded".
                         if (linked) { ResolvePath(nf); if (string.IsNullOrEmpty(nf.LinkStatus)) nf.LinkStatus = (!string.IsNullOrEmpty(p) && !File.Exists(p)) ? "Not found" : "Loaded"; }

@@ -53,11 +53,11 @@ public class ViewSheetActionTests
     public void Duplicate_with_detailing_copies_annotation_and_counts_a_taken_name()
     {
         var doc = new Document();
-        var v = doc.View("L1"); doc.View("L1Copy");   // ctx.Text trims the suffix " Copy"
+        var v = doc.View("L1"); doc.View("L1 Copy");   // the default suffix " Copy" keeps its space
         doc.Add(new TextNote(doc) { Category = doc.Cat(BuiltInCategory.OST_TextNotes), OwnerViewId = v.Id, Text = "note" });
         var r = HubRun.Action(doc, "view.duplicate").Set(("mode", "With detailing")).RunOn(doc, new[] { v });
         Assert.Equal("Duplicated 1 view", r);
-        var copy = doc.Elements.OfType<View>().Single(x => x.Name == "L1Copy (2)");
+        var copy = doc.Elements.OfType<View>().Single(x => x.Name == "L1 Copy (2)");
         Assert.Single(doc.Elements.OfType<TextNote>(), t => t.OwnerViewId == copy.Id);
         var legend = doc.View("Legend", ViewType.Legend);
         Assert.Equal("None of the views can be duplicated this way", HubRun.Action(doc, "view.duplicate").Set(("mode", "As dependent")).RunOn(doc, new[] { legend }));

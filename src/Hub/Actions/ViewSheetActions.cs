@@ -93,7 +93,9 @@ internal static class ViewSheetActions
             {
                 // If the choice carries no ViewDuplicateOption, plain Duplicate is used.
                 ViewDuplicateOption mode = ctx.ChoiceValue("mode") is ViewDuplicateOption o ? o : ViewDuplicateOption.Duplicate;
-                string prefix = ctx.Text("prefix"), suffix = ctx.Text("suffix");
+                // Prefix and suffix are read as typed: ctx.Text trims, which would drop the space of " Copy".
+                string Typed(string key) => ctx.Action.Inputs.OfType<HubTextInput>().FirstOrDefault(i => i.Key == key)?.Text ?? "";
+                string prefix = Typed("prefix"), suffix = Typed("suffix");
                 int done = 0, skipped = 0;
                 foreach (View v in Views(ctx))
                 {
