@@ -30,7 +30,7 @@ namespace RevitElementHub.Services
             return LoadContainerFromDocument();
         }
 
-        public DataLinkDefinition CreateDefinition(string path, DataSourceType sourceType = DataSourceType.File)
+        public DataLinkDefinition CreateDefinition(string path, DataSourceType sourceType = DataSourceType.File, string sheet = null)
         {
             LogDebug("CreateDefinition called");
             var container = LoadContainerFromDocument();
@@ -40,14 +40,14 @@ namespace RevitElementHub.Services
             DataLinkDefinition? existing = null;
             if (sourceType == DataSourceType.File)
             {
-                // Paths match ignoring case, so the same file in different casing returns the
-                // existing entry.
-                existing = container.Definitions.FirstOrDefault(d => d.SourceType == sourceType && d.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase));
+                // Paths match ignoring case, so the same file and tab in different casing returns
+                // the existing entry.
+                existing = container.Definitions.FirstOrDefault(d => d.SourceType == sourceType && d.FilePath.Equals(path, StringComparison.OrdinalIgnoreCase) && (sheet == null || d.SheetName == sheet));
             }
             else // GoogleSheet
             {
                  // Sheet ids are compared case-sensitively, unlike file paths.
-                 existing = container.Definitions.FirstOrDefault(d => d.SourceType == sourceType && d.GoogleSheetId == path);
+                 existing = container.Definitions.FirstOrDefault(d => d.SourceType == sourceType && d.GoogleSheetId == path && (sheet == null || d.SheetName == sheet));
             }
 
             // An existing entry is returned without saving, so its code and LastModified stay
@@ -60,7 +60,8 @@ namespace RevitElementHub.Services
             {
                 Code = $"SRC-{nextId:D3}",
                 LastModified = DateTime.Now,
-                SourceType = sourceType
+                SourceType = sourceType,
+                SheetName = sheet
             };
 
             if (sourceType == DataSourceType.File)

@@ -216,7 +216,7 @@ namespace RevitElementHub.Services
             if (!columns.Contains(keyColumn))
                 throw new InvalidOperationException("The source has no column '" + keyColumn + "' - pick the key column again.");
 
-            DataLinkDefinition def = _store.CreateDefinition(pathOrId, type);
+            DataLinkDefinition def = _store.CreateDefinition(pathOrId, type, sheet);
             def.SheetName = sheet;
             def.LastModified = DateTime.Now;
             _store.UpdateDefinition(def);
@@ -418,6 +418,8 @@ namespace RevitElementHub.Services
         public string Push(DataLinkInstance link, LinkTable table = null, bool onlyPushState = false)
         {
             table ??= Validate(link);
+            if (table.KeyColumnMissing && table.IdColumnMissing)
+                throw new InvalidOperationException("The source has no column '" + link.ExcelKeyColumn + "' - pick the key column again.");
             var maps = MapsOf(link, table);
             int cells = 0; var rowsWritten = new HashSet<ElementId>(); var errors = new List<string>();
             LinkCompat.InTransaction(_doc, "Link: push " + link.Name, () =>
@@ -453,6 +455,8 @@ namespace RevitElementHub.Services
         {
             DataLinkDefinition def = Definition(link);
             table ??= Validate(link);
+            if (table.KeyColumnMissing && table.IdColumnMissing)
+                throw new InvalidOperationException("The source has no column '" + link.ExcelKeyColumn + "' - pick the key column again.");
             var maps = MapsOf(link, table);
             var result = new PullResult { NoRow = table.NoRow, Ambiguous = table.Duplicates };
             var pending = new List<(LinkRow Row, string KeyColumn, Dictionary<string, string> Update)>();
@@ -559,6 +563,7 @@ namespace RevitElementHub.Services
             link.TargetType = "KeySchedule";
             link.TargetName = schedule.Name;
             link.TargetUniqueId = schedule.UniqueId;
+            link.RevitKeyParameter = "Key Name";
             link.Snapshot.Clear();
             _store.UpdateInstance(link);
         }

@@ -199,13 +199,39 @@ public class LinkTests : IDisposable
         var ks = doc.Add(new ViewSchedule(doc) { Name = "Wall Style Key", KeyScheduleParameterName = "Wall Style" });
         foreach (var k in new[] { "A", "B" })
             doc.Add(new Element(doc) { Category = doc.Cat(BuiltInCategory.OST_Walls), OwnerViewId = ks.Id }).With("Key Name", k).With("Finish", "");
-        var link = e.Link(DataSourceType.File, Csv("k.csv", "Key,Finish", "A,Paint", "B,Tile", "C,Stone"), null, "Walls", "Key", "Key Name", SyncDirection.ToRevit);
+        // The window offers the category's instance parameters as the key, so the link keys on Mark.
+        var link = e.Link(DataSourceType.File, Csv("k.csv", "Key,Finish", "A,Paint", "B,Tile", "C,Stone"), null, "Walls", "Key", "Mark", SyncDirection.ToRevit);
         Assert.Equal(new[] { "Wall Style Key" }, e.KeySchedules());
         e.TargetKeySchedule(link, "Wall Style Key");
         e.SaveMappings(link, e.AutoMatch(link));
         Assert.Equal("Wrote 2 values into 2 elements · 1 row without element", e.Push(link));
         Assert.Equal(new[] { "Paint", "Tile" }, doc.Elements.Where(x => x.OwnerViewId == ks.Id).Select(x => x.LookupParameter("Finish").AsString()));
         Assert.Equal("No key schedule named 'Nope' in this model.", Assert.Throws<InvalidOperationException>(() => e.TargetKeySchedule(link, "Nope")).Message);
+    }
+
+    [Fact]
+    public void Each_tab_of_a_workbook_is_a_source_of_its_own_and_links_to_one_tab_share_it()
+    {
+        var doc = Walls(); var e = new LinkEngine(doc);
+        string path = Xlsx("two.xlsx", new[] { "Mark", "Fire Rating" }, new[] { "W1", "31" });
+        using (var wb = new XLWorkbook(path)) { var ws = wb.Worksheets.Add("Other"); ws.Cell(1, 1).Value = "Mark"; wb.Save(); }
+        var walls = e.Link(DataSourceType.File, path, "Walls", "Walls", "Mark", "Mark", SyncDirection.ToRevit);
+        var other = e.Link(DataSourceType.File, path, "Other", "Walls", "Mark", "Mark", SyncDirection.ToRevit);
+        var again = e.Link(DataSourceType.File, path, "Walls", "Walls", "Mark", "Mark", SyncDirection.ToRevit);
+        Assert.Equal(("Walls", "Other", walls.DefinitionId), (e.Definition(walls).SheetName, e.Definition(other).SheetName, again.DefinitionId));
+        Assert.Equal(2, e.Store.GetLinkData().Definitions.Count);
+        Assert.Equal("Wrote 1 value into 1 element", e.Push(walls));
+    }
+
+    [Fact]
+    public void Push_and_pull_refuse_a_source_that_lost_its_key_column_and_has_no_id_column()
+    {
+        var doc = Walls(); var e = new LinkEngine(doc);
+        string csv = Csv("w.csv", "Mark,Fire Rating", "W1,45");
+        var link = LinkWalls(e, csv);
+        File.WriteAllLines(csv, new[] { "Tag,Fire Rating", "W1,45" });
+        Assert.Equal("The source has no column 'Mark' - pick the key column again.", Assert.Throws<InvalidOperationException>(() => e.Push(link)).Message);
+        Assert.Equal("The source has no column 'Mark' - pick the key column again.", Assert.Throws<InvalidOperationException>(() => e.Pull(link)).Message);
     }
 
     [Fact]
