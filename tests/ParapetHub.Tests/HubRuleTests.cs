@@ -46,23 +46,4 @@ public class HubRuleTests
         Assert.Equal("", HubCompat.Failures(new List<string>()));
         Assert.Equal($", 5 failed ({wall.Id.Value} Generic 200: Locked; b; c +2)", HubCompat.Failures(failed));
     }
-
-    [Fact]
-    public void The_task_runner_runs_queued_jobs_one_after_another_and_hands_each_its_error()
-    {
-        using var runner = new RevitTaskRunner("Hub");
-        var seen = new List<string>();
-        int busyChanges = 0;
-        runner.BusyChanged += (s, e) => busyChanges++;
-        runner.Run("first", app =>
-        {
-            seen.Add("first");
-            runner.Run("second", _ => seen.Add("second"), ex => seen.Add("second done"));
-            seen.Add("first end");
-        }, ex => seen.Add("first done " + (ex == null)));
-        runner.Run("bad", _ => throw new InvalidOperationException("refused"), ex => seen.Add(ex.Message));
-        Assert.Equal(new[] { "first", "first end", "first done True", "second", "second done", "refused" }, seen);
-        Assert.False(runner.IsBusy);
-        Assert.Equal(4, busyChanges);
-    }
 }

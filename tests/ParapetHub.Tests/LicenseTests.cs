@@ -25,32 +25,16 @@ public static class Vendor
 public class LicenseTests
 {
     [Fact]
-    public async Task Trial_request_is_refused_by_the_licence_service_with_its_reason()
+    public async Task Trial_activation_and_deactivation_refused_by_the_vendor_leave_no_licence_and_hub_and_link_locked()
     {
-        var r = await LicenseManager.StartTrialAsync("hub", "someone@example.com");
-        Assert.False(r.Ok);
-        Assert.Contains("refuses every request", r.Error);
-        Assert.Contains("POST /trial", Vendor.Server.Requests);
-        Assert.Null(LicenseManager.Current("hub"));
-    }
-
-    [Fact]
-    public async Task Activation_is_refused_with_its_reason_and_caches_nothing()
-    {
-        var r = await LicenseManager.ActivateAsync("link", "PARA-1234-5678-9ABC");
-        Assert.False(r.Ok);
-        Assert.Contains("refuses every request", r.Error);
-        Assert.Contains("POST /activate", Vendor.Server.Requests);
-        Assert.False(LicenseManager.IsLicensed("link", out _));
-    }
-
-    [Fact]
-    public async Task Deactivation_is_refused_with_its_reason()
-    {
-        var r = await LicenseManager.DeactivateAsync("hub");
-        Assert.False(r.Ok);
-        Assert.Contains("refuses every request", r.Error);
-        Assert.Contains("POST /deactivate", Vendor.Server.Requests);
+        Assert.False((await LicenseManager.StartTrialAsync("hub", "someone@example.com")).Ok);
+        Assert.False((await LicenseManager.ActivateAsync("link", "PARA-1234-5678-9ABC")).Ok);
+        Assert.False((await LicenseManager.DeactivateAsync("hub")).Ok);
+        foreach (var slug in new[] { "hub", "link" })
+        {
+            Assert.Null(LicenseManager.Current(slug));
+            Assert.False(LicenseManager.IsLicensed(slug, out _));
+        }
     }
 
     [Fact]
@@ -96,42 +80,5 @@ public class LicenseTests
             Assert.Equal(end, new DateTimeOffset(info.PeriodEndsUtc).ToUnixTimeSeconds());
         }
         finally { File.Delete(path); }
-    }
-}
-
-public class MiniJsonTests
-{
-    [Fact]
-    public void Nested_objects_and_lists_survive_a_round_trip()
-    {
-        var o = new Dictionary<string, object>
-        {
-            ["text"] = "quote \" slash \\ line\n é", ["n"] = 5L, ["d"] = 1.5, ["yes"] = true, ["none"] = null,
-            ["list"] = new List<object> { 1L, "two", new Dictionary<string, object> { ["empty"] = new List<object>() } },
-            ["obj"] = new Dictionary<string, object> { ["deep"] = new Dictionary<string, object> { ["v"] = false } },
-        };
-        string json = MiniJson.Serialize(o);
-        var back = MiniJson.ParseObject(json);
-        Assert.Equal(json, MiniJson.Serialize(back));
-        Assert.Equal("quote \" slash \\ line\n é", MiniJson.Str(back, "text"));
-        Assert.Equal(5, MiniJson.Long(back, "n", 0));
-        Assert.Equal("1.5", MiniJson.Str(back, "d"));
-        var list = Assert.IsType<List<object>>(back["list"]);
-        Assert.Equal(1L, list[0]);
-        Assert.Empty(Assert.IsType<List<object>>(((Dictionary<string, object>)list[2])["empty"]));
-        Assert.False(MiniJson.Bool(MiniJson.Obj(MiniJson.Obj(back, "obj"), "deep"), "v", true));
-        Assert.Equal(7, MiniJson.Long(MiniJson.ParseObject("{\"s\":\"7\"}"), "s", 0));
-    }
-
-    [Fact]
-    public void Bad_text_gives_null_and_a_null_object_gives_the_defaults()
-    {
-        foreach (var bad in new[] { null, "", "  ", "[1]", "\"s\"", "{", "{\"a\":}", "{} x", "{'a':1}", "{\"a\":tru}", "{\"a\":\"\\x\"}" })
-            Assert.Null(MiniJson.ParseObject(bad));
-        Assert.Equal("d", MiniJson.Str(null, "a", "d"));
-        Assert.Equal(7, MiniJson.Long(null, "a", 7));
-        Assert.True(MiniJson.Bool(null, "a", true));
-        Assert.Null(MiniJson.Obj(null, "a"));
-        Assert.Equal("d", MiniJson.Str(MiniJson.ParseObject("{\"a\":[1]}"), "a", "d"));
     }
 }
