@@ -283,7 +283,7 @@ public class CategoryActionTests
         var lines = doc.Cat(OST_Lines);
         foreach (var n in new[] { "Thin", "Wide" })
         {
-            var sub = new Category(BuiltInCategory.INVALID, n); lines.SubCategories[n] = sub;
+            var sub = new Category(doc, lines, n);
             sub.GraphicsStyles[GraphicsStyleType.Projection] = doc.Put<GraphicsStyle>(OST_Lines, n);
         }
         var line = doc.Put<CurveElement>(OST_Lines);

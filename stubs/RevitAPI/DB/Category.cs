@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
-        public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new();
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
@@ -39,8 +38,12 @@ namespace Autodesk.Revit.DB
         {
             foreach (BuiltInCategory bic in Enum.GetValues(typeof(BuiltInCategory)))
                 if (bic != BuiltInCategory.INVALID) _all[bic] = new Category(bic, NameOf(bic),
-                    bic.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model);
+                    bic.ToString().EndsWith("Tags") || Annotations.Contains(bic) ? CategoryType.Annotation : CategoryType.Model);
         }
+
+        /// <summary>The annotation categories besides the tags.</summary>
+        static readonly BuiltInCategory[] Annotations = { BuiltInCategory.OST_Dimensions, BuiltInCategory.OST_Grids, BuiltInCategory.OST_Levels,
+            BuiltInCategory.OST_RevisionClouds, BuiltInCategory.OST_TextNotes, BuiltInCategory.OST_TitleBlocks, BuiltInCategory.OST_Viewports };
 
         public static string NameOf(BuiltInCategory bic)
         {

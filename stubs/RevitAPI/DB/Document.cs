@@ -67,6 +67,14 @@ namespace Autodesk.Revit.DB
             if (!_elements.Remove(e.Id)) return;
             gone.Add(e.Id);
             Undo(() => _elements[e.Id] = e);
+            // A deleted subcategory leaves its parent's SubCategories.
+            foreach (var c in Settings.Categories)
+                foreach (var name in c.SubCategories.Keys.Where(n => c.SubCategories[n].Id == e.Id).ToList())
+                {
+                    var sub = c.SubCategories[name];
+                    c.SubCategories.Remove(name);
+                    Undo(() => c.SubCategories[name] = sub);
+                }
         }
 
         /// <summary>Refuses a change with no open transaction, as Revit does.</summary>

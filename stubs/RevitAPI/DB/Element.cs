@@ -17,8 +17,14 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => Document != null && Document.Contains(this);
         public Category Category { get; set; }
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
-        public WorksetId WorksetId { get; set; } = WorksetId.InvalidWorksetId;
+        ElementId _levelId = ElementId.InvalidElementId;
+        /// <summary>The element's level: its level parameter's value when it has one (set through the parameter).</summary>
+        public ElementId LevelId { get => LevelParameter?.AsElementId() ?? _levelId; set { if (LevelParameter is { } p) p.Init(value); else _levelId = value; } }
+        Parameter LevelParameter => LevelParams.Select(get_Parameter).FirstOrDefault(p => p != null);
+        static readonly BuiltInParameter[] LevelParams = { BuiltInParameter.LEVEL_PARAM, BuiltInParameter.ROOF_BASE_LEVEL_PARAM, BuiltInParameter.RBS_START_LEVEL_PARAM,
+            BuiltInParameter.FAMILY_LEVEL_PARAM, BuiltInParameter.FAMILY_BASE_LEVEL_PARAM, BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM, BuiltInParameter.STAIRS_BASE_LEVEL_PARAM, BuiltInParameter.WALL_BASE_CONSTRAINT };
+        /// <summary>The element's workset: the value of its workset parameter.</summary>
+        public WorksetId WorksetId => new(get_Parameter(BuiltInParameter.ELEM_PARTITION_PARAM)?.AsInteger() ?? -1);
         Location _location;
         public virtual Location Location { get => _location; set { _location = value; if (value != null) value.Owner = this; } }
         public bool ViewSpecific => OwnerViewId != ElementId.InvalidElementId;

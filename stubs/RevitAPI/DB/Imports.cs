@@ -132,7 +132,6 @@ namespace Autodesk.Revit.DB
         public Category(Document doc, Category parent, string name)
         {
             Name = name;
-            Parent = parent;
             BuiltInCategory = BuiltInCategory.INVALID;
             CategoryType = parent.CategoryType;
             Id = doc.Add(new Element(doc) { Name = name }).Id;

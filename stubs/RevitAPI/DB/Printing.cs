@@ -44,14 +44,18 @@ namespace Autodesk.Revit.DB
     public class ViewSheetSetting
     {
         readonly Document _doc;
+        readonly InSessionViewSheetSet _current = new();
+        ViewSheetSet _saved;
         internal ViewSheetSetting(Document doc) { _doc = doc; }
-        public IViewSheetSet CurrentViewSheetSet { get; set; } = new InSessionViewSheetSet();
+        /// <summary>The current selection: made current, a named set lends it its views; only Save and SaveAs write a named set.</summary>
+        public IViewSheetSet CurrentViewSheetSet { get => _current; set { _saved = value as ViewSheetSet; _current.Views = value.Views; } }
 
-        /// <summary>Keeps the current named set's views (they are written as they are set).</summary>
+        /// <summary>Writes the current views into the named set they were taken from.</summary>
         public bool Save()
         {
-            if (CurrentViewSheetSet is not ViewSheetSet) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The current set is not a saved set.");
+            if (_saved == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The current set is not a saved set.");
             _doc.Modify();
+            _saved.Views = _current.Views;
             return true;
         }
 
@@ -61,10 +65,10 @@ namespace Autodesk.Revit.DB
             if (string.IsNullOrWhiteSpace(name) || _doc.Elements.OfType<ViewSheetSet>().Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty or already in use.");
             _doc.Modify();
-            var set = _doc.Add(new ViewSheetSet(_doc) { Name = name, Views = CurrentViewSheetSet.Views });
-            var old = CurrentViewSheetSet;
-            _doc.Undo(() => CurrentViewSheetSet = old);
-            CurrentViewSheetSet = set;
+            var set = _doc.Add(new ViewSheetSet(_doc) { Name = name, Views = _current.Views });
+            var old = _saved;
+            _doc.Undo(() => _saved = old);
+            _saved = set;
             return true;
         }
     }

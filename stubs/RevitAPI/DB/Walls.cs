@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
             if (height <= 0) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("height must be positive.");
             if (doc.GetElement(wallTypeId) is not WallType t) throw new Autodesk.Revit.Exceptions.ArgumentException("wallTypeId is not a wall type.");
             if (doc.GetElement(levelId) is not Level) throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
-            var w = new Wall(doc) { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), Location = new LocationCurve(curve), LevelId = levelId, Name = t.Name };
+            var w = new Wall(doc) { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), Location = new LocationCurve(curve), Name = t.Name };
             w._flipped = flip;
             w.SetTypeIdInternal(wallTypeId);
             w.AddBuiltIn("Base Constraint", BuiltInParameter.WALL_BASE_CONSTRAINT, levelId);
