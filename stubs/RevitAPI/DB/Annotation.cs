@@ -4,14 +4,13 @@
 // measured from the referenced elements' lines.
 namespace Autodesk.Revit.DB
 {
-    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
-    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+    public enum TagOrientation { Horizontal, Vertical }
+    public enum TagMode { TM_ADDBY_CATEGORY }
 
     public class Reference
     {
         public Reference(Element e) { ElementId = e.Id; Element = e; }
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; set; } = ElementId.InvalidElementId;
         internal Element Element { get; }
     }
 
@@ -20,8 +19,6 @@ namespace Autodesk.Revit.DB
         readonly List<Reference> _items = new();
         public void Append(Reference r) => _items.Add(r);
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Reference get_Item(int i) => _items[i];
         public IEnumerator<Reference> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -29,9 +26,8 @@ namespace Autodesk.Revit.DB
     /// <summary>An element id in the host model, or in a linked model through a link instance.</summary>
     public class LinkElementId
     {
-        public LinkElementId(ElementId hostId) { HostElementId = hostId; }
+        public LinkElementId(ElementId hostId) { }
         public LinkElementId(ElementId linkInstanceId, ElementId linkedId) { LinkedElementId = linkedId; }
-        public ElementId HostElementId { get; } = ElementId.InvalidElementId;
         public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
     }
 
@@ -119,10 +115,7 @@ namespace Autodesk.Revit.DB
         public string ValueOverride { get => _override; set => Owner.Change(_override, v => _override = v, value ?? ""); }
     }
 
-    public class DimensionSegmentArray : List<DimensionSegment>
-    {
-        public int Size => Count;
-    }
+    public class DimensionSegmentArray : List<DimensionSegment> { }
 
     /// <summary>A dimension: one value for two references, one segment per pair of neighbours for more.</summary>
     public partial class Dimension : Element

@@ -15,12 +15,11 @@ namespace Autodesk.Revit.DB
         public string Suffix { get => _suffix; set => Owner.Change(_suffix, v => _suffix = v, value); }
     }
 
-    public enum GraphicsStyleType { Projection, Cut }
+    public enum GraphicsStyleType { Projection }
 
     public partial class GraphicsStyle : Element
     {
         public GraphicsStyle(Document doc) : base(doc) { }
-        public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
     public partial class Category

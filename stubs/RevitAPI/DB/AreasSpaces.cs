@@ -16,9 +16,8 @@ namespace Autodesk.Revit.DB
 
     public partial class BoundarySegment
     {
-        public BoundarySegment(Curve curve, ElementId elementId = null) { _curve = curve; ElementId = elementId ?? ElementId.InvalidElementId; }
+        public BoundarySegment(Curve curve) { _curve = curve; }
         readonly Curve _curve;
-        public ElementId ElementId { get; }
     }
 
     public partial class SpatialElement

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: categories.
 namespace Autodesk.Revit.DB
 {
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 
     public partial class Category
     {
@@ -19,8 +19,6 @@ namespace Autodesk.Revit.DB
         public CategoryNameMap SubCategories { get; } = new();
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
-        public static Category GetCategory(Document doc, ElementId id) =>
-            doc.Settings.Categories.Cast<Category>().FirstOrDefault(c => c.Id == id);
         public override string ToString() => Name;
     }
 
@@ -52,14 +50,9 @@ namespace Autodesk.Revit.DB
         }
 
         public Category get_Item(BuiltInCategory bic) => _all.TryGetValue(bic, out var c) ? c : null;
-        public int Size => _all.Count;
         public IEnumerator<Category> GetEnumerator() => _all.Values.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CategorySet : List<Category>
-    {
-        public void Insert(Category c) => Add(c);
-        public bool IsEmpty => Count == 0;
-    }
+    public class CategorySet : List<Category> { }
 }

@@ -6,50 +6,11 @@ namespace Autodesk.Revit.DB
         public abstract bool PassesFilter(Element e);
     }
 
-    public class ElementCategoryFilter : ElementFilter
-    {
-        readonly ElementId _cat; readonly bool _inverted;
-        public ElementCategoryFilter(BuiltInCategory bic, bool inverted = false) { _cat = new ElementId(bic); _inverted = inverted; }
-        public ElementCategoryFilter(ElementId categoryId, bool inverted = false) { _cat = categoryId; _inverted = inverted; }
-        public override bool PassesFilter(Element e) => (e.Category?.Id == _cat) != _inverted;
-    }
-
     public class ElementMulticategoryFilter : ElementFilter
     {
         readonly HashSet<ElementId> _cats;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> cats) { _cats = cats.Select(c => new ElementId(c)).ToHashSet(); }
-        public ElementMulticategoryFilter(ICollection<ElementId> cats) { _cats = cats.ToHashSet(); }
         public override bool PassesFilter(Element e) => e.Category != null && _cats.Contains(e.Category.Id);
-    }
-
-    public class ElementClassFilter : ElementFilter
-    {
-        readonly Type _type; readonly bool _inverted;
-        public ElementClassFilter(Type type, bool inverted = false) { _type = type; _inverted = inverted; }
-        public override bool PassesFilter(Element e) => _type.IsInstanceOfType(e) != _inverted;
-    }
-
-    public class ElementIsElementTypeFilter : ElementFilter
-    {
-        readonly bool _inverted;
-        public ElementIsElementTypeFilter(bool inverted = false) { _inverted = inverted; }
-        public override bool PassesFilter(Element e) => (e is ElementType) != _inverted;
-    }
-
-    public class LogicalOrFilter : ElementFilter
-    {
-        readonly List<ElementFilter> _f;
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { _f = new() { a, b }; }
-        public LogicalOrFilter(IList<ElementFilter> filters) { _f = filters.ToList(); }
-        public override bool PassesFilter(Element e) => _f.Any(f => f.PassesFilter(e));
-    }
-
-    public class LogicalAndFilter : ElementFilter
-    {
-        readonly List<ElementFilter> _f;
-        public LogicalAndFilter(ElementFilter a, ElementFilter b) { _f = new() { a, b }; }
-        public LogicalAndFilter(IList<ElementFilter> filters) { _f = filters.ToList(); }
-        public override bool PassesFilter(Element e) => _f.All(f => f.PassesFilter(e));
     }
 
     public class FilteredElementCollector : IEnumerable<Element>
@@ -63,12 +24,6 @@ namespace Autodesk.Revit.DB
         {
             var view = doc.GetElement(viewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view");
             _items = doc.Elements.Where(e => view.Shows(e));
-        }
-
-        public FilteredElementCollector(Document doc, ICollection<ElementId> ids)
-        {
-            var set = ids.ToHashSet();
-            _items = doc.Elements.Where(e => set.Contains(e.Id));
         }
 
         FilteredElementCollector Where(Func<Element, bool> f) { _items = _items.Where(f).ToList(); return this; }

@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: the layered (compound) structure of host types such as wall types.
 namespace Autodesk.Revit.DB
 {
-    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
+    public enum MaterialFunctionAssignment { None, Structure, Finish1 }
 
     public class CompoundStructureLayer
     {

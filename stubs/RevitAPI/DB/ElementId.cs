@@ -5,12 +5,10 @@ namespace Autodesk.Revit.DB
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
         public long Value { get; }
-        public int IntegerValue => (int)Value;
 
         public ElementId(long value) { Value = value; }
         public ElementId(int value) { Value = value; }
         public ElementId(BuiltInCategory bic) { Value = (long)bic; }
-        public ElementId(BuiltInParameter bip) { Value = (long)bip; }
 
         public bool Equals(ElementId other) => other is not null && other.Value == Value;
         public override bool Equals(object obj) => obj is ElementId o && Equals(o);

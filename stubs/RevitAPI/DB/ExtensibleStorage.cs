@@ -2,15 +2,14 @@
 // project information element that carries the model's own entities, and DataStorage elements.
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
-    public enum AccessLevel { Public, Vendor, Application }
+    public enum AccessLevel { Public }
 
-    /// <summary>A schema: its GUID, name and simple fields. Schemas live for the session, by GUID.</summary>
+    /// <summary>A schema: its GUID and simple fields. Schemas live for the session, by GUID.</summary>
     public class Schema
     {
         static readonly Dictionary<Guid, Schema> Registry = new();
-        internal Schema(Guid guid, string name, Dictionary<string, Type> fields) { GUID = guid; SchemaName = name; Fields = fields; }
+        internal Schema(Guid guid, Dictionary<string, Type> fields) { GUID = guid; Fields = fields; }
         public Guid GUID { get; }
-        public string SchemaName { get; }
         internal Dictionary<string, Type> Fields { get; }
 
         public static Schema Lookup(Guid guid) { lock (Registry) return Registry.TryGetValue(guid, out var s) ? s : null; }
@@ -30,17 +29,13 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         readonly Guid _guid;
         readonly Dictionary<string, Type> _fields = new();
-        string _name;
         public SchemaBuilder(Guid guid) { _guid = guid; }
-        public SchemaBuilder SetSchemaName(string name) { _name = name; return this; }
-        public SchemaBuilder SetDocumentation(string text) { Documentation = text; return this; }
-        public string Documentation { get; private set; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel level) { ReadAccess = level; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) { WriteAccess = level; return this; }
-        public AccessLevel ReadAccess { get; private set; }
-        public AccessLevel WriteAccess { get; private set; }
+        public SchemaBuilder SetSchemaName(string name) => this;
+        public SchemaBuilder SetDocumentation(string text) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
         public void AddSimpleField(string name, Type type) => _fields[name] = type;
-        public Schema Finish() => Schema.Register(new Schema(_guid, _name, new Dictionary<string, Type>(_fields)));
+        public Schema Finish() => Schema.Register(new Schema(_guid, new Dictionary<string, Type>(_fields)));
     }
 
     /// <summary>Values of a schema's fields; an entity made without a schema is invalid.</summary>

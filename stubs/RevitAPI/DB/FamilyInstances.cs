@@ -6,7 +6,7 @@ using Autodesk.Revit.DB.Architecture;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased }
+    public enum FamilyPlacementType { Invalid, OneLevelBased, OneLevelBasedHosted, WorkPlaneBased }
 
     public partial class Family
     {
@@ -24,7 +24,7 @@ namespace Autodesk.Revit.DB
         public void flipFacing()
         {
             if (!CanFlipFacing) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The facing of this instance cannot be flipped.");
-            Change((_facing, FacingFlipped), v => { _facing = v.Item1; FacingFlipped = v.Item2; }, (_facing.Negate(), !FacingFlipped));
+            Change(_facing, v => _facing = v, _facing.Negate());
         }
 
         /// <summary>The room the instance stands in and, for doors and windows, the rooms on its two sides.</summary>

@@ -13,9 +13,6 @@ namespace Autodesk.Revit.DB
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
-        public XYZ Multiply(double f) => this * f;
         public XYZ Divide(double f) => new(X / f, Y / f, Z / f);
         public XYZ Negate() => new(-X, -Y, -Z);
         public bool IsAlmostEqualTo(XYZ o, double tol = 1e-9) => DistanceTo(o) <= tol;
@@ -48,7 +45,6 @@ namespace Autodesk.Revit.DB
             return new Line(a, b);
         }
         public static Line CreateUnbound(XYZ origin, XYZ direction) => new(origin, origin + direction) { _unbound = true };
-        public XYZ Origin => _a;
         public XYZ Direction => (_b - _a).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? _a : _b;
         public override double Length => _a.DistanceTo(_b);
@@ -99,7 +95,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class Outline
@@ -107,7 +102,6 @@ namespace Autodesk.Revit.DB
         public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
-        public bool IsEmpty => MinimumPoint.X > MaximumPoint.X || MinimumPoint.Y > MaximumPoint.Y || MinimumPoint.Z > MaximumPoint.Z;
         public bool Contains(XYZ p, double tol) =>
             p.X >= MinimumPoint.X - tol && p.Y >= MinimumPoint.Y - tol && p.Z >= MinimumPoint.Z - tol &&
             p.X <= MaximumPoint.X + tol && p.Y <= MaximumPoint.Y + tol && p.Z <= MaximumPoint.Z + tol;
@@ -148,6 +142,5 @@ namespace Autodesk.Revit.DB
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => true;
     }
 }

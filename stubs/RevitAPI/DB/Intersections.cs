@@ -27,7 +27,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB
 {
-    public enum BooleanOperationsType { Union, Difference, Intersect }
+    public enum BooleanOperationsType { Intersect }
 
     public static class BooleanOperationsUtils
     {

@@ -6,14 +6,10 @@ using Autodesk.Revit.DB.Electrical;
 namespace Autodesk.Revit.DB
 {
     public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
-    public enum ConnectorType { Invalid, End, Curve, Physical, Logical }
-    public enum Domain { DomainUndefined, DomainHvac, DomainElectrical, DomainPiping, DomainCableTrayConduit }
+    public enum ConnectorType { Invalid, End, Curve }
+    public enum Domain { DomainUndefined, DomainHvac, DomainPiping }
 
-    public class ConnectorSet : List<Connector>
-    {
-        public int Size => Count;
-        public bool IsEmpty => Count == 0;
-    }
+    public class ConnectorSet : List<Connector> { }
 
     public class Connector
     {
@@ -112,7 +108,7 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public enum DuctSystemType { UndefinedSystemType, SupplyAir, ReturnAir, ExhaustAir, OtherAir }
+    public enum DuctSystemType { UndefinedSystemType }
 
     public partial class Duct : MEPCurve { public Duct(Document doc) : base(doc) { } }
     public partial class FlexDuct : MEPCurve { public FlexDuct(Document doc) : base(doc) { } }
@@ -135,7 +131,7 @@ namespace Autodesk.Revit.DB.Mechanical
 
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public enum PipeSystemType { UndefinedSystemType, SupplyHydronic, ReturnHydronic, Sanitary, Vent, DomesticHotWater, DomesticColdWater, Storm, FireProtectWet, OtherPipe }
+    public enum PipeSystemType { UndefinedSystemType, Sanitary, Vent, DomesticColdWater }
 
     public partial class Pipe : MEPCurve { public Pipe(Document doc) : base(doc) { } }
     public partial class FlexPipe : MEPCurve { public FlexPipe(Document doc) : base(doc) { } }

@@ -6,27 +6,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementType(Document doc) : base(doc) { }
         public virtual string FamilyName { get; set; } = "";
-        public virtual ElementType Duplicate(string name)
-        {
-            if (Document.Elements.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.Name == name && t.FamilyName == FamilyName))
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use.");
-            Document.Modify();
-            var copy = CloneInto(Document);
-            copy.Name = name;
-            return Document.Add(copy);
-        }
-
-        /// <summary>A fresh element of the same kind carrying copies of this one's parameters.</summary>
-        internal ElementType CloneInto(Document doc)
-        {
-            var copy = (ElementType)Activator.CreateInstance(GetType(), doc);
-            copy.Category = Category;
-            copy.FamilyName = FamilyName;
-            copy.SetTypeIdInternal(GetTypeId());
-            copy.Name = Name;
-            foreach (var p in Parameters) copy.AddParameter(p.CopyUnbound());
-            return copy;
-        }
     }
 
     public partial class Family : Element
@@ -50,7 +29,6 @@ namespace Autodesk.Revit.DB
         public FamilyInstance(Document doc) : base(doc) { }
         public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
         public Element Host { get; set; }
-        public bool FacingFlipped { get; set; }
     }
 
     public partial class Level : DatumPlane
@@ -78,7 +56,6 @@ namespace Autodesk.Revit.DB
     {
         public PhaseArray(IEnumerable<Phase> p) : base(p) { }
         public int Size => Count;
-        public Phase get_Item(int i) => this[i];
     }
 
     public partial class Revision : Element
@@ -88,12 +65,10 @@ namespace Autodesk.Revit.DB
         public int SequenceNumber { get; set; }
         public string Description { get => _description; set => Change(_description, v => _description = v, value); }
         public string RevisionDate { get => _date; set => Change(_date, v => _date = v, value); }
-        public bool Issued { get; set; }
     }
 
     public class WorksetId : IEquatable<WorksetId>
     {
-        public static readonly WorksetId InvalidWorksetId = new(-1);
         public WorksetId(int value) { IntegerValue = value; }
         public int IntegerValue { get; }
         public bool Equals(WorksetId o) => o is not null && o.IntegerValue == IntegerValue;
@@ -104,7 +79,7 @@ namespace Autodesk.Revit.DB
         public override string ToString() => IntegerValue.ToString();
     }
 
-    public enum WorksetKind { UserWorkset, FamilyWorkset, StandardWorkset, ViewWorkset, OtherWorkset }
+    public enum WorksetKind { UserWorkset }
 
     public class Workset
     {
@@ -112,7 +87,6 @@ namespace Autodesk.Revit.DB
         public WorksetId Id { get; }
         public string Name { get; set; }
         public WorksetKind Kind { get; }
-        public string Owner { get; set; } = "";
     }
 
     public partial class Document
@@ -129,26 +103,18 @@ namespace Autodesk.Revit.DB
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
+    public enum CheckoutStatus { OwnedByOtherUser, NotOwned }
 
     public class WorksharingTooltipInfo
     {
-        public string Owner { get; set; } = "";
+        public string Owner { get; } = "";
     }
 
-    /// <summary>Who owns an element in a workshared model: the stand-in keeps owners per element id.</summary>
+    /// <summary>Who owns an element in a workshared model: the stand-in has one user and no one borrows elements.</summary>
     public static class WorksharingUtils
     {
-        public static string CurrentUser { get; set; } = Environment.UserName;
-        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, Dictionary<ElementId, string>> Owners = new();
-        public static void SetOwner(Document doc, ElementId id, string user) => Owners.GetOrCreateValue(doc)[id] = user;
-        static string Owner(Document doc, ElementId id) => Owners.GetOrCreateValue(doc).TryGetValue(id, out var u) ? u : "";
-        public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id)
-        {
-            var o = Owner(doc, id);
-            return o.Length == 0 ? CheckoutStatus.NotOwned : o == CurrentUser ? CheckoutStatus.OwnedByCurrentUser : CheckoutStatus.OwnedByOtherUser;
-        }
-        public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document doc, ElementId id) => new() { Owner = Owner(doc, id) };
+        public static CheckoutStatus GetCheckoutStatus(Document doc, ElementId id) => CheckoutStatus.NotOwned;
+        public static WorksharingTooltipInfo GetWorksharingTooltipInfo(Document doc, ElementId id) => new();
     }
 }
 

@@ -11,8 +11,7 @@ namespace Autodesk.Revit.DB
     public partial class FailureMessage
     {
         readonly List<ElementId> _failing;
-        public FailureMessage(string description, params ElementId[] failing) { Description = description; _failing = failing.ToList(); }
-        public string Description { get; }
+        public FailureMessage(string description, params ElementId[] failing) { _failing = failing.ToList(); }
         public ICollection<ElementId> GetFailingElements() => _failing.ToList();
     }
 }

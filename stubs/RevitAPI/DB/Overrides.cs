@@ -2,8 +2,8 @@
 // with section boxes, default element types and fill patterns. Boxes are plain data.
 namespace Autodesk.Revit.DB
 {
-    public enum ElementTypeGroup { ViewType3D, ViewTypeFloorPlan, ViewTypeCeilingPlan, ViewTypeSection, ViewTypeElevation }
-    public enum FillPatternTarget { Drafting, Model }
+    public enum ElementTypeGroup { ViewType3D, ViewTypeFloorPlan, ViewTypeCeilingPlan, ViewTypeSection }
+    public enum FillPatternTarget { Drafting }
 
     /// <summary>One element's overrides in a view; unset values are null.</summary>
     public class OverrideGraphicSettings
@@ -12,21 +12,18 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings(OverrideGraphicSettings o)
         {
             ProjectionLineColor = o.ProjectionLineColor; SurfaceForegroundPatternId = o.SurfaceForegroundPatternId;
-            SurfaceForegroundPatternColor = o.SurfaceForegroundPatternColor; CutForegroundPatternId = o.CutForegroundPatternId;
-            CutForegroundPatternColor = o.CutForegroundPatternColor; Transparency = o.Transparency; Halftone = o.Halftone;
+            SurfaceForegroundPatternColor = o.SurfaceForegroundPatternColor; Transparency = o.Transparency; Halftone = o.Halftone;
         }
         public Color ProjectionLineColor { get; private set; }
         public ElementId SurfaceForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
         public Color SurfaceForegroundPatternColor { get; private set; }
-        public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color CutForegroundPatternColor { get; private set; }
         public int Transparency { get; private set; }
         public bool Halftone { get; private set; }
         public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) { SurfaceForegroundPatternColor = c; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) { CutForegroundPatternId = id; return this; }
-        public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) { CutForegroundPatternColor = c; return this; }
+        public OverrideGraphicSettings SetCutForegroundPatternId(ElementId id) => this;
+        public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) => this;
         public OverrideGraphicSettings SetSurfaceTransparency(int t)
         {
             if (t < 0 || t > 100) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("Transparency must be 0 to 100.");
@@ -96,8 +93,7 @@ namespace Autodesk.Revit.DB
 
     public class FillPattern
     {
-        public FillPattern(string name, FillPatternTarget target, bool solid) { Name = name; Target = target; IsSolidFill = solid; }
-        public string Name { get; }
+        public FillPattern(string name, FillPatternTarget target, bool solid) { Target = target; IsSolidFill = solid; }
         public FillPatternTarget Target { get; }
         public bool IsSolidFill { get; }
     }

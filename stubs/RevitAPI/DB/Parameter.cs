@@ -7,9 +7,9 @@ namespace Autodesk.Revit.DB
     {
         public string Name { get; set; }
         public ForgeTypeId DataType { get; set; } = new ForgeTypeId("");
-        public ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId("");
         public ForgeTypeId GetDataType() => DataType;
-        public ForgeTypeId GetGroupTypeId() => GroupTypeId;
+        /// <summary>The stand-in's parameters are in no group.</summary>
+        public ForgeTypeId GetGroupTypeId() => new("");
     }
 
     public class InternalDefinition : Definition
@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
             Definition = new InternalDefinition { Name = name, BuiltInParameter = bip, DataType = dataType ?? DefaultType(storage) };
             StorageType = storage;
             IsReadOnly = readOnly;
-            Id = bip != BuiltInParameter.INVALID ? new ElementId(bip) : new ElementId(-10_000_000L - Math.Abs((long)name.GetHashCode() % 1_000_000));
         }
 
         static ForgeTypeId DefaultType(StorageType s) => s switch
@@ -43,9 +42,6 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; set; }
-        public bool IsShared { get; set; }
-        public Guid GUID { get; set; }
-        public ElementId Id { get; }
         public Element Element { get; internal set; }
         public bool HasValue => _value != null;
 
@@ -100,11 +96,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class ParameterSet : List<Parameter>
-    {
-        public bool IsEmpty => Count == 0;
-        public int Size => Count;
-    }
+    public class ParameterSet : List<Parameter> { }
 }
 
 namespace Autodesk.Revit.DB
@@ -115,7 +107,7 @@ namespace Autodesk.Revit.DB
         internal Parameter CopyUnbound()
         {
             var d = (InternalDefinition)Definition;
-            var p = new Parameter(d.Name, StorageType, IsReadOnly, d.BuiltInParameter, d.DataType) { IsShared = IsShared, GUID = GUID };
+            var p = new Parameter(d.Name, StorageType, IsReadOnly, d.BuiltInParameter, d.DataType);
             p._value = _value;
             return p;
         }

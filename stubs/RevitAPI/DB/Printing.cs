@@ -3,14 +3,12 @@
 // (fields, filters, sorting) held as plain data.
 namespace Autodesk.Revit.DB
 {
-    public enum PrintRange { Current, Visible, Select }
+    public enum PrintRange { Current, Select }
 
     public class ViewSet : IEnumerable<View>
     {
         readonly List<View> _views = new();
         public bool Insert(View v) { if (_views.Contains(v)) return false; _views.Add(v); return true; }
-        public int Size => _views.Count;
-        public bool IsEmpty => _views.Count == 0;
         public IEnumerator<View> GetEnumerator() => _views.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -109,7 +107,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ScheduleFilterType { Equal, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains, BeginsWith, NotBeginsWith, EndsWith, NotEndsWith, HasParameter, HasValue, HasNoValue }
+    public enum ScheduleFilterType { Equal }
     public enum ScheduleSortOrder { Ascending, Descending }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>

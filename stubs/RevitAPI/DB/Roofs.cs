@@ -1,15 +1,9 @@
 // Stand-in for Revit's API: footprint roofs with their sketch edges and the overhang of each edge.
 namespace Autodesk.Revit.DB
 {
-    public class ModelCurveArray : List<ModelCurve>
-    {
-        public int Size => Count;
-    }
+    public class ModelCurveArray : List<ModelCurve> { }
 
-    public class ModelCurveArrArray : List<ModelCurveArray>
-    {
-        public int Size => Count;
-    }
+    public class ModelCurveArrArray : List<ModelCurveArray> { }
 
     public partial class FootPrintRoof : Element
     {

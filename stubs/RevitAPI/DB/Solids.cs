@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
         public bool ComputeReferences { get; set; }
         public bool IncludeNonVisibleObjects { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public View View { get; set; }
     }
 
     public abstract class GeometryObject
@@ -69,8 +68,6 @@ namespace Autodesk.Revit.DB
     public class FaceArray : List<Face>
     {
         public FaceArray(IEnumerable<Face> faces) : base(faces) { }
-        public int Size => Count;
-        public bool IsEmpty => Count == 0;
     }
 
     public class UV

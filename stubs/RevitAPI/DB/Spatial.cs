@@ -8,7 +8,6 @@ namespace Autodesk.Revit.DB
         public double Area { get; set; }
         string _number = "";
         public string Number { get => _number; set => Change(_number, v => _number = v, value); }
-        public Level Level => Document?.GetElement(LevelId) as Level;
     }
 
     public partial class IndependentTag : Element

@@ -1,9 +1,9 @@
 // Stand-in for Revit's API: transactions with an undo log, and failure handling options.
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
-    public enum FailureSeverity { None, Warning, Error, DocumentCorruption }
-    public enum FailureProcessingResult { Continue, ProceedWithCommit, ProceedWithRollBack, WaitForUserInput }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum FailureSeverity { None, Warning }
+    public enum FailureProcessingResult { Continue, ProceedWithRollBack }
 
     public class Transaction : IDisposable
     {
@@ -11,11 +11,9 @@ namespace Autodesk.Revit.DB
         FailureHandlingOptions _options = new();
         internal readonly List<Action> UndoLog = new();
 
-        public Transaction(Document doc, string name = null) { _doc = doc; Name = name; }
-        public string Name { get; set; }
+        public Transaction(Document doc, string name = null) { _doc = doc; }
         public TransactionStatus Status { get; private set; } = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() => Status;
-        public bool IsValidObject => true;
 
         public TransactionStatus Start()
         {
@@ -25,12 +23,10 @@ namespace Autodesk.Revit.DB
             return Status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
-
         public TransactionStatus Commit()
         {
             if (Status != TransactionStatus.Started) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started.");
-            if (_options.Preprocessor?.PreprocessFailures(new FailuresAccessor(_doc)) == FailureProcessingResult.ProceedWithRollBack) return RollBack();
+            if (_options.Preprocessor?.PreprocessFailures(new FailuresAccessor()) == FailureProcessingResult.ProceedWithRollBack) return RollBack();
             _doc.OpenTransaction = null;
             return Status = TransactionStatus.Committed;
         }
@@ -53,9 +49,8 @@ namespace Autodesk.Revit.DB
     public class FailureHandlingOptions
     {
         internal IFailuresPreprocessor Preprocessor;
-        public bool ClearAfterRollback { get; private set; }
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor p) { Preprocessor = p; return this; }
-        public FailureHandlingOptions SetClearAfterRollback(bool v) { ClearAfterRollback = v; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool v) => this;
     }
 
     public interface IFailuresPreprocessor
@@ -67,17 +62,15 @@ namespace Autodesk.Revit.DB
     public class FailuresAccessor
     {
         readonly List<FailureMessageAccessor> _messages = new();
-        internal FailuresAccessor(Document doc) { Document = doc; }
-        public Document Document { get; }
+        internal FailuresAccessor() { }
         public IList<FailureMessageAccessor> GetFailureMessages() => _messages.ToList();
         public void DeleteWarning(FailureMessageAccessor f) { if (f.GetSeverity() == FailureSeverity.Warning) _messages.Remove(f); }
     }
 
     public class FailureMessageAccessor
     {
-        readonly FailureSeverity _severity; readonly string _text;
-        public FailureMessageAccessor(FailureSeverity severity, string text) { _severity = severity; _text = text; }
+        readonly FailureSeverity _severity;
+        public FailureMessageAccessor(FailureSeverity severity) { _severity = severity; }
         public FailureSeverity GetSeverity() => _severity;
-        public string GetDescriptionText() => _text;
     }
 }

@@ -34,17 +34,11 @@ namespace Autodesk.Revit.DB
             SquareFeet = new("unit:squareFeet"), SquareMeters = new("unit:squareMeters");
     }
 
-    public static class GroupTypeId
-    {
-        public static readonly ForgeTypeId Data = new("group:data"), Dimensions = new("group:dimensions"),
-            Constraints = new("group:constraints"), IdentityData = new("group:identityData"), Other = new("group:other");
-    }
-
     public class FormatOptions
     {
-        public FormatOptions(ForgeTypeId unit) { UnitTypeId = unit; }
-        public ForgeTypeId UnitTypeId { get; set; }
-        public ForgeTypeId GetUnitTypeId() => UnitTypeId;
+        readonly ForgeTypeId _unit;
+        public FormatOptions(ForgeTypeId unit) { _unit = unit; }
+        public ForgeTypeId GetUnitTypeId() => _unit;
     }
 
     public class Units

@@ -2,10 +2,10 @@
 // model elements it doesn't hide.
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, Report, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, CostReport, LoadsReport, PresureLossReport, ColumnSchedule, PanelSchedule, Walkthrough, Rendering, Internal }
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet, ProjectBrowser, DraftingView, Legend, SystemBrowser, EngineeringPlan, AreaPlan, Section, Detail, ColumnSchedule, PanelSchedule, Internal }
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
-    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, Drafting, Sheet, Schedule, Legend, StructuralPlan, AreaPlan, Detail }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan, CeilingPlan, Elevation, Section, StructuralPlan, AreaPlan }
 
     public partial class View : Element
     {
@@ -49,7 +49,7 @@ namespace Autodesk.Revit.DB
         public bool IsInTemporaryViewMode(TemporaryViewMode mode) => TemporaryIsolated != null;
     }
 
-    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
+    public enum TemporaryViewMode { TemporaryHideIsolate }
 
     public partial class Element
     {

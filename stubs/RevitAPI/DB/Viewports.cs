@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         public ViewportRotation Rotation { get => _rotation; set => Change(_rotation, v => _rotation = v, value); }
     }
 
-    public enum ExportColumnHeaders { None, OneRow, MultipleRows }
+    public enum ExportColumnHeaders { None, OneRow }
     public enum ExportTextQualifier { None, Quote, DoubleQuote }
 
     public class ViewScheduleExportOptions

@@ -2,8 +2,8 @@
 // around it are plain data set by whoever builds the model.
 namespace Autodesk.Revit.DB
 {
-    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
-    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
+    public enum WallKind { Basic = 0, Stacked = 2 }
+    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
     public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
 
     public partial class WallType : HostObjAttributes

@@ -22,11 +22,7 @@ namespace Autodesk.Revit.UI
         bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
     }
 
-    public class ElementSet : List<Element>
-    {
-        public void Insert(Element e) => Add(e);
-        public bool IsEmpty => Count == 0;
-    }
+    public class ElementSet : List<Element> { }
 
     public class ExternalCommandData
     {
@@ -74,7 +70,6 @@ namespace Autodesk.Revit.UI
         }
         public string AssemblyName { get; set; }
         public string ClassName { get; set; }
-        public string AvailabilityClassName { get; set; }
         public object Image { get; set; }
         public object LargeImage { get; set; }
     }
@@ -83,10 +78,6 @@ namespace Autodesk.Revit.UI
     {
         public string Name { get; internal set; }
         public string ItemText { get; set; }
-        public string ToolTip { get; set; }
-        public string LongDescription { get; set; }
-        public bool Enabled { get; set; } = true;
-        public bool Visible { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -94,8 +85,6 @@ namespace Autodesk.Revit.UI
         public string AssemblyName { get; internal set; }
         public string ClassName { get; internal set; }
         public string AvailabilityClassName { get; set; }
-        public object Image { get; set; }
-        public object LargeImage { get; set; }
     }
 
     public class RibbonPanel
@@ -103,7 +92,6 @@ namespace Autodesk.Revit.UI
         public RibbonPanel(string tab, string name) { Tab = tab; Name = name; }
         public string Tab { get; }
         public string Name { get; }
-        public string Title { get => Name; }
         public List<RibbonItem> Items { get; } = new();
         public IList<RibbonItem> GetItems() => Items.ToList();
 
@@ -111,12 +99,10 @@ namespace Autodesk.Revit.UI
         {
             if (Items.Any(i => i.Name == data.Name)) throw new Autodesk.Revit.Exceptions.ArgumentException("An item named " + data.Name + " already exists.");
             RibbonItem item = data is PushButtonData b
-                ? new PushButton { AssemblyName = b.AssemblyName, ClassName = b.ClassName, AvailabilityClassName = b.AvailabilityClassName, Image = b.Image, LargeImage = b.LargeImage }
+                ? new PushButton { AssemblyName = b.AssemblyName, ClassName = b.ClassName }
                 : new RibbonItem();
             item.Name = data.Name;
             item.ItemText = data.Text;
-            item.ToolTip = data.ToolTip;
-            item.LongDescription = data.LongDescription;
             Items.Add(item);
             return item;
         }
@@ -133,7 +119,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close, CommandLink1, CommandLink2 }
+    public enum TaskDialogResult { Close }
 
     public class UIApplication
     {
@@ -158,7 +144,7 @@ namespace Autodesk.Revit.UI
         string GetName();
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted }
 
     /// <summary>The host's event queue: Raise runs the handler at once with the stand-in UIApplication.</summary>
     public class ExternalEvent : IDisposable
