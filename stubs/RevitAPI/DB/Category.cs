@@ -1,7 +1,7 @@
 // Stand-in for Revit's API: categories.
 namespace Autodesk.Revit.DB
 {
-    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+    public enum CategoryType { Invalid, Model, Annotation, Internal }
 
     public partial class Category
     {
@@ -16,12 +16,9 @@ namespace Autodesk.Revit.DB
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType { get; }
-        public Category Parent { get; set; }
         public CategoryNameMap SubCategories { get; } = new();
 
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
-        public static Category GetCategory(Document doc, ElementId id) =>
-            doc.Settings.Categories.Cast<Category>().FirstOrDefault(c => c.Id == id);
         public override string ToString() => Name;
     }
 
@@ -39,8 +36,12 @@ namespace Autodesk.Revit.DB
         {
             foreach (BuiltInCategory bic in Enum.GetValues(typeof(BuiltInCategory)))
                 if (bic != BuiltInCategory.INVALID) _all[bic] = new Category(bic, NameOf(bic),
-                    bic.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model);
+                    bic.ToString().EndsWith("Tags") || Annotations.Contains(bic) ? CategoryType.Annotation : CategoryType.Model);
         }
+
+        /// <summary>The annotation categories besides the tags.</summary>
+        static readonly BuiltInCategory[] Annotations = { BuiltInCategory.OST_Dimensions, BuiltInCategory.OST_Grids, BuiltInCategory.OST_Levels,
+            BuiltInCategory.OST_RevisionClouds, BuiltInCategory.OST_TextNotes, BuiltInCategory.OST_TitleBlocks, BuiltInCategory.OST_Viewports };
 
         public static string NameOf(BuiltInCategory bic)
         {
@@ -49,14 +50,9 @@ namespace Autodesk.Revit.DB
         }
 
         public Category get_Item(BuiltInCategory bic) => _all.TryGetValue(bic, out var c) ? c : null;
-        public int Size => _all.Count;
         public IEnumerator<Category> GetEnumerator() => _all.Values.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class CategorySet : List<Category>
-    {
-        public void Insert(Category c) => Add(c);
-        public bool IsEmpty => Count == 0;
-    }
+    public class CategorySet : List<Category> { }
 }

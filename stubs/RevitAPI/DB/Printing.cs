@@ -3,14 +3,12 @@
 // (fields, filters, sorting) held as plain data.
 namespace Autodesk.Revit.DB
 {
-    public enum PrintRange { Current, Visible, Select }
+    public enum PrintRange { Current, Select }
 
     public class ViewSet : IEnumerable<View>
     {
         readonly List<View> _views = new();
         public bool Insert(View v) { if (_views.Contains(v)) return false; _views.Add(v); return true; }
-        public int Size => _views.Count;
-        public bool IsEmpty => _views.Count == 0;
         public IEnumerator<View> GetEnumerator() => _views.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -44,14 +42,18 @@ namespace Autodesk.Revit.DB
     public class ViewSheetSetting
     {
         readonly Document _doc;
+        readonly InSessionViewSheetSet _current = new();
+        ViewSheetSet _saved;
         internal ViewSheetSetting(Document doc) { _doc = doc; }
-        public IViewSheetSet CurrentViewSheetSet { get; set; } = new InSessionViewSheetSet();
+        /// <summary>The current selection: made current, a named set lends it its views; only Save and SaveAs write a named set.</summary>
+        public IViewSheetSet CurrentViewSheetSet { get => _current; set { _saved = value as ViewSheetSet; _current.Views = value.Views; } }
 
-        /// <summary>Keeps the current named set's views (they are written as they are set).</summary>
+        /// <summary>Writes the current views into the named set they were taken from.</summary>
         public bool Save()
         {
-            if (CurrentViewSheetSet is not ViewSheetSet) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The current set is not a saved set.");
+            if (_saved == null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The current set is not a saved set.");
             _doc.Modify();
+            _saved.Views = _current.Views;
             return true;
         }
 
@@ -61,10 +63,10 @@ namespace Autodesk.Revit.DB
             if (string.IsNullOrWhiteSpace(name) || _doc.Elements.OfType<ViewSheetSet>().Any(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)))
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The name is empty or already in use.");
             _doc.Modify();
-            var set = _doc.Add(new ViewSheetSet(_doc) { Name = name, Views = CurrentViewSheetSet.Views });
-            var old = CurrentViewSheetSet;
-            _doc.Undo(() => CurrentViewSheetSet = old);
-            CurrentViewSheetSet = set;
+            var set = _doc.Add(new ViewSheetSet(_doc) { Name = name, Views = _current.Views });
+            var old = _saved;
+            _doc.Undo(() => _saved = old);
+            _saved = set;
             return true;
         }
     }
@@ -105,7 +107,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum ScheduleFilterType { Equal, NotEqual, GreaterThan, GreaterThanOrEqual, LessThan, LessThanOrEqual, Contains, NotContains, BeginsWith, NotBeginsWith, EndsWith, NotEndsWith, HasParameter, HasValue, HasNoValue }
+    public enum ScheduleFilterType { Equal }
     public enum ScheduleSortOrder { Ascending, Descending }
 
     public class ScheduleFieldId : IEquatable<ScheduleFieldId>

@@ -2,8 +2,8 @@
 // around it are plain data set by whoever builds the model.
 namespace Autodesk.Revit.DB
 {
-    public enum WallKind { Unknown = -1, Basic = 0, Curtain = 1, Stacked = 2 }
-    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Retaining = 3, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
+    public enum WallKind { Basic = 0, Stacked = 2 }
+    public enum WallFunction { Interior = 0, Exterior = 1, Foundation = 2, Soffit = 4, CoreShaft = 5, Coreshaft = CoreShaft }
     public enum WallLocationLine { WallCenterline = 0, CoreCenterline = 1, FinishFaceExterior = 2, FinishFaceInterior = 3, CoreExterior = 4, CoreInterior = 5 }
 
     public partial class WallType : HostObjAttributes
@@ -48,7 +48,7 @@ namespace Autodesk.Revit.DB
             if (height <= 0) throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("height must be positive.");
             if (doc.GetElement(wallTypeId) is not WallType t) throw new Autodesk.Revit.Exceptions.ArgumentException("wallTypeId is not a wall type.");
             if (doc.GetElement(levelId) is not Level) throw new Autodesk.Revit.Exceptions.ArgumentException("levelId is not a level.");
-            var w = new Wall(doc) { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), Location = new LocationCurve(curve), LevelId = levelId, Name = t.Name };
+            var w = new Wall(doc) { Category = Category.GetCategory(doc, BuiltInCategory.OST_Walls), Location = new LocationCurve(curve), Name = t.Name };
             w._flipped = flip;
             w.SetTypeIdInternal(wallTypeId);
             w.AddBuiltIn("Base Constraint", BuiltInParameter.WALL_BASE_CONSTRAINT, levelId);
