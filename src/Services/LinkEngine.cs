@@ -418,8 +418,6 @@ namespace RevitElementHub.Services
         public string Push(DataLinkInstance link, LinkTable table = null, bool onlyPushState = false)
         {
             table ??= Validate(link);
-            if (table.KeyColumnMissing && table.IdColumnMissing)
-                throw new InvalidOperationException("The source has no column '" + link.ExcelKeyColumn + "' - pick the key column again.");
             var maps = MapsOf(link, table);
             int cells = 0; var rowsWritten = new HashSet<ElementId>(); var errors = new List<string>();
             LinkCompat.InTransaction(_doc, "Link: push " + link.Name, () =>
@@ -455,8 +453,6 @@ namespace RevitElementHub.Services
         {
             DataLinkDefinition def = Definition(link);
             table ??= Validate(link);
-            if (table.KeyColumnMissing && table.IdColumnMissing)
-                throw new InvalidOperationException("The source has no column '" + link.ExcelKeyColumn + "' - pick the key column again.");
             var maps = MapsOf(link, table);
             var result = new PullResult { NoRow = table.NoRow, Ambiguous = table.Duplicates };
             var pending = new List<(LinkRow Row, string KeyColumn, Dictionary<string, string> Update)>();
@@ -505,9 +501,14 @@ namespace RevitElementHub.Services
             return pushed + " · " + pulled + (open > 0 ? " · " + LinkCompat.Plural(open, "cell") + " left to decide" : "");
         }
 
+        /// <summary>The mappings push and pull write; a source with neither its key column nor an id column is refused.</summary>
         private static List<ColumnMapping> MapsOf(DataLinkInstance link, LinkTable table)
-            => link.Mappings.Where(m => m.IsEnabled && m.IsValid()
+        {
+            if (table.KeyColumnMissing && table.IdColumnMissing)
+                throw new InvalidOperationException("The source has no column '" + link.ExcelKeyColumn + "' - pick the key column again.");
+            return link.Mappings.Where(m => m.IsEnabled && m.IsValid()
                 && table.Columns.Any(c => c.SourceColumn == m.ExcelColumn && !c.IsKey && !c.IsId)).ToList();
+        }
 
         /// <summary>Keeps what both sides now agree on as the snapshot, and the time of this sync.</summary>
         private void Remember(DataLinkInstance link, LinkTable table, List<ColumnMapping> maps)
