@@ -800,10 +800,10 @@ internal static partial class FixtureActions
             int colon = want.IndexOf(" : ", StringComparison.Ordinal);
             if (colon > 0) { fam = want[..colon].Trim(); want = want[(colon + 3)..].Trim(); }
             // First looks for an exact family and type name within the target's category. Failing
-            // that, it takes the first type of any family in that category whose name matches the
+            // that, it takes the first type of that same family in that category whose name matches the
             // wanted text as a wildcard.
             var t = types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == RevitCompat.IdValue(e.Category?.Id) && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && string.Equals(s.Name, want, StringComparison.OrdinalIgnoreCase))
-                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == RevitCompat.IdValue(e.Category?.Id) && Wild(want, s.Name));
+                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == RevitCompat.IdValue(e.Category?.Id) && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && Wild(want, s.Name));
             if (t == null) { noType++; continue; }
             if (t.Id == cur.Id) { same++; continue; }
             plan.Add((e, r.Number, cur.Name, t));
