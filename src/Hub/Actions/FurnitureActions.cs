@@ -396,7 +396,7 @@ namespace RevitElementHub.Hub.Actions
                     // Ordered by elevation so that LastOrDefault below finds the highest
                     // qualifying level.
                     var levels = new FilteredElementCollector(ctx.Doc)
-                        .OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).ToList();
+                        .OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
                     if (levels.Count == 0) throw new HubActionException("The model has no levels");
                     var bad = new List<Element>();
                     var shown = new List<string>();
@@ -416,7 +416,7 @@ namespace RevitElementHub.Hub.Actions
                         // levels at 0 and 10, a tolerance of 0.5 and a base at 9.7, 9.7 + 0.5 =
                         // 10.2 picks the level at 10. A base below every level falls back to the
                         // lowest one.
-                        Level right = levels.LastOrDefault(l => l.Elevation <= p.Z + tol) ?? levels[0];
+                        Level right = levels.LastOrDefault(l => l.ProjectElevation <= p.Z + tol) ?? levels[0];
                         if (right.Id == own.Id) { ok++; continue; }
                         bad.Add(e);
                         if (shown.Count < 8) shown.Add(L(e) + " · on " + own.Name + ", sits at " + right.Name);
@@ -690,11 +690,12 @@ namespace RevitElementHub.Hub.Actions
                 // The element's category; family and exact type name first, then the pattern.
                 long cat = RevitCompat.IdValue(e.Category?.Id);
                 // An exact family and type name wins. Failing that, the first symbol of the same
-                // category whose name matches the value as a pattern is used, whatever its family.
+                // category and family whose name matches the value as a pattern is used.
                 var newType = familySymbols.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat
                         && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(s.Name, want, StringComparison.OrdinalIgnoreCase))
-                    ?? familySymbols.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && SlabShared.Matches(want, s.Name));
+                    ?? familySymbols.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat
+                        && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && SlabShared.Matches(want, s.Name));
                 if (newType == null) { noType++; continue; }
                 if (newType.Id == cur.Id) { same++; continue; }
                 plan.Add((e, SlabShared.RoomLabel(r), cur.Name, newType));

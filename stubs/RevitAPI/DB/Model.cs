@@ -36,6 +36,10 @@ namespace Autodesk.Revit.DB
         double _elevation;
         public Level(Document doc) : base(doc) { }
         public double Elevation { get => _elevation; set => Change(_elevation, v => _elevation = v, value); }
+        /// <summary>Height of the level's elevation base (project base or survey point) above the internal origin (plain data).</summary>
+        public double ElevationBaseHeight { get; set; }
+        /// <summary>The elevation from the internal origin, whatever the elevation base.</summary>
+        public double ProjectElevation => Elevation + ElevationBaseHeight;
         public static Level Create(Document doc, double elevation)
         {
             doc.Modify();
