@@ -673,7 +673,7 @@ namespace RevitElementHub.Hub.Actions
             var errors = new List<string>();
             var parked = new HashSet<long>();
             foreach (var x in todo)
-                try { x.element.Name = x.name + "~" + x.element.Id.RcValue(); parked.Add(x.element.Id.RcValue()); }
+                try { x.element.Name = x.name + "_" + x.element.Id.RcValue(); parked.Add(x.element.Id.RcValue()); }
                 catch (Exception ex) { errors.Add(x.old + ": " + HubCompat.Friendly(ex)); }
             int done = 0;
             // Only elements that took the temporary name get a final name. If the final name
