@@ -80,7 +80,7 @@ public class RoofActionTests : SlabModel
     [Fact]
     public void Area_report_and_level_fix()
     {
-        var a = Roof("R", l1, 9); TypeOf(a).With("Thickness", 1.0, BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM); var b = Roof("S", l2, 0, 0, 5);
+        var a = Roof("R", l1, 9); a.With("Thickness", 1.0, BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM); var b = Roof("S", l2, 0, 0, 5);
         Assert.Equal("2 roofs · 150 SF · 4.25 m³\nTypes: R (1') ×1 100 SF 2.83 m³; S (0') ×1 50 SF 1.42 m³\nLevels: L1 ×1 100 SF 2.83 m³; L2 ×1 50 SF 1.42 m³", Go(doc, "roof.areabytype", new[] { a, b }));
         Assert.Equal("Moved 1 roof to the nearest level (elevation kept), 1 skipped (level already matches)", Go(doc, "roof.levelfix", new[] { a, b }));
         Assert.Equal((l2.Id, -1.0), (a.get_Parameter(BuiltInParameter.ROOF_BASE_LEVEL_PARAM).AsElementId(), a.get_Parameter(BuiltInParameter.ROOF_LEVEL_OFFSET_PARAM).AsDouble()));

@@ -262,7 +262,7 @@ internal static class RoofActions
                     ElementType t = ctx.Doc.GetElement(e.GetTypeId()) as ElementType;
                     double thick = 0;
                     // A missing or unreadable thickness reports as 0.
-                    try { thick = t?.get_Parameter(BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0; } catch { }
+                    try { thick = e.get_Parameter(BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM)?.AsDouble() ?? 0; } catch { }
                     double area = SlabShared.Area(e), vol = SlabShared.Volume(e);
                     string tn = t?.Name ?? "?", lv = SlabShared.LevelName(ctx.Doc, e);
                     // Keyed by type name ignoring case, so types whose names differ only in case
