@@ -227,7 +227,7 @@ namespace RevitElementHub.Hub.Actions
                             // GetAllPlacedViews does not list placed schedules, so schedule
                             // instances are checked separately. A sheet holding only a schedule is
                             // therefore not reported as having no views.
-                            if (placed.Count == 0 && !new FilteredElementCollector(ctx.Doc, s.Id).OfClass(typeof(ScheduleSheetInstance)).Any())
+                            if (placed.Count == 0 && !new FilteredElementCollector(ctx.Doc, s.Id).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Any(i => !i.IsTitleblockRevisionSchedule))
                                 Issue(s, "no views", "");
                             if (ctx.Flag("titles"))
                             {
@@ -455,6 +455,7 @@ namespace RevitElementHub.Hub.Actions
                     // Placement is checked against every sheet in the document. A sheet that
                     // throws contributes nothing.
                     var placed = new HashSet<ElementId>(new FilteredElementCollector(ctx.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().SelectMany(s => { try { return s.GetAllPlacedViews(); } catch { return new HashSet<ElementId>(); } }));
+                    placed.UnionWith(new FilteredElementCollector(ctx.Doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>().Select(i => i.ScheduleId));
                     var orphans = views.Where(v => !placed.Contains(v.Id)).ToList();
                     ctx.CheckRows(orphans.Select(v => v.Id));
                     if (orphans.Count == 0) return "All " + HubRunContext.N(views.Count, "view") + " sit on a sheet";
@@ -764,9 +765,9 @@ namespace RevitElementHub.Hub.Actions
                 try
                 {
                     // Same two-pass scheme as Renumber. View names must be unique, so each view is
-                    // first given a temporary name with a tilde and its id. Names can then be
-                    // swapped between target views.
-                    x.view.Name = x.@new + "~" + ElementIdExtensions.RcValue(x.view.Id);
+                    // first given a temporary name with a double underscore and its id. Names can
+                    // then be swapped between target views.
+                    x.view.Name = x.@new + "__" + ElementIdExtensions.RcValue(x.view.Id);
                     parked.Add(x.view.Id);
                 }
                 catch (Exception ex) { HubCompat.Fail(failed, x.view, ex); }

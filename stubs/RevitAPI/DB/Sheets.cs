@@ -163,6 +163,8 @@ namespace Autodesk.Revit.DB
     {
         public ScheduleSheetInstance(Document doc) : base(doc) { }
         public ElementId ScheduleId { get; set; } = ElementId.InvalidElementId;
+        /// <summary>Whether this is the revision schedule of a title block (plain data).</summary>
+        public bool IsTitleblockRevisionSchedule { get; set; }
     }
 
     public partial class ViewFamilyType : ElementType
