@@ -482,7 +482,8 @@ internal static class ViewSheetActions
                 Document doc = ctx.Doc;
                 // The sheets holding a schedule instance, taken from the instance's owner view.
                 // These sheets are not empty even though they have no viewport.
-                var withSchedule = new HashSet<ElementId>(new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Select(e => e.OwnerViewId));
+                var withSchedule = new HashSet<ElementId>(new FilteredElementCollector(doc).OfClass(typeof(ScheduleSheetInstance)).Cast<ScheduleSheetInstance>()
+                    .Where(e => !e.IsTitleblockRevisionSchedule).Select(e => e.OwnerViewId));
                 ElementId? active = ctx.ActiveView?.Id;
                 var all = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>()
                     .Where(s => !s.IsTemplate && !s.IsPlaceholder).ToList();
