@@ -111,6 +111,7 @@ namespace RevitElementHub.Hub
     public sealed class HubRecipeStore
     {
         public List<HubRecipe> Recipes { get; private set; } = new List<HubRecipe>();
+        private bool loadFailed;
         public HubRecipeStore() { Load(); }
         public static string Path
         {
@@ -118,13 +119,14 @@ namespace RevitElementHub.Hub
         }
         public void Load()
         {
+            loadFailed = false;
             try
             {
                 // A file holding JSON null gives an empty list. Any read or parse failure also
-                // empties the list, and the next Save then overwrites the file.
+                // empties the list, and the next Save first keeps a copy of the file beside it.
                 if (File.Exists(Path)) Recipes = JsonSerializer.Deserialize<List<HubRecipe>>(File.ReadAllText(Path), Opts) ?? new List<HubRecipe>();
             }
-            catch { Recipes = new List<HubRecipe>(); }
+            catch { Recipes = new List<HubRecipe>(); loadFailed = true; }
             // Nameless or stepless recipes are dropped; Parse applies the same filter to clipboard
             // text.
             Recipes.RemoveAll(r => r == null || string.IsNullOrWhiteSpace(r.Name) || r.Steps == null || r.Steps.Count == 0);
@@ -134,6 +136,8 @@ namespace RevitElementHub.Hub
             try
             {
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path));
+                if (loadFailed && File.Exists(Path)) File.Copy(Path, Path + ".bak", true);
+                loadFailed = false;
                 File.WriteAllText(Path, JsonSerializer.Serialize(Recipes, Opts));
             }
             catch (Exception ex) { throw new HubActionException("Could not save recipes: " + HubCompat.Friendly(ex)); }
