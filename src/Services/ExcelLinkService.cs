@@ -55,7 +55,7 @@ namespace RevitElementHub.Services
             if (existing != null) return existing;
 
             // Generate Code
-            int nextId = container.Definitions.Count + 1;
+            int nextId = NextCodeNumber(container.Definitions.Select(d => d.Code), "SRC-");
             var def = new DataLinkDefinition
             {
                 Code = $"SRC-{nextId:D3}",
@@ -91,7 +91,7 @@ namespace RevitElementHub.Services
 
             if (string.IsNullOrEmpty(def.Code))
             {
-                int nextId = container.Definitions.Count + 1;
+                int nextId = NextCodeNumber(container.Definitions.Select(d => d.Code), "SRC-");
                 def.Code = $"SRC-{nextId:D3}";
             }
 
@@ -102,7 +102,7 @@ namespace RevitElementHub.Services
         public DataLinkInstance CreateInstance(Guid defId, string targetName, string targetUniqueId, string targetCategory)
         {
             var container = LoadContainerFromDocument();
-            int nextId = container.Instances.Count + 1;
+            int nextId = NextCodeNumber(container.Instances.Select(i => i.Code), "LNK-");
             var inst = new DataLinkInstance
             {
                 DefinitionId = defId,
@@ -316,6 +316,20 @@ namespace RevitElementHub.Services
             if (ds != null) return ds;
             // This runs inside the save transaction, which creating an element requires.
             return DataStorage.Create(_doc);
+        }
+
+        private static int NextCodeNumber(IEnumerable<string?> codes, string prefix)
+        {
+            int max = 0;
+            foreach (var code in codes)
+            {
+                if (code != null && code.StartsWith(prefix, StringComparison.Ordinal)
+                    && int.TryParse(code.Substring(prefix.Length), out int n) && n > max)
+                {
+                    max = n;
+                }
+            }
+            return max + 1;
         }
 
         private void LogDebug(string message)
