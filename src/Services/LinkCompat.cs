@@ -281,8 +281,9 @@ namespace RevitElementHub.Services
             // NumberStyles.Number allows grouping marks, and the current culture is tried first.
             // Where that culture groups with '.', "1.234" reads as 1234 before the invariant parse
             // could see 1.234 and refuse it. "007.00" reaches this point and gives 7.
-            if (double.TryParse(t, System.Globalization.NumberStyles.Number,
-                    System.Globalization.CultureInfo.CurrentCulture, out d)
+            if ((GroupsOfThree(t, System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator)
+                    && double.TryParse(t, System.Globalization.NumberStyles.Number,
+                    System.Globalization.CultureInfo.CurrentCulture, out d))
                 || double.TryParse(t, InvariantFloatFmt,
                     System.Globalization.CultureInfo.InvariantCulture, out d))
             {
@@ -295,6 +296,22 @@ namespace RevitElementHub.Services
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Whether every grouping mark in the text is followed by exactly three digits.
+        /// </summary>
+        private static bool GroupsOfThree(string t, string sep)
+        {
+            if (string.IsNullOrEmpty(sep)) return true;
+            for (int i = t.IndexOf(sep, StringComparison.Ordinal); i >= 0;
+                 i = t.IndexOf(sep, i + sep.Length, StringComparison.Ordinal))
+            {
+                int j = i + sep.Length, k = j;
+                while (k < t.Length && char.IsDigit(t[k])) k++;
+                if (k - j != 3) return false;
+            }
+            return true;
         }
 
         /// <summary>
