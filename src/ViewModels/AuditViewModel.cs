@@ -272,7 +272,7 @@ namespace RevitElementHub.ViewModels
 
             // ---- duplicate detection: same file, same position (de-dupe a double-placed copy) ----
             foreach (var f in byType.Values)
-                foreach (var g in f.Instances.Where(i => i.Origin != null).GroupBy(i => PositionKey(i.Origin, 0.01)))
+                foreach (var g in f.Instances.Where(i => i.Origin != null).GroupBy(i => i.HostView + "|" + PositionKey(i.Origin, 0.01)))
                     foreach (var dup in g.Skip(1)) dup.IsDuplicate = true;
 
             // ---- finalise ----
@@ -650,7 +650,7 @@ namespace RevitElementHub.ViewModels
                 // reaches the division in PositionKey.
                 double tol = Math.Max(0.0001, a.Number); var del = new List<Autodesk.Revit.DB.ElementId>();
                 foreach (var f in Targets())
-                    foreach (var g in f.Instances.Where(i => i.Origin != null).GroupBy(i => PositionKey(i.Origin, tol)))
+                    foreach (var g in f.Instances.Where(i => i.Origin != null).GroupBy(i => i.HostView + "|" + PositionKey(i.Origin, tol)))
                         del.AddRange(g.Skip(1).Select(i => i.Id));
                 if (del.Count == 0) return "No duplicates found";
                 // Pinned duplicates are unpinned first so they are deleted along with the rest.
