@@ -194,28 +194,31 @@ namespace RevitElementHub.ViewModels
             }
 
             // Keep each existing node (and its event wiring) across rescans.
-            var before = Categories.ToDictionary(n => RevitCompat.IdValue(n.CategoryId), n => n);
-            Categories.Clear();
-            foreach (var kv in names.OrderBy(kv => kv.Value.Name, StringComparer.CurrentCultureIgnoreCase))
+            _ui.Invoke(() =>
             {
-                if (before.TryGetValue(kv.Key, out HubNode? kept))
+                var before = Categories.ToDictionary(n => RevitCompat.IdValue(n.CategoryId), n => n);
+                Categories.Clear();
+                foreach (var kv in names.OrderBy(kv => kv.Value.Name, StringComparer.CurrentCultureIgnoreCase))
                 {
-                    kept!.Count = counts[kv.Key];
-                    Categories.Add(kept);
-                    continue;
+                    if (before.TryGetValue(kv.Key, out HubNode? kept))
+                    {
+                        kept!.Count = counts[kv.Key];
+                        Categories.Add(kept);
+                        continue;
+                    }
+                    var node = new HubNode
+                    {
+                        Kind = HubNodeKind.Category,
+                        Name = kv.Value.Name,
+                        CategoryId = kv.Value.Id,
+                        CategoryName = kv.Value.Name,
+                        Count = counts[kv.Key],
+                    };
+                    Hook(node);
+                    Categories.Add(node);
                 }
-                var node = new HubNode
-                {
-                    Kind = HubNodeKind.Category,
-                    Name = kv.Value.Name,
-                    CategoryId = kv.Value.Id,
-                    CategoryName = kv.Value.Name,
-                    Count = counts[kv.Key],
-                };
-                Hook(node);
-                Categories.Add(node);
-            }
-            CategoryCount = Categories.Count;
+                CategoryCount = Categories.Count;
+            });
         }
 
         void Hook(HubNode n)
@@ -886,9 +889,11 @@ namespace RevitElementHub.ViewModels
             // shows the union of both sets, and saving writes the same list under both names.
             var names = picks.Select(p => p.Cat.Name).Distinct().OrderBy(n => n).ToList();
             // An explicit Revit pick has no category node yet — key it from the
-            // rows that are already loaded rather than reusing the last category.
+            // picked elements themselves rather than reusing the last category.
             if (_revitSelectionPick != null && names.Count == 0)
-                names = Rows.Select(r => r.Category).Distinct().OrderBy(n => n).ToList();
+                names = _revitSelectionPick.Select(id => _doc.GetElement(id))
+                                           .Where(e => e != null && e.IsValidObject && e.Category != null)
+                                           .Select(e => e!.Category!.Name).Distinct().OrderBy(n => n).ToList();
             // An unchanged key keeps the existing column objects and the storage types already
             // learned for them.
             if (names.SequenceEqual(_lastPickKey) && Columns.Count > 0) return;
