@@ -286,11 +286,11 @@ public partial class HubWindow : Window
         catch { return; }
         if (string.IsNullOrEmpty(text)) return;
 
-        // Line endings are normalised and empty lines dropped, so a trailing line break from a
+        // Line endings are normalised and trailing line breaks dropped, so a trailing line break from a
         // spreadsheet adds no empty row. For example, "a\tb\r\nc\td\r\n" gives two rows of two
         // values.
-        var lines = text.Replace("\r\n", "\n").Split('\n').Where(l => l.Length > 0).ToList();
-        if (lines.Count == 0) return;
+        var lines = text.Replace("\r\n", "\n").TrimEnd('\n').Split('\n').ToList();
+        if (lines.Count == 1 && lines[0].Length == 0) return;
 
         var anchor = Grid.CurrentCell;
         if (!anchor.IsValid || anchor.Column == null) return;
