@@ -93,6 +93,7 @@ namespace RevitElementHub.Views
             // Disabled before the await so a second click cannot start a parallel check. Render
             // re-enables it from the service state.
             CheckBtn.IsEnabled = false;
+            var failed = false;
             try
             {
                 // the network and the loader stage run off the UI thread; Revit stays responsive
@@ -101,11 +102,12 @@ namespace RevitElementHub.Views
             catch (Exception ex)
             {
                 Message.Text = ex.Message;
-                MessageStrip.Visibility = Visibility.Visible;
+                failed = true;
             }
             finally
             {
                 Render();
+                if (failed) MessageStrip.Visibility = Visibility.Visible;
             }
         }
 
