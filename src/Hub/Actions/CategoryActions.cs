@@ -1053,11 +1053,11 @@ internal static class CategoryActions
         if (todo.Count == 0) return "All " + HubRunContext.N(plan.Count, noun) + " already carry these names";
         var failures = new List<string>();
         var done = new HashSet<long>();
-        // First pass: every element gets a temporary name of the form New + "~" + element id. This
+        // First pass: every element gets a temporary name of the form New + "_" + element id. This
         // lets a swap among the targets go through without a clash. Example: grids A (id 11) and B
-        // (id 12) swapping become "B~11" and "A~12", and then "B" and "A".
+        // (id 12) swapping become "B_11" and "A_12", and then "B" and "A".
         foreach (var x in todo)
-            try { x.Element.Name = x.New + "~" + x.Element.Id.RcValue(); done.Add(x.Element.Id.RcValue()); }
+            try { x.Element.Name = x.New + "_" + x.Element.Id.RcValue(); done.Add(x.Element.Id.RcValue()); }
             catch (Exception ex) { failures.Add(x.Old + ": " + HubCompat.Friendly(ex)); }
         int changed = 0;
         // Second pass: only elements whose temporary rename succeeded are given their final name.

@@ -414,10 +414,10 @@ namespace RevitElementHub.Hub.Actions
                     var failures = new List<string>(); var changedIds = new HashSet<long>();
                     // Two-step through a scratch name so swaps do not collide.
                     foreach (var p in plan)
-                        try { p.S.Name = p.New + "~" + p.S.Id.RcValue(); changedIds.Add(p.S.Id.RcValue()); } catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); }
+                        try { p.S.Name = p.New + "_" + p.S.Id.RcValue(); changedIds.Add(p.S.Id.RcValue()); } catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); }
                     int n = 0;
                     // Only systems that took a scratch name get a second pass. If the final name
-                    // is refused, the old name is put back so no system is left with a "~id" name.
+                    // is refused, the old name is put back so no system is left with a "_id" name.
                     foreach (var p in plan) if (changedIds.Contains(p.S.Id.RcValue()))
                         try { p.S.Name = p.New; n++; ctx.Log("system " + p.Old, "name → " + p.New); }
                         catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); try { p.S.Name = p.Old; } catch { } }

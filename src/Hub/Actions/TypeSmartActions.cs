@@ -216,7 +216,7 @@ internal static partial class TypeSmartActions
                 var moved = new HashSet<ElementId>();
                 foreach (var (t, _, to) in plan)
                 {
-                    try { t.Name = to + "~" + t.Id.RcValue(); moved.Add(t.Id); }
+                    try { t.Name = to + "_" + t.Id.RcValue(); moved.Add(t.Id); }
                     catch (Exception ex) { HubCompat.Fail(failed, t, ex); }
                 }
                 int done = 0;
@@ -523,9 +523,8 @@ internal static partial class TypeSmartActions
                     }
                 });
                 var s = DataActions.Expand(ctx.Doc, t, expanded);
-                // Characters stripped or turned into spaces before naming. "~" must stay in this
-                // list for the two-pass rename to hold; ":" becomes a space so a name cannot look
-                // like "Family : Type".
+                // Characters stripped or turned into spaces before naming. ":" becomes a space so
+                // a name cannot look like "Family : Type".
                 s = s.Replace(":", " ").Replace("{", "").Replace("}", "").Replace("[", "").Replace("]", "").Replace("|", " ").Replace(";", " ").Replace("?", "").Replace("`", "").Replace("~", "");
                 // Collapses runs of whitespace left by removed characters, e.g. "Door  900 x"
                 // becomes "Door 900 x".
