@@ -35,10 +35,16 @@ namespace Autodesk.Revit.DB
         /// <summary>In a view, only what the view shows has a box.</summary>
         public BoundingBoxXYZ get_BoundingBox(View view) => view == null || view.Shows(this) ? BoundingBox : null;
 
+        /// <summary>A new name given to an element of the model may not hold any of \ : { } [ ] | ; &lt; &gt; ? ` ~.</summary>
         public virtual string Name
         {
             get => _name ?? "";
-            set => Change(_name, v => _name = v, value);
+            set
+            {
+                if (value != null && Document != null && Document.Contains(this) && value.IndexOfAny(@"\:{}[]|;<>?`~".ToCharArray()) >= 0)
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("The name contains a character that is not allowed.");
+                Change(_name, v => _name = v, value);
+            }
         }
 
         public bool Pinned
