@@ -837,8 +837,8 @@ namespace RevitElementHub.Hub.Actions
                 // whose lowest end is at 18 ft. "Below" picks 10, "closest" picks 20. A run below
                 // every level falls back to the lowest level.
                 Level target = below
-                    ? (levels.Where(l => l.Elevation <= z + 1e-6).LastOrDefault() ?? levels[0])
-                    : levels.OrderBy(l => Math.Abs(l.Elevation - z)).First();
+                    ? (levels.Where(l => l.ProjectElevation <= z + 1e-6).LastOrDefault() ?? levels[0])
+                    : levels.OrderBy(l => Math.Abs(l.ProjectElevation - z)).First();
                 var par = e.get_Parameter(BuiltInParameter.RBS_START_LEVEL_PARAM);
                 if (par == null || par.IsReadOnly) { ro++; continue; }
                 if (par.AsElementId() == target.Id) { same++; continue; }

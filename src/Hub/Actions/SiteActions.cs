@@ -414,7 +414,7 @@ static partial class SiteActions
                     // and falls back to the lowest level when the element sits below all of them.
                     // With levels at 0 and 10 and a tolerance of 0.5, a base at 9.7 belongs to the
                     // level at 10, and a base at -3 belongs to the level at 0.
-                    Level? fits = levels.LastOrDefault(l => l.Elevation <= at.Z + tol) ?? levels[0];
+                    Level? fits = levels.LastOrDefault(l => l.ProjectElevation <= at.Z + tol) ?? levels[0];
                     if (fits!.Id == own!.Id) { fine++; continue; }
                     bad.Add(e);
                     if (lines.Count < 8) lines.Add(L(e) + " · on " + own.Name + ", sits at " + fits.Name);

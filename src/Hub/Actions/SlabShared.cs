@@ -203,7 +203,7 @@ namespace RevitElementHub.Hub.Actions
             {
                 Level lv = LevelOf(doc, e);
                 // This is the final fallback, 1 ft above the element's own level.
-                if (lv != null) try { return doc.GetRoomAtPoint(new XYZ(pt.X, pt.Y, lv.Elevation + 1.0)); } catch { }
+                if (lv != null) try { return doc.GetRoomAtPoint(new XYZ(pt.X, pt.Y, lv.ProjectElevation + 1.0)); } catch { }
             }
             return null;
         }

@@ -157,8 +157,8 @@ internal static partial class StructureSmartActions {
                         var e = el.get_Parameter(BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION);
                         // The results of these offset writes are not checked. A read-only or
                         // missing end offset leaves that end as Revit moves it.
-                        if (s != null && !s.IsReadOnly) s.Set(start - lvl.Elevation);
-                        if (e != null && !e.IsReadOnly) e.Set(end - lvl.Elevation);
+                        if (s != null && !s.IsReadOnly) s.Set(start - lvl.ProjectElevation);
+                        if (e != null && !e.IsReadOnly) e.Set(end - lvl.ProjectElevation);
                         n++; ctx.Log(L(el), $"reference level {old} → {lvl.Name}");
                     } catch (Exception ex) { HubCompat.Fail(fails, el, ex); }
                 }
@@ -301,7 +301,7 @@ internal static partial class StructureSmartActions {
                     double off = e.get_Parameter(BuiltInParameter.FAMILY_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0;
                     // Example: level at 10.0 ft, offset 0, box top at 10.2 ft gives dz = +0.2,
                     // which is reported as "above" when it exceeds the tolerance.
-                    double dz = bb.Max.Z - (lvl.Elevation + off);
+                    double dz = bb.Max.Z - (lvl.ProjectElevation + off);
                     if (Math.Abs(dz) > tol) problems.Add($"top {ctx.Len(Math.Abs(dz))}{(dz > 0 ? " above " : " below ")}{lvl.Name}");
                     else same++;
                     // Only point-placed footings are tested for a column. Wall footings and floors
@@ -536,17 +536,17 @@ internal static partial class StructureSmartActions {
             Parameter? cl = e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM);
             var topLvl = cl == null ? null : ctx.Doc.GetElement(cl.AsElementId()) as Level;
             if (topLvl != null)
-                top = topLvl.Elevation + (e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
+                top = topLvl.ProjectElevation + (e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
             double bottom = bb.Min.Z;
             // Levels are sorted ascending, so when two levels fall within the tolerance the lower
             // one wins.
-            var atTop = levels.FirstOrDefault(l => Math.Abs(l.Elevation - top) <= tol);
+            var atTop = levels.FirstOrDefault(l => Math.Abs(l.ProjectElevation - top) <= tol);
             // Levels within the tolerance of either end do not count as crossed, so a column
             // sitting exactly on its base and top levels crosses none.
-            int crossed = levels.Count(l => l.Elevation > bottom + tol && l.Elevation < top - tol);
+            int crossed = levels.Count(l => l.ProjectElevation > bottom + tol && l.ProjectElevation < top - tol);
             // The distance is measured from the highest level below the top. When no level is
             // below it, it is measured from elevation 0 and labelled "base".
-            if (atTop == null) bad.Add((e, $"top {ctx.Len(top - (levels.LastOrDefault(l => l.Elevation < top)?.Elevation ?? 0))} above {levels.LastOrDefault(l => l.Elevation < top)?.Name ?? "base"}"));
+            if (atTop == null) bad.Add((e, $"top {ctx.Len(top - (levels.LastOrDefault(l => l.ProjectElevation < top)?.ProjectElevation ?? 0))} above {levels.LastOrDefault(l => l.ProjectElevation < top)?.Name ?? "base"}"));
             else if (crossed > 0) bad.Add((e, $"passes {HubRunContext.N(crossed, "level")} before {atTop.Name}"));
             // A column that crosses levels but ends on one is flagged and still gets its note. A
             // column ending between levels gets none.
@@ -576,7 +576,7 @@ internal static partial class StructureSmartActions {
             // lowest level when the beam sits below every level. Example: levels at 0 and 10 ft
             // with a 0.5 ft tolerance put a beam at 9.6 ft on the 10 ft level, because 9.6 + 0.5 ≥
             // 10.
-            var lvl = levels.LastOrDefault(l => l.Elevation <= zmax + tol) ?? levels.FirstOrDefault();
+            var lvl = levels.LastOrDefault(l => l.ProjectElevation <= zmax + tol) ?? levels.FirstOrDefault();
             // A model with no levels lands here and is counted under "no location".
             if (lvl == null) { noLoc++; continue; }
             var rp = e.get_Parameter(BuiltInParameter.INSTANCE_REFERENCE_LEVEL_PARAM);
