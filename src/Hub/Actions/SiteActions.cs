@@ -583,10 +583,10 @@ static partial class SiteActions
             if (colon > 0) { fam = want[..colon].Trim(); want = want[(colon + 3)..].Trim(); }
             long cat = RevitCompat.IdValue(e.Category?.Id);
             // First looks for an exact family and type name in the element's category. Failing
-            // that, it takes the first type in the same category whose name matches the key as a
-            // pattern, from any family.
+            // that, it takes the first type of that same family in that category whose name
+            // matches the key as a pattern.
             FamilySymbol? to = types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && string.Equals(s.Name, want, StringComparison.OrdinalIgnoreCase))
-                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && SlabShared.Matches(want, s.Name));
+                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && SlabShared.Matches(want, s.Name));
             if (to == null) { noType++; continue; }
             if (to.Id == type.Id) { same++; continue; }
             plan.Add((e, v, type.Name, to));
