@@ -857,18 +857,20 @@ namespace RevitElementHub.ViewModels
                                          "Parapet", "Hub", "columns.json");
 
         Dictionary<string, List<string>>? _store;
+        bool _storeLoadFailed;
 
         Dictionary<string, List<string>> Store()
         {
             // The file is read once per view model. A missing, unreadable or malformed file, or
-            // one holding JSON null, yields an empty store.
+            // one holding JSON null, yields an empty store; the next save of an unreadable one
+            // first keeps a copy of it beside it.
             if (_store != null) return _store;
             try
             {
                 if (File.Exists(StorePath))
                     _store = JsonSerializer.Deserialize<Dictionary<string, List<string>>>(File.ReadAllText(StorePath));
             }
-            catch { }
+            catch { _storeLoadFailed = true; }
             return _store ?? (_store = new Dictionary<string, List<string>>());
         }
 
@@ -877,6 +879,8 @@ namespace RevitElementHub.ViewModels
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
+                if (_storeLoadFailed && File.Exists(StorePath)) File.Copy(StorePath, StorePath + ".bak", true);
+                _storeLoadFailed = false;
                 // Save failures are ignored; the choice then lasts only for this session.
                 File.WriteAllText(StorePath, JsonSerializer.Serialize(_store));
             }
