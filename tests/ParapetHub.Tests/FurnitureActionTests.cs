@@ -90,11 +90,14 @@ public class FurnitureActionTests : TwoRooms
     [Fact]
     public void Check_level_flags_items_standing_on_another_level()
     {
-        var up = Desk(2, 2, lvl: l2);
+        var up = Desk(2, 2, lvl: l2); var fine = Desk(3, 3);
         up.LevelId = l1.Id;
         var rows = new List<ElementId>();
-        Assert.Equal($"1 item on the wrong level, checked in the grid, 1 fine\n→ {up.Id} 1600 · on L1, sits at L2", HubRun.Action(doc, "furn.checklevel").RunOn(doc, [up, Desk(3, 3)], rows));
+        Assert.Equal($"1 item on the wrong level, checked in the grid, 1 fine\n→ {up.Id} 1600 · on L1, sits at L2", HubRun.Action(doc, "furn.checklevel").RunOn(doc, [up, fine], rows));
         Assert.Equal([up.Id], rows);
+        // Elevations read from a base point 100' above the internal origin: the levels stay where they are.
+        doc.Edit(() => { foreach (var l in new[] { l1, l2 }) { l.Elevation -= 100; l.ElevationBaseHeight = 100; } });
+        Assert.StartsWith("1 item on the wrong level", HubRun.Action(doc, "furn.checklevel").RunOn(doc, [up, fine]));
     }
 
     [Fact]

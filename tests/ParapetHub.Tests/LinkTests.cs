@@ -62,6 +62,11 @@ public class LinkTests : IDisposable
         e.Unlink(link);
         Assert.Empty(e.Links());
         Assert.Empty(e.Store.GetLinkData().Definitions);
+
+        // Codes stay unique once an earlier link and its source are gone.
+        var first = LinkWalls(e, path); LinkWalls(e, Xlsx("b.xlsx", new[] { "Mark" })); e.Unlink(first);
+        LinkWalls(e, Xlsx("c.xlsx", new[] { "Mark" }));
+        Assert.Equal(new[] { "LNK-002 SRC-002", "LNK-003 SRC-003" }, e.Links().Select(l => l.Link.Code + " " + l.Source.Code));
     }
 
     [Fact]
@@ -310,6 +315,10 @@ public class LinkTests : IDisposable
         Assert.True(LinkCompat.TryParseInt("1'234", out int n) && n == 1234);
         Assert.True(LinkCompat.TryParseInt("007.00", out n) && n == 7);
         Assert.False(LinkCompat.TryParseInt("7.5", out _));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.True(LinkCompat.TryParseInt("7.0", out n) && n == 7); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         Assert.Equal("1234567.5", LinkCompat.NormalizeNumberText("1\u2019234\u2019567.5"));
         Assert.Equal("5' 6\"", LinkCompat.NormalizeNumberText("5' 6\""));
         Assert.True(LinkCompat.TryParseYesNo(" JA ", out n) && n == 1);

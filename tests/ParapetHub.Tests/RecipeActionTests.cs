@@ -25,7 +25,7 @@ public class RecipeActionTests : IDisposable
         else Drop();
     }
 
-    static void Drop() { if (File.Exists(HubRecipeStore.Path)) File.Delete(HubRecipeStore.Path); }
+    static void Drop() { foreach (var p in new[] { HubRecipeStore.Path, HubRecipeStore.Path + ".bak" }) if (File.Exists(p)) File.Delete(p); }
 
     static HubRecipeStep Step(string key, string title, params (string k, string v)[] inputs) =>
         new() { Key = key, Title = title, Inputs = inputs.ToDictionary(i => i.k, i => i.v) };
@@ -55,6 +55,11 @@ public class RecipeActionTests : IDisposable
         Assert.Equal("Comments", new HubRecipeStore().Find(fresh.Key["recipe.".Length..]).Steps.Single().Inputs["param"]);
         var choice = (HubChoiceInput)catalog.Actions.Single(a => a.Key == RecipeActions.ManageKey).Inputs.Single(i => i.Key == "recipe");
         Assert.Equal("Marks · 1 step", choice.Selected.Label);
+
+        // A recipes file that can't be read is kept beside the one the next save writes.
+        File.WriteAllText(HubRecipeStore.Path, "[{");
+        Assert.StartsWith("Saved recipe 'Marks'", save.RunOn(doc, fill: c => c.History = history));
+        Assert.Equal("[{", File.ReadAllText(HubRecipeStore.Path + ".bak"));
     }
 
     /// <summary>Manage recipes' run names WPF's clipboard, which can't load here: its preview shows what a run would do.</summary>

@@ -160,8 +160,10 @@ public class ViewSheetActionTests
 
         var empty = doc.Sheet("A3", "Empty"); var withSchedule = doc.Sheet("A4", "Schedule");
         doc.Add(new ScheduleSheetInstance(doc) { OwnerViewId = withSchedule.Id });
-        Assert.Equal("Deleted 1 empty sheet, 3 sheets kept", HubRun.Action(doc, "sheet.cleanup").RunOn(doc));
-        Assert.False(empty.IsValidObject);
+        var revisionsOnly = doc.Sheet("A5", "Title block revisions");
+        doc.Add(new ScheduleSheetInstance(doc) { OwnerViewId = revisionsOnly.Id, IsTitleblockRevisionSchedule = true });
+        Assert.Equal("Deleted 2 empty sheets, 3 sheets kept", HubRun.Action(doc, "sheet.cleanup").RunOn(doc));
+        Assert.False(empty.IsValidObject || revisionsOnly.IsValidObject);
         Assert.Equal("Nothing to delete: no empty sheets", HubRun.Action(doc, "sheet.cleanup").RunOn(doc));
     }
 }
