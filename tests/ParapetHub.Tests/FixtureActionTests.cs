@@ -110,6 +110,8 @@ public class FixtureActionTests : TwoRooms
     {
         var led = doc.Sym(OST_LightingFixtures, "Light", "600x600 LED");
         var f = Light(2, 2);
+        doc.Sym(OST_LightingFixtures, "Pendant", "900 LED");
+        Assert.Equal("Changed 0 types, 1 skipped (no such type in the family)", HubRun.Action(doc, "fix.typebyroom").Set(("table", "Office* -> 9*")).RunOn(doc, [f]));
         Assert.Equal("Changed 1 type, 1 skipped (no rule for the room)", HubRun.Action(doc, "fix.typebyroom").Set(("table", "Office* -> 600x600 LED; Corridor* -> X")).RunOn(doc, [f, Light(2, 12)]));
         Assert.Equal(led.Id, f.GetTypeId());
     }
