@@ -414,10 +414,10 @@ namespace RevitElementHub.Hub.Actions
                     var failures = new List<string>(); var changedIds = new HashSet<long>();
                     // Two-step through a scratch name so swaps do not collide.
                     foreach (var p in plan)
-                        try { p.S.Name = p.New + "~" + p.S.Id.RcValue(); changedIds.Add(p.S.Id.RcValue()); } catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); }
+                        try { p.S.Name = p.New + "_" + p.S.Id.RcValue(); changedIds.Add(p.S.Id.RcValue()); } catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); }
                     int n = 0;
                     // Only systems that took a scratch name get a second pass. If the final name
-                    // is refused, the old name is put back so no system is left with a "~id" name.
+                    // is refused, the old name is put back so no system is left with a "_id" name.
                     foreach (var p in plan) if (changedIds.Contains(p.S.Id.RcValue()))
                         try { p.S.Name = p.New; n++; ctx.Log("system " + p.Old, "name → " + p.New); }
                         catch (Exception ex) { failures.Add(p.Old + ": " + HubCompat.Friendly(ex)); try { p.S.Name = p.Old; } catch { } }
@@ -837,8 +837,8 @@ namespace RevitElementHub.Hub.Actions
                 // whose lowest end is at 18 ft. "Below" picks 10, "closest" picks 20. A run below
                 // every level falls back to the lowest level.
                 Level target = below
-                    ? (levels.Where(l => l.Elevation <= z + 1e-6).LastOrDefault() ?? levels[0])
-                    : levels.OrderBy(l => Math.Abs(l.Elevation - z)).First();
+                    ? (levels.Where(l => l.ProjectElevation <= z + 1e-6).LastOrDefault() ?? levels[0])
+                    : levels.OrderBy(l => Math.Abs(l.ProjectElevation - z)).First();
                 var par = e.get_Parameter(BuiltInParameter.RBS_START_LEVEL_PARAM);
                 if (par == null || par.IsReadOnly) { ro++; continue; }
                 if (par.AsElementId() == target.Id) { same++; continue; }

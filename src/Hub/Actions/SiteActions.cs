@@ -414,7 +414,7 @@ static partial class SiteActions
                     // and falls back to the lowest level when the element sits below all of them.
                     // With levels at 0 and 10 and a tolerance of 0.5, a base at 9.7 belongs to the
                     // level at 10, and a base at -3 belongs to the level at 0.
-                    Level? fits = levels.LastOrDefault(l => l.Elevation <= at.Z + tol) ?? levels[0];
+                    Level? fits = levels.LastOrDefault(l => l.ProjectElevation <= at.Z + tol) ?? levels[0];
                     if (fits!.Id == own!.Id) { fine++; continue; }
                     bad.Add(e);
                     if (lines.Count < 8) lines.Add(L(e) + " · on " + own.Name + ", sits at " + fits.Name);
@@ -583,10 +583,10 @@ static partial class SiteActions
             if (colon > 0) { fam = want[..colon].Trim(); want = want[(colon + 3)..].Trim(); }
             long cat = RevitCompat.IdValue(e.Category?.Id);
             // First looks for an exact family and type name in the element's category. Failing
-            // that, it takes the first type in the same category whose name matches the key as a
-            // pattern, from any family.
+            // that, it takes the first type of that same family in that category whose name
+            // matches the key as a pattern.
             FamilySymbol? to = types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && string.Equals(s.Name, want, StringComparison.OrdinalIgnoreCase))
-                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && SlabShared.Matches(want, s.Name));
+                ?? types.FirstOrDefault(s => RevitCompat.IdValue(s.Category?.Id) == cat && string.Equals(s.FamilyName, fam, StringComparison.OrdinalIgnoreCase) && SlabShared.Matches(want, s.Name));
             if (to == null) { noType++; continue; }
             if (to.Id == type.Id) { same++; continue; }
             plan.Add((e, v, type.Name, to));
