@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ParapetHub.Tests;
 
-/// <summary>Walls, floors, ceilings, roofs and framing for the tests of issue 5's actions.</summary>
+/// <summary>Walls, floors, ceilings, roofs and framing for the tests of their actions.</summary>
 public static class Hosts
 {
     /// <summary>A model change made the way a user makes it, inside a transaction.</summary>
