@@ -227,8 +227,8 @@ public partial class ParapetShell : UserControl
         {
             Pulse.Visibility = Visibility.Visible;
             _pulse ??= CreatePulseStoryboard();
-            // Passing true makes the storyboard controllable, which Stop(this) on line 223 needs
-            // to be able to halt it.
+            // Passing true makes the storyboard controllable, which Stop(this) below needs to be
+            // able to halt it.
             _pulse.Begin(this, true);
         }
         else
