@@ -337,15 +337,15 @@ internal static class AnnotationSmartActions
                     m[cat] = m.TryGetValue(cat, out int n) ? n + 1 : 1;
                 }
                 var sb = new System.Text.StringBuilder("View\tCategory\tCount\r\n");
-                var dir = new List<string>();
+                var summary = new List<string>();
                 // Views are ordered by their total count over all categories. Each summary line
                 // shows only the top four categories.
                 foreach (var v in data.OrderByDescending(x => x.Value.Sum(y => y.Value))) {
                     foreach (var cat in v.Value.OrderByDescending(y => y.Value)) sb.Append(v.Key).Append('\t').Append(cat.Key).Append('\t').Append(cat.Value).Append("\r\n");
-                    dir.Add($"{v.Key} ×{v.Value.Sum(y => y.Value)}: {string.Join(", ", v.Value.OrderByDescending(y => y.Value).Take(4).Select(x => $"{x.Key} {x.Value}"))}");
+                    summary.Add($"{v.Key} ×{v.Value.Sum(y => y.Value)}: {string.Join(", ", v.Value.OrderByDescending(y => y.Value).Take(4).Select(x => $"{x.Key} {x.Value}"))}");
                 }
                 try { System.Windows.Clipboard.SetText(sb.ToString()); } catch { }
-                return $"{HubRunContext.N(ctx.Targets.Count, "annotation element")} in {HubRunContext.N(data.Count, "view")} (copied)\n" + HubCompat.Lines(dir, 10, "→ ");
+                return $"{HubRunContext.N(ctx.Targets.Count, "annotation element")} in {HubRunContext.N(data.Count, "view")} (copied)\n" + HubCompat.Lines(summary, 10, "→ ");
             }
         });
     }
@@ -413,8 +413,8 @@ internal static class AnnotationSmartActions
             // Boxes and peers come from the active view, so tags owned by other views cannot be
             // placed here.
             if (t.OwnerViewId != view.Id) { otherView++; continue; }
-            var host = Anchor(HostOf(ctx.Doc, t));
-            if (host is null) { noHost++; continue; }
+            var anchor = Anchor(HostOf(ctx.Doc, t));
+            if (anchor is null) { noHost++; continue; }
             BoundingBoxXYZ? box = null;
             try { box = t.get_BoundingBox(view); } catch { }
             double w = box is null ? 0 : box.Max.X - box.Min.X, h = box is null ? 0 : box.Max.Y - box.Min.Y;
@@ -422,8 +422,8 @@ internal static class AnnotationSmartActions
             // side. Example: host (10, 5), dx 0, dy 2, side Right and a box 3 wide gives (13, 7).
             // Z is kept from the current head. Without a box, w and h are 0 and only the offsets
             // apply.
-            var to = new XYZ(host.X + dx + (side == "Left" ? -w : side == "Right" ? w : 0),
-                             host.Y + dy + (side == "Above" ? h : side == "Below" ? -h : 0), Head(t).Z);
+            var to = new XYZ(anchor.X + dx + (side == "Left" ? -w : side == "Right" ? w : 0),
+                             anchor.Y + dy + (side == "Above" ? h : side == "Below" ? -h : 0), Head(t).Z);
             // Uses the API's default tolerance, so tags within that distance of the target spot
             // count as already there.
             if (to.IsAlmostEqualTo(Head(t))) { same++; continue; }
@@ -571,9 +571,9 @@ internal static class AnnotationSmartActions
             Line Span(double e) => vertical ? Line.CreateBound(new XYZ(set.First().pos, e, z), new XYZ(set.Last().pos, e, z))
                                             : Line.CreateBound(new XYZ(e, set.First().pos, z), new XYZ(e, set.Last().pos, z));
             string name = vertical ? "vertical" : "horizontal";
-            var table = new ReferenceArray();
-            foreach (var s in set) table.Append(new Reference(s.g));
-            plan.Add((Span(pos), table, $"string across {HubRunContext.N(set.Count, name + " grid")} ({set.First().g.Name} … {set.Last().g.Name})"));
+            var refs = new ReferenceArray();
+            foreach (var s in set) refs.Append(new Reference(s.g));
+            plan.Add((Span(pos), refs, $"string across {HubRunContext.N(set.Count, name + " grid")} ({set.First().g.Name} … {set.Last().g.Name})"));
             if (overall) {
                 var ends = new ReferenceArray();
                 ends.Append(new Reference(set.First().g)); ends.Append(new Reference(set.Last().g));

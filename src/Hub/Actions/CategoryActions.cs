@@ -72,7 +72,7 @@ internal static class CategoryActions
             {
                 ElementId baseId = ctx.ChoiceId("base"), topId = ctx.ChoiceId("top");
                 double bo = ctx.Length("boff"), to = ctx.Length("toff");
-                int changed = 0, same = 0; List<string> failures = new();
+                int changed = 0, notEditable = 0; List<string> failures = new();
                 foreach (Element e in ctx.Targets)
                 {
                     List<string> detail = new(); bool touched = false, readOnly = false;
@@ -85,14 +85,14 @@ internal static class CategoryActions
                     }
                     catch (Exception ex) { HubCompat.Fail(failures, e, ex); continue; }
                     if (touched) { changed++; ctx.Log(HubCompat.Label(e), string.Join(", ", detail)); }
-                    else if (readOnly) same++;
+                    else if (readOnly) notEditable++;
                 }
                 // "Already set" is derived by subtraction: targets − changed − not editable −
                 // failures. Example: 10 targets, 6 changed, 2 not editable and 1 failure gives 1
                 // already set. An element counts as not editable only when none of its four
                 // parameters was changed.
-                return "Updated " + HubRunContext.N(changed, "column") + HubCompat.Skipped(ctx.Targets.Count - changed - same - failures.Count, "already set")
-                       + HubCompat.Skipped(same, "not editable, e.g. slanted or in-place") + HubCompat.Failures(failures);
+                return "Updated " + HubRunContext.N(changed, "column") + HubCompat.Skipped(ctx.Targets.Count - changed - notEditable - failures.Count, "already set")
+                       + HubCompat.Skipped(notEditable, "not editable, e.g. slanted or in-place") + HubCompat.Failures(failures);
             }});
 
         // ---------- Marking ----------
@@ -155,7 +155,7 @@ internal static class CategoryActions
             Run = ctx =>
             {
                 int z = (int)ctx.ChoiceValue("z"); double off = ctx.Length("zoff");
-                int changed = 0, same = 0; List<string> failures = new();
+                int changed = 0, notEditable = 0; List<string> failures = new();
                 foreach (Element e in ctx.Targets)
                 {
                     List<string> detail = new(); bool touched = false, readOnly = false;
@@ -167,31 +167,31 @@ internal static class CategoryActions
                         touched |= SetDouble(e, BuiltInParameter.Z_OFFSET_VALUE, off, "z offset " + ctx.Len(off), detail, ref readOnly);
                     }
                     catch (Exception ex) { HubCompat.Fail(failures, e, ex); continue; }
-                    if (touched) { changed++; ctx.Log(HubCompat.Label(e), string.Join(", ", detail)); } else if (readOnly) same++;
+                    if (touched) { changed++; ctx.Log(HubCompat.Label(e), string.Join(", ", detail)); } else if (readOnly) notEditable++;
                 }
-                return "Updated " + HubRunContext.N(changed, "beam") + HubCompat.Skipped(ctx.Targets.Count - changed - same - failures.Count, "already set")
-                       + HubCompat.Skipped(same, "not editable") + HubCompat.Failures(failures);
+                return "Updated " + HubRunContext.N(changed, "beam") + HubCompat.Skipped(ctx.Targets.Count - changed - notEditable - failures.Count, "already set")
+                       + HubCompat.Skipped(notEditable, "not editable") + HubCompat.Failures(failures);
             }});
         c.Add(new HubAction { Key = "beam.endoffsets", Group = Structure, Icon = "▬", Title = "Set start / end level offsets",
             Categories = FramingCats, Description = "Start Level Offset and End Level Offset of the target framing (" + lenUnit + ").",
             Inputs = { new HubNumberInput("start", "Start offset (" + lenUnit + ")", 0), new HubNumberInput("end", "End offset (" + lenUnit + ")", 0) },
             Run = ctx =>
             {
-                double s = ctx.Length("start"), e2 = ctx.Length("end");
-                int changed = 0, same = 0; List<string> failures = new();
+                double startOff = ctx.Length("start"), endOff = ctx.Length("end");
+                int changed = 0, notEditable = 0; List<string> failures = new();
                 foreach (Element e in ctx.Targets)
                 {
                     List<string> detail = new(); bool touched = false, readOnly = false;
                     try
                     {
-                        touched |= SetDouble(e, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, s, "start " + ctx.Len(s), detail, ref readOnly);
-                        touched |= SetDouble(e, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION, e2, "end " + ctx.Len(e2), detail, ref readOnly);
+                        touched |= SetDouble(e, BuiltInParameter.STRUCTURAL_BEAM_END0_ELEVATION, startOff, "start " + ctx.Len(startOff), detail, ref readOnly);
+                        touched |= SetDouble(e, BuiltInParameter.STRUCTURAL_BEAM_END1_ELEVATION, endOff, "end " + ctx.Len(endOff), detail, ref readOnly);
                     }
                     catch (Exception ex) { HubCompat.Fail(failures, e, ex); continue; }
-                    if (touched) { changed++; ctx.Log(HubCompat.Label(e), string.Join(", ", detail)); } else if (readOnly) same++;
+                    if (touched) { changed++; ctx.Log(HubCompat.Label(e), string.Join(", ", detail)); } else if (readOnly) notEditable++;
                 }
-                return "Updated " + HubRunContext.N(changed, "beam") + HubCompat.Skipped(ctx.Targets.Count - changed - same - failures.Count, "already set")
-                       + HubCompat.Skipped(same, "not editable") + HubCompat.Failures(failures);
+                return "Updated " + HubRunContext.N(changed, "beam") + HubCompat.Skipped(ctx.Targets.Count - changed - notEditable - failures.Count, "already set")
+                       + HubCompat.Skipped(notEditable, "not editable") + HubCompat.Failures(failures);
             }});
         c.Add(new HubAction { Key = "struct.report", Group = Structure, Icon = "Σ", Title = "Structure report",
             ReadOnly = true, Categories = StructCats,
@@ -284,7 +284,7 @@ internal static class CategoryActions
                 "Vertical grids are ordered left → right, horizontal ones top → bottom (or the reverse).",
             Inputs = { new HubChoiceInput("which", "Grids", HubChoice.Of("Vertical (order by X)", "Horizontal (order by Y)")),
                        new HubChoiceInput("style", "Names", HubChoice.Of("Letters A, B, C", "Numbers 1, 2, 3")),
-                       new HubTextInput("prefix", "Prefix", (string)null, false),
+                       new HubTextInput("prefix", "Prefix", null, false),
                        new HubNumberInput("start", "Start at", 1, 1, 999),
                        new HubCheckInput("reverse", "Reverse order", false) },
             Preview = ctx =>
@@ -311,8 +311,8 @@ internal static class CategoryActions
         c.Add(new HubAction { Key = "level.rename", Group = GridsLevels, Icon = "✎", Title = "Rename levels",
             Categories = LevelCats, Description = "Find & replace, or prefix / suffix, in the names of the target levels (views named after a level follow Revit's own rule).",
             Inputs = { new HubChoiceInput("mode", "Mode", HubChoice.Of("Find & replace", "Prefix / suffix")),
-                       new HubTextInput("find", "Find", (string)null, false), new HubTextInput("replace", "Replace with", (string)null, false),
-                       new HubTextInput("prefix", "Prefix", (string)null, false), new HubTextInput("suffix", "Suffix", (string)null, false) },
+                       new HubTextInput("find", "Find", null, false), new HubTextInput("replace", "Replace with", null, false),
+                       new HubTextInput("prefix", "Prefix", null, false), new HubTextInput("suffix", "Suffix", null, false) },
             Run = ctx =>
             {
                 // The mode is chosen by the prefix of the choice label.
@@ -414,7 +414,7 @@ internal static class CategoryActions
         // ---------- Text & dimensions ----------
         c.Add(new HubAction { Key = "text.replace", Group = Annotation, Icon = "◎", Title = "Find & replace in text notes",
             Categories = TextCats, Description = "Replace text inside the target text notes.",
-            Inputs = { new HubTextInput("find", "Find"), new HubTextInput("replace", "Replace with", (string)null, false), new HubCheckInput("case", "Match case") },
+            Inputs = { new HubTextInput("find", "Find"), new HubTextInput("replace", "Replace with", null, false), new HubCheckInput("case", "Match case") },
             Preview = ctx =>
             {
                 // The preview waits for a find text, while Run requires one.
@@ -468,7 +468,7 @@ internal static class CategoryActions
         c.Add(new HubAction { Key = "dim.override", Group = Annotation, Icon = "✎", Title = "Dimension text",
             Categories = DimCats, Description = "Clear value overrides, or set prefix / suffix text on every segment of the target dimensions.",
             Inputs = { new HubChoiceInput("what", "Do", HubChoice.Of("Clear value overrides", "Set prefix / suffix", "Clear prefix / suffix")),
-                       new HubTextInput("prefix", "Prefix", (string)null, false), new HubTextInput("suffix", "Suffix", (string)null, false) },
+                       new HubTextInput("prefix", "Prefix", null, false), new HubTextInput("suffix", "Suffix", null, false) },
             Run = ctx =>
             {
                 string what = ctx.ChoiceText("what"); string pre = ctx.Text("prefix"), suf = ctx.Text("suffix");
@@ -614,7 +614,7 @@ internal static class CategoryActions
             {
                 var plan = TypeByNamePlan(ctx, out int same, out int notFound, out var missingCats);
                 if (plan.Count == 0) return "Nothing changes" + HubCompat.Skipped(same, "already that type") + HubCompat.Skipped(notFound, "no such type in: " + string.Join(", ", missingCats)) + ".";
-                return HubCompat.Lines(plan.Take(8).Select(x => HubCompat.Label(x.Element) + " · " + x.OldName + " → " + x.Item2.Name), 8, "→ ")
+                return HubCompat.Lines(plan.Take(8).Select(x => HubCompat.Label(x.Element) + " · " + x.OldName + " → " + x.NewType.Name), 8, "→ ")
                        + (plan.Count > 8 ? "\n… +" + (plan.Count - 8) + " more" : "") + "\nChanges " + HubRunContext.N(plan.Count, "element") + HubCompat.Skipped(same, "already that type") + HubCompat.Skipped(notFound, "no such type in: " + string.Join(", ", missingCats));
             },
             Run = ctx =>
@@ -631,7 +631,7 @@ internal static class CategoryActions
                         // still be invalid for a particular element. Such elements are counted as
                         // off. A FamilySymbol is activated before ChangeTypeId when it is not yet
                         // active.
-                        if (x.Element.IsValidType(x.Item2.Id)) { if (x.Item2 is FamilySymbol fs && !fs.IsActive) fs.Activate(); x.Element.ChangeTypeId(x.Item2.Id); changed++; ctx.Log(HubCompat.Label(x.Element), "type " + x.OldName + " → " + x.Item2.Name); }
+                        if (x.Element.IsValidType(x.NewType.Id)) { if (x.NewType is FamilySymbol fs && !fs.IsActive) fs.Activate(); x.Element.ChangeTypeId(x.NewType.Id); changed++; ctx.Log(HubCompat.Label(x.Element), "type " + x.OldName + " → " + x.NewType.Name); }
                         else off++;
                     }
                     catch (Exception ex) { HubCompat.Fail(failures, x.Element, ex); }
@@ -670,7 +670,7 @@ internal static class CategoryActions
                     string opt = "Main model";
                     // An error while reading the design option leaves the element counted under
                     // "Main model".
-                    try { var del = e.DesignOption; if (del != null) { opt = del.Name; inOptions.Add(e.Id); } } catch { }
+                    try { var option = e.DesignOption; if (option != null) { opt = option.Name; inOptions.Add(e.Id); } } catch { }
                     byOpt[opt] = byOpt.TryGetValue(opt, out int n) ? n + 1 : 1;
                 }
                 if (inOptions.Count > 0) { try { ctx.UiDoc.Selection.SetElementIds(inOptions); } catch { } }
@@ -1074,13 +1074,13 @@ internal static class CategoryActions
         string e0 = ctx.ChoiceText("end0"), e1 = ctx.ChoiceText("end1");
         // Throws when both ends are "Keep", since nothing could change.
         if (e0 == "Keep" && e1 == "Keep") throw new HubActionException("Choose what to do with at least one end");
-        int changed = 0, same = 0; List<string> failures = new();
+        int changed = 0, notInView = 0; List<string> failures = new();
         foreach (DatumPlane d in ctx.Targets.OfType<DatumPlane>())
         {
             try
             {
                 // Datums not shown in the active view count as skipped and are not touched.
-                if (!RevitCompat.ViewContainsElement(ctx.Doc, view.Id, d.Id)) { same++; continue; }
+                if (!RevitCompat.ViewContainsElement(ctx.Doc, view.Id, d.Id)) { notInView++; continue; }
                 var detail = new List<string>();
                 // The two ends are handled independently. "Keep" leaves an end untouched, and Show
                 // or Hide only acts when the current state differs.
@@ -1095,7 +1095,7 @@ internal static class CategoryActions
             }
             catch (Exception ex) { HubCompat.Fail(failures, d, ex); }
         }
-        return "Updated bubbles on " + HubRunContext.N(changed, noun) + " in " + view.Name + HubCompat.Skipped(same, "not visible in this view") + HubCompat.Failures(failures);
+        return "Updated bubbles on " + HubRunContext.N(changed, noun) + " in " + view.Name + HubCompat.Skipped(notInView, "not visible in this view") + HubCompat.Failures(failures);
     }
 
     private static List<(SpatialElement S, string Old, string New)> SpatialNumberPlan(HubRunContext ctx, out int unplaced)
@@ -1153,11 +1153,11 @@ internal static class CategoryActions
         return "Renumbered " + HubRunContext.N(changed, noun) + HubCompat.Skipped(same, "already right") + HubCompat.Skipped(unplaced, "unplaced") + HubCompat.Failures(failures);
     }
 
-    private static List<(Element Element, ElementType Item2, string OldName)> TypeByNamePlan(HubRunContext ctx, out int same, out int notFound, out List<string> missingCats)
+    private static List<(Element Element, ElementType NewType, string OldName)> TypeByNamePlan(HubRunContext ctx, out int same, out int notFound, out List<string> missingCats)
     {
         string name = ctx.RequireText("type");
         same = 0; notFound = 0; missingCats = new List<string>();
-        var lists = new Dictionary<long, ElementType>();
+        var typeByCategory = new Dictionary<long, ElementType>();
         var plan = new List<(Element, ElementType, string)>();
 
         foreach (Element e in ctx.Targets)
@@ -1168,14 +1168,14 @@ internal static class CategoryActions
             long catId = e.Category.Id.RcValue();
             // Each category's type is looked up once and cached, including a null for "not found".
             // A missing category is therefore queried and listed only once.
-            if (!lists.TryGetValue(catId, out ElementType target))
+            if (!typeByCategory.TryGetValue(catId, out ElementType target))
             {
                 target = new FilteredElementCollector(ctx.Doc)
                     .OfCategoryId(e.Category.Id).WhereElementIsElementType().Cast<ElementType>()
                     .FirstOrDefault(t => string.Equals(t.Name, name, StringComparison.OrdinalIgnoreCase)
                                       || string.Equals(t.FamilyName + " : " + t.Name, name, StringComparison.OrdinalIgnoreCase)
                                       || string.Equals(t.FamilyName + ":" + t.Name, name, StringComparison.OrdinalIgnoreCase));
-                lists[catId] = target;
+                typeByCategory[catId] = target;
                 if (target == null) missingCats.Add(e.Category.Name);
             }
             if (target == null) { notFound++; continue; }

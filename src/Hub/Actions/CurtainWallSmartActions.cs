@@ -401,9 +401,9 @@ internal static class CurtainWallSmartActions
                 // Whitespace is collapsed first so "row  3" still equals the tag "row 3". The
                 // whole key is tried as one tag before splitting, because "row 3" split into "row"
                 // and "3" would match nothing.
-                var parts = Regex.Replace(r.Key.Trim(), @"\s+", " ");
+                var key = Regex.Replace(r.Key.Trim(), @"\s+", " ");
                 // Split tokens are ANDed, so "bottom left" needs both tags.
-                return tags.Contains(parts) || parts.Split(' ', '+').Where(t => t.Length > 0).All(tags.Contains);
+                return tags.Contains(key) || key.Split(' ', '+').Where(t => t.Length > 0).All(tags.Contains);
             }).Value;
             Add(ctx, plan, skipped, cell.Panel, target, types);
         }

@@ -88,7 +88,7 @@ internal static class DoorWindowSmartActions
                     catch { unknown++; }
                 }
                 if (flagged.Count == 0) { return $"All {N(ctx.Targets.Count, "door")} pass" + Sk(unknown, "room on one side unknown"); }
-                ctx.CheckRows(flagged.Cast<ElementId>());
+                ctx.CheckRows(flagged);
                 return N(flagged.Count, "door") + $" flagged, checked in the grid: {wrongSwing} wrong swing, {tooNarrow} too narrow" + Sk(unknown, "room on one side unknown") + "\n" + HubCompat.Lines(lines, 12);
             },
         });
@@ -327,7 +327,7 @@ internal static class DoorWindowSmartActions
                         // cannot be read, is flagged rather than skipped.
                         if (host is null) { flagged.Add(fi.Id); lines.Add($"{L(fi)} · not hosted by a wall, rule wants " + rule.Should); continue; }
                         var function = FunctionName(host);
-                        var typeName = (host.WallType as Element)?.Name ?? "";
+                        var typeName = host.WallType?.Name ?? "";
                         if (Like(rule.Should, function) || Like(rule.Should, typeName)) { right++; continue; }
                         flagged.Add(fi.Id);
                         lines.Add($"{L(fi)} · in {function} wall {typeName}, rule wants {rule.Should}");
@@ -453,7 +453,7 @@ internal static class DoorWindowSmartActions
         sk = new();
         var on = ctx.ChoiceText("on");
         var pattern = ctx.RequireText("pattern");
-        var done = new List<(FamilyInstance Fi, Room Room)>();
+        var plan = new List<(FamilyInstance Fi, Room Room)>();
         foreach (var fi in ctx.Targets.OfType<FamilyInstance>())
         {
             string why;
@@ -480,13 +480,13 @@ internal static class DoorWindowSmartActions
                     else if (actual.Id == want.Id) { why = "already swings into it"; }
                     else if (fi.Pinned) { why = "pinned"; }
                     else if (!canFlip) { why = "facing cannot flip"; }
-                    else { done.Add((fi, want)); continue; }
+                    else { plan.Add((fi, want)); continue; }
                 }
             }
             catch (Exception ex) { why = HubCompat.Friendly(ex); }
             Count(sk, why);
         }
-        return done;
+        return plan;
     }
 
     private static List<(Element El, FamilySymbol Symbol)> SizePlan(HubRunContext ctx, out Dictionary<string, int> sk)
@@ -503,7 +503,7 @@ internal static class DoorWindowSmartActions
         if (rules.Count == 0) { throw new HubActionException("Add at least one rule: width x height -> type"); }
         var symbols = new FilteredElementCollector(ctx.Doc).OfClass(typeof(FamilySymbol)).Cast<FamilySymbol>()
             .Where(s => RevitCompat.IsCategory(s, BuiltInCategory.OST_Doors) || RevitCompat.IsCategory(s, BuiltInCategory.OST_Windows)).ToList();
-        var done = new List<(Element, FamilySymbol)>();
+        var plan = new List<(Element, FamilySymbol)>();
         foreach (var e in ctx.Targets)
         {
             string why;
@@ -536,14 +536,14 @@ internal static class DoorWindowSmartActions
                         if (symbol is null) { why = "type not in the model"; }
                         else if (symbol.Id == e.GetTypeId()) { why = "already that type"; }
                         else if (!e.IsValidType(symbol.Id)) { why = "type not valid for the element"; }
-                        else { done.Add((e, symbol)); continue; }
+                        else { plan.Add((e, symbol)); continue; }
                     }
                 }
             }
             catch (Exception ex) { why = HubCompat.Friendly(ex); }
             Count(sk, why);
         }
-        return done;
+        return plan;
     }
 
     private static List<(Element El, double Was, double Will, string Level)> SillPlan(HubRunContext ctx, out int same)
@@ -564,7 +564,7 @@ internal static class DoorWindowSmartActions
             if (!perLevel.TryGetValue(level, out var list)) { perLevel[level] = list = new(); }
             list.Add((e, p.AsDouble()));
         }
-        var done = new List<(Element, double, double, string)>();
+        var plan = new List<(Element, double, double, string)>();
         foreach (var kv in perLevel)
         {
             // In "Set to a value" mode every level uses the entered value instead of its majority.
@@ -574,10 +574,10 @@ internal static class DoorWindowSmartActions
                 // The tolerance is 0.003 ft, about 0.9 mm. Such windows count as already right and
                 // are not planned.
                 if (Math.Abs(x.Sill - will) < 0.003) { same++; continue; }
-                done.Add((x.El, x.Sill, will, kv.Key));
+                plan.Add((x.El, x.Sill, will, kv.Key));
             }
         }
-        return done;
+        return plan;
     }
 
     private static List<(Element El, double Was, double Will, string Level)> HeadPlan(HubRunContext ctx, out Dictionary<string, int> sk)
@@ -596,7 +596,7 @@ internal static class DoorWindowSmartActions
             if (!perLevel.TryGetValue(level.Id.RcValue(), out var list)) { perLevel[level.Id.RcValue()] = list = new(); }
             list.Add(p.AsDouble());
         }
-        var done = new List<(Element, double, double, string)>();
+        var plan = new List<(Element, double, double, string)>();
         foreach (var e in ctx.Targets)
         {
             string why;
@@ -610,11 +610,11 @@ internal static class DoorWindowSmartActions
                 var will = useHighest ? heads.Max() : Majority(heads);
                 // Uses the same 0.003 ft tolerance as the sill check.
                 if (Math.Abs(p.AsDouble() - will) < 0.003) { why = "already right"; }
-                else { done.Add((e, p.AsDouble(), will, level.Name)); continue; }
+                else { plan.Add((e, p.AsDouble(), will, level.Name)); continue; }
             }
             Count(sk, why);
         }
-        return done;
+        return plan;
     }
 
     private static string SetHeights(HubRunContext ctx, List<(Element El, double Was, double Will, string Level)> plan, BuiltInParameter bip, string label, int same)
