@@ -87,17 +87,17 @@ internal static partial class FixtureActions
             },
             Preview = ctx =>
             {
-                var plan = RoomMarkPlan(ctx, out int still, out int same, out int missing);
-                if (plan.Count == 0) return "No marks to write" + Sk(same, "already right") + Sk(still, "not in a room") + Sk(missing, "no such text parameter") + ".";
-                return $"Writes {N(plan.Count, "mark")} in {N(plan.Select(p => p.Room).Distinct().Count(), "room")}{Sk(same, "already right")}{Sk(still, "not in a room")}{Sk(missing, "no such text parameter")}\n" +
+                var plan = RoomMarkPlan(ctx, out int noRoom, out int same, out int missing);
+                if (plan.Count == 0) return "No marks to write" + Sk(same, "already right") + Sk(noRoom, "not in a room") + Sk(missing, "no such text parameter") + ".";
+                return $"Writes {N(plan.Count, "mark")} in {N(plan.Select(p => p.Room).Distinct().Count(), "room")}{Sk(same, "already right")}{Sk(noRoom, "not in a room")}{Sk(missing, "no such text parameter")}\n" +
                     HubCompat.Lines(plan.Select(p => L(p.E) + " · " + (p.Old.Length == 0 ? "(empty)" : p.Old) + " → " + p.New), 8, "→ ");
             },
             Run = ctx =>
             {
                 // Preview and Run each build the plan afresh, so Run writes from the model as it
                 // stands at run time.
-                var plan = RoomMarkPlan(ctx, out int still, out int same, out int missing);
-                return WritePlan(ctx, plan.Select(p => (p.E, p.P, p.Old, p.New)).ToList(), ctx.RequireText("param"), "mark", Sk(same, "already right") + Sk(still, "not in a room") + Sk(missing, "no such text parameter"));
+                var plan = RoomMarkPlan(ctx, out int noRoom, out int same, out int missing);
+                return WritePlan(ctx, plan.Select(p => (p.E, p.P, p.Old, p.New)).ToList(), ctx.RequireText("param"), "mark", Sk(same, "already right") + Sk(noRoom, "not in a room") + Sk(missing, "no such text parameter"));
             }
         });
 
@@ -118,21 +118,21 @@ internal static partial class FixtureActions
             },
             Preview = ctx =>
             {
-                var plan = ElevationPlan(ctx, out int no, out int same, out int ro);
-                if (plan.Count == 0) return "No elevations to change" + Sk(same, "already right") + Sk(no, "no matching rule") + Sk(ro, "elevation not editable") + ".";
-                return $"Moves {N(plan.Count, "element")}{Sk(same, "already right")}{Sk(no, "no matching rule")}{Sk(ro, "elevation not editable")}\n" +
+                var plan = ElevationPlan(ctx, out int noRule, out int same, out int ro);
+                if (plan.Count == 0) return "No elevations to change" + Sk(same, "already right") + Sk(noRule, "no matching rule") + Sk(ro, "elevation not editable") + ".";
+                return $"Moves {N(plan.Count, "element")}{Sk(same, "already right")}{Sk(noRule, "no matching rule")}{Sk(ro, "elevation not editable")}\n" +
                     HubCompat.Lines(plan.Select(p => L(p.E) + " · " + ctx.Len(p.Old) + " → " + ctx.Len(p.New)), 8, "→ ");
             },
             Run = ctx =>
             {
-                var plan = ElevationPlan(ctx, out int no, out int same, out int ro);
+                var plan = ElevationPlan(ctx, out int noRule, out int same, out int ro);
                 int done = 0; var fails = new List<string>();
                 foreach (var p in plan)
                 {
                     try { if (p.P.Set(p.New)) { done++; ctx.Log(L(p.E), "elevation: " + ctx.Len(p.Old) + " → " + ctx.Len(p.New)); } else HubCompat.Fail(fails, p.E, "refused"); }
                     catch (Exception x) { HubCompat.Fail(fails, p.E, x); }
                 }
-                return $"Moved {N(done, "element")}{Sk(same, "already right")}{Sk(no, "no matching rule")}{Sk(ro, "elevation not editable")}{HubCompat.Failures(fails)}";
+                return $"Moved {N(done, "element")}{Sk(same, "already right")}{Sk(noRule, "no matching rule")}{Sk(ro, "elevation not editable")}{HubCompat.Failures(fails)}";
             }
         });
 
@@ -645,7 +645,7 @@ internal static partial class FixtureActions
         noRoom = 0; noRule = 0; same = 0; ro = 0;
         // rate per square metre/ft … → cfs
         double cf = metric ? 1.0 / 304.8 : 1.0 / 60.0;
-        double toInternal = metric ? 28.316846592 : 60.0;
+        double toDisplay = metric ? 28.316846592 : 60.0;
         string unitLabel = metric ? " L/s" : " CFM";
         var byRoom = new Dictionary<long, (Room Room, List<Element> Terminals)>();
         foreach (var e in ctx.Targets)
@@ -668,11 +668,11 @@ internal static partial class FixtureActions
             // 304.8 ≈ 7.06 ft³/s, which is 200 L/s. With two target terminals in the room, each
             // gets 100 L/s. A room only has an entry once a terminal is added, so the count is at
             // least 1.
-            double flow = (v.Room as SpatialElement).Area * rate * cf / v.Terminals.Count;
+            double flow = v.Room.Area * rate * cf / v.Terminals.Count;
             // Rounding happens in display units, and the result is converted back. With a step of
             // 5, 103 L/s becomes 105. Math.Round sends halves to the even step, so 102.5 L/s
             // becomes 100.
-            if (round > 0) flow = Math.Round(flow * toInternal / round) * round / toInternal;
+            if (round > 0) flow = Math.Round(flow * toDisplay / round) * round / toDisplay;
             foreach (var e in v.Terminals)
             {
                 // The built-in flow parameter comes first. A parameter named "Flow" is used when
@@ -683,8 +683,8 @@ internal static partial class FixtureActions
                 double val = p.AsDouble();
                 // A flow within 0.05 display units (L/s or CFM) of the target counts as already
                 // right, so a rerun after rounding writes nothing.
-                if (Math.Abs(val - flow) * toInternal < 0.05) { same++; continue; }
-                plan.Add((e, p, v.Room.Number + " " + v.Room.Name, flow, (val * toInternal).ToString("0.#") + unitLabel, (flow * toInternal).ToString("0.#") + unitLabel));
+                if (Math.Abs(val - flow) * toDisplay < 0.05) { same++; continue; }
+                plan.Add((e, p, v.Room.Number + " " + v.Room.Name, flow, (val * toDisplay).ToString("0.#") + unitLabel, (flow * toDisplay).ToString("0.#") + unitLabel));
             }
         }
         return plan;

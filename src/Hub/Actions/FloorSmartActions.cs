@@ -623,17 +623,17 @@ namespace RevitElementHub.Hub.Actions
                 var v = r.Value.Trim().ToLowerInvariant();
                 // Any value other than these words means not structural, including a typo such as
                 // "ye".
-                bool str = v == "yes" || v == "y" || v == "true" || v == "1" || v == "structural";
+                bool structural = v == "yes" || v == "y" || v == "true" || v == "1" || v == "structural";
                 // Types are collected for the material step before the read-only and already-right
                 // checks. A yes type therefore gets the material even when none of its floors
                 // change flag. matTypeIds keeps each type once.
-                if (str && wantsMaterial && t != null && matTypeIds.Add(t.Id)) matTypes.Add(t);
+                if (structural && wantsMaterial && t != null && matTypeIds.Add(t.Id)) matTypes.Add(t);
                 Parameter p = f.get_Parameter(BuiltInParameter.FLOOR_PARAM_IS_STRUCTURAL);
                 if (p == null || p.IsReadOnly) { ro++; continue; }
                 // The stored flag is 1 for structural, so the floor is planned only when this
                 // differs from the table.
-                if ((p.AsInteger() == 1) == str) { same++; continue; }
-                plan.Add((f, p, str));
+                if ((p.AsInteger() == 1) == structural) { same++; continue; }
+                plan.Add((f, p, structural));
             }
             return plan;
         }

@@ -186,7 +186,7 @@ namespace RevitElementHub.Hub.Actions
                     return plan.Count == 0
                         ? "No types to change" + Sk(same, "already that type") + Sk(noRoom, "not in a room") + Sk(noRule, "room not in the table") + Sk(noType, "type not found in the family") + "."
                         : "Changes " + N(plan.Count, "type") + Sk(same, "already that type") + Sk(noRoom, "not in a room") + Sk(noRule, "room not in the table") + Sk(noType, "type not found in the family") + "\n"
-                            + HubCompat.Lines(plan.Select(p => L(p.el) + " · " + p.room + " · " + p.oldType + " → " + ((Element)p.newType).Name), 8, "→ ");
+                            + HubCompat.Lines(plan.Select(p => L(p.el) + " · " + p.room + " · " + p.oldType + " → " + p.newType.Name), 8, "→ ");
                 },
                 Run = ctx =>
                 {
@@ -731,11 +731,11 @@ namespace RevitElementHub.Hub.Actions
                 {
                     try
                     {
-                        BoundingBoxXYZ zr = w.get_BoundingBox(null);
+                        BoundingBoxXYZ box = w.get_BoundingBox(null);
                         // Walls whose box, widened by one internal unit above and below, does not
                         // span the item's height are ignored, so walls of other floors never count
                         // as nearest.
-                        if (zr != null && (p.Z < zr.Min.Z - 1 || p.Z > zr.Max.Z + 1)) continue;
+                        if (box != null && (p.Z < box.Min.Z - 1 || p.Z > box.Max.Z + 1)) continue;
                         // Project gives the closest point on the wall's location curve, and the
                         // distance is measured in plan only.
                         IntersectionResult on = curve.Project(p);

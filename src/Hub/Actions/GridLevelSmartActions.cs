@@ -513,17 +513,17 @@ namespace RevitElementHub.Hub.Actions
                 if (m.Success) { n = int.Parse(m.Groups[1].Value); v = m.Groups[2].Value; }
                 // Every spacing must be positive and use '.' as the decimal separator. It is
                 // converted from display units one value at a time.
-                if (!double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double el) || el <= 0) throw new HubActionException("Cannot read '" + s + "' in the pattern");
-                for (int i = 0; i < n; i++) parts.Add(RevitCompat.LengthToInternal(doc, el));
+                if (!double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out double spacing) || spacing <= 0) throw new HubActionException("Cannot read '" + s + "' in the pattern");
+                for (int i = 0; i < n; i++) parts.Add(RevitCompat.LengthToInternal(doc, spacing));
             }
             return parts;
         }
 
         private static List<(string name, double elev)> LevelListPlan(HubRunContext ctx, out int dupName, out int dupElev, out int bad)
         {
-            var existingNames = new List<Level>(new FilteredElementCollector(ctx.Doc).OfClass(typeof(Level)).Cast<Level>());
-            var names = new HashSet<string>(existingNames.Select(l => l.Name), StringComparer.OrdinalIgnoreCase);
-            var elevs = existingNames.Select(l => l.Elevation).ToList();
+            var existingLevels = new List<Level>(new FilteredElementCollector(ctx.Doc).OfClass(typeof(Level)).Cast<Level>());
+            var names = new HashSet<string>(existingLevels.Select(l => l.Name), StringComparer.OrdinalIgnoreCase);
+            var elevs = existingLevels.Select(l => l.Elevation).ToList();
             var result = new List<(string name, double elev)>();
             dupName = dupElev = bad = 0;
             string list = ctx.RequireText("list");
@@ -621,7 +621,7 @@ namespace RevitElementHub.Hub.Actions
                         if (!RevitCompat.ViewContainsElement(ctx.Doc, view.Id, x.grid.Id)) { notHere++; continue; }
                         // In 2D mode the grid's view-specific curve in the active view is aligned.
                         // If the view gives no line or throws, the model line is used.
-                        try { line = ((DatumPlane)x.grid).GetCurvesInView(DatumExtentType.ViewSpecific, view).OfType<Line>().FirstOrDefault() ?? x.line; }
+                        try { line = x.grid.GetCurvesInView(DatumExtentType.ViewSpecific, view).OfType<Line>().FirstOrDefault() ?? x.line; }
                         catch { }
                     }
                     lines.Add((x.grid, line));

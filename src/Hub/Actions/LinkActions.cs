@@ -241,16 +241,16 @@ namespace RevitElementHub.Hub.Actions
                     foreach (var g in instances.GroupBy(i => i.GetTypeId()))
                     {
                         string name = TypeName(ctx.Doc, g.First());
-                        Document hostDoc = null;
+                        Document linkDoc = null;
                         // Every instance of a type shares one file, so the first instance that
                         // returns a link document stands for all. A null result means the file is
                         // not loaded.
-                        try { hostDoc = g.Select(i => i.GetLinkDocument()).FirstOrDefault(d => d != null); } catch { }
-                        if (hostDoc == null) { unloaded++; lines.Add(name + " · not loaded"); continue; }
+                        try { linkDoc = g.Select(i => i.GetLinkDocument()).FirstOrDefault(d => d != null); } catch { }
+                        if (linkDoc == null) { unloaded++; lines.Add(name + " · not loaded"); continue; }
                         List<RevitLinkType> nested;
                         // The link types inside the linked document are its nested links. If they
                         // can't be collected, the file is reported as having none.
-                        try { nested = new FilteredElementCollector(hostDoc).OfClass(typeof(RevitLinkType)).Cast<RevitLinkType>().ToList(); }
+                        try { nested = new FilteredElementCollector(linkDoc).OfClass(typeof(RevitLinkType)).Cast<RevitLinkType>().ToList(); }
                         catch { nested = new List<RevitLinkType>(); }
                         if (nested.Count == 0) { lines.Add(name + " · no nested links"); continue; }
                         files++; found += nested.Count;

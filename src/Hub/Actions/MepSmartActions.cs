@@ -51,7 +51,7 @@ namespace RevitElementHub.Hub.Actions
         /// anything else is a wildcard matched against the relevant name.</summary>
         private static List<Rule> ParseTable(string text)
         {
-            var done = new List<Rule>();
+            var rules = new List<Rule>();
             // Splitting on ';' as well as newline lets a table be written on one line, e.g. "0-100
             // -> 150; 100-300 -> 300x200". A ';' inside a value also ends the line there.
             foreach (var raw in (text ?? "").Split('\n', ';'))
@@ -78,9 +78,9 @@ namespace RevitElementHub.Hub.Actions
                 if (m.Success && double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var a)
                     && double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var b))
                 { rule.Min = Math.Min(a, b); rule.Max = Math.Max(a, b); }
-                done.Add(rule);
+                rules.Add(rule);
             }
-            return done;
+            return rules;
         }
 
         private static bool Wild(string pattern, string s)
@@ -131,9 +131,9 @@ namespace RevitElementHub.Hub.Actions
                 // 400x250 gives 400. Sizes are in internal feet.
                 foreach (var bip in new[] { BuiltInParameter.RBS_PIPE_DIAMETER_PARAM, BuiltInParameter.RBS_CURVE_DIAMETER_PARAM })
                 { var p = e.get_Parameter(bip); if (p != null && p.HasValue && p.AsDouble() > 0) return p.AsDouble(); }
-                var p2 = e.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
-                var p1 = e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
-                if (p2 != null && p1 != null && p1.HasValue) return Math.Max(p1.AsDouble(), p2.AsDouble());
+                var h = e.get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM);
+                var w = e.get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM);
+                if (h != null && w != null && w.HasValue) return Math.Max(w.AsDouble(), h.AsDouble());
             }
             catch { }
             // The largest connector size, or 0 when there are no usable connectors.
@@ -195,16 +195,16 @@ namespace RevitElementHub.Hub.Actions
 
         private static List<Connector> ConnectorsOf(Element e)
         {
-            var done = new List<Connector>();
+            var connectors = new List<Connector>();
             try
             {
                 // Only runs and family instances with an MEP model have connectors. Anything else
                 // returns an empty list.
                 var mgr = (e as MEPCurve)?.ConnectorManager ?? (e as FamilyInstance)?.MEPModel?.ConnectorManager;
-                if (mgr != null) foreach (Connector k in mgr.Connectors) done.Add(k);
+                if (mgr != null) foreach (Connector k in mgr.Connectors) connectors.Add(k);
             }
             catch { }
-            return done;
+            return connectors;
         }
 
         /// <summary>End connectors physically connected to this one.</summary>
@@ -224,21 +224,21 @@ namespace RevitElementHub.Hub.Actions
 
         private static List<MEPSystem> SystemsOf(Element e)
         {
-            var done = new List<MEPSystem>();
+            var systems = new List<MEPSystem>();
             try
             {
                 // A run has at most one system. Fittings collect the distinct systems of their
                 // connectors, in connector order.
-                if (e is MEPCurve c) { if (c.MEPSystem != null) done.Add(c.MEPSystem); return done; }
+                if (e is MEPCurve c) { if (c.MEPSystem != null) systems.Add(c.MEPSystem); return systems; }
                 foreach (var k in ConnectorsOf(e))
                 {
                     MEPSystem s = null;
                     try { s = k.MEPSystem; } catch { }
-                    if (s != null && !done.Any(x => x.Id == s.Id)) done.Add(s);
+                    if (s != null && !systems.Any(x => x.Id == s.Id)) systems.Add(s);
                 }
             }
             catch { }
-            return done;
+            return systems;
         }
 
         private static string SysName(Element e)
@@ -868,11 +868,11 @@ namespace RevitElementHub.Hub.Actions
                 // Rules are tried in table order and the first range containing the flow wins.
                 var rule = rules.FirstOrDefault(r => r.InRange(shown));
                 if (rule == null) { noRule++; continue; }
-                var sets = SizeSets(ctx, e, rule.Value, out var from, out var to, out var roo);
-                // A null result means the run cannot be sized: read-only when roo is set,
+                var sets = SizeSets(ctx, e, rule.Value, out var from, out var to, out var readOnly);
+                // A null result means the run cannot be sized: read-only when readOnly is set,
                 // otherwise the rule value did not apply. An empty list means the run is already
                 // at that size.
-                if (sets == null) { if (roo) ro++; else noRule++; continue; }
+                if (sets == null) { if (readOnly) ro++; else noRule++; continue; }
                 if (sets.Count == 0) { same++; continue; }
                 plan.Add((e, shown.ToString("0.#") + " " + unit, from, to, sets));
             }
@@ -978,8 +978,8 @@ namespace RevitElementHub.Hub.Actions
                 // comments are all blank. Range-style keys are matched as literal text here.
                 var rule = rules.FirstOrDefault(r => keys.Any(k => k.Length > 0 && r.Matches(k)));
                 if (rule == null) { noRule++; continue; }
-                var sets = SizeSets(ctx, e, rule.Value, out var from, out var to, out var roo);
-                if (sets == null) { if (roo) ro++; else noRule++; continue; }
+                var sets = SizeSets(ctx, e, rule.Value, out var from, out var to, out var readOnly);
+                if (sets == null) { if (readOnly) ro++; else noRule++; continue; }
                 if (sets.Count == 0) { same++; continue; }
                 plan.Add((e, from, to, sets));
             }

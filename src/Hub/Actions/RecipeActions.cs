@@ -226,9 +226,9 @@ namespace RevitElementHub.Hub.Actions
             foreach (var s in r.Steps)
             {
                 step++;
-                var basev = ctx.AllActions.FirstOrDefault(a => a.Key == s.Key);
+                var tool = ctx.AllActions.FirstOrDefault(a => a.Key == s.Key);
                 var label = step + ". " + s.Title + ": ";
-                if (basev == null)
+                if (tool == null)
                 {
                     report.AppendLine(label + "skipped - tool not available in this model");
                     skipped++;
@@ -237,10 +237,10 @@ namespace RevitElementHub.Hub.Actions
 
                 // Snapshot of the tool's current inputs, so the user's own settings come back
                 // after the recipe borrows the action.
-                var before = HubRecipeStep.From(basev);
+                var before = HubRecipeStep.From(tool);
                 // ApplyTo writes the recipe's saved inputs into the shared tool action and returns
                 // the inputs it could not set. These are listed in the step's report line.
-                var notRestored = s.ApplyTo(basev);
+                var notRestored = s.ApplyTo(tool);
                 try
                 {
                     // An earlier step may have deleted elements, so only elements that are still
@@ -248,8 +248,8 @@ namespace RevitElementHub.Hub.Actions
                     var live = targets.Where(e => e != null && e.IsValidObject).ToList();
                     // Tools that need no targets get every live element. SkippedByCategory counts
                     // the elements the tool does not apply to.
-                    var applicable = basev.NeedsTargets ? live.Where(basev.AppliesTo).ToList() : live;
-                    if (basev.NeedsTargets && applicable.Count == 0)
+                    var applicable = tool.NeedsTargets ? live.Where(tool.AppliesTo).ToList() : live;
+                    if (tool.NeedsTargets && applicable.Count == 0)
                     {
                         report.AppendLine(label + "skipped - no matching targets");
                         skipped++;
@@ -260,7 +260,7 @@ namespace RevitElementHub.Hub.Actions
                     var stepCtx = new HubRunContext
                     {
                         App = ctx.App, UiDoc = ctx.UiDoc, Doc = ctx.Doc,
-                        Action = basev, Targets = applicable,
+                        Action = tool, Targets = applicable,
                         SkippedByCategory = live.Count - applicable.Count,
                         VisibleParameters = ctx.VisibleParameters,
                         IsPreview = preview,
@@ -277,23 +277,23 @@ namespace RevitElementHub.Hub.Actions
                     };
                     // The selection steps always run, even in a preview, so that the
                     // targets they narrow to feed the following steps.
-                    bool alwaysLive = basev.Key == "sel.byvalue" || basev.Key == "sel.invert";
+                    bool alwaysLive = tool.Key == "sel.byvalue" || tool.Key == "sel.invert";
                     string line;
                     if (!preview || alwaysLive)
                     {
                         // Failures here are counted and reported per step rather than ending the
                         // whole recipe, unless StopOnError applies.
-                        line = basev.Run(stepCtx);
+                        line = tool.Run(stepCtx);
                     }
-                    else if (basev.Preview != null)
+                    else if (tool.Preview != null)
                     {
-                        line = basev.Preview(stepCtx);
+                        line = tool.Preview(stepCtx);
                     }
                     else
                     {
                         // Fallback when a tool has no preview of its own, so the step still gets a
                         // report line.
-                        line = basev.ReadOnly ? "(reports only)" : "runs on " + HubRunContext.N(applicable.Count, "target");
+                        line = tool.ReadOnly ? "(reports only)" : "runs on " + HubRunContext.N(applicable.Count, "target");
                     }
                     if (narrowed != null)
                     {
@@ -313,7 +313,7 @@ namespace RevitElementHub.Hub.Actions
                     // listed.
                     if (!preview && r.StopOnError)
                     {
-                        before.ApplyTo(basev);
+                        before.ApplyTo(tool);
                         throw new HubActionException("Stopped at step " + step + " (" + s.Title + "): " + e.Message +
                             " - nothing was changed");
                     }
@@ -324,7 +324,7 @@ namespace RevitElementHub.Hub.Actions
                     report.AppendLine(label + "✗ " + HubCompat.Friendly(e));
                     if (!preview && r.StopOnError)
                     {
-                        before.ApplyTo(basev);
+                        before.ApplyTo(tool);
                         throw new HubActionException("Stopped at step " + step + " (" + s.Title + "): " + HubCompat.Friendly(e) +
                             " - nothing was changed");
                     }
@@ -333,7 +333,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     // Runs on every path, including the skip via continue and the rethrow below,
                     // so the shared action never keeps the recipe's inputs.
-                    before.ApplyTo(basev);
+                    before.ApplyTo(tool);
                 }
             }
 

@@ -462,7 +462,7 @@ internal static class RoofActions
         {
             if (e is not FootPrintRoof fp) { nonRf++; continue; }
             var values = new List<double>();
-            int didRoof = 0;
+            int changedEdges = 0;
             try
             {
                 foreach (ModelCurveArray ca in fp.GetProfiles())
@@ -476,15 +476,15 @@ internal static class RoofActions
                         // Preview runs the same loop without writing, so its counts match what Run
                         // does on an unchanged model.
                         if (!preview) fp.set_Overhang(mc, target);
-                        changed++; didRoof++;
+                        changed++; changedEdges++;
                     }
             }
             catch (System.Exception ex) { HubCompat.Fail(errs, e, ex); }
-            if (didRoof > 0 && !preview) ctx.Log(L(e), "overhang → " + ctx.Len(target) + " on " + HubRunContext.N(didRoof, "edge"));
+            if (changedEdges > 0 && !preview) ctx.Log(L(e), "overhang → " + ctx.Len(target) + " on " + HubRunContext.N(changedEdges, "edge"));
             var distinct = values.Select(v => System.Math.Round(v, 4)).Distinct().OrderBy(v => v).ToList();
             lines.Add(L(e) + " · " + HubRunContext.N(values.Count, "edge") + " · overhang " +
                 string.Join(", ", distinct.Take(4).Select(v => ctx.Len(v))) + (distinct.Count > 4 ? " +" + (distinct.Count - 4) : "") +
-                (didRoof > 0 ? " → " + ctx.Len(target) : ""));
+                (changedEdges > 0 ? " → " + ctx.Len(target) : ""));
         }
         string head = write
             ? $"{(preview ? "Sets overhang " : "Set overhang ")}{ctx.Len(target)} on {HubRunContext.N(changed, "edge")}{Sk(same, "already right")}"
