@@ -338,7 +338,7 @@ namespace RevitElementHub.Hub.Actions
                 {
                     var plan = GridPlan(ctx, out int noVp, out int noTb, out int tooBig);
                     return "Moves " + HubRunContext.N(plan.Count, "viewport") + " on " + HubRunContext.N(plan.Select(x => x.sheet.Id).Distinct().Count(), "sheet") + Sk(noVp, "no viewports") + Sk(noTb, "no title block") + (tooBig > 0 ? " · " + tooBig + " larger than their cell" : "") + "\n"
-                        + HubCompat.Lines(plan.GroupBy(x => x.sheet.Id).Select(g => g.First().sheet.SheetNumber + " · " + HubRunContext.N(g.Count(), "viewport") + " in " + g.First().cells + " × " + ctx.Int("cols")), 8, "→ ");
+                        + HubCompat.Lines(plan.GroupBy(x => x.sheet.Id).Select(g => g.First().sheet.SheetNumber + " · " + HubRunContext.N(g.Count(), "viewport") + " in " + g.First().rows + " × " + ctx.Int("cols")), 8, "→ ");
                 },
                 Run = ctx =>
                 {
@@ -643,13 +643,13 @@ namespace RevitElementHub.Hub.Actions
             return plan;
         }
 
-        private static System.Collections.Generic.List<(ViewSheet sheet, Viewport viewport, XYZ center, string cell, int cells)> GridPlan(HubRunContext ctx, out int noVp, out int noTb, out int tooBig)
+        private static System.Collections.Generic.List<(ViewSheet sheet, Viewport viewport, XYZ center, string cell, int rows)> GridPlan(HubRunContext ctx, out int noVp, out int noTb, out int tooBig)
         {
             int cols = Math.Max(1, ctx.Int("cols"));
             double margin = ctx.Length("margin");
             double strip = ctx.Length("top");
             noVp = noTb = tooBig = 0;
-            var plan = new System.Collections.Generic.List<(ViewSheet sheet, Viewport viewport, XYZ center, string cell, int cells)>();
+            var plan = new System.Collections.Generic.List<(ViewSheet sheet, Viewport viewport, XYZ center, string cell, int rows)>();
             foreach (var sheet in Sheets(ctx))
             {
                 System.Collections.Generic.List<Viewport> viewports;

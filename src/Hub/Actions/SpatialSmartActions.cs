@@ -181,12 +181,12 @@ namespace RevitElementHub.Hub.Actions
                     {
                         try
                         {
-                            Parameter bl = x.s.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL), bo = x.s.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET);
-                            if (bl == null || bo == null || bl.IsReadOnly || bo.IsReadOnly) { HubCompat.Fail(fail, x.s, "upper limit is read-only"); continue; }
+                            Parameter upperLevel = x.s.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL), upperOffset = x.s.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET);
+                            if (upperLevel == null || upperOffset == null || upperLevel.IsReadOnly || upperOffset.IsReadOnly) { HubCompat.Fail(fail, x.s, "upper limit is read-only"); continue; }
                             // Only the parts that differ are written; LimitPlan already dropped
                             // spaces where both match.
-                            if (bl.AsElementId() != x.id) bl.Set(x.id);
-                            if (Math.Abs(bo.AsDouble() - x.offset) > 1e-9) bo.Set(x.offset);
+                            if (upperLevel.AsElementId() != x.id) upperLevel.Set(x.id);
+                            if (Math.Abs(upperOffset.AsDouble() - x.offset) > 1e-9) upperOffset.Set(x.offset);
                             done++;
                             ctx.Log(L(x.s), "upper limit → " + x.label);
                         }
@@ -248,9 +248,9 @@ namespace RevitElementHub.Hub.Actions
                         string type = Val(a.get_Parameter(BuiltInParameter.AREA_TYPE));
                         // Scheme, level and type are joined by tabs so each key becomes three
                         // clipboard columns; the summary swaps the tabs for " · ".
-                        string cat = (a.AreaScheme?.Name ?? "?") + "\t" + (ctx.Doc.GetElement(a.LevelId)?.Name ?? "?")
+                        string key = (a.AreaScheme?.Name ?? "?") + "\t" + (ctx.Doc.GetElement(a.LevelId)?.Name ?? "?")
                             + "\t" + (type.Length > 0 ? type : "-");
-                        groups[cat] = groups.TryGetValue(cat, out var v) ? (v.area + a.Area, v.count + 1) : (a.Area, 1);
+                        groups[key] = groups.TryGetValue(key, out var v) ? (v.area + a.Area, v.count + 1) : (a.Area, 1);
                         total += a.Area;
                     }
                     // Thrown before the clipboard is touched, so an empty selection leaves the
@@ -542,10 +542,10 @@ namespace RevitElementHub.Hub.Actions
                 // the 24 level plus "off", and a space on 24 gets its own level plus "top".
                 ElementId id = next?.Id ?? own.Id;
                 double off = next != null ? offset : topHeight;
-                Parameter bl = s.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL), bo = s.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET);
+                Parameter upperLevel = s.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL), upperOffset = s.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET);
                 // Counted as unchanged only when both parameters exist. If either is missing, the
                 // space stays in the plan and Run reports it as read-only.
-                if (bl != null && bo != null && bl.AsElementId() == id && Math.Abs(bo.AsDouble() - off) < 1e-9) { same++; continue; }
+                if (upperLevel != null && upperOffset != null && upperLevel.AsElementId() == id && Math.Abs(upperOffset.AsDouble() - off) < 1e-9) { same++; continue; }
                 // The offset is shown only when it is non-zero, for example "Level 2 +500"; a
                 // negative value already carries its own sign.
                 plan.Add((s, id, off, (next != null ? next.Name : own.Name) + (Math.Abs(off) > 1e-9 ? (" " + (off > 0 ? "+" : "") + ctx.Len(off)) : "")));

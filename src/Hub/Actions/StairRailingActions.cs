@@ -56,7 +56,7 @@ internal static class StairRailingActions
                     double actualRiser = D(e, BuiltInParameter.STAIRS_ACTUAL_RISER_HEIGHT, "Actual Riser Height");
                     double actualTread = D(e, BuiltInParameter.STAIRS_ACTUAL_TREAD_DEPTH, "Actual Tread Depth");
                     // This holds the actual riser count and is 0 when the parameter is absent.
-                    int runs = e.get_Parameter(BuiltInParameter.STAIRS_ACTUAL_NUM_RISERS)?.AsInteger() ?? 0;
+                    int riserCount = e.get_Parameter(BuiltInParameter.STAIRS_ACTUAL_NUM_RISERS)?.AsInteger() ?? 0;
                     // A stair is skipped only when both values are missing. A riser limit of 0
                     // turns off the riser test, and the tread is only compared when an actual
                     // tread exists.
@@ -69,7 +69,7 @@ internal static class StairRailingActions
                     if (tread > 0 && actualTread > 0 && actualTread < tread - 1e-6) fail.Add("tread " + ctx.Len(actualTread) + " < " + ctx.Len(tread));
                     if (fail.Count == 0) continue;
                     offenders.Add(e.Id);
-                    lines.Add(L(e) + " · " + runs + " risers, " + string.Join(", ", fail));
+                    lines.Add(L(e) + " · " + riserCount + " risers, " + string.Join(", ", fail));
                 }
 
                 ctx.CheckRows(offenders);
@@ -130,18 +130,15 @@ internal static class StairRailingActions
             },
             Preview = ctx =>
             {
-                // Out values are positional: the second counts targets without a writable text
-                // parameter and the third counts targets without a level, matching the labels
-                // below.
-                var writes = MarkPlan(ctx, out var same, out var noClose, out var missingParam);
+                var writes = MarkPlan(ctx, out var same, out var missing, out var noLevel);
                 string text = PlanText("Writes", writes.Select(x => L(x.el) + " · " + (x.was.Length == 0 ? "(empty)" : x.was) + " → " + x.now),
                     writes.Count, "mark");
-                return text + Sk(same, "already right") + Sk(missingParam, "no base level") + Sk(noClose, "no such text parameter");
+                return text + Sk(same, "already right") + Sk(noLevel, "no base level") + Sk(missing, "no such text parameter");
             },
             Run = ctx =>
             {
                 string param = ctx.RequireText("param");
-                var writes = MarkPlan(ctx, out var same, out var noClose, out var missingParam);
+                var writes = MarkPlan(ctx, out var same, out var missing, out var noLevel);
                 int done = 0;
                 var problems = new List<string>();
                 foreach (var (el, par, was, now) in writes)
@@ -149,8 +146,8 @@ internal static class StairRailingActions
                     try { if (par.Set(now)) { done++; ctx.Log(L(el), param + ": " + was + " → " + now); } else HubCompat.Fail(problems, el, "refused"); }
                     catch (Exception ex) { HubCompat.Fail(problems, el, ex); }
                 }
-                return "Wrote " + HubRunContext.N(done, "mark") + Sk(same, "already right") + Sk(missingParam, "no base level")
-                     + Sk(noClose, "no such text parameter") + HubCompat.Failures(problems);
+                return "Wrote " + HubRunContext.N(done, "mark") + Sk(same, "already right") + Sk(noLevel, "no base level")
+                     + Sk(missing, "no such text parameter") + HubCompat.Failures(problems);
             },
         });
 
@@ -529,26 +526,24 @@ internal static class StairRailingActions
 
     private static List<(Element el, Parameter par, string was, string now)> MarkPlan(HubRunContext ctx, out int same, out int missing, out int noLevel)
     {
-        string token = ctx.RequireText("param");
+        string paramName = ctx.RequireText("param");
         string pattern = ctx.RequireText("pattern");
         int start = ctx.Int("start");
         same = 0; missing = 0; noLevel = 0;
 
         // Measure first (locations), then number per base level in plan order: top-left to bottom-right.
         var measured = new List<(Element el, string level, double levelZ, XYZ loc)>();
-        int unleveled = 0;
         foreach (Element e in ctx.Targets)
         {
             Parameter bl = P(e, BuiltInParameter.STAIRS_BASE_LEVEL_PARAM, "Base Level");
             var lvl = bl == null ? null : ctx.Doc.GetElement(bl.AsElementId()) as Level;
             if (lvl == null) lvl = ctx.Doc.GetElement(e.LevelId) as Level;
-            if (lvl == null) { unleveled++; continue; }
+            if (lvl == null) { noLevel++; continue; }
             BoundingBoxXYZ box = e.get_BoundingBox(null);
             // An element without a bounding box is sorted as if it stood at the origin.
             XYZ loc = box == null ? XYZ.Zero : (box.Min + box.Max) / 2;
             measured.Add((e, lvl.Name, lvl.Elevation, loc));
         }
-        noLevel = unleveled;
 
         var writes = new List<(Element el, Parameter par, string was, string now)>();
         var regex = new Regex(@"\{n(?::(\d+))?\}", RegexOptions.IgnoreCase);
@@ -573,7 +568,7 @@ internal static class StairRailingActions
                     mm => mm.Groups[1].Success ? number.ToString(new string('0', int.Parse(mm.Groups[1].Value))) : number.ToString());
                 // Other tokens are expanded per element only after {Level} and {n} are filled in.
                 now = DataActions.Expand(ctx.Doc, m.el, now);
-                Parameter par = m.el.LookupParameter(token);
+                Parameter par = m.el.LookupParameter(paramName);
                 if (par == null || par.IsReadOnly || par.StorageType != StorageType.String) { missing++; continue; }
                 string was = par.AsString() ?? "";
                 if (was == now) { same++; continue; }

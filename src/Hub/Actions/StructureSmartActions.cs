@@ -533,8 +533,8 @@ internal static partial class StructureSmartActions {
             if (bb == null) continue;
             // top is the column's top level plus its Top Offset when that level is known, the box Z otherwise
             double top = bb.Max.Z;
-            Parameter? cl = e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM);
-            var topLvl = cl == null ? null : ctx.Doc.GetElement(cl.AsElementId()) as Level;
+            Parameter? topP = e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_PARAM);
+            var topLvl = topP == null ? null : ctx.Doc.GetElement(topP.AsElementId()) as Level;
             if (topLvl != null)
                 top = topLvl.ProjectElevation + (e.get_Parameter(BuiltInParameter.FAMILY_TOP_LEVEL_OFFSET_PARAM)?.AsDouble() ?? 0);
             double bottom = bb.Min.Z;
@@ -673,7 +673,7 @@ internal static partial class StructureSmartActions {
     /// <summary>(location point, bottom z, top z) of every structural and architectural column.</summary>
     private static List<(XYZ pt, double bot, double top)> Columns(Document doc) {
         var r = new List<(XYZ, double, double)>();
-        foreach (BuiltInCategory bic in new[] { BuiltInCategory.OST_StructuralColumns, BuiltInCategory.OST_Columns })
+        foreach (BuiltInCategory bic in ColumnCats)
             foreach (Element e in new FilteredElementCollector(doc).OfCategory(bic).WhereElementIsNotElementType()) {
                 var bb = e.get_BoundingBox(null);
                 if (bb == null) continue;

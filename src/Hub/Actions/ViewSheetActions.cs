@@ -414,7 +414,7 @@ internal static class ViewSheetActions
                 new HubTextInput("prefix", "Prefix", required: false),
                 new HubTextInput("suffix", "Suffix", required: false),
             },
-            Run = ctx => Rename(ctx, Sheets(ctx).Cast<Element>(), "sheet", s => s.Name, (e, n) => ((Element)e).Name = n),
+            Run = ctx => Rename(ctx, Sheets(ctx).Cast<Element>(), "sheet", s => s.Name, (e, n) => e.Name = n),
         });
 
         // ---- One-click cleanup (no selection needed) ----------------------------------

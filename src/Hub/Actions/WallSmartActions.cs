@@ -1,6 +1,5 @@
 using System; using System.Collections.Generic; using System.Globalization; using System.Linq; using System.Text.RegularExpressions;
 using Autodesk.Revit.DB; using Autodesk.Revit.DB.Architecture;
-using D = RevitElementHub.Hub.Actions.DataActions;
 namespace RevitElementHub.Hub.Actions
 {
     /// <summary>Smarter wall compositions that go beyond the Walls tool: splitting walls per level,
@@ -135,7 +134,7 @@ namespace RevitElementHub.Hub.Actions
                         : "Switches " + N(plan.Count, "join") + SkText(sk) + "\n" +
                           HubCompat.Lines(plan.Select(x => L(x.Item1) + " cuts " + L(x.Item2)), 8); },
                 Run = ctx => { var plan = PriorityPlan(ctx, out var sk); int done = 0; var fail = new List<string>();
-                    foreach (var (cut, cut2) in plan) { try { JoinGeometryUtils.SwitchJoinOrder(ctx.Doc, cut, cut2); done++; ctx.Log(L(cut), "now cuts " + L(cut2)); } catch (Exception ex) { fail.Add(L(cut) + " + " + L(cut2) + ": " + HubCompat.Friendly(ex)); } }
+                    foreach (var (cutter, cutWall) in plan) { try { JoinGeometryUtils.SwitchJoinOrder(ctx.Doc, cutter, cutWall); done++; ctx.Log(L(cutter), "now cuts " + L(cutWall)); } catch (Exception ex) { fail.Add(L(cutter) + " + " + L(cutWall) + ": " + HubCompat.Friendly(ex)); } }
                     return "Switched " + N(done, "join") + SkText(sk) + HubCompat.Failures(fail); }
             });
 
@@ -255,12 +254,12 @@ namespace RevitElementHub.Hub.Actions
                 Description = "Join each target wall to the floors, columns, structural columns and framing whose geometry intersects it. Pairs already joined are skipped. Use Switch join order afterwards if the wrong element cuts.",
                 Confirm = "Join these walls to the intersecting elements? Joins change how elements cut each other. You can undo in Revit.",
                 Inputs = { new HubChoiceInput("with", "Join with", HubChoice.Of("Floors", "Columns", "Floors and columns", "Floors, columns and framing")) },
-                Preview = ctx => { var plan = HostJoinPlan(ctx, out int n);
-                    return plan.Count == 0 ? "Nothing to join" + Sk(n, "already joined") + "."
-                        : "Joins " + N(plan.Count, "pair") + " on " + N(plan.Select(x => x.Item1.Id).Distinct().Count(), "wall") + Sk(n, "already joined") + "\n" + HubCompat.Lines(plan.Select(x => L(x.Item1) + " + " + L(x.Item2)), 8); },
-                Run = ctx => { var plan = HostJoinPlan(ctx, out int n); int done = 0; var fail = new List<string>();
+                Preview = ctx => { var plan = HostJoinPlan(ctx, out int already);
+                    return plan.Count == 0 ? "Nothing to join" + Sk(already, "already joined") + "."
+                        : "Joins " + N(plan.Count, "pair") + " on " + N(plan.Select(x => x.Item1.Id).Distinct().Count(), "wall") + Sk(already, "already joined") + "\n" + HubCompat.Lines(plan.Select(x => L(x.Item1) + " + " + L(x.Item2)), 8); },
+                Run = ctx => { var plan = HostJoinPlan(ctx, out int already); int done = 0; var fail = new List<string>();
                     foreach (var (w, el) in plan) { try { JoinGeometryUtils.JoinGeometry(ctx.Doc, w, el); done++; ctx.Log(L(w), "joined to " + L(el)); } catch (Exception ex) { fail.Add(L(w) + " + " + L(el) + ": " + HubCompat.Friendly(ex)); } }
-                    return "Joined " + N(done, "pair") + Sk(n, "already joined") + HubCompat.Failures(fail); }
+                    return "Joined " + N(done, "pair") + Sk(already, "already joined") + HubCompat.Failures(fail); }
             });
             // --- Read-only takeoff ---------------------------------------------------------------------
             c.Add(new HubAction
@@ -397,8 +396,8 @@ namespace RevitElementHub.Hub.Actions
                             // the colon, defaulting to Number.
                             string v = RoomTok.Replace(pattern, m => RoomPart(m.Groups[1].Value.ToUpperInvariant() == "A" ? a : b, m.Groups[2].Success ? m.Groups[2].Value : "Number", none));
                             // Room tokens are replaced first; the remaining text then goes through
-                            // D.Expand.
-                            v = D.Expand(ctx.Doc, w, v);
+                            // DataActions.Expand.
+                            v = DataActions.Expand(ctx.Doc, w, v);
                             string cur = p.AsString() ?? "";
                             // The comparison is exact and case-sensitive, so a change in letter
                             // case alone is still written.
@@ -418,7 +417,7 @@ namespace RevitElementHub.Hub.Actions
             sk = new Dictionary<string, int>();
             var pri = ctx.RequireText("priority").Split('\n').Select(s => s.Trim()).Where(s => s.Length > 0 && !s.StartsWith("#")).ToList();
             if (pri.Count == 0) throw new HubActionException("List at least one type name");
-            var done = new List<(Wall, Wall)>(); var seen = new HashSet<string>();
+            var plan = new List<(Wall, Wall)>(); var seen = new HashSet<string>();
             foreach (Wall w in ctx.Targets.OfType<Wall>())
             {
                 ICollection<ElementId> ids;
@@ -439,16 +438,16 @@ namespace RevitElementHub.Hub.Actions
                     if (ra < 0 || rb < 0) { Count(sk, "type not in the list"); continue; }
                     if (ra == rb) { Count(sk, "same priority"); continue; }
                     // The lower index is the higher priority and must be the cutting element.
-                    var cut = ra < rb ? w : other; var cut2 = ra < rb ? other : w;
+                    var cutter = ra < rb ? w : other; var cutWall = ra < rb ? other : w;
                     bool isCut;
-                    try { isCut = JoinGeometryUtils.IsCuttingElementInJoin(ctx.Doc, cut, cut2); }
+                    try { isCut = JoinGeometryUtils.IsCuttingElementInJoin(ctx.Doc, cutter, cutWall); }
                     catch { Count(sk, "join state unreadable"); continue; }
                     // SwitchJoinOrder toggles the join, so only pairs where the higher priority
                     // wall is not already cutting are queued.
-                    if (isCut) Count(sk, "already in order"); else done.Add((cut, cut2));
+                    if (isCut) Count(sk, "already in order"); else plan.Add((cutter, cutWall));
                 }
             }
-            return done;
+            return plan;
         }
         private static List<(Element, Parameter, string, string)> RatingPlan(HubRunContext ctx, out Dictionary<string, int> sk)
         {
