@@ -20,24 +20,24 @@ namespace RevitElementHub
                 catch (Autodesk.Revit.Exceptions.ArgumentException) { }
 
                 // PushButtonData loads each command class from this assembly path.
-                var asm = Assembly.GetExecutingAssembly().Location;
+                var assemblyPath = Assembly.GetExecutingAssembly().Location;
                 var apps = application.CreateRibbonPanel(TabName, "Apps");
 
-                AddButton(apps, asm, "ParapetHub", "Hub", "RevitElementHub.Commands.HubCommand", "hub",
+                AddButton(apps, assemblyPath, "ParapetHub", "Hub", "RevitElementHub.Commands.HubCommand", "hub",
                     "Parapet Hub — elements, parameters and 60+ category actions",
                     "Browse elements by category → family → type, edit parameters in bulk and run category-specific actions.\n\nPro · 30-day free trial.",
                     "RevitElementHub.Views.Shell.ElementHubAvailability");
-                AddButton(apps, asm, "ParapetLink", "Link", "RevitElementHub.Commands.LinkCommand", "link",
+                AddButton(apps, assemblyPath, "ParapetLink", "Link", "RevitElementHub.Commands.LinkCommand", "link",
                     "Parapet Link — Excel, CSV and Google Sheets ↔ Revit",
                     "Link a workbook, CSV file or Google Sheet to the model. Preview the source, map columns to parameters, validate, push — or export and round-trip in bulk.\n\nPro · 30-day free trial.",
                     "RevitElementHub.Views.Shell.ElementHubAvailability");
                 // All three apps share one availability class. Only Licenses uses AlwaysAvailable.
-                AddButton(apps, asm, "ParapetAudit", "Audit", "RevitElementHub.Commands.AuditCommand", "audit",
+                AddButton(apps, assemblyPath, "ParapetAudit", "Audit", "RevitElementHub.Commands.AuditCommand", "audit",
                     "Parapet Audit — find, trace and clean imported CAD (free)",
                     "Every imported and linked DWG, where it lives, which views show it, what it weighs — and safe cleanup.\n\nFree.",
                     "RevitElementHub.Views.Shell.ElementHubAvailability");
 
-                AddButton(application.CreateRibbonPanel(TabName, "Account"), asm, "ParapetLicense", "Licenses",
+                AddButton(application.CreateRibbonPanel(TabName, "Account"), assemblyPath, "ParapetLicense", "Licenses",
                     "RevitElementHub.Commands.LicenseCommand", "license",
                     "Trials, license keys and subscriptions for all Parapet apps", null,
                     "RevitElementHub.Commands.AlwaysAvailable");
@@ -55,10 +55,10 @@ namespace RevitElementHub
             }
         }
 
-        private static void AddButton(RibbonPanel panel, string asm, string name, string text, string command,
+        private static void AddButton(RibbonPanel panel, string assemblyPath, string name, string text, string command,
             string icon, string tooltip, string longDesc, string availability)
         {
-            var data = new PushButtonData(name, text, asm, command) { ToolTip = tooltip };
+            var data = new PushButtonData(name, text, assemblyPath, command) { ToolTip = tooltip };
             if (!string.IsNullOrEmpty(longDesc)) data.LongDescription = longDesc;
             // For example, icon "hub" loads "hub32.png" for the large image and "hub16.png" for
             // the small one.

@@ -38,9 +38,8 @@ public class CsvDataProvider : IDataProvider
             if (string.IsNullOrEmpty(headerLine)) return new List<string>();
 
             // Simple CSV parsing - splits by comma but handles quoted fields
-            var columns = ParseCsvLine(headerLine);
             // A blank or repeated header gets a unique name, so the list position is the field position.
-            return Headers(columns);
+            return Headers(ParseCsvLine(headerLine));
         });
     }
 
@@ -228,8 +227,8 @@ public class CsvDataProvider : IDataProvider
                 var lines = File.ReadAllLines(_filePath).ToList();
                 if (lines.Count < 2) return false;
                 var headers = Headers(ParseCsvLine(lines[0]));
-                int rowIdx = headers.IndexOf(rowKeyColumn);
-                if (rowIdx < 0) return false;
+                int keyColumnIndex = headers.IndexOf(rowKeyColumn);
+                if (keyColumnIndex < 0) return false;
                 int colIdx = headers.IndexOf(columnName);
                 // A missing target column is added, escaped, to the end of the header line.
                 if (colIdx < 0) { headers.Add(columnName); colIdx = headers.Count - 1; lines[0] += "," + EscapeCsvField(columnName); }
@@ -239,7 +238,7 @@ public class CsvDataProvider : IDataProvider
                     while (parts.Count <= colIdx) parts.Add("");
                     // The bound check covers a key column that lies beyond both the row's fields
                     // and the padded target index.
-                    if (rowIdx < parts.Count && values.TryGetValue(parts[rowIdx], out var v)) parts[colIdx] = v;
+                    if (keyColumnIndex < parts.Count && values.TryGetValue(parts[keyColumnIndex], out var v)) parts[colIdx] = v;
                     lines[i] = string.Join(",", parts.Select(EscapeCsvField));
                 }
                 File.WriteAllLines(_filePath, lines);

@@ -237,14 +237,14 @@ public class ExcelDataProvider : IDataProvider
 
                 // The key is searched among the old headers, so the column just appended can
                 // never be taken as the key.
-                int rowIdx = headers.IndexOf(rowKeyColumn) + 1;
-                if (rowIdx == 0) return false;
+                int keyCol = headers.IndexOf(rowKeyColumn) + 1;
+                if (keyCol == 0) return false;
 
                 for (int row = 2; row <= lastRow; row++)
                 {
                     // Keys are compared by untrimmed cell text, case-sensitively. Rows whose key
                     // is not in values keep their current target cell.
-                    string key = sheet.Cell(row, rowIdx).GetValue<string>();
+                    string key = sheet.Cell(row, keyCol).GetValue<string>();
                     if (values.ContainsKey(key))
                         sheet.Cell(row, colIdx).Value = values[key];
                 }

@@ -523,11 +523,11 @@ namespace RevitElementHub.Services
                 return "No permission to write " + file + " - check the folder rights or the read-only flag.";
             if (real is IOException io)
             {
-                string lower = io.Message ?? "";
+                string message = io.Message ?? "";
                 // Message text follows the system language, so when neither phrase matches, the
                 // file itself is probed with IsLocked.
-                if (lower.IndexOf("being used by another process", StringComparison.OrdinalIgnoreCase) >= 0
-                    || lower.IndexOf("sharing violation", StringComparison.OrdinalIgnoreCase) >= 0
+                if (message.IndexOf("being used by another process", StringComparison.OrdinalIgnoreCase) >= 0
+                    || message.IndexOf("sharing violation", StringComparison.OrdinalIgnoreCase) >= 0
                     || IsLocked(path))
                     return file + " is open in Excel (or another program) - close it and try again.";
                 return file + ": " + Friendly(io);

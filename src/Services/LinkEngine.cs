@@ -57,7 +57,7 @@ namespace RevitElementHub.Services
 
         /// <summary>Runs a provider call, wording its failure as the app does for that kind of source.
         /// The call starts on the thread pool, so waiting for it on Revit's (UI) thread can't deadlock.</summary>
-        private static T Read<T>(DataSourceType type, string pathOrId, Func<IDataProvider, System.Threading.Tasks.Task<T>> call)
+        private static T CallProvider<T>(DataSourceType type, string pathOrId, Func<IDataProvider, System.Threading.Tasks.Task<T>> call)
         {
             IDataProvider p = Provider(type, pathOrId);
             try { return System.Threading.Tasks.Task.Run(() => call(p)).GetAwaiter().GetResult(); }
@@ -70,10 +70,10 @@ namespace RevitElementHub.Services
         }
 
         public static List<string> Tables(DataSourceType type, string pathOrId)
-            => Read(type, pathOrId, p => p.GetTableNamesAsync());
+            => CallProvider(type, pathOrId, p => p.GetTableNamesAsync());
 
         public static List<string> Columns(DataSourceType type, string pathOrId, string table)
-            => Read(type, pathOrId, p => p.GetColumnNamesAsync(table));
+            => CallProvider(type, pathOrId, p => p.GetColumnNamesAsync(table));
 
         public bool Accessible(DataLinkDefinition def)
             => def != null && (def.SourceType == DataSourceType.GoogleSheet || File.Exists(def.FilePath));
@@ -271,7 +271,7 @@ namespace RevitElementHub.Services
             if (def == null) throw new InvalidOperationException("The link's source is no longer stored in the model - use Re-link.");
             string path = SourcePath(def);
             List<string> columns = Columns(def.SourceType, path, def.SheetName);
-            List<Dictionary<string, string>> rows = Read(def.SourceType, path, p => p.GetDataAsync(def.SheetName, maxRows));
+            List<Dictionary<string, string>> rows = CallProvider(def.SourceType, path, p => p.GetDataAsync(def.SheetName, maxRows));
             return (columns, rows);
         }
 
@@ -470,7 +470,7 @@ namespace RevitElementHub.Services
                 throw new InvalidOperationException(LinkCompat.FriendlyFileError(new IOException("sharing violation"), def.FilePath));
             foreach (var group in pending.GroupBy(x => x.KeyColumn))
             {
-                bool ok = Read(def.SourceType, SourcePath(def), p => p.UpdateDataAsync(def.SheetName, group.Select(x => x.Update).ToList(), group.Key));
+                bool ok = CallProvider(def.SourceType, SourcePath(def), p => p.UpdateDataAsync(def.SheetName, group.Select(x => x.Update).ToList(), group.Key));
                 if (!ok) { result.Errors.Add(def.FileName + " could not be written"); continue; }
                 foreach (var x in group)
                 {

@@ -244,7 +244,7 @@ namespace RevitElementHub.Updates
                 {
                     // Without the loader nothing is downloaded. AvailableVersion stays set, so
                     // StatusTitle shows the reinstall message.
-                    State = UpdateState.Idle;               // AvailableVersion set - banner is actionable (4.5.1)
+                    State = UpdateState.Idle;               // AvailableVersion set - banner is actionable
                     Notify();
                 }
                 else
@@ -383,10 +383,10 @@ namespace RevitElementHub.Updates
                 string topDir = null;
                 // The first entry ending in the core dll name sets the prefix. E.g.
                 // "pkg/ParapetHub.dll" gives "pkg/", and entries outside that prefix are skipped.
-                var apiEntry = archive.Entries.FirstOrDefault(e =>
+                var coreEntry = archive.Entries.FirstOrDefault(e =>
                     e.FullName.EndsWith("ParapetHub.dll", StringComparison.OrdinalIgnoreCase));
-                if (apiEntry != null)
-                    topDir = apiEntry.FullName.Substring(0, apiEntry.FullName.Length - "ParapetHub.dll".Length);
+                if (coreEntry != null)
+                    topDir = coreEntry.FullName.Substring(0, coreEntry.FullName.Length - "ParapetHub.dll".Length);
 
                 foreach (var entry in archive.Entries)
                 {

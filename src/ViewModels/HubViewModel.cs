@@ -689,12 +689,11 @@ namespace RevitElementHub.ViewModels
             var targets = TargetRows();
             TargetCount = targets.Count;
             int checkedCount = Rows.Count(r => r.IsChecked);
-            string noun = Rows.Count == 0
+            TargetsText = Rows.Count == 0
                 ? "nothing loaded"
                 : checkedCount > 0 ? $"{checkedCount:N0} checked row{(checkedCount == 1 ? "" : "s")}"
                 : _selectedRowIds.Count > 0 ? $"{targets.Count:N0} selected row{(targets.Count == 1 ? "" : "s")}"
                 : $"all {targets.Count:N0} loaded";
-            TargetsText = noun;
 
             var cats = new HashSet<long>(targets.Where(r => r.CategoryId != null).Select(r => RevitCompat.IdValue(r.CategoryId!)));
             foreach (var a in Actions)

@@ -167,7 +167,7 @@ namespace RevitElementHub.Views
         {
             // Anchor the form popup below the button that was clicked.
             foreach (var p in FindPopups(Shell.Body as DependencyObject))
-                if (((FrameworkElement)p).Tag as string == "form")
+                if (p.Tag as string == "form")
                 { p.PlacementTarget = sender as UIElement; p.Placement = PlacementMode.Bottom; p.HorizontalOffset = 0; }
         }
     }

@@ -93,11 +93,11 @@ namespace RevitElementHub.Views
       }
 
       list.Add(new PaletteItem { Group = "Command", Title = "Reload links", Icon = "⟳",
-        Run = () => { ((ICommand)_vm.RescanCommand).Execute(null); } });
+        Run = () => { _vm.RescanCommand.Execute(null); } });
       list.Add(new PaletteItem { Group = "Command", Title = "Check all links", Icon = "☑",
-        Run = () => { ((ICommand)_vm.CheckAllCommand).Execute(null); } });
+        Run = () => { _vm.CheckAllCommand.Execute(null); } });
       list.Add(new PaletteItem { Group = "Command", Title = "Clear selection", Icon = "☐",
-        Run = () => { ((ICommand)_vm.UncheckAllCommand).Execute(null); } });
+        Run = () => { _vm.UncheckAllCommand.Execute(null); } });
 
       list.Add(new PaletteItem { Group = "App", Title = "Open Parapet Hub", Icon = "⌗", Run = () => Shell.OpenApp("hub") });
       list.Add(new PaletteItem { Group = "App", Title = "Open Parapet Audit", Icon = "▤", Run = () => Shell.OpenApp("audit") });
