@@ -76,6 +76,11 @@ public class TypeActionTests
         Assert.Equal("Renamed 2 types", doc.Do("type.namepattern", new[] { a, b }, ("pattern", "{Family} {Width}x{Height}")));
         Assert.Equal(("Door 3x7 (2)", "Door 3x7 (3)"), (a.Name, b.Name));
         Assert.Equal("Renamed 0 types, 2 skipped (pattern gives an empty name)", doc.Do("type.namepattern", new[] { a, b }, ("pattern", "{}")));
+
+        // A later target that keeps its name holds it, so the earlier one takes the counter.
+        doc = new Document(); var x = T("A"); var keep = T("Door 3x7");
+        Assert.Equal("Renamed 1 type, 1 skipped (already right)", doc.Do("type.namepattern", new[] { x, keep }, ("pattern", "{Family} {Width}x{Height}")));
+        Assert.Equal(("Door 3x7 (2)", "Door 3x7"), (x.Name, keep.Name));
     }
 
     static (Document, FamilySymbol, FamilySymbol, FamilySymbol, Element) Desks()

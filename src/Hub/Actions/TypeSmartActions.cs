@@ -490,6 +490,7 @@ internal static partial class TypeSmartActions
         var pattern = ctx.RequireText("pattern");
         same = empty = 0;
         var plan = new List<(ElementType, string, string)>();
+        var bases = new List<string>(); // each planned name before its counter
         var types = Types(ctx);
         // Names taken by types outside the targets count as taken too.
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -533,14 +534,20 @@ internal static partial class TypeSmartActions
             catch { name = ""; }
             if (name.Length == 0) { empty++; continue; }
             var key = t.GetType().Name + "|" + t.FamilyName + "|";
-            // An unchanged name is still reserved, so a later type in the loop cannot take it.
-            if (string.Equals(name, t.Name, StringComparison.Ordinal)) { taken.Add(key + name); same++; continue; }
+            // An unchanged name is still reserved, so a later type in the loop cannot take it, and
+            // an earlier type planned to it moves on to its next free counter.
+            if (string.Equals(name, t.Name, StringComparison.Ordinal))
+            {
+                int k = plan.FindIndex(p => string.Equals(p.Item1.GetType().Name + "|" + p.Item1.FamilyName + "|" + p.Item3, key + name, StringComparison.OrdinalIgnoreCase));
+                if (k >= 0) { var re = bases[k]; for (int i = 2; taken.Contains(key + re); i++) re = bases[k] + " (" + i + ")"; taken.Add(key + re); plan[k] = (plan[k].Item1, plan[k].Item2, re); }
+                taken.Add(key + name); same++; continue;
+            }
             var fin = name; // uniqueness: append " (2)", " (3)"… until free
             // The counter starts at 2. With "A" and "A (2)" taken, the next type asking for "A"
             // gets "A (3)".
             for (int i = 2; taken.Contains(key + fin); i++) fin = name + " (" + i + ")";
             taken.Add(key + fin);
-            plan.Add((t, t.Name, fin));
+            plan.Add((t, t.Name, fin)); bases.Add(name);
         }
         return plan;
     }
