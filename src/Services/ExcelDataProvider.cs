@@ -52,7 +52,10 @@ public class ExcelDataProvider : IDataProvider
                     }
                     doc.Save();
                 }
-                return new XLWorkbook(tempPath);
+                // Read into memory so the temporary copy can go at once; saves go to the stored path.
+                var bytes = File.ReadAllBytes(tempPath);
+                File.Delete(tempPath);
+                return new XLWorkbook(new MemoryStream(bytes));
             }
             catch (Exception)
             {

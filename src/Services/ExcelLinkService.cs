@@ -16,6 +16,8 @@ namespace RevitElementHub.Services
     public class ExcelLinkService
     {
         private readonly Document _doc;
+        // Set by a load that found stored links it could not read, so no save writes over them.
+        private bool _unreadable;
         private static readonly Guid SchemaGuid = new Guid("A1B2C3D4-E5F6-4A5B-8C9D-0E1F2A3B4C5D");
         private const string SchemaName = "ExcelLinkStorage";
         private const string LinksFieldName = "ExcelLinks";
@@ -173,6 +175,7 @@ namespace RevitElementHub.Services
         /// </summary>
         private DataLinkStorage LoadContainerFromDocument()
         {
+            _unreadable = false;
             try
             {
                 var schema = GetOrCreateSchema();
@@ -207,7 +210,8 @@ namespace RevitElementHub.Services
                         "RevitElementHub_Debug.txt");
                     File.AppendAllText(logPath, $"{DateTime.Now}: Deserialize Error: {ex.Message}\nJSON: {json}\nStack: {ex.StackTrace}\n\n");
                     
-                    // Return empty to prevent crash
+                    // Return empty to prevent crash; the stored text stays, as no save overwrites it
+                    _unreadable = true;
                     return new DataLinkStorage();
                 }
                 
@@ -238,7 +242,7 @@ namespace RevitElementHub.Services
                 {
                     // Writing back keeps the filled codes for later loads. It opens its own
                     // transaction from inside a load, and any failure there ends in the outer
-                    // catch and an empty result.
+                    // catch and an empty result that no save writes over the stored links.
                     SaveContainerToDocument(container);
                 }
 
@@ -246,6 +250,7 @@ namespace RevitElementHub.Services
             }
             catch (Exception)
             {
+                _unreadable = true;
                 return new DataLinkStorage();
             }
         }
@@ -254,6 +259,7 @@ namespace RevitElementHub.Services
         {
             // Each save starts its own transaction. Callers must be where the document may be
             // changed and no other transaction is open.
+            if (_unreadable) throw new InvalidOperationException("The links stored in this model can't be read, so they are not overwritten.");
             using (var transaction = new Transaction(_doc, "Save Excel Links"))
             {
                 transaction.Start();

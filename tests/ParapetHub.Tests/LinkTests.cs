@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.ExtensibleStorage;
 using ClosedXML.Excel;
 using GoogleSheetsStandIn;
 using RevitElementHub.Models;
@@ -85,6 +86,13 @@ public class LinkTests : IDisposable
         var i = back.Instances.Single();
         Assert.Equal(("Comments", "x", SyncDirection.ToRevit), (i.Mappings.Single().RevitParameter, i.Snapshot["W1"]["A"], i.SyncDirection));
         Assert.Equal(def.Id, store.CreateDefinition(Path.Combine(_dir, "A.CSV")).Id);
+
+        // Links stored in a form that can't be read are not overwritten by the next change.
+        var ds = doc.Elements.OfType<DataStorage>().Single();
+        var schema = Schema.Lookup(new Guid("A1B2C3D4-E5F6-4A5B-8C9D-0E1F2A3B4C5D"));
+        ds.GetEntity(schema).Set("ExcelLinks", "{\"Definitions\": 1}");
+        Assert.Throws<InvalidOperationException>(() => store.CreateDefinition(Path.Combine(_dir, "b.csv")));
+        Assert.Equal("{\"Definitions\": 1}", ds.GetEntity(schema).Get<string>("ExcelLinks"));
     }
 
     [Fact]
@@ -305,8 +313,10 @@ public class LinkTests : IDisposable
             ws.Save();
         }
         var p = new ExcelDataProvider(path);
+        int copies = Directory.GetFiles(Path.GetTempPath(), "dalreren_*").Length;
         Assert.True(p.UpdateDataAsync("Walls", new() { new() { ["Mark"] = "W2", ["Note"] = "z" } }, "Mark").Result);
         Assert.Equal("z", Cell(path, 3, 2));
+        Assert.Equal(copies, Directory.GetFiles(Path.GetTempPath(), "dalreren_*").Length);
     }
 
     [Fact]
